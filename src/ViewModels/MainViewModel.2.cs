@@ -1,0 +1,812 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Imaging;
+using PhotoOrganizerAI.Models;
+using PhotoOrganizerAI.Services;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using Microsoft.UI.Xaml.Input;
+
+namespace PhotoOrganizerAI.ViewModels;
+
+public partial class MainViewModel
+{
+    /// <summary>
+    /// Albums are ordered by the median DateTaken of their own photos and all nested sub-album
+    /// photos. Photos with a default DateTime are ignored. Albums with no dated photo always sort
+    /// after dated ones in both date orders.
+    /// </summary>
+    private List<EventAlbum> SortAlbumsList(List<EventAlbum> result, string sortOption)
+    {
+        var dateRanges = new Dictionary<EventAlbum, (bool HasDate, DateTime MedianDate)>();
+        foreach (var album in result)
+        {
+            var allDates = new List<DateTime>();
+            void CollectDates(EventAlbum a)
+            {
+                if (a.Photos != null)
+                {
+                    foreach (var p in a.Photos)
+                    {
+                        if (p.DateTaken != default(DateTime))
+                        {
+                            allDates.Add(p.DateTaken);
+                        }
+                    }
+                }
+                if (a.SubAlbums != null)
+                {
+                    foreach (var sub in a.SubAlbums)
+                    {
+                        CollectDates(sub);
+                    }
+                }
+            }
+            CollectDates(album);
+
+            if (allDates.Count > 0)
+            {
+                allDates.Sort();
+                // Takes the upper-middle element. With 5 dates this is index 2 (the true median);
+                // with 4 dates it is also index 2, the later of the two middle dates.
+                dateRanges[album] = (true, allDates[allDates.Count / 2]);
+            }
+            else
+            {
+                // DateTime.MinValue is only a placeholder here. HasDate = false already places
+                // these albums last, so this value only breaks ties among undated albums.
+                dateRanges[album] = (false, DateTime.MinValue);
+            }
+        }
+
+        if (sortOption == "Date (Newest First)")
+        {
+            // The name tiebreak keeps albums with the same median date in a stable alphabetical
+            // order.
+            return result.OrderByDescending(a => dateRanges[a].HasDate).ThenByDescending(a => dateRanges[a].MedianDate).ThenBy(a => a.Name).ToList();
+        }
+        else if (sortOption == "Date (Oldest First)")
+        {
+            return result.OrderByDescending(a => dateRanges[a].HasDate).ThenBy(a => dateRanges[a].MedianDate).ThenBy(a => a.Name).ToList();
+        }
+        else if (sortOption == "Name (A-Z)")
+        {
+            return result.OrderBy(a => a.Name).ToList();
+        }
+        else if (sortOption == "Name (Z-A)")
+        {
+            return result.OrderByDescending(a => a.Name).ToList();
+        }
+        else if (sortOption == "Photo Count (High to Low)")
+        {
+            // Counts photos recursively, so a parent with few direct photos but large sub-albums
+            // can still rank high.
+            return result.OrderByDescending(a => GetRecursivePhotoCount(a)).ToList();
+        }
+        else if (sortOption == "Photo Count (Low to High)")
+        {
+            return result.OrderBy(a => GetRecursivePhotoCount(a)).ToList();
+        }
+
+        // Fallback
+        return result.OrderByDescending(a => dateRanges[a].HasDate).ThenByDescending(a => dateRanges[a].MedianDate).ToList();
+    }
+
+    [RelayCommand]
+    private void SelectAllInAlbumPage(EventAlbum album)
+    {
+        if (album == null)
+        {
+            return;
+        }
+        // Affects only the photos currently displayed on the album page. The Global variant walks
+        // every photo and sub-album.
+        foreach (var photo in album.DisplayedPhotos)
+        {
+            photo.IsAlbumSelected = true;
+        }
+    }
+
+    [RelayCommand]
+    private void SelectAllInAlbumGlobal(EventAlbum album)
+    {
+        if (album == null)
+        {
+            return;
+        }
+        SelectAllInAlbumRecursive(album, true);
+    }
+
+    [RelayCommand]
+    private void DeselectAllInAlbum(EventAlbum album)
+    {
+        if (album == null)
+        {
+            return;
+        }
+        SelectAllInAlbumRecursive(album, false);
+    }
+
+    private void SelectAllInAlbumRecursive(EventAlbum album, bool isSelected)
+    {
+        // album.Photos is expected to be non-null here; only SubAlbums is null-checked.
+        foreach (var photo in album.Photos)
+        {
+            photo.IsAlbumSelected = isSelected;
+        }
+        if (album.SubAlbums != null)
+        {
+            foreach (var subAlbum in album.SubAlbums)
+            {
+                SelectAllInAlbumRecursive(subAlbum, isSelected);
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void OpenMapDateAlbum(string payload)
+    {
+        // Only the first '|' segment is used. It must equal a photo's DateTaken formatted as "MMM
+        // dd, yyyy" under the current culture, or no photos match.
+        var parts = payload.Split('|');
+        var dateStr = parts[0];
+        
+        var photos = _allPhotosList.Where(p => p.DateTaken.ToString("MMM dd, yyyy") == dateStr).ToList();
+        if (photos.Count == 0) return;
+
+        var mapAlbum = new EventAlbum
+        {
+            Name = "📍 " + dateStr,
+            DestinationFolderPath = this.EventAlbumFolderPath
+        };
+        // Only the single highest-scoring photo of that date goes into the album.
+        var topCandidates = photos.OrderByDescending(p => p.OverallScore).Take(1).ToList();
+        mapAlbum.AddPhotos(topCandidates);
+        mapAlbum.DateRangeText = $"Top {topCandidates.Count} best photo from this location.";
+
+        SelectedTabIndex = 1; // Photo Albums tab index
+        IsPhotoAlbumsTabVisible = true;
+        // The album is inserted first in the list and the filter is reapplied on the UI thread. If
+        // no dispatcher is set, the tab still switches but no album is added.
+        if (_dispatcher != null)
+        {
+            _dispatcher.TryEnqueue(() =>
+            {
+                EventAlbums.Insert(0, mapAlbum);
+                ApplyAlbumFilter();
+            });
+        }
+    }
+
+    [RelayCommand]
+    private async Task SaveAlbumsStateAsync()
+    {
+        var snapshot = CloneAlbumsSnapshot();
+        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+    }
+
+    [RelayCommand]
+    private async Task MoveAllAlbumsAsync()
+    {
+        if (string.IsNullOrEmpty(EventAlbumFolderPath))
+        {
+            StatusText = "Error: Event Albums Destination Folder path is empty.";
+            return;
+        }
+
+        // Flatten nested albums to move all albums including sub-albums even if filtered out of the main view
+        var albumsToMove = new List<EventAlbum>();
+        // Parents are added before their children, so albums are processed top-down. Sub-albums
+        // are included even when they are hidden by the current filter.
+        void FlattenAlbums(ObservableCollection<EventAlbum> collection)
+        {
+            if (collection == null) return;
+            foreach (var album in collection)
+            {
+                albumsToMove.Add(album);
+                if (album.SubAlbums != null && album.SubAlbums.Count > 0)
+                {
+                    FlattenAlbums(album.SubAlbums);
+                }
+            }
+        }
+        FlattenAlbums(EventAlbums);
+
+        // An album that was moved earlier is skipped unless AlreadyExistsOnDisk is set. When every
+        // album is in that state, nothing runs.
+        bool hasAnyToShow = albumsToMove.Any(a => !a.HasBeenMoved || a.AlreadyExistsOnDisk);
+        if (!hasAnyToShow)
+        {
+            StatusText = "No new albums to organize in the app cache.";
+            return;
+        }
+
+        BeginProgress("Organizing Albums...", albumsToMove.Count);
+        int processed = 0;
+        
+        try
+        {
+            foreach (var album in albumsToMove)
+            {
+                if (album.HasBeenMoved && !album.AlreadyExistsOnDisk)
+                {
+                    processed++;
+                    continue;
+                }
+
+                // The per-album folder takes precedence; the global destination is only a
+                // fallback.
+                var destinationSubFolder = album.DestinationFolderPath ?? EventAlbumFolderPath;
+                if (string.IsNullOrEmpty(destinationSubFolder))
+                {
+                    processed++;
+                    continue;
+                }
+
+                StatusText = $"Organizing Album: {album.Name}...";
+                // Each album restarts the progress bar with its photo count. Math.Max keeps the
+                // maximum at 1 or more for an empty album.
+                BeginProgress($"Moving Album: {album.Name}...", Math.Max(album.Photos.Count, 1));
+
+                try
+                {
+                    // Photos are copied to a list first, so changes to the album's collection
+                    // during the awaited file work don't affect this enumeration.
+                    await ApplyAlbumFilesWithListProgressAsync(album.Photos.ToList(), destinationSubFolder);
+                    // Set only after the files succeed. An album that fails stays unmoved and is
+                    // retried on the next run, and the loop continues with the rest.
+                    album.HasBeenMoved = true;
+                    if (albumsToMove.Count == 1)
+                    {
+                        EndProgress(-1);
+                    }
+                    else
+                    {
+                        Progress = processed + 1;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    StatusText = $"Error moving album {album.Name}: {ex.Message}";
+                }
+
+                processed++;
+            }
+
+            if (albumsToMove.Count > 1)
+            {
+                EndProgress(-1);
+            }
+
+            StatusText = "Event Albums Organized, Removed AI Labels and Cataloged in MySQL Database";
+
+            // Instantly refresh album gallery list in the GUI and update statistics
+            RebuildAlbumsGroupingAndViews();
+            UpdateCounts();
+            OnSelectionChanged();
+            CompactMemory();
+
+            // The snapshot is taken after HasBeenMoved flags and regrouping, so the cache records
+            // which albums are already on disk.
+            var snapshot = CloneAlbumsSnapshot();
+            await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+            SyncStateToDisk();
+
+            await ArchiveRejectedPhotosAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusText = $"Error organizing albums: {ex.Message}";
+        }
+        finally
+        {
+            // The short delay lets the final status and progress render before the bar is cleared.
+            await Task.Delay(300);
+            EndProgress(-1);
+        }
+    }
+
+    [RelayCommand]
+    private async Task MoveSelectedAlbumsAsync()
+    {
+        if (string.IsNullOrEmpty(EventAlbumFolderPath))
+        {
+            StatusText = "Error: Event Albums Destination Folder path is empty.";
+            return;
+        }
+
+        var selectedAlbums = new List<EventAlbum>();
+        void CollectSelectedAlbums(ObservableCollection<EventAlbum> collection)
+        {
+            if (collection == null) return;
+            foreach (var album in collection)
+            {
+                if (album.IsSelectedForMove)
+                {
+                    selectedAlbums.Add(album);
+                }
+                if (album.SubAlbums != null && album.SubAlbums.Count > 0)
+                {
+                    CollectSelectedAlbums(album.SubAlbums);
+                }
+            }
+        }
+        CollectSelectedAlbums(EventAlbums);
+
+        if (selectedAlbums.Count == 0)
+        {
+            StatusText = "No albums checked for move.";
+            return;
+        }
+
+        BeginProgress("Moving Selected Albums...", selectedAlbums.Count);
+        int processed = 0;
+        
+        try
+        {
+            foreach (var album in selectedAlbums)
+            {
+                // Same skip rule as MoveAllAlbumsAsync: only albums that are checked and not yet
+                // moved, or that already exist on disk, are processed.
+                if (album.HasBeenMoved && !album.AlreadyExistsOnDisk)
+                {
+                    processed++;
+                    continue;
+                }
+
+                var destinationSubFolder = album.DestinationFolderPath ?? EventAlbumFolderPath;
+                if (string.IsNullOrEmpty(destinationSubFolder))
+                {
+                    processed++;
+                    continue;
+                }
+
+                StatusText = $"Moving Selected Album: {album.Name}...";
+                BeginProgress($"Moving Album: {album.Name}...", Math.Max(album.Photos.Count, 1));
+
+                try
+                {
+                    await ApplyAlbumFilesWithListProgressAsync(album.Photos.ToList(), destinationSubFolder);
+                    album.HasBeenMoved = true;
+                    if (selectedAlbums.Count == 1)
+                    {
+                        EndProgress(-1);
+                    }
+                    else
+                    {
+                        Progress = processed + 1;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    StatusText = $"Error moving album {album.Name}: {ex.Message}";
+                }
+
+                processed++;
+            }
+
+            if (selectedAlbums.Count > 1)
+            {
+                EndProgress(-1);
+            }
+
+            StatusText = "Selected Albums Organized and Files Copied/Moved.";
+
+            await UpdateUnplacedPhotosCountAsync();
+            RebuildAlbumsGroupingAndViews();
+            UpdateCounts();
+            OnSelectionChanged();
+            CompactMemory();
+
+            var snapshot = CloneAlbumsSnapshot();
+            await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+            SyncStateToDisk();
+
+            await ArchiveRejectedPhotosAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusText = $"Error moving selected albums: {ex.Message}";
+        }
+        finally
+        {
+            await Task.Delay(300);
+            EndProgress(-1);
+        }
+    }
+
+    [RelayCommand]
+    private async Task SaveAllAlbumsToDiskAsync()
+    {
+        // Save albums state FIRST before performing any operation, ensuring we don't block GUI reads!
+        var snapshot = CloneAlbumsSnapshot();
+        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+        SyncStateToDisk();
+
+        var selectionResult = await ShowMoveAlbumSelectionDialogAsync();
+        if (!selectionResult.Confirmed)
+        {
+            StatusText = "Move operation canceled.";
+            return;
+        }
+
+        var action = selectionResult.Action;
+
+        if (action == "move_all")
+        {
+            await MoveAllAlbumsAsync();
+        }
+        else if (action == "move_selected")
+        {
+            await MoveSelectedAlbumsAsync();
+        }
+        else if (action == "select_all")
+        {
+            var allAlbumsToSelect = new List<EventAlbum>();
+            void FlattenAlbumsForSelect(ObservableCollection<EventAlbum> collection)
+            {
+                if (collection == null) return;
+                foreach (var a in collection)
+                {
+                    allAlbumsToSelect.Add(a);
+                    if (a.SubAlbums != null && a.SubAlbums.Count > 0)
+                    {
+                        FlattenAlbumsForSelect(a.SubAlbums);
+                    }
+                }
+            }
+            FlattenAlbumsForSelect(EventAlbums);
+
+            // Checks every album at every nesting level, not only the visible top level.
+            foreach (var album in allAlbumsToSelect)
+            {
+                album.IsSelectedForMove = true;
+            }
+            StatusText = "All movable albums checked for move.";
+        }
+        else if (action == "deselect_all")
+        {
+            var allAlbumsToDeselect = new List<EventAlbum>();
+            void FlattenAlbumsForDeselect(ObservableCollection<EventAlbum> collection)
+            {
+                if (collection == null) return;
+                foreach (var a in collection)
+                {
+                    allAlbumsToDeselect.Add(a);
+                    if (a.SubAlbums != null && a.SubAlbums.Count > 0)
+                    {
+                        FlattenAlbumsForDeselect(a.SubAlbums);
+                    }
+                }
+            }
+            FlattenAlbumsForDeselect(EventAlbums);
+
+            foreach (var album in allAlbumsToDeselect)
+            {
+                album.IsSelectedForMove = false;
+            }
+            StatusText = "All albums unchecked for move.";
+        }
+    }
+
+    [RelayCommand]
+    private async Task SaveSingleAlbumAsync(EventAlbum album)
+    {
+        if (album == null) return;
+
+        // Save album state FIRST before performing any operation
+        var snapshot = CloneAlbumsSnapshot();
+        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+
+        BeginProgress($"Saving Album: {album.Name}...", $"Saving {album.Name}...", false);
+        try
+        {
+            // File work runs off the UI thread; StatusText and HasBeenMoved are assigned from that
+            // background thread.
+            await Task.Run(async () =>
+            {
+                var destinationSubFolder = album.DestinationFolderPath ?? EventAlbumFolderPath;
+                if (string.IsNullOrEmpty(destinationSubFolder))
+                {
+                    StatusText = "Error: Event albums destination folder path is empty.";
+                    return;
+                }
+
+                bool applied = await ApplyAlbumFilesAsync(album, destinationSubFolder);
+                if (applied)
+                {
+                    album.HasBeenMoved = true;
+                    StatusText = $"Album '{album.Name}' saved to disk successfully.";
+                }
+                else
+                {
+                    StatusText = $"Failed to save album '{album.Name}'.";
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            StatusText = $"Error saving album: {ex.Message}";
+        }
+        finally
+        {
+            await Task.Delay(300);
+            EndProgress(-1);
+        }
+    }
+
+    [RelayCommand]
+    private async Task AddSelectedToAlbumAsync(EventAlbum album)
+    {
+        if (album == null) return;
+
+        // Photos marked deleted are excluded even if their checkbox is still set.
+        var selected = _allPhotosList.Where(p => p.IsSelected && !p.IsDeleted).ToList();
+        if (selected.Count == 0)
+        {
+            StatusText = "No photos selected in Culler tab to add.";
+            return;
+        }
+
+        int addedCount = 0;
+        foreach (var p in selected)
+        {
+            // Duplicates are detected by file path, ignoring case, not by object identity.
+            if (!album.Photos.Any(ap => ap.FilePath.Equals(p.FilePath, StringComparison.OrdinalIgnoreCase)))
+            {
+                album.Photos.Add(p);
+                if (!p.ThumbnailLoaded)
+                {
+                    LoadThumbnailAsync(p);
+                }
+                addedCount++;
+            }
+            // The photo is deselected even when it was already in the album, so the whole
+            // selection is cleared.
+            p.IsSelected = false; // Deselect the checkbox after adding
+        }
+
+        if (addedCount > 0)
+        {
+            // Uses the general short date/time format, e.g. "3/5/2024 2:10 PM - 3/9/2024 6:45 PM".
+            // An album left empty gets an empty range.
+            var sortedPhotos = album.Photos.OrderBy(p => p.DateTaken).ToList();
+            album.DateRangeText = sortedPhotos.Count > 0 
+                ? $"{sortedPhotos[0].DateTaken:g} - {sortedPhotos[sortedPhotos.Count - 1].DateTaken:g}" 
+                : string.Empty;
+            album.NotifyChanges();
+            
+            // The snapshot is taken on the calling thread before the background save, so later
+            // edits don't leak into this write. The save is not awaited; a failure is only logged.
+            var snapshot = CloneAlbumsSnapshot();
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Failed to save albums to cache after photo addition.");
+                }
+            });
+
+            UpdateSelectionCount();
+            StatusText = $"Added {addedCount} photos to album '{album.Name}'.";
+        }
+        else
+        {
+            StatusText = "All selected photos were already in this album.";
+        }
+    }
+
+    [RelayCommand]
+    private async Task RemovePhotoFromAlbumAsync(PhotoScore photo)
+    {
+        if (photo == null) return;
+        var album = FindParentAlbum(photo);
+        if (album == null) return;
+
+        if (album.Photos.Remove(photo))
+        {
+            var sortedPhotos = album.Photos.OrderBy(p => p.DateTaken).ToList();
+            album.DateRangeText = sortedPhotos.Count > 0 
+                ? $"{sortedPhotos[0].DateTaken:g} - {sortedPhotos[sortedPhotos.Count - 1].DateTaken:g}" 
+                : string.Empty;
+            album.NotifyChanges();
+
+            // The filter is reapplied only when a search query is active, since a removal can
+            // change which albums match.
+            if (!string.IsNullOrWhiteSpace(AlbumSearchQuery))
+            {
+                ApplyAlbumFilter();
+            }
+            
+            var snapshot = CloneAlbumsSnapshot();
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Failed to save albums to cache after photo removal.");
+                }
+            });
+            
+            StatusText = $"Removed photo '{photo.FileName}' from album '{album.Name}'.";
+        }
+    }
+
+    private async Task RemovePhotosFromAlbumAsync(List<PhotoScore> photosToRemove)
+    {
+        if (photosToRemove == null || photosToRemove.Count == 0) return;
+
+        var affectedAlbums = new HashSet<EventAlbum>();
+        bool anyRemoved = false;
+
+        foreach (var p in photosToRemove)
+        {
+            var album = FindParentAlbum(p);
+            if (album != null)
+            {
+                if (album.Photos.Remove(p))
+                {
+                    affectedAlbums.Add(album);
+                    anyRemoved = true;
+                }
+            }
+        }
+
+        // Each album's date range is recomputed once, however many of its photos were removed.
+        if (affectedAlbums.Count > 0)
+        {
+            foreach (var album in affectedAlbums)
+            {
+                var sortedPhotos = album.Photos.OrderBy(p => p.DateTaken).ToList();
+                album.DateRangeText = sortedPhotos.Count > 0 
+                    ? $"{sortedPhotos[0].DateTaken:g} - {sortedPhotos[sortedPhotos.Count - 1].DateTaken:g}" 
+                    : string.Empty;
+                album.NotifyChanges();
+            }
+
+            if (anyRemoved && !string.IsNullOrWhiteSpace(AlbumSearchQuery))
+            {
+                ApplyAlbumFilter();
+            }
+            
+            var snapshot = CloneAlbumsSnapshot();
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Failed to update album cache after bulk removing photos.");
+                }
+            });
+            
+            // The count reported is the number of photos requested, not the number actually
+            // removed.
+            StatusText = $"Removed {photosToRemove.Count} photo(s) from their albums.";
+        }
+    }
+
+    [RelayCommand]
+    private async Task SplitPhotoFromAlbumAsync(PhotoScore photo)
+    {
+        if (photo == null) return;
+
+        if (!IsPremiumSubscribed)
+        {
+            // The trial limit counts only top-level albums in EventAlbums; sub-albums are not
+            // counted.
+            if (EventAlbums.Count >= 100)
+            {
+                await ShowTrialUpgradeDialogAsync("Trial Limit Reached", "You have reached the trial limit of 100 event albums. " +
+                    "Splitting albums is not allowed in trial mode when you have 100 or more albums. " +
+                    "Upgrade now for $24.99/one-time to manage unlimited albums!");
+                return;
+            }
+        }
+
+        var album = FindParentAlbum(photo);
+        if (album == null) return;
+
+        int index = album.Photos.IndexOf(photo);
+        if (index < 0) return;
+
+        // The clicked photo and every photo after it in the album's current list order move to the
+        // new album. The split is by list position, not by date.
+        var photosToSplit = album.Photos.Skip(index).ToList();
+        if (photosToSplit.Count == 0) return;
+
+        // Removes from the end backwards, so the indices still to be removed stay valid while the
+        // collection shrinks.
+        for (int i = album.Photos.Count - 1; i >= index; i--)
+        {
+            album.Photos.RemoveAt(i);
+        }
+
+        var sortedLeft = album.Photos.OrderBy(p => p.DateTaken).ToList();
+        album.DateRangeText = sortedLeft.Count > 0 
+            ? $"{sortedLeft[0].DateTaken:g} - {sortedLeft[sortedLeft.Count - 1].DateTaken:g}" 
+            : string.Empty;
+        album.NotifyChanges();
+
+        var autoNamedRight = DetermineClusterEventName(photosToSplit);
+        var locationRight = GetCleanLocationName(photosToSplit);
+        // The year comes from the first photo in the split range. For example, a range starting on
+        // a photo dated in 2023 produces "Beach, Lisbon, 2023 (Split)" when both the event name
+        // and location are found.
+        var yearRight = photosToSplit[0].DateTaken.Year;
+        var safeEventNameRight = !string.IsNullOrWhiteSpace(autoNamedRight);
+        var safeLocationRight = !string.IsNullOrWhiteSpace(locationRight);
+        var autoNewName = safeEventNameRight && safeLocationRight 
+            ? $"{autoNamedRight}, {locationRight}, {yearRight} (Split)" 
+            : (safeEventNameRight ? $"{autoNamedRight}, {yearRight} (Split)" : (safeLocationRight ? $"{locationRight}, {yearRight} (Split)" : $"Photos, {yearRight} (Split)"));
+        // The display name keeps its original characters. Only the folder name is sanitized: each
+        // invalid file-name character becomes '_', and ".." becomes "__", so the name cannot step
+        // up a directory.
+        var escapedAutoNewName = autoNewName;
+        foreach(var c in Path.GetInvalidFileNameChars())
+        {
+            escapedAutoNewName = escapedAutoNewName.Replace(c, '_');
+        }
+        escapedAutoNewName = escapedAutoNewName.Replace("..", "__");
+        // The new folder is placed beside the source album's folder. When DestinationFolderPath is
+        // null, GetDirectoryName returns null and the root EventAlbumFolderPath is used instead.
+        var autoDest = Path.Combine(Path.GetDirectoryName(album.DestinationFolderPath) ?? EventAlbumFolderPath ?? string.Empty, escapedAutoNewName);
+
+        var newGroup = new ObservableCollection<PhotoScore>(photosToSplit);
+        var newAlbum = new EventAlbum
+        {
+            Name = autoNewName,
+            Photos = newGroup,
+            DestinationFolderPath = autoDest,
+            DateRangeText = $"{photosToSplit[0].DateTaken:g} - {photosToSplit[photosToSplit.Count - 1].DateTaken:g}"
+        };
+        // The new album is appended at the top level, even when the source album was a sub-album.
+        EventAlbums.Add(newAlbum);
+
+        // Thumbnail loads start without being awaited.
+        foreach (var p in newGroup)
+        {
+            if (!p.ThumbnailLoaded)
+            {
+                LoadThumbnailAsync(p);
+            }
+        }
+
+        var snapshot = CloneAlbumsSnapshot();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to save albums to cache after album split.");
+            }
+        });
+
+        StatusText = $"Successfully split '{album.Name}' into new album '{autoNewName}'.";
+    }
+}

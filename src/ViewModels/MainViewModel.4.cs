@@ -1,0 +1,176 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.UI.Dispatching;
+using PhotoOrganizerAI.Helpers;
+using PhotoOrganizerAI.Models;
+using PhotoOrganizerAI.Services;
+using System;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace PhotoOrganizerAI.ViewModels
+{
+    public partial class MainViewModel : ObservableObject
+    {
+        [ObservableProperty] private string _operationCurrentFile = "";
+        [ObservableProperty] private string _operationProgressPercentText = "";
+        [ObservableProperty] private string _operationElapsedText = "";
+        [ObservableProperty] private bool _isOperationCancellable;
+        [ObservableProperty] private bool _isOperationIndeterminate;
+
+        [ObservableProperty]
+        private ObservableCollection<FaceIdentity>? _faceIdentities;
+
+        [ObservableProperty]
+        private bool _showSinglePhotoFaces = false;
+
+        [ObservableProperty]
+        private int _recurringIdentitiesCount;
+
+        [ObservableProperty]
+        private int _singlePhotoIdentitiesCount;
+
+        /// <summary>
+        /// Changing the query re-notifies IsFacesSearchQueryNotEmpty, which treats null and "" both
+        /// as empty.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(IsFacesSearchQueryNotEmpty))]
+        private string? _facesSearchQuery;
+
+        public bool IsFacesSearchQueryNotEmpty => !string.IsNullOrEmpty(FacesSearchQuery);
+
+        private void FaceIdentities_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        {
+            // Any add, remove or reset of the identity list recomputes all library totals, not
+            // only the people count.
+            UpdateGlobalStats();
+        }
+
+        [ObservableProperty]
+        private int _totalFacesCount;
+
+        [ObservableProperty]
+        private int _identifiedFacesCount;
+
+        [ObservableProperty]
+        private int _totalPeople;
+
+        [ObservableProperty]
+        private int _totalPhotosCount;
+
+        [ObservableProperty]
+        private int _totalAlbumsCount;
+
+        [ObservableProperty]
+        private int _totalPhotosWithLocation;
+
+        public void UpdateGlobalStats()
+        {
+            // The counts are bound properties, so they are set on the UI thread even when a
+            // background scan triggers the update.
+            UiDispatcher.EnsureOnUi(() =>
+            {
+                // A null source counts as zero, so totals read 0 before the cache has loaded
+                // rather than failing.
+                TotalPeople = _allFaceIdentities?.Count ?? 0;
+                TotalPhotosCount = _allPhotosList?.Count ?? 0;
+                TotalAlbumsCount = EventAlbums?.Count ?? 0;
+                // A photo counts as geotagged only when both latitude and longitude are present; a
+                // single coordinate is not enough.
+                TotalPhotosWithLocation = _allPhotosList?.Count(p => p.Latitude.HasValue && p.Longitude.HasValue) ?? 0;
+            }, "UpdateGlobalStats");
+        }
+
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(IsFacesSortVisible))]
+        private FaceIdentity? _selectedFaceIdentity;
+
+        [ObservableProperty]
+        private ObservableCollection<DetectedFace>? _selectedIdentityFaces;
+
+        [ObservableProperty]
+        private ObservableCollection<DetectedFace>? _suggestedFaces;
+
+        [ObservableProperty]
+        private int _maxParallelism = 1;
+
+        [ObservableProperty]
+        private bool _enableCloudSync;
+
+        /// <summary>
+        /// The two visibility properties derive from this flag, so they must be re-notified
+        /// whenever it changes.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(IsCullerPaginationControlsVisible))]
+        [NotifyPropertyChangedFor(nameof(IsCullerPaginationFooterVisible))]
+        private bool _isCullerPaginationEnabled;
+
+        public bool IsCullerPaginationControlsVisible => IsCullerPaginationEnabled;
+
+        /// <summary>Pagination footer visible when pagination is enabled (culler tab only).</summary>
+        public bool IsCullerPaginationFooterVisible => IsCullerTabSelected && IsCullerPaginationEnabled;
+
+        /// <summary>
+        /// Resolves when the initial cache load finishes.
+        /// Intended for UI automation tests.
+        /// </summary>
+        public Task InitialCacheLoadTaskForTests { get; private set; } = Task.CompletedTask;
+
+        [ObservableProperty] 
+        private bool _enableFaceDetection = false;
+
+        [ObservableProperty] 
+        private bool _enableDuplicateDetection = false;
+
+        [ObservableProperty] 
+        private bool _enableSimilarityDetection = false;
+
+        [ObservableProperty] 
+        private double _duplicateThreshold = 5.0;
+
+        [ObservableProperty] 
+        private double _similarityThreshold = 15.0;
+
+        [ObservableProperty]
+        private ObservableCollection<PhotoScore>? _selectedIdentityPhotoScores;
+
+        [RelayCommand]
+        private void CancelOperation()
+        {
+            // Both the organize and the auth operations are cancelled, since the one dialog serves
+            // either; a null source means that operation is not running.
+            _organizeCts?.Cancel();
+            _authCts?.Cancel();
+            // -1 is passed rather than a token from BeginProgress, so cancelling closes whatever
+            // progress is showing.
+            EndProgress(-1);
+        }
+
+        /// <summary>
+        /// Starts the shared progress display with the given title and text on the UI thread.
+        /// Returns a token that <see cref="EndProgress"/> accepts to release it.
+        /// </summary>
+        public int BeginProgress(string title, string text, bool indeterminate = true)
+        {
+            // Every call gets a fresh token, even when it is queued to the UI thread, so callers
+            // can pass it to EndProgress before the queued display has actually started.
+            int token = Interlocked.Increment(ref _progressToken);
+            var d = _dispatcher;
+            // Off the UI thread the display is queued and the token returns at once; TryEnqueue's
+            // result is ignored, so if queuing fails the progress never shows, but the token is
+            // still valid.
+            if (d != null && !d.HasThreadAccess)
+            {
+                d.TryEnqueue(() => BeginProgressOnUi(token, title, text, indeterminate));
+                return token;
+            }
+            BeginProgressOnUi(token, title, text, indeterminate);
+            return token;
+        }
+    }
+}
