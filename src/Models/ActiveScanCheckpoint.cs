@@ -8,6 +8,7 @@ namespace PhotoOrganizerAI.Models;
 public class ActiveScanCheckpoint
 {
     public string FolderPath { get; set; } = string.Empty;
+    public string EventAlbumFolderPath { get; set; } = string.Empty;
     public int TotalFiles { get; set; }
     public int ScannedFiles { get; set; }
     public bool ForceRescan { get; set; }

@@ -12,6 +12,11 @@ namespace PhotoOrganizerAI.Models;
 public partial class AuditClusterGroup : ObservableObject
 {
     public string ClusterId { get; set; } = string.Empty;
+    public string BaseName { get; set; } = string.Empty;
+    public string FolderPath { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    private bool _isExpanded;
     
     [ObservableProperty]
     private string _title = string.Empty;

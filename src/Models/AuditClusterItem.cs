@@ -28,8 +28,23 @@ public partial class AuditClusterItem : ObservableObject
     [ObservableProperty]
     private bool _isSimilar;
 
-    public string FilePath => Photo.FilePath;
-    public string FileName => Photo.FileName;
+    public bool IsMissingFile { get; set; }
+
+    /// <summary>
+    /// The album copy this item is compared with, if the audit found one.
+    /// </summary>
+    public AuditClusterItem? MatchingAlbumItem { get; set; }
+
+    public string ComparisonResult { get; set; } = string.Empty;
+
+    private string? _filePath;
+    private string? _fileName;
+
+    /// <summary>
+    /// The photo's own path and name unless the audit sets them, e.g. after moving the file.
+    /// </summary>
+    public string FilePath { get => _filePath ?? Photo.FilePath; set => _filePath = value; }
+    public string FileName { get => _fileName ?? Photo.FileName; set => _fileName = value; }
     public string FolderPath => Photo.FolderPath ?? string.Empty;
     
     public DateTime DateTaken

@@ -8,7 +8,8 @@ public enum AuditPhotoOrigin
     MissingOnDisk,
     InAlbums,
     Both,
-    ExistingInAlbum,
-    InLibrary,
-    InAlbumOnly,
+    // The view model's names for a photo already in the albums; the badges, counts and columns know only InAlbums.
+    ExistingInAlbum = InAlbums,
+    InLibrary = InAlbums,
+    InAlbumOnly = InAlbums,
 }

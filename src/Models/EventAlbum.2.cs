@@ -716,6 +716,28 @@ public partial class EventAlbum : ObservableObject
 
     public string DestinationFolderPath { get; set; } = string.Empty;
 
+    /// <summary>
+    /// Folders the album's photos came from before a merge moved them, first one first.
+    /// </summary>
+    public List<string>? OriginalSourcePaths { get; set; }
+
+    /// <summary>
+    /// Raised by each save to the cache.
+    /// </summary>
+    public int Version { get; set; }
+
+    public bool IsSelected { get; set; }
+    public bool IsSelectedForMove { get; set; }
+    public bool IsInheritedChecked { get; set; }
+    public bool HasBeenMoved { get; set; }
+    public bool AlreadyExistsOnDisk { get; set; }
+    public bool IsAlbumLimited { get; set; }
+
+    public DateTime? StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+    public int VideoCount { get; set; }
+    public string? ThumbnailPath { get; set; }
+
     private string _dateRangeText = string.Empty;
     public string DateRangeText
     {

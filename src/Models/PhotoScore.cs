@@ -727,6 +727,18 @@ namespace PhotoOrganizerAI.Models
 
         public ulong PerceptualHash { get; set; }
         public byte[]? AverageHash { get; set; }
+        public ulong DHash { get; set; }
+        public ulong WHash { get; set; }
+        public double ContrastScore { get; set; }
+        public double TechnicalQuality { get; set; }
+        public bool IsSmartKeeper { get; set; }
+        public float[]? Embedding { get; set; }
+        public double? PanoramaAngle { get; set; }
+        public bool IsVideo { get; set; }
+        public bool IsMissingFile { get; set; }
+        public bool IsEventOrganized { get; set; }
+        public string? Folder { get; set; }
+        public EventAlbum? AlbumReference { get; set; }
         public DateTime DateTaken { get; set; }
         public DateTime LastModifiedUtc { get; set; }
         public int Width { get; set; }
