@@ -715,6 +715,7 @@ public partial class EventAlbum : ObservableObject
     }
 
     public string DestinationFolderPath { get; set; } = string.Empty;
+    public string? FolderPath { get; set; }
 
     /// <summary>
     /// Folders the album's photos came from before a merge moved them, first one first.

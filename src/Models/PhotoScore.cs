@@ -345,6 +345,15 @@ namespace PhotoOrganizerAI.Models
         }
 
         /// <summary>
+        /// Drops the image and the service's in-memory copy, so the next load reads the thumbnail anew.
+        /// </summary>
+        public void DeleteThumbnail(ThumbnailService? svc)
+        {
+            ClearThumbnailForce();
+            svc?.RemoveFromMemory(FilePath);
+        }
+
+        /// <summary>
         /// Drops the image, cancels any in-flight load and resets the reference count, whatever the
         /// outstanding references are.
         /// </summary>
@@ -739,6 +748,20 @@ namespace PhotoOrganizerAI.Models
         public bool IsEventOrganized { get; set; }
         public string? Folder { get; set; }
         public EventAlbum? AlbumReference { get; set; }
+        public string? ContactEmail { get; set; }
+        public string? ContactPhone { get; set; }
+
+        /// <summary>
+        /// The face identities (clusters) whose faces were found in this photo.
+        /// </summary>
+        public List<int> FaceClusterIds => ExtractedFaces?.Where(f => f.IdentityId.HasValue).Select(f => f.IdentityId!.Value).Distinct().ToList() ?? new List<int>();
+
+        // Slideshow playback of an encrypted photo or video: the decrypted copy, the file and the player showing it.
+        public string? TemporaryDecryptedPath { get; set; }
+        public global::Windows.Storage.StorageFile? file;
+        public Microsoft.UI.Xaml.Controls.MediaPlayerElement? VideoPlayer { get; set; }
+
+        public void ClearFileSource() => file = null;
         public DateTime DateTaken { get; set; }
         public DateTime LastModifiedUtc { get; set; }
         public int Width { get; set; }
