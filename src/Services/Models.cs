@@ -1,5 +1,3 @@
-// FaceCluster is the older name of FaceIdentity (MainViewModel.21 still uses it).
-global using FaceCluster = PhotoOrganizerAI.Services.FaceIdentity;
 using CommunityToolkit.Mvvm.ComponentModel;
 using OpenCvSharp;
 
@@ -99,15 +97,6 @@ public partial class FaceIdentity : ObservableObject
     public List<DetectedFace> AssociatedFaces { get; set; } = new();
 
     public List<byte[]> KnownEmbeddings { get; set; } = new();
-
-    /// <summary>
-    /// Set when a note was saved for the identity and still waits for the next clustering.
-    /// </summary>
-    public bool IsNotesPending { get; set; }
-
-    public IEnumerable<string> SamplePhotos => AssociatedFaces.Select(f => f.PhotoPath);
-
-    public List<Models.PhotoScore> AllPhotos { get; set; } = new();
 
     /// <summary>
     /// Most frequent age group among the faces. On a tie, the group seen first wins, because the
