@@ -718,12 +718,13 @@ public partial class EventAlbum : ObservableObject
     public string? FolderPath { get; set; }
 
     /// <summary>
-    /// Folders the album's photos came from before a merge moved them, first one first.
+    /// The album's destination folders before each merge into another album, oldest first; an
+    /// unmerge restores the album next to the first.
     /// </summary>
     public List<string>? OriginalSourcePaths { get; set; }
 
     /// <summary>
-    /// Raised by each save to the cache.
+    /// Counts the album's saves to the cache.
     /// </summary>
     public int Version { get; set; }
 

@@ -762,6 +762,7 @@ namespace PhotoOrganizerAI.Models
         public Microsoft.UI.Xaml.Controls.MediaPlayerElement? VideoPlayer { get; set; }
 
         public void ClearFileSource() => file = null;
+
         public DateTime DateTaken { get; set; }
         public DateTime LastModifiedUtc { get; set; }
         public int Width { get; set; }
