@@ -715,6 +715,30 @@ public partial class EventAlbum : ObservableObject
     }
 
     public string DestinationFolderPath { get; set; } = string.Empty;
+    public string? FolderPath { get; set; }
+
+    /// <summary>
+    /// The album's destination folders before each merge into another album, oldest first; an
+    /// unmerge restores the album next to the first.
+    /// </summary>
+    public List<string>? OriginalSourcePaths { get; set; }
+
+    /// <summary>
+    /// Counts the album's saves to the cache.
+    /// </summary>
+    public int Version { get; set; }
+
+    public bool IsSelected { get; set; }
+    public bool IsSelectedForMove { get; set; }
+    public bool IsInheritedChecked { get; set; }
+    public bool HasBeenMoved { get; set; }
+    public bool AlreadyExistsOnDisk { get; set; }
+    public bool IsAlbumLimited { get; set; }
+
+    public DateTime? StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+    public int VideoCount { get; set; }
+    public string? ThumbnailPath { get; set; }
 
     private string _dateRangeText = string.Empty;
     public string DateRangeText
