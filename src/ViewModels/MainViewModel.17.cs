@@ -12,10 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
-using PhotoOrganizerAI.Services.Ai;
-using PhotoOrganizerAI.Services.Faces;
-using PhotoOrganizerAI.Services.Storage;
-using PhotoOrganizerAI.Services.Workflow;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Controls;
@@ -30,11 +26,33 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private int selectedTabIndex;
 
-    [ObservableProperty]
-    private string selectedSortOption = "Overall Score (Descending)";
+    // Tabs: 0 culler, 1 albums, 2 map, 3 faces.
+    public bool IsCullerTabSelected => SelectedTabIndex == 0;
+    public bool IsAlbumsTabSelected => SelectedTabIndex == 1;
+    public bool IsMapsTabSelected => SelectedTabIndex == 2;
+    public bool IsFacesTabSelected => SelectedTabIndex == 3;
+
+    // Sidebar sections shown for the selected tab.
+    public bool IsLayoutAndSizingVisible => IsCullerTabSelected || IsAlbumsTabSelected || IsMapsTabSelected;
+    public bool IsFilterAndSortVisible => IsCullerTabSelected || IsAlbumsTabSelected;
+    public bool IsUiThemeVisible => IsCullerTabSelected || IsAlbumsTabSelected || IsMapsTabSelected;
+    public bool IsBulkCullingVisible => IsCullerTabSelected;
+    public bool IsEventAlbumToolsVisible => IsAlbumsTabSelected;
+    public bool IsDuplicatesToolsVisible => IsCullerTabSelected;
+    public bool IsSelectionOverlayVisible => IsCullerTabSelected || IsAlbumsTabSelected;
+    public bool IsFaceToolsVisible => IsFacesTabSelected;
+    public bool IsFacesSortVisible => IsFacesTabSelected && SelectedFaceIdentity == null;
+
+    public bool IsSearchQueryNotEmpty => !string.IsNullOrEmpty(AlbumSearchQuery);
+    public bool IsCullerSearchQueryNotEmpty => !string.IsNullOrEmpty(CullerSearchQuery);
+    public string MinimumClusterSizePreset => MinimumClusterSize.ToString(CultureInfo.InvariantCulture);
+    public string EventDurationPreset => EventDurationLengthHours.ToString(CultureInfo.InvariantCulture);
 
     [ObservableProperty]
-    private string selectedSceneOption = "";
+    private string selectedSortOption = "Threshold, descending";
+
+    [ObservableProperty]
+    private string selectedSceneOption = "All Photos";
 
     /// <summary>
     /// Rebuilds the active cluster for the new selection. Members are keyed by FilePath, compared
@@ -349,7 +367,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    private string selectedAlbumSortOption = "Chronological (Oldest First)";
+    private string selectedAlbumSortOption = "Date (Oldest First)";
 
     partial void OnSelectedAlbumSortOptionChanged(string value)
     {
@@ -358,7 +376,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    private string selectedFacesSortOption = "Highest Priority (High to Low)";
+    private string selectedFacesSortOption = "Face Count (Descending)";
 
     partial void OnSelectedFacesSortOptionChanged(string value)
     {
@@ -462,9 +480,6 @@ public partial class MainViewModel : ObservableObject
         _settingsService?.Set("SelectedSortOption", value);
         ApplyFilter(-1);
     }
-
-    [ObservableProperty]
-    private string? selectedDetailSortOption = "Default Order";
 
     partial void OnSelectedDetailSortOptionChanged(string? value)
     {

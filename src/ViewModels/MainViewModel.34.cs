@@ -16,8 +16,8 @@ namespace PhotoOrganizerAI.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [RelayCommand]
-    private async Task ScanFolderAsync(object? uiElement)
+    [RelayCommand(CanExecute = nameof(CanScan))]
+    private async Task ScanAsync(object? uiElement)
     {
         if (!IsPremiumSubscribed && IsTrialExpired)
         {
@@ -339,7 +339,7 @@ public partial class MainViewModel : ObservableObject
                             if (existingAlbumNames.Contains(dirName)) continue;
 
                             var files = Directory.GetFiles(sub)
-                                .Where(p => Helpers.SupportedExtensions.Contains(Path.GetExtension(p).ToLowerInvariant()))
+                                .Where(p => ScanSettings.DefaultExtensions.Contains(Path.GetExtension(p).ToLowerInvariant()))
                                 .ToList();
 
                             // A trailing separator is added so that a folder named "Trip" does not
@@ -354,7 +354,8 @@ public partial class MainViewModel : ObservableObject
                                 // scanned photos under that folder, so either source alone can
                                 // create the album.
                                 int photoCount = Math.Max(files.Count, matched.Count);
-                                int videoCount = files.Count(p => Helpers.SupportedVideoExtensions.Contains(Path.GetExtension(p).ToLowerInvariant()));
+                                // files holds only ScanSettings.DefaultExtensions, which lists no video type.
+                                int videoCount = 0;
 
                                 var album = new EventAlbum
                                 {
@@ -468,7 +469,7 @@ public partial class MainViewModel : ObservableObject
             // UI thread after IsScanning is cleared.
             _dispatcher?.TryEnqueue(() =>
             {
-                ScanFolderCommand.NotifyCanExecuteChanged();
+                ScanCommand.NotifyCanExecuteChanged();
             });
         }
     }

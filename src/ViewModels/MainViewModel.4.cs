@@ -20,6 +20,79 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] private string _operationElapsedText = "";
         [ObservableProperty] private bool _isOperationCancellable;
         [ObservableProperty] private bool _isOperationIndeterminate;
+        [ObservableProperty] private bool _isOperationActive;
+        [ObservableProperty] private string _operationTitle = "";
+        [ObservableProperty] private double _operationProgress;
+        [ObservableProperty] private string _operationProgressText = "";
+
+        [ObservableProperty] private string? _folderPath;
+        [ObservableProperty] private string? _eventAlbumFolderPath;
+
+        // Scan state
+        [ObservableProperty] private bool _isScanning;
+        [ObservableProperty] private bool _isScanPaused;
+        [ObservableProperty] private double _scanProgress;
+        [ObservableProperty] private int _scanCurrentCount;
+        [ObservableProperty] private int _scanTotalCount;
+        [ObservableProperty] private string _scanStage = "";
+        [ObservableProperty] private string _scanProgressText = "";
+        [ObservableProperty] private string _scanFile = "";
+        [ObservableProperty] private string _scanTimeElapsedText = "Time Elapsed: 00:00:00";
+        [ObservableProperty] private double _eTARemaining;
+        [ObservableProperty] private int _progressPercent;
+        [ObservableProperty] private string _pauseScanButtonText = "Pause";
+        [ObservableProperty] private string _pauseScanGlyph = "\uE769";
+        [ObservableProperty] private string _pauseScanButtonToolTip = "Pause Scanning";
+        private double _smoothedETA;
+        private int _lastReportedThumbnail;
+        private string? _lastReportedStage;
+
+        // Scan settings (persisted)
+        [ObservableProperty] private double _faceMatchThreshold = 0.36;
+        [ObservableProperty] private double _faceDetectionMaxImageSize = 512;
+        [ObservableProperty] private bool _enableDecodeSemaphore = true;
+        [ObservableProperty] private double _decodeSemaphoreBound = Environment.ProcessorCount;
+        [ObservableProperty] private bool _resumeScanOnAbruptClosure = true;
+
+        // Thumbnail size presets (0-5) and the sizes they set
+        [ObservableProperty] private int _cullerThumbnailSizePreset = 2;
+        [ObservableProperty] private int _albumThumbnailSizePreset = 2;
+        [ObservableProperty] private int _mapThumbnailSizePreset = 2;
+        [ObservableProperty] private int _cullerGridItemSize = AppLayoutConfig.Instance.CullerGridItemSize;
+        [ObservableProperty] private int _cullerGridImageSize = AppLayoutConfig.Instance.CullerGridImageSize;
+        [ObservableProperty] private int _cullerThumbnailDpiTargetSize = 400;
+        [ObservableProperty] private int _albumGridItemSize = AppLayoutConfig.Instance.AlbumGridItemSize;
+        [ObservableProperty] private int _albumGridImageSize = AppLayoutConfig.Instance.AlbumGridImageSize;
+        [ObservableProperty] private int _albumPageSize = AppLayoutConfig.Instance.AlbumPageSize;
+        [ObservableProperty] private int _albumThumbnailDpiTargetSize = 400;
+        [ObservableProperty] private int _mapThumbnailPopupSize = 130;
+        [ObservableProperty] private int _mapThumbnailCount = 75;
+        [ObservableProperty] private int _mapThumbnailDpiTargetSize = 350;
+        [ObservableProperty] private double _mapTileSize = 50;
+
+        // Sidebar expanders
+        [ObservableProperty] private bool _isDirectoryScanningExpanded = true;
+        [ObservableProperty] private bool _isUIThemeExpanded = true;
+        [ObservableProperty] private bool _isLayoutSizingExpanded;
+        [ObservableProperty] private bool _isFilterSortExpanded;
+        [ObservableProperty] private bool _isBulkCullingExpanded;
+        [ObservableProperty] private bool _isEventAlbumToolsExpanded;
+
+        public ObservableCollection<BackgroundTaskItem> BackgroundTasks { get; } = new();
+        [ObservableProperty] private bool _hasBackgroundTasks;
+
+        // Licence state: IsTrialExpired is read from the local licence record each time.
+        [ObservableProperty] private bool _isPremiumSubscribed;
+        public bool IsTrialExpired => _settingsService?.IsTrialExpired() ?? true;
+        [ObservableProperty] private string _trialStatus = "Unknown";
+        [ObservableProperty] private string _trialStartDate = "";
+        [ObservableProperty] private string _premiumExpiryDate = "";
+        [ObservableProperty] private string _lastCheckedTime = "";
+        [ObservableProperty] private string _currentDatabaseName = "";
+
+        // Selected photo's duplicate/similar cluster
+        public ObservableCollection<PhotoScore> ActiveClusterGroupPhotos { get; } = new();
+        [ObservableProperty] private string _selectedClusterStatusText = "Select a photo to view details & cluster";
 
         [ObservableProperty]
         private ObservableCollection<FaceIdentity>? _faceIdentities;

@@ -16,9 +16,6 @@ public partial class MainViewModel : ObservableObject
     private ObservableCollection<PhotoScore> _photos = [];
 
     [ObservableProperty]
-    private string _selectedSceneOption = "Default Scene";
-
-    [ObservableProperty]
     private string? _taskbarTitle;
 
     [ObservableProperty]
@@ -42,9 +39,6 @@ public partial class MainViewModel : ObservableObject
                    (!string.IsNullOrEmpty(CullerSearchQuery) && (CullerSearchQuery.Contains("dup", StringComparison.OrdinalIgnoreCase) || CullerSearchQuery.Contains("duplicate", StringComparison.OrdinalIgnoreCase)));
         }
     }
-
-    [ObservableProperty]
-    private string _selectedSortOption = "Score";
 
     [ObservableProperty]
     private string _hardwareStatusShort = "CPU: Ready";

@@ -49,7 +49,7 @@ namespace PhotoOrganizerAI.ViewModels
         // UI Localization & Theming
         [ObservableProperty] public partial string SelectedLanguageCode { get; set; } = string.Empty;
         [ObservableProperty] public partial string SelectedLanguageName { get; set; } = "System";
-        [ObservableProperty] public partial int AppTheme { get; set; } = 1;
+        [ObservableProperty] public partial string? AppTheme { get; set; } = "Default";
 
         // AI HYPER-PARAMETERS
         [ObservableProperty] public partial double QualityThresholdCull { get; set; } = 0.36;
@@ -101,7 +101,6 @@ namespace PhotoOrganizerAI.ViewModels
         /// a whole number of hours.
         /// </summary>
         [ObservableProperty] public partial double EventGapHours { get; set; } = 8;
-        [ObservableProperty] public partial string SelectedAlbumSortOption { get; set; } = "Date (Oldest First)";
         public List<string> AlbumSortOptions { get; } = ["Date (Newest First)", "Date (Oldest First)", "Name (A-Z)", "Name (Z-A)", "Photo Count (High to Low)", "Photo Count (Low to High)"];
 
         [ObservableProperty] public partial ObservableCollection<BackgroundTaskItem> ActiveTasks { get; set; } = new();
@@ -125,7 +124,6 @@ namespace PhotoOrganizerAI.ViewModels
         private List<PhotoScore> _currentFilteredList = new();
         public ObservableCollection<StatusMessage> ActivityHistory { get; } = new();
         [ObservableProperty] public partial string HardwareName { get; set; } = "Hardware Profile Active";
-        [ObservableProperty] public partial string HardwareTier { get; set; } = "Tier 4 (80% Saturation)";
         [ObservableProperty] public partial string ActivityLogTabButtonText { get; set; } = "Hardware Diagnostics Active";
         [ObservableProperty] public partial string HardwareDetails { get; set; } = string.Empty;
         /// <summary>
@@ -180,13 +178,11 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] private string pauseButtonToolTip = "Pause Scanning";
 
         // Faces Tab View
-        [ObservableProperty] public partial string SelectedFacesSortOption { get; set; } = "Face Count (Descending)";
         public List<string> FacesSortOptions { get; } = ["Face Count (Descending)", "Face Count (Ascending)", "Age (Youngest to Oldest)", "Age (Oldest to Youngest)"];
         [ObservableProperty] public partial ObservableCollection<FaceIdentity> AllFaces { get; set; } = new();
         [ObservableProperty] public partial string TagFilterText { get; set; } = string.Empty;
         [ObservableProperty] public partial ObservableCollection<DetectedFace> LoadedFaces { get; set; } = new();
         [ObservableProperty] public partial ObservableCollection<DetectedFace> DisplayedFaces { get; set; } = new();
-        [ObservableProperty] public partial FaceIdentity? SelectedFaceIdentity { get; set; }
         [ObservableProperty] public partial int FacesPageSize { get; set; } = 4;
         [ObservableProperty] public partial bool IsFacesLoading { get; set; } = true;
         [ObservableProperty] public partial bool IsFacesLoadingOverlayVisible { get; set; } = true;
@@ -218,7 +214,6 @@ namespace PhotoOrganizerAI.ViewModels
         private List<FaceIdentity> _allFaceIdentities = new();
         private List<PhotoScore> _pendingCullerPhotosToLoad = new();
         [ObservableProperty] private string? activeProfilePictureUrl;
-        [ObservableProperty] private string? activeProfileName;
 
         // Expander states & AI captions
         [ObservableProperty] private bool hardwareExpanderIsExpanded = true;

@@ -219,7 +219,7 @@ public partial class MainViewModel
             _logger.LogWarning(ex, "Failed to initialize StoreService with window handle during initialization.");
         }
 
-        _= Task.Run(BackgroundGeocodeLoop);
+        _= Task.Run(BackgroundGeocodingLoopAsync);
 
         var faceService = _faceRecognitionService ?? App.Services?.GetService(typeof(FaceRecognitionService)) as FaceRecognitionService;
         if (faceService != null)
@@ -697,12 +697,8 @@ public partial class MainViewModel
         finally
         {
             EndProgress(browseProgressToken);
-            if (restartAfterBrowse)
-            {
-                // The restart runs after EndProgress, so the picker's progress session is closed
-                // before the pipeline starts its own.
-                StartBackgroundRestartPipeline();
-            }
+            // Setting FolderPath restarts the pipeline: OnFolderPathChanged loads the new folder's
+            // cached library.
         }
     }
 

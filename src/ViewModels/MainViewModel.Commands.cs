@@ -28,7 +28,7 @@ public partial class MainViewModel
             return;
         }
         IsScanning = true;
-        try { await RunScanAsync(DetectFaces, FindDuplicates); }
+        try { await ScanAsync(null); }
         catch (Exception ex) { StatusText = $"Scan info: {ex.Message}"; }
         finally { IsScanning = false; }
     }
@@ -59,31 +59,6 @@ public partial class MainViewModel
             // With no XamlRoot a dialog cannot be shown, so the stop happens without confirmation.
             _scanCts?.Cancel();
             _scanPts?.Resume();
-        }
-    }
-
-    [RelayCommand] private async Task BrowseFolderAsync()
-    {
-        try
-        {
-            // The "*" filter is set so the folder picker can be shown.
-            var picker = new FolderPicker { FileTypeFilter = { "*" } };
-            IntPtr hwnd = App.MainWindow != null ? WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow) : IntPtr.Zero;
-            if (hwnd != IntPtr.Zero)
-            {
-                WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
-            }
-
-            var folder = await picker.PickSingleFolderAsync();
-            if (folder != null)
-            {
-                FolderPath = folder.Path;
-            }
-        }
-        catch (Exception ex)
-        {
-            // Any picker failure is logged and swallowed; FolderPath stays unchanged.
-            _logger?.LogWarning(ex, "Folder picker was cancelled or failed");
         }
     }
 
@@ -147,7 +122,7 @@ public partial class MainViewModel
     {
         // Photos the user chose to keep are never candidates, whatever their score; only scores
         // strictly below the threshold qualify.
-        var toDelete = _allPhotosList.Where(p => !p.IsUserKeep && p.Score < FilterThreshold).ToList();
+        var toDelete = _allPhotosList.Where(p => !p.IsUserKeep && p.OverallScore < FilterThreshold).ToList();
         if (toDelete.Count == 0) { StatusText = "No photos below threshold (kept items skipped)."; return; }
         var xamlRoot = App.MainWindow?.Content?.XamlRoot;
         // Without a XamlRoot no confirmation dialog is shown and the deletion goes ahead directly.
@@ -183,8 +158,8 @@ public partial class MainViewModel
             // no dispatcher they are skipped.
             _dispatcher?.TryEnqueue(() => 
             {
-                _sortedPhotosView!.DeferRefresh();
-                OnPropertyChanged(nameof(TotalCount));
+                TotalPhotos = _allPhotosList.Count;
+                ApplyFilter(-1);
             });
             StatusText = $"Deleted {toDelete.Count} photos below threshold.";
         }
@@ -227,8 +202,8 @@ public partial class MainViewModel
             }
             _dispatcher?.TryEnqueue(() => 
             {
-                _sortedPhotosView!.DeferRefresh();
-                OnPropertyChanged(nameof(TotalCount));
+                TotalPhotos = _allPhotosList.Count;
+                ApplyFilter(-1);
             });
             StatusText = $"Deleted {toDelete.Count} photos globally.";
         }

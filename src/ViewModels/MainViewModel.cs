@@ -49,7 +49,6 @@ public partial class MainViewModel : ObservableObject
     private CancellationTokenSource _contactSyncCts;
 
     private bool _geocodingUiAttached;
-    private bool _isGeocoding;
 
     private int _progressToken;
     private long _operationStartTicks;
@@ -62,6 +61,12 @@ public partial class MainViewModel : ObservableObject
     private bool _cullerCapacityInitialized;
     private int _lastKnownCullerPageSize;
     private bool _isLoadingMoreAlbums;
+    /// <summary>
+    /// Trial scan area: the folders a trial user has chosen and the date window they may scan.
+    /// </summary>
+    private readonly List<string> _premiumFolders = new();
+    private DateTime _premiumFrom;
+    private DateTime _premiumTo;
     /// <summary>
     /// Acts as a stored lookup key. Renaming it would stop earlier saved values from being found
     /// under the new name.
@@ -109,8 +114,6 @@ public partial class MainViewModel : ObservableObject
     /// Starts true, unlike the other flags here, which default to false.
     /// </summary>
     private bool _isFaceDetailShowingPhoto = true;
-    private int _selectedFaceIdentitiesCount;
-    private int _updateFaceSelectionToken;
     private FaceIdentity _currentFaceFilter;
     private bool _isCullerLoadingMore;
     private PauseTokenSource _scanPts;
@@ -131,7 +134,6 @@ public partial class MainViewModel : ObservableObject
     private int _googleFolderStructureSelectedIndex;
     private int _microsoftFolderStructureSelectedIndex;
     private int _zipName1CategoryIndex;
-    private int _totalFacesCount;
     private FaceIdentity _pendingMeaningfulNameIdentity;
     private bool _isCullerNavigationLocked;
     private bool _isZoomedIn;
