@@ -16,19 +16,13 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using PhotoOrganizerAI.Backend.Data;
-using PhotoOrganizerAI.Configuration;
 using PhotoOrganizerAI.Helpers;
-using PhotoOrganizerAI.Infrastructure.Services;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
-using PhotoOrganizerAI.UI;
 using PhotoOrganizerAI.Utilities;
-using PhotoOrganizerAI.Windows;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 using Microsoft.Win32;
-using PhotoOrganizerAI.Models.ViewModels;
 using PhotoOrganizerAI.ViewModels;
 
 namespace PhotoOrganizerAI.ViewModels;
@@ -442,7 +436,7 @@ public partial class MainViewModel : ObservableObject
             await UiDialogHelper.ShowMessageDialogAsync(
                 "Selection Required", 
                 "Please select at least one photo to move.", 
-                GetGlobalXamlRoot()
+                App.MainWindow?.Content?.XamlRoot
             );
             return;
         }
@@ -451,9 +445,9 @@ public partial class MainViewModel : ObservableObject
         // The "*" filter lets the picker accept any folder.
         folderPicker.FileTypeFilter.Add("*");
         // A WinUI 3 desktop picker must be bound to the owning window handle before it is shown.
-        if (App.MainWindowInstance != null)
+        if (App.MainWindow != null)
         {
-            var winHandle = WindowNative.GetWindowHandle(App.MainWindowInstance);
+            var winHandle = WindowNative.GetWindowHandle(App.MainWindow);
             InitializeWithWindow.Initialize(folderPicker, winHandle);
         }
 
@@ -475,7 +469,7 @@ public partial class MainViewModel : ObservableObject
             await UiDialogHelper.ShowMessageDialogAsync(
                 "Selection Required", 
                 "Please select at least one photo to copy.", 
-                GetGlobalXamlRoot()
+                App.MainWindow?.Content?.XamlRoot
             );
             return;
         }
@@ -483,9 +477,9 @@ public partial class MainViewModel : ObservableObject
         // Create a native folder picker using Microsoft.Windows.SDK.NET/Windows.Storage.Pickers
         var folderPicker = new FolderPicker();
         folderPicker.FileTypeFilter.Add("*");
-        if (App.MainWindowInstance != null)
+        if (App.MainWindow != null)
         {
-            var winHandle = WindowNative.GetWindowHandle(App.MainWindowInstance);
+            var winHandle = WindowNative.GetWindowHandle(App.MainWindow);
             InitializeWithWindow.Initialize(folderPicker, winHandle);
         }
 
@@ -506,12 +500,12 @@ public partial class MainViewModel : ObservableObject
             await UiDialogHelper.ShowMessageDialogAsync(
                 "Selection Required", 
                 "Please select at least one photo to delete.", 
-                GetGlobalXamlRoot()
+                App.MainWindow?.Content?.XamlRoot
             );
             return;
         }
 
-        await DoDeletePhotosAsync(selected, isGlobal: false);
+        await DoDeletePhotosAsync(selected, false);
     }
 
     public void SyncSelectionFromGrid(IEnumerable<PhotoScore> selected)
@@ -575,7 +569,7 @@ public partial class MainViewModel : ObservableObject
 
         if (!File.Exists(photo.FilePath))
         {
-            await UiDialogHelper.ShowMessageDialogAsync("File Not Found", $"The file '{photo.FileName}' no longer exists at '{photo.FilePath}'.", GetGlobalXamlRoot());
+            await UiDialogHelper.ShowMessageDialogAsync("File Not Found", $"The file '{photo.FileName}' no longer exists at '{photo.FilePath}'.", App.MainWindow?.Content?.XamlRoot);
             return;
         }
 
@@ -605,7 +599,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     StatusText = $"Error revealing file: {ex.Message}";
                     _activityLogService.LogAction($"Failed to reveal {photo.FileName} in Explorer: {ex.Message}", StatusSeverity.Error);
-                    await UiDialogHelper.ShowMessageDialogAsync("System Error", $"Failed to reveal file in Explorer.\n\nDetails: {ex.Message}", GetGlobalXamlRoot());
+                    await UiDialogHelper.ShowMessageDialogAsync("System Error", $"Failed to reveal file in Explorer.\n\nDetails: {ex.Message}", App.MainWindow?.Content?.XamlRoot);
                 }
             }
         );
@@ -690,7 +684,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var title = "Resume Scanning?";
-            var message = $"You stopped the scan of '{checkpoint.FolderPath}' before it finished ({checkpoint.ProcessedFiles}/{checkpoint.TotalFiles} files processed).\n\nWould you like to resume where you left off, check for recent changes, or discard the session?";
+            var message = $"You stopped the scan of '{checkpoint.FolderPath}' before it finished ({checkpoint.ScannedFiles}/{checkpoint.TotalFiles} files processed).\n\nWould you like to resume where you left off, check for recent changes, or discard the session?";
             var result = await UiDialogHelper.ShowCustomDialogAsync(
                 () => UiDialogHelper.ShowYesNoCancelDialogAsync(
                     title,
@@ -718,7 +712,7 @@ public partial class MainViewModel : ObservableObject
                     : checkpoint.EventAlbumFolderPath;
                 
                 // Fire scan (this will clear LastFolderPath in ScanAsync, triggering resumption in EventDrivenPhotoScannerCore)
-                _ = ScanAsync(null);
+                _ = ScanCommand.ExecuteAsync(null);
             }
             else if (result == Microsoft.UI.Xaml.Controls.ContentDialogResult.Secondary)
             {
@@ -734,7 +728,7 @@ public partial class MainViewModel : ObservableObject
                 _settingsService.ClearActiveScanCheckpoint();
                 
                 // Fire scan (this runs a normal/fast scan, detecting any changes)
-                _ = ScanAsync(null);
+                _ = ScanCommand.ExecuteAsync(null);
             }
             else
             {
@@ -749,7 +743,7 @@ public partial class MainViewModel : ObservableObject
                     ? _settingsService.Get("LastEventAlbumFolderPath", string.Empty) 
                     : checkpoint.EventAlbumFolderPath;
                 
-                _ = ScanAsync(null);
+                _ = ScanCommand.ExecuteAsync(null);
             }
         }
         catch (Exception ex)
@@ -769,7 +763,7 @@ public partial class MainViewModel : ObservableObject
     private async Task CancelScanAsync(Microsoft.UI.Xaml.XamlRoot? xamlRoot = null)
     {
         // Nothing happens if the current scan task has already finished.
-        var taskToWait = ScanLifecycleManager.CurrentTask;
+        var taskToWait = ScanCommand.ExecutionTask ?? Task.CompletedTask;
         if (!taskToWait.IsCompleted)
         {
             var cts = new CancellationTokenSource();
@@ -778,7 +772,8 @@ public partial class MainViewModel : ObservableObject
                 "Please wait while we cleanly stop running engines and clean up database handles...",
                 xamlRoot: xamlRoot,
                 showProgress: false,
-                onCancel: () => { });
+                onCancel: () => { },
+                closeToken: cts.Token);
 
             if (_scanCts != null && !_scanCts.IsCancellationRequested)
             {
@@ -796,14 +791,6 @@ public partial class MainViewModel : ObservableObject
                 // Signal the closing task that the underlying operation has finished
                 cts.Cancel();
                 await dialogTask;
-
-                // The lifecycle slot is reset only if it still holds the task this call waited on.
-                // A scan started in the meantime keeps its entry.
-                if (ScanLifecycleManager.CurrentTask == taskToWait)
-                {
-                    ScanLifecycleManager.CurrentTask = Task.CompletedTask;
-                    ScanLifecycleManager.CurrentOwnerDescription = null;
-                }
             }
         }
     }
@@ -832,6 +819,63 @@ public partial class MainViewModel : ObservableObject
             PauseScanGlyph = "\uE768"; // Play
             PauseScanButtonToolTip = "Resume Scanning";
             StatusText = "Scan paused. Press Resume to continue.";
+        }
+    }
+
+    /// <summary>
+    /// Runs an operation labelled with its description.
+    /// </summary>
+    private static class ScanExecutor
+    {
+        public static Task ExecuteAsync(string description, Func<CancellationToken, Task> work) => work(CancellationToken.None);
+    }
+
+    /// <summary>
+    /// The dialogs of the commands above. With no XamlRoot (no window) no dialog is shown: a message
+    /// is skipped and a question answers None.
+    /// </summary>
+    private static class UiDialogHelper
+    {
+        public static async Task ShowMessageDialogAsync(string title, string message, XamlRoot? xamlRoot)
+        {
+            if (xamlRoot == null) return;
+            var dialog = new ContentDialog { Title = title, Content = message, CloseButtonText = "OK", XamlRoot = xamlRoot };
+            await dialog.ShowAsync();
+        }
+
+        public static Task<ContentDialogResult> ShowCustomDialogAsync(Func<Task<ContentDialogResult>> showDialog) => showDialog();
+
+        public static async Task<ContentDialogResult> ShowYesNoCancelDialogAsync(string title, string message, string yesText, string noText, string cancelText, XamlRoot? explicitXamlRoot)
+        {
+            var root = explicitXamlRoot ?? App.MainWindow?.Content?.XamlRoot;
+            if (root == null) return ContentDialogResult.None;
+            var dialog = new ContentDialog
+            {
+                Title = title,
+                Content = message,
+                PrimaryButtonText = yesText,
+                SecondaryButtonText = noText,
+                CloseButtonText = cancelText,
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = root
+            };
+            return await dialog.ShowAsync();
+        }
+
+        /// <summary>
+        /// Shows the message until closeToken is cancelled; closing it earlier calls onCancel.
+        /// </summary>
+        public static async Task ShowProgressDialogAsync(string title, string message, XamlRoot? xamlRoot, bool showProgress, Action onCancel, CancellationToken closeToken)
+        {
+            var root = xamlRoot ?? App.MainWindow?.Content?.XamlRoot;
+            if (root == null || closeToken.IsCancellationRequested) return;
+            var panel = new StackPanel { Spacing = 12 };
+            panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
+            if (showProgress) panel.Children.Add(new ProgressBar { IsIndeterminate = true });
+            var dialog = new ContentDialog { Title = title, Content = panel, CloseButtonText = "Hide", XamlRoot = root };
+            using var registration = closeToken.Register(() => dialog.DispatcherQueue.TryEnqueue(() => dialog.Hide()));
+            await dialog.ShowAsync();
+            if (!closeToken.IsCancellationRequested) onCancel();
         }
     }
 }

@@ -71,9 +71,8 @@ public partial class MainViewModel : ObservableObject
         // is posted to the UI dispatcher.
         await _scanService.RemovePhotosFromCacheOnlyAsync(photoList.Select(p => p.FilePath).ToList());
 
-        // If there is no dispatcher, the in-memory list is left unchanged even though the cache
-        // entries were removed.
-        _dispatcher?.TryEnqueue(() =>
+        // Without a dispatcher the list is updated inline.
+        RunOnUi(() =>
         {
             var toRemoveSet = new HashSet<PhotoScore>(photoList);
             lock (_allPhotosLock)

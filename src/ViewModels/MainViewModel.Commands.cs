@@ -1,4 +1,3 @@
-using PhotoOrganizerAI.Infrastructure;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using WindowsFile = Windows.Storage.StorageFile;
@@ -73,8 +72,16 @@ public partial class MainViewModel
         WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
         var destFolder = await picker.PickSingleFolderAsync();
         if (destFolder == null) return;
-        var destDir = destFolder.Path;
-        StatusText = $"Copying {selected.Count} selected photos to {destFolder.Name}…";
+        await DoCopyPhotosAsync(selected, destFolder.Path);
+    }
+
+    /// <summary>
+    /// Copies the photos into destDir; the library keeps pointing at the originals.
+    /// </summary>
+    private async Task DoCopyPhotosAsync(List<PhotoScore> selected, string destDir)
+    {
+        var destName = System.IO.Path.GetFileName(destDir);
+        StatusText = $"Copying {selected.Count} selected photos to {destName}…";
         int success = 0, fail = 0;
         BeginProgress($"Copying {selected.Count} Photos...", $"Photo 0 of {selected.Count}");
         Exception? copyEx = null;
@@ -113,8 +120,66 @@ public partial class MainViewModel
         EndProgress();
         if (copyEx != null) ExceptionDispatchInfo.Capture(copyEx).Throw();
         StatusText = fail == 0
-            ? $"✅ Copied {success} photo(s) to {destFolder.Name}."
+            ? $"✅ Copied {success} photo(s) to {destName}."
             : $"⚠️ Copied {success} photo(s), {fail} failed.";
+    }
+
+    /// <summary>
+    /// Moves the photo files into destDir, then removes them from the library (their old paths are
+    /// gone).
+    /// </summary>
+    private async Task DoMovePhotosAsync(List<PhotoScore> selected, string destDir)
+    {
+        var destName = System.IO.Path.GetFileName(destDir);
+        StatusText = $"Moving {selected.Count} selected photos to {destName}…";
+        var moved = new List<PhotoScore>();
+        int fail = 0;
+        int token = BeginProgress($"Moving {selected.Count} Photos...", $"Photo 0 of {selected.Count}");
+        try
+        {
+            await Task.Run(() =>
+            {
+                foreach (var phi in selected)
+                {
+                    try
+                    {
+                        string destPath = GalleryFileOperations.ResolveNonConflictPath(
+                            System.IO.Path.Combine(destDir, phi.FileName));
+                        System.IO.File.Move(phi.FilePath, destPath);
+                        moved.Add(phi);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger?.LogError(ex, "Error moving {File}", phi.FileName);
+                        fail++;
+                    }
+                }
+            });
+            if (moved.Count > 0) await RemovePhotosAsync(moved);
+        }
+        finally { EndProgress(token); }
+        StatusText = fail == 0
+            ? $"✅ Moved {moved.Count} photo(s) to {destName}."
+            : $"⚠️ Moved {moved.Count} photo(s), {fail} failed.";
+    }
+
+    private static class GalleryFileOperations
+    {
+        /// <summary>
+        /// Returns path, or name_1.ext, name_2.ext ... when a file of that name already exists.
+        /// </summary>
+        public static string ResolveNonConflictPath(string path)
+        {
+            if (!System.IO.File.Exists(path)) return path;
+            string dir = System.IO.Path.GetDirectoryName(path) ?? string.Empty;
+            string name = System.IO.Path.GetFileNameWithoutExtension(path);
+            string ext = System.IO.Path.GetExtension(path);
+            for (int i = 1; ; i++)
+            {
+                string candidate = System.IO.Path.Combine(dir, $"{name}_{i}{ext}");
+                if (!System.IO.File.Exists(candidate)) return candidate;
+            }
+        }
     }
 
     [RelayCommand]
@@ -154,9 +219,9 @@ public partial class MainViewModel
             {
                 _allPhotosList.RemoveAll(p => paths.Contains(p.FilePath));
             }
-            // View refresh and the TotalCount notification must run on the UI thread; if there is
-            // no dispatcher they are skipped.
-            _dispatcher?.TryEnqueue(() => 
+            // View refresh and the count update run on the UI thread, or inline without a
+            // dispatcher.
+            RunOnUi(() => 
             {
                 TotalPhotos = _allPhotosList.Count;
                 ApplyFilter(-1);
@@ -200,7 +265,7 @@ public partial class MainViewModel
             {
                 _allPhotosList.RemoveAll(p => paths.Contains(p.FilePath));
             }
-            _dispatcher?.TryEnqueue(() => 
+            RunOnUi(() => 
             {
                 TotalPhotos = _allPhotosList.Count;
                 ApplyFilter(-1);
