@@ -20,71 +20,6 @@ namespace PhotoOrganizerAI.ViewModels
 {
     public partial class MainViewModel : ObservableObject
     {
-        private List<PhotoScore> GetFilteredList()
-        {
-            var filtered = _allPhotosList.AsEnumerable();
-            // Only one filter is applied, in this priority: duplicates, scene, subject, location,
-            // quality. A set scene filter is ignored while a duplicate filter is active.
-            if (_dupFilter != DupFilter.None)
-            {
-                // Group ids are compared ignoring case, so ids that differ only in case count as
-                // one group, both when counting members and when matching photos.
-                var validGroupIds = new HashSet<string>(
-                    _allPhotosList
-                        .Where(p => !p.IsDeleted && !string.IsNullOrEmpty(p.DuplicateGroupId))
-                        .GroupBy(p => p.DuplicateGroupId!)
-                        .Where(g => g.Count() > 1)
-                        .Select(g => g.Key),
-                    StringComparer.OrdinalIgnoreCase
-                );
-
-                // A photo qualifies if it is marked Duplicate itself, or if its group still has at
-                // least two photos that are not deleted. A group reduced to one survivor by
-                // deletions is therefore not shown unless that photo has Duplicate status.
-                filtered = filtered.Where(p =>
-                    p.Status == PhotoStatus.Duplicate ||
-                    (!string.IsNullOrEmpty(p.DuplicateGroupId) && validGroupIds.Contains(p.DuplicateGroupId)));
-
-                if (_dupFilter == DupFilter.NoKeep)
-                {
-                    filtered = filtered.Where(p => !p.IsUserKeep && !p.IsBestInGroup);
-                }
-            }
-            else if (_sceneFilter != SceneType.None)
-            {
-                // HasFlag matches a photo whose scene flags include every bit of the selected
-                // filter, so a combined filter value needs all of its flags present.
-                filtered = filtered.Where(p => p.SceneType.HasFlag(_sceneFilter));
-            }
-            else if (!string.IsNullOrEmpty(_subjectFilter))
-            {
-                filtered = filtered.Where(p =>
-                    string.Equals(p.DetectedSubject, _subjectFilter, StringComparison.OrdinalIgnoreCase));
-            }
-            else if (_locationFilter != LocationFilter.None)
-            {
-                if (_locationFilter == LocationFilter.WithLocation)
-                    filtered = filtered.Where(p => !IsMissingLocation(p) || HasCoordinates(p));
-                else if (_locationFilter == LocationFilter.WithoutLocationWithCoordinates)
-                    filtered = filtered.Where(p => IsMissingLocation(p) && HasCoordinates(p));
-                else
-                    filtered = filtered.Where(p => IsMissingLocation(p) && !HasCoordinates(p));
-            }
-            else if (_qualityFilter != QualityFilter.None)
-            {
-                filtered = _qualityFilter switch
-                {
-                    QualityFilter.Blurry => filtered.Where(p => p.Status == PhotoStatus.Blurry || p.SharpnessScore < 15),
-                    QualityFilter.TooGrainy => filtered.Where(p => p.IsGrainy),
-                    QualityFilter.PoorFocus => filtered.Where(p => p.Status == PhotoStatus.PoorFocus || p.FocusScore < 20),
-                    QualityFilter.RedEye => filtered.Where(p => p.HasRedEye),
-                    _ => filtered
-                };
-            }
-
-            return filtered.ToList();
-        }
-
         public void LoadMoreCullerPhotos()
         {
             // Batches are appended only when infinite-scroll mode is active; paged mode uses
@@ -129,7 +64,7 @@ namespace PhotoOrganizerAI.ViewModels
                         {
                             var photo = _pendingCullerPhotosToLoad[start + i];
                             if (!photo.ThumbnailLoaded)
-                                photo.LoadThumbnail(ThumbnailService.Generate(photo.FilePath));
+                                _ = LoadThumbnailAsync(photo);
                         }
                     });
                 }
@@ -175,7 +110,7 @@ namespace PhotoOrganizerAI.ViewModels
                 _ = System.Threading.Tasks.Task.Run(async () =>
                 {
                     foreach (var p in thumbTasks)
-                        p.LoadThumbnail(ThumbnailService.Generate(p.FilePath));
+                        await LoadThumbnailAsync(p);
                 });
             }
         }
@@ -255,7 +190,7 @@ namespace PhotoOrganizerAI.ViewModels
 
                 if (string.IsNullOrWhiteSpace(resolvedPath) || !Directory.Exists(resolvedPath))
                 {
-                    await BrowseClusteredDuplicatesFolderPromptAsync();
+                    await PickClusteredTargetFolderAsync();
                     // The picker is expected to write its choice into
                     // ClusteredDuplicatesTargetPath, which is normalized again before use.
                     resolvedPath = NormalizePathOrUrl(ClusteredDuplicatesTargetPath);
@@ -275,6 +210,8 @@ namespace PhotoOrganizerAI.ViewModels
                 StatusText = "Analyzer error: " + ex.Message;
             }
         }
+
+        public ObservableCollection<string> LastDeletedEmptyFolders { get; } = new();
 
         public async Task<int> RemoveEmptyDirectoriesAsync(string rootFolder)
         {
@@ -351,7 +288,8 @@ namespace PhotoOrganizerAI.ViewModels
             for (int pass = 0; pass < 5; pass++)
             {
                 int deletedThisPass = 0;
-                CleanEmptyFoldersRecursive(rootDir, true, ref deletedThisPass, ref deletedFolders);
+                var context = new DeleteEmptyFoldersContext { deletedList = deletedFolders };
+                EmptyFolderPass(rootDir, true, ref deletedThisPass, ref context);
                 totalDeleted += deletedThisPass;
                 if (deletedThisPass == 0) break;
             }

@@ -29,8 +29,18 @@ namespace PhotoOrganizerAI.ViewModels
 
             // Progress is started once per call. The token is ended exactly once, either in the
             // finally block or by the work that takes it over.
-            var myProgressToken = BeginProgress("Filtering photos...", indeterminate: true, lockInputEnabled: false);
+            var myProgressToken = BeginProgress("Filtering photos...", "", indeterminate: true);
 
+            await ApplyFilterCoreAsync(myVersion, myProgressToken);
+        }
+
+        /// <summary>
+        /// Search, category filter and sort of the whole library for filter run myVersion, then the
+        /// grid update; the run's progress token is ended on every path. ApplyFilter(int) and
+        /// ApplyFilter() both run it.
+        /// </summary>
+        private async Task ApplyFilterCoreAsync(int myVersion, int myProgressToken)
+        {
             await Task.Run(async () =>
             {
                 bool progressHandedOff = false;
@@ -209,7 +219,7 @@ namespace PhotoOrganizerAI.ViewModels
 
                     // Only one category filter applies, in this priority: duplicates, scene,
                     // subject, location, quality.
-                    if (_dupFilter != DupFilter.All)
+                    if (_dupFilter != DupFilter.None)
                     {
                         // Duplicate groups are counted over the whole library, not just the
                         // current search results. A group is valid only if it still has at least
@@ -231,7 +241,7 @@ namespace PhotoOrganizerAI.ViewModels
                             photosSource = photosSource.Where(p => !p.IsUserKeep && !p.IsBestInGroup);
                         }
                     }
-                    else if (_sceneFilter != SceneFilter.All)
+                    else if (_sceneFilter != SceneType.None)
                     {
                         // HasFlag matches any photo whose SceneType includes every bit of
                         // _sceneFilter.
@@ -241,20 +251,20 @@ namespace PhotoOrganizerAI.ViewModels
                     {
                         photosSource = photosSource.Where(p => string.Equals(p.DetectedSubject, _subjectFilter, StringComparison.OrdinalIgnoreCase));
                     }
-                    else if (_locationFilter != LocationFilter.All)
+                    else if (_locationFilter != LocationFilter.None)
                     {
                         if (_locationFilter == LocationFilter.WithLocation)
-                            photosSource = photosSource.Where(p => !HasGps(p) || HasAddr(p));
+                            photosSource = photosSource.Where(p => !IsMissingLocation(p) || HasCoordinates(p));
                         else if (_locationFilter == LocationFilter.WithoutLocationWithCoordinates)
-                            photosSource = photosSource.Where(p => HasGps(p) && HasAddr(p));
+                            photosSource = photosSource.Where(p => IsMissingLocation(p) && HasCoordinates(p));
                         else
-                            photosSource = photosSource.Where(p => HasGps(p) && !HasAddr(p));
+                            photosSource = photosSource.Where(p => IsMissingLocation(p) && !HasCoordinates(p));
                     }
                     else
                     {
                         switch (_qualityFilter)
                         {
-                            case QualityFilter.All:
+                            case QualityFilter.None:
                                 break;
                             case QualityFilter.Blurry:
                                 // A low sharpness score marks a photo as blurry even when its
@@ -302,7 +312,7 @@ namespace PhotoOrganizerAI.ViewModels
                         // can start between posting the callback and running it.
                         if (myVersion != _filterVersion) return;
 
-                        await PopulatePhotosUiCoreAsync(filtered, myVersion);
+                        await PopulatePhotosUiCoreAsync(filtered, myVersion, myProgressToken);
                     }
 
                     if (_dispatcher != null)

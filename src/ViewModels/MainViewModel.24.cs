@@ -29,47 +29,13 @@ namespace PhotoOrganizerAI.ViewModels
     public partial class MainViewModel : ObservableObject
     {
         /// <summary>
-        /// Applies the active filters to the photos list.
-        /// Shows progress during the operation.
+        /// Shows the filtered photos in the grid (page or first infinite-scroll batch), unless a
+        /// newer filter run has started, and ends the run's progress.
         /// </summary>
-        private async Task ApplyFilterAsync()
+        private async Task PopulatePhotosUiCoreAsync(List<PhotoScore> filtered, int myVersion, int myProgressToken = -1)
         {
-            // Show progress indicator
-            UpdateProgress(0, "Applying filters...", "");
-            int myProgressToken = -1;
-
             try
             {
-                // Each call takes a new version number, so a later call makes this run stale; the
-                // checks below compare against it and drop stale results.
-                int myVersion = Interlocked.Increment(ref _filterVersion);
-
-                // Sync search query from toolbar to culler
-                _cullerSearchQuery = CullerSearchQuery ?? "";
-
-                // Update filter display names
-                UpdateFilterDisplayNames();
-
-                // Filter in background thread with progress
-                myProgressToken = BeginProgress(1); // indeterminate filter update
-                var filtered = await Task.Run(() =>
-                {
-                    // Skips the filtering work if a newer call has started before this task got to
-                    // run.
-                    if (myVersion != _filterVersion) return new List<PhotoScore>();
-                    // A null result is treated as an empty list, so the count and paging code
-                    // below never sees null.
-                    return GetFilteredPhotos() ?? new List<PhotoScore>();
-                });
-
-                // A newer call has started during the background filtering; only the progress
-                // token is released here and the grid is left for the newer run to fill.
-                if (myVersion != _filterVersion)
-                {
-                    EndProgress(myProgressToken);
-                    return;
-                }
-
                 _currentFilteredList = filtered;
 
                 // Show progress for UI update
@@ -167,7 +133,7 @@ namespace PhotoOrganizerAI.ViewModels
                         filterText = $"Search: {CullerSearchQuery.Trim()}";
                     else if (_dupFilter == DupFilter.All) filterText = "Duplicates";
                     else if (_dupFilter == DupFilter.NoKeep) filterText = "Duplicates, No Keep";
-                    else if (_qualityFilter != QualityFilter.All) filterText = _qualityFilter switch
+                    else if (_qualityFilter != QualityFilter.None) filterText = _qualityFilter switch
                     {
                         QualityFilter.Blurry => "Blurry",
                         QualityFilter.TooGrainy => "Too Grainy",
@@ -175,14 +141,14 @@ namespace PhotoOrganizerAI.ViewModels
                         QualityFilter.RedEye => "Red eye",
                         _ => _qualityFilter.ToString()
                     };
-                    else if (_locationFilter != LocationFilter.All) filterText = _locationFilter switch
+                    else if (_locationFilter != LocationFilter.None) filterText = _locationFilter switch
                     {
                         LocationFilter.WithLocation => "With Location",
                         LocationFilter.WithoutLocationWithCoordinates => "Without Location with Coordinates",
                         _ => "Without Location without Coordinates"
                     };
                     else if (!string.IsNullOrEmpty(_subjectFilter)) filterText = _subjectFilter;
-                    else if (_sceneFilter != SceneType.All) filterText = _sceneFilter switch
+                    else if (_sceneFilter != SceneType.None) filterText = _sceneFilter switch
                     {
                         SceneType.Document => "Document",
                         SceneType.Mountain => "Mountains",

@@ -1,4 +1,3 @@
-using PhotoOrganizerAI.Infrastructure;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using WindowsFile = Windows.Storage.StorageFile;
@@ -11,7 +10,6 @@ using Microsoft.UI.Dispatching;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Threading.Channels;
-using PhotoOrganizerAI.Services.Ports;
 using Microsoft.Extensions.Logging;
 
 namespace PhotoOrganizerAI.ViewModels;

@@ -208,4 +208,5 @@ public partial class MainViewModel : ObservableObject
 	// Compare Mode
 	[ObservableProperty] private bool _compareMode = false;
 	[ObservableProperty] private PhotoScore? _comparePhotoA;
+	[ObservableProperty] private PhotoScore? _comparePhotoB;
 }

@@ -269,7 +269,7 @@ namespace PhotoOrganizerAI.ViewModels
             // Subscribe to central cache corruption event to alert user via dialog
             _cacheService.OnDatabaseCorruptionDetected += async (msg) =>
             {
-                await ShowDatabaseCorruptionDialogAsync(msg);
+                await ShowDatabaseCorruptionDialogAsync();
             };
 
             // Load activity log history from storage on background thread, then marshal each

@@ -131,7 +131,7 @@ public partial class MainViewModel : ObservableObject
 
         if (!skipDialog)
         {
-            var owner = Views.MainWindow.Instance;
+            var owner = App.MainWindow;
             // With no window content the dialog is skipped and the removal goes ahead without
             // confirmation.
             if (owner?.Content is Microsoft.UI.Xaml.FrameworkElement root)
@@ -182,7 +182,7 @@ public partial class MainViewModel : ObservableObject
             {
                 photo.Latitude = result.Value.Latitude;
                 photo.Longitude = result.Value.Longitude;
-                photo.LocationName = result.Value.Formatted;
+                photo.LocationName = result.Value.DisplayName;
                 
                 await _cacheService.SaveScoreAsync(photo);
                 await _cacheService.FlushToDiskAsync();
@@ -196,9 +196,9 @@ public partial class MainViewModel : ObservableObject
                 {
                     var writeResult = await _exifWriterService.WriteLocationExifAsync(photo.FilePath, photo.Latitude.Value, photo.Longitude.Value);
 
-                    if (!writeResult.Ok)
+                    if (!writeResult.Success)
                     {
-                        this.StatusText = "Saved to database, but EXIF failed: " + writeResult.Message;
+                        this.StatusText = "Saved to database, but EXIF failed: " + writeResult.ErrorMessage;
                         return;
                     }
 
@@ -285,7 +285,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task DeleteSingleAsync(PhotoScore photo)
     {
-        var owner = Views.MainWindow.Instance;
+        var owner = App.MainWindow;
         if (owner?.Content is Microsoft.UI.Xaml.FrameworkElement root)
         {
             var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
