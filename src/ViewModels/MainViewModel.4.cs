@@ -27,6 +27,11 @@ namespace PhotoOrganizerAI.ViewModels
 
         [ObservableProperty] private string? _folderPath;
         [ObservableProperty] private string? _eventAlbumFolderPath;
+        // The folder or file the duplicates analyzer and folder audit work on, used by the culler,
+        // album and audit parts alike.
+        [ObservableProperty] private string _clusteredDuplicatesTargetPath = "";
+        [ObservableProperty] private string _lastAuditedFolderPath = "";
+        [ObservableProperty] private bool _isPhotoAlbumsTabVisible;
 
         // Scan state
         [ObservableProperty] private bool _isScanning;
