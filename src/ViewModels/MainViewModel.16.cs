@@ -44,7 +44,7 @@ public partial class MainViewModel : ObservableObject
         // Auto-load cache if _dispatcher is initialized (meaning the ViewModel is active) and user manually changed the folder
         if (_dispatcher != null && !_isApplyingSettings && !string.IsNullOrWhiteSpace(value) && Directory.Exists(value) && !ForceRescan)
         {
-            AutoLoadCacheAsync(value);
+            InitialCacheLoadTaskForTests = AutoLoadCacheAsync(value);
         }
     }
 

@@ -27,7 +27,7 @@ public partial class MainViewModel
             return;
         }
         IsScanning = true;
-        try { await ScanAsync(null); }
+        try { await ScanCommand.ExecuteAsync(null); }
         catch (Exception ex) { StatusText = $"Scan info: {ex.Message}"; }
         finally { IsScanning = false; }
     }
