@@ -832,7 +832,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// The dialogs of the commands above. With no XamlRoot (no window) no dialog is shown: a message
-    /// is skipped and a question answers None.
+    /// is skipped, a question answers None and a progress dialog only waits for its close token.
     /// </summary>
     private static class UiDialogHelper
     {
@@ -868,7 +868,13 @@ public partial class MainViewModel : ObservableObject
         public static async Task ShowProgressDialogAsync(string title, string message, XamlRoot? xamlRoot, bool showProgress, Action onCancel, CancellationToken closeToken)
         {
             var root = xamlRoot ?? App.MainWindow?.Content?.XamlRoot;
-            if (root == null || closeToken.IsCancellationRequested) return;
+            if (closeToken.IsCancellationRequested) return;
+            if (root == null)
+            {
+                // No window: nothing to show, the task just lasts until closeToken is cancelled.
+                try { await Task.Delay(Timeout.Infinite, closeToken); } catch (OperationCanceledException) { }
+                return;
+            }
             var panel = new StackPanel { Spacing = 12 };
             panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
             if (showProgress) panel.Children.Add(new ProgressBar { IsIndeterminate = true });
