@@ -71,9 +71,8 @@ public partial class MainViewModel : ObservableObject
         // is posted to the UI dispatcher.
         await _scanService.RemovePhotosFromCacheOnlyAsync(photoList.Select(p => p.FilePath).ToList());
 
-        // If there is no dispatcher, the in-memory list is left unchanged even though the cache
-        // entries were removed.
-        _dispatcher?.TryEnqueue(() =>
+        // Without a dispatcher the list is updated inline.
+        RunOnUi(() =>
         {
             var toRemoveSet = new HashSet<PhotoScore>(photoList);
             lock (_allPhotosLock)
@@ -132,7 +131,7 @@ public partial class MainViewModel : ObservableObject
 
         if (!skipDialog)
         {
-            var owner = Views.MainWindow.Instance;
+            var owner = App.MainWindow;
             // With no window content the dialog is skipped and the removal goes ahead without
             // confirmation.
             if (owner?.Content is Microsoft.UI.Xaml.FrameworkElement root)
@@ -183,7 +182,7 @@ public partial class MainViewModel : ObservableObject
             {
                 photo.Latitude = result.Value.Latitude;
                 photo.Longitude = result.Value.Longitude;
-                photo.LocationName = result.Value.Formatted;
+                photo.LocationName = result.Value.DisplayName;
                 
                 await _cacheService.SaveScoreAsync(photo);
                 await _cacheService.FlushToDiskAsync();
@@ -197,9 +196,9 @@ public partial class MainViewModel : ObservableObject
                 {
                     var writeResult = await _exifWriterService.WriteLocationExifAsync(photo.FilePath, photo.Latitude.Value, photo.Longitude.Value);
 
-                    if (!writeResult.Ok)
+                    if (!writeResult.Success)
                     {
-                        this.StatusText = "Saved to database, but EXIF failed: " + writeResult.Message;
+                        this.StatusText = "Saved to database, but EXIF failed: " + writeResult.ErrorMessage;
                         return;
                     }
 
@@ -286,7 +285,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task DeleteSingleAsync(PhotoScore photo)
     {
-        var owner = Views.MainWindow.Instance;
+        var owner = App.MainWindow;
         if (owner?.Content is Microsoft.UI.Xaml.FrameworkElement root)
         {
             var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
