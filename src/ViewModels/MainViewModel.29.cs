@@ -169,7 +169,8 @@ public partial class MainViewModel : ObservableObject
 
         if (photosToDelete.Count > 0)
         {
-            await DoDeletePhotosAsync(photosToDelete, false);
+            await _scanService.DeletePhotosAsync(photosToDelete.Select(p => p.FilePath), null);
+            await DoDeletePhotosAsync(photosToDelete, true);
         }
 
         // Groupings are removed after the files, so a failed file delete still leaves the albums

@@ -7,6 +7,7 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT.Interop;
@@ -16,7 +17,8 @@ namespace PhotoOrganizerAI.ViewModels
 {
     public partial class MainViewModel : ObservableObject
     {
-        private async Task RemoveAlbumFromDiskAsync(EventAlbum album)
+        [RelayCommand]
+        private async Task DeleteAlbumFromDiskAsync(EventAlbum album)
         {
             if (album == null) return;
 
@@ -52,6 +54,7 @@ namespace PhotoOrganizerAI.ViewModels
 
             if (photos.Count > 0)
             {
+                await _scanService.DeletePhotosAsync(photos.Select(p => p.FilePath), null);
                 await DoDeletePhotosAsync(photos, true);
             }
 
@@ -87,9 +90,9 @@ namespace PhotoOrganizerAI.ViewModels
                             // Read-only, hidden or system attributes can block Directory.Delete,
                             // so they are cleared by resetting the attributes to plain Directory.
                             // A failure here is only logged, and the delete is still tried.
-                            if ((File.GetAttributes(dir) & (FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System)) != 0)
+                            if ((File.GetAttributes(dir) & (System.IO.FileAttributes.ReadOnly | System.IO.FileAttributes.Hidden | System.IO.FileAttributes.System)) != 0)
                             {
-                                File.SetAttributes(dir, FileAttributes.Directory);
+                                File.SetAttributes(dir, System.IO.FileAttributes.Directory);
                             }
                         }
                         catch (Exception ex)
@@ -261,6 +264,7 @@ namespace PhotoOrganizerAI.ViewModels
             }
         }
 
+        [RelayCommand]
         private async Task SaveAlbumsStateAsync()
         {
             // An empty album list is never written, so a previously saved state is not overwritten
