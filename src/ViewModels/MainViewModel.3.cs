@@ -9,9 +9,11 @@ using System.Runtime.InteropServices;
 using Windows.Storage.Pickers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using PhotoOrganizerAI.Helpers;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.Utilities;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Text.Json;
@@ -19,6 +21,7 @@ using System.Diagnostics;
 
 
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Dispatching;
 using System.Runtime.Versioning;
 
@@ -57,7 +60,7 @@ public partial class MainViewModel : ObservableObject
 
             // The background call returns two lists: the albums as loaded and the same albums in
             // sorted order.
-            var (loadedAlbums, sortedAlbums) = await Task.Run(() => LoadAndSortCachedAlbumsAsync(folderPathCopy, photosListCopy, sortOptionSnapshot));
+            var (loadedAlbums, sortedAlbums) = await Task.Run(() => LoadCachedAlbumsBackground(photosListCopy, folderPathCopy, sortOptionSnapshot));
 
             if (loadedAlbums != null && loadedAlbums.Count > 0)
             {
@@ -81,7 +84,7 @@ public partial class MainViewModel : ObservableObject
 
                 // A page size of zero or less falls back to the app layout setting.
                 var targetPageSize = AlbumPageSize > 0 ? AlbumPageSize : AppLayoutConfig.Instance.AlbumPageSize;
-                await RunOnUiAsync(() => ApplyCachedAlbumsAsync(albumsList, sortedList, targetPageSize));
+                await RunOnUiAsync(() => PopulateAlbumsUIAsync(albumsList, sortedList, targetPageSize));
                 return;
             }
 
@@ -341,123 +344,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task MergeSelectedAlbumsAsync(object? parameter)
-    {
-        List<EventAlbum> selectedAlbums;
-        if (parameter is IEnumerable<EventAlbum> checkedAlbums)
-        {
-            selectedAlbums = new List<EventAlbum>(checkedAlbums);
-        }
-        else
-        {
-            selectedAlbums = GetCheckedAlbumsRecursive();
-        }
-
-        if (selectedAlbums.Count < 2)
-        {
-            StatusText = "Merge requires at least 2 checked albums.";
-            return;
-        }
-
-        // Sort chronologically by album start time
-        selectedAlbums = selectedAlbums.OrderBy(a =>
-        {
-            if (a.Photos != null && a.Photos.Count > 0)
-            {
-                return a.Photos.Min(p => p.DateTaken);
-            }
-            return DateTime.MaxValue;
-        }).ToList();
-
-        // The earliest album becomes the merge target, and the rest are its sources.
-        var targetAlbum = selectedAlbums[0];
-        var sourceAlbums = selectedAlbums.Skip(1).ToList();
-
-        RunOnUi(() =>
-        {
-            foreach (var src in sourceAlbums)
-            {
-                // Preserve absolute original source album (chain up to root original)
-                if (src.OriginalSourcePaths == null || src.OriginalSourcePaths.Count == 0)
-                {
-                    // The current path is appended, so the first entry stays the oldest origin
-                    // across repeated merges.
-                    src.OriginalSourcePaths = new List<string> { src.DestinationFolderPath ?? "" };
-                }
-                else
-                {
-                    src.OriginalSourcePaths = new List<string>(src.OriginalSourcePaths) { src.DestinationFolderPath ?? "" };
-                }
-            }
-
-            if (IsPremiumSubscribed)
-            {
-                // The name joins at most three distinct album names. For example, A, B, C and D
-                // become "A / B / C...".
-                var mergedName = string.Join(" / ", selectedAlbums.Select(a => a.Name).Distinct().Take(3));
-                if (selectedAlbums.Select(a => a.Name).Distinct().Count() > 3)
-                    mergedName += "...";
-
-                var parentAlbum = new EventAlbum
-                {
-                    Name = mergedName,
-                    Photos = new ObservableCollection<PhotoScore>(),
-                    SubAlbums = new ObservableCollection<EventAlbum>()
-                };
-
-                // A folder value of "None" gets no destination path, and its sub-albums are then
-                // re-pathed from an empty string.
-                if (FolderPath != null && !FolderPath.Equals("None", StringComparison.OrdinalIgnoreCase))
-                {
-                    parentAlbum.DestinationFolderPath = Path.Combine(FolderPath, mergedName);
-                }
-
-                // In this mode every selected album, the target included, goes under a new parent
-                // album.
-                foreach (var src in selectedAlbums)
-                {
-                    if (EventAlbums.Contains(src))
-                    {
-                        EventAlbums.Remove(src);
-                    }
-                    else
-                    {
-                        foreach (var root in EventAlbums)
-                        {
-                            if (root.SubAlbums.Contains(src))
-                            {
-                                root.SubAlbums.Remove(src);
-                                break;
-                            }
-                        }
-                    }
-
-                    UpdateDestinationFolderPathRecursive(src, parentAlbum.DestinationFolderPath ?? "");
-                    parentAlbum.SubAlbums.Add(src);
-                }
-
-                parentAlbum.IsExpanded = true;
-                EventAlbums.Add(parentAlbum);
-            }
-            else
-            {
-                targetAlbum.IsExpanded = true;
-                // This call is not awaited. Its body has no awaits before it returns, so the move
-                // has finished by the next line.
-                AddAlbumsToTargetAsync(targetAlbum, sourceAlbums);
-            }
-
-            SelectedTabIndex = 2; // Switch to Photo Albums Hierarchy Tab
-            StatusText = $"Merged {selectedAlbums.Count} albums.";
-            // The snapshot is taken on the UI thread before the background save starts.
-            Task.Run(() => _cacheService.SaveAlbumsAsync(FolderPath, CloneAlbumsSnapshot()));
-        });
-
-        await Task.CompletedTask;
-    }
-
-    [RelayCommand]
-    private async Task UnmergeAlbumAsync(EventAlbum album)
+    private async Task UnmergeFromParentAsync(EventAlbum album)
     {
         if (album == null) return;
 
@@ -482,14 +369,7 @@ public partial class MainViewModel : ObservableObject
             }
             else
             {
-                foreach (var root in EventAlbums)
-                {
-                    if (TryRemoveFromParent(root, album))
-                    {
-                        removed = true;
-                        break;
-                    }
-                }
+                removed = RemoveAlbumFromTree(album);
             }
 
             // Only an album that was actually found and detached is moved back to root level.
@@ -544,14 +424,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 else
                 {
-                    foreach (var root in EventAlbums)
-                    {
-                        if (TryRemoveFromParent(root, album))
-                        {
-                            removed = true;
-                            break;
-                        }
-                    }
+                    removed = RemoveAlbumFromTree(album);
                 }
 
                 if (removed)
@@ -667,7 +540,7 @@ public partial class MainViewModel : ObservableObject
         var title = album.IsSelected ? "Delete Checked Albums" : "Delete " + album.Name ?? "";
 
         // The dialog is queued, so this method returns before the user answers.
-        Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()?.TryEnqueue(async () =>
+        UiDispatcher.Post(async () =>
         {
             var choice = await ShowConfirmationDialogAsync(title,
                 $"Are you sure you want to permanently delete '{album.Name}' from the {FolderPath} folder?");
@@ -678,10 +551,7 @@ public partial class MainViewModel : ObservableObject
             }
             await RunOnUiAsync(async () =>
             {
-                // The undo state save is started but not awaited before the removal runs.
-                _ = _undoManager.SaveUndoStateAsync();
-
-                RemoveAlbumRecursive(album);
+                RemoveAlbumFromTree(album);
                 EventAlbums.Remove(album);
                 // The displayed list is cleared on every delete, not only when the last album
                 // goes.
@@ -697,6 +567,24 @@ public partial class MainViewModel : ObservableObject
         });
 
         return Task.CompletedTask;
+    }
+
+    private async Task<bool> ShowConfirmationDialogAsync(string title, string message)
+    {
+        // Without a window no dialog can be shown, so the action goes ahead, as elsewhere.
+        var xamlRoot = App.MainWindow?.Content?.XamlRoot;
+        if (xamlRoot == null) return true;
+
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = message,
+            PrimaryButtonText = "Yes",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = xamlRoot
+        };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
 
     [RelayCommand]
@@ -795,7 +683,7 @@ public partial class MainViewModel : ObservableObject
         {
             if (!string.IsNullOrEmpty(sourceGuidCopy))
             {
-                var srcAlbum = FindAlbumByGuid(sourceGuidCopy);
+                var srcAlbum = GetAllAlbumsFlattened().FirstOrDefault(a => a.AlbumGuid == sourceGuidCopy);
                 if (srcAlbum != null && srcAlbum.Photos != null)
                 {
                     foreach (var photo in photosToMove)
@@ -830,7 +718,8 @@ public partial class MainViewModel : ObservableObject
             {
                 try
                 {
-                    await ExifMetadataService.UpdatePhotoMetadataAsync(photosToMove);
+                    var analysisService = App.Services.GetRequiredService<ImageAnalysisService>();
+                    foreach (var p in photosToMove) await analysisService.RefreshExifAsync(p);
                 }
                 catch (Exception ex)
                 {
@@ -974,14 +863,14 @@ public partial class MainViewModel : ObservableObject
         return flattened;
     }
 
-    private void RemoveAlbumFromTree(EventAlbum albumToRemove)
+    private bool RemoveAlbumFromTree(EventAlbum albumToRemove)
     {
         if (EventAlbums.Contains(albumToRemove))
         {
             EventAlbums.Remove(albumToRemove);
             DisplayedEventAlbums.Remove(albumToRemove);
             _pendingAlbumsToLoad?.Remove(albumToRemove);
-            return;
+            return true;
         }
 
         foreach (var parent in EventAlbums)
@@ -1007,8 +896,9 @@ public partial class MainViewModel : ObservableObject
                 }
             }
             TraverseAndRemove(parent);
-            if (removed) return;
+            if (removed) return true;
         }
+        return false;
     }
 
     public async Task InsertSelectedAlbumsAsync(EventAlbum targetAlbum, List<EventAlbum> albumsToInsert)

@@ -142,7 +142,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task MergeSelectedAlbumsAsync(object parameter)
+    private async Task MergeSelectedAlbumsAsync(object? parameter)
     {
         var checkedAlbums = GetCheckedAlbumsRecursive();
         if (checkedAlbums.Count < 2)
@@ -151,47 +151,66 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (parameter is not Microsoft.UI.Xaml.XamlRoot root) return;
-
-        var nameBox = new Microsoft.UI.Xaml.Controls.TextBox
+        // Naming a merged theme is a premium feature: without a subscription the later albums are
+        // merged into the earliest one, which keeps its name.
+        if (!IsPremiumSubscribed)
         {
-            Header = "Enter Merged Theme Name:",
-            PlaceholderText = "e.g., Summer Vacation 2026",
-            Width = 320,
-            Text = string.Empty
-        };
+            var byStart = checkedAlbums.OrderBy(a => a.Photos != null && a.Photos.Count > 0 ? a.Photos.Min(p => p.DateTaken) : DateTime.MaxValue).ToList();
+            byStart[0].IsExpanded = true;
+            await AddAlbumsToTargetAsync(byStart[0], byStart.Skip(1).ToList());
+            StatusText = $"Merged {byStart.Count} albums.";
+            return;
+        }
 
-        var inputDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        // Without a window no dialog can be shown, and the merge goes ahead under the default name.
+        var root = parameter as Microsoft.UI.Xaml.XamlRoot ?? App.MainWindow?.Content?.XamlRoot;
+        string? enteredName = null;
+        if (root != null)
         {
-            Title = "Merge Selected Albums",
-            Content = nameBox,
-            PrimaryButtonText = "Merge",
-            CloseButtonText = "Cancel",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
-            XamlRoot = root
-        };
+            var nameBox = new Microsoft.UI.Xaml.Controls.TextBox
+            {
+                Header = "Enter Merged Theme Name:",
+                PlaceholderText = "e.g., Summer Vacation 2026",
+                Width = 320,
+                Text = string.Empty
+            };
 
-        var result = await inputDialog.ShowAsync();
-        if (result != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+            var inputDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+            {
+                Title = "Merge Selected Albums",
+                Content = nameBox,
+                PrimaryButtonText = "Merge",
+                CloseButtonText = "Cancel",
+                DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
+                XamlRoot = root
+            };
+
+            var result = await inputDialog.ShowAsync();
+            if (result != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+            enteredName = nameBox.Text;
+        }
 
         // A blank name falls back to "Merged Album" plus today's date, for example "Merged Album
         // 2024-05-01".
-        string themeName = string.IsNullOrWhiteSpace(nameBox.Text) 
+        string themeName = string.IsNullOrWhiteSpace(enteredName) 
             ? $"Merged Album {DateTime.Now:yyyy-MM-dd}" 
-            : nameBox.Text.Trim();
+            : enteredName.Trim();
 
-        var confirmDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        if (root != null)
         {
-            Title = "Confirm Album Merge",
-            Content = $"Are you sure you want to merge these {checkedAlbums.Count} selected albums into a new parent theme '{themeName}'?",
-            PrimaryButtonText = "Yes, Merge",
-            CloseButtonText = "Cancel",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
-            XamlRoot = root
-        };
+            var confirmDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+            {
+                Title = "Confirm Album Merge",
+                Content = $"Are you sure you want to merge these {checkedAlbums.Count} selected albums into a new parent theme '{themeName}'?",
+                PrimaryButtonText = "Yes, Merge",
+                CloseButtonText = "Cancel",
+                DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
+                XamlRoot = root
+            };
 
-        var confirmRes = await confirmDialog.ShowAsync();
-        if (confirmRes != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+            var confirmRes = await confirmDialog.ShowAsync();
+            if (confirmRes != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+        }
 
         try
         {
@@ -315,7 +334,7 @@ public partial class MainViewModel : ObservableObject
             var snapshot = CloneAlbumsSnapshot();
             _ = Task.Run(async () =>
             {
-                await _cacheService.SaveEventAlbumsAsync(snapshot);
+                await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
             });
 
             StatusText = $"✅ Successfully merged {checkedAlbums.Count} albums under theme '{themeName}'.";

@@ -101,7 +101,7 @@ public partial class MainViewModel : ObservableObject
             // The snapshot is taken on the UI thread before Task.Run, so the background save never
             // reads collections that are still being edited.
             var unmergeSnapshot = CloneAlbumsSnapshot();
-            _ = Task.Run(async () => await _dbService.SaveEventAlbumsBatchAsync(unmergeSnapshot, false));
+            _ = Task.Run(async () => await _cacheService.SaveAlbumsAsync(FolderPath, unmergeSnapshot, false));
 
             // The removed album object is still held here, so its name remains readable.
             StatusText = $"✅ Unmerged \"{album.Name}\" into {subAlbums.Count} album(s).";
@@ -200,7 +200,7 @@ public partial class MainViewModel : ObservableObject
             SortAlbumsChronologicallyInPlace();
 
             var unmergeSnapshot = CloneAlbumsSnapshot();
-            _ = Task.Run(async () => await _dbService.SaveEventAlbumsBatchAsync(unmergeSnapshot, false));
+            _ = Task.Run(async () => await _cacheService.SaveAlbumsAsync(FolderPath, unmergeSnapshot, false));
             StatusText = $"✅ Successfully unmerged {eligibleAlbumsToUnmerge.Count} album(s) into {totalExtracted} individual albums.";
 
             if (parameter is XamlRoot successXamlRoot)
