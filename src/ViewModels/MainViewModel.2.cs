@@ -311,6 +311,80 @@ public partial class MainViewModel
         }
     }
 
+    private async Task<(bool Confirmed, string Action)> ShowMoveAlbumSelectionDialogAsync()
+    {
+        // Without a window no choice can be made, so nothing is moved.
+        var xamlRoot = App.MainWindow?.Content?.XamlRoot;
+        if (xamlRoot == null) return (false, string.Empty);
+
+        var actions = new[] { "move_all", "move_selected", "select_all", "deselect_all" };
+        var choices = new RadioButtons
+        {
+            Header = "Choose how to save the event albums to disk:",
+            ItemsSource = new[] { "Move all albums", "Move checked albums", "Check all albums for move", "Uncheck all albums" },
+            SelectedIndex = 0
+        };
+        var dialog = new ContentDialog
+        {
+            Title = "Save Albums to Disk",
+            Content = choices,
+            PrimaryButtonText = "OK",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = xamlRoot
+        };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return (false, string.Empty);
+        return (true, actions[Math.Max(0, choices.SelectedIndex)]);
+    }
+
+    /// <summary>
+    /// Moves the album's photos into destinationFolder and each sub-album's photos into its own
+    /// folder, with the same collision and sidecar rules as MoveAllAlbumsAsync. True when every
+    /// photo was placed.
+    /// </summary>
+    private Task<bool> ApplyAlbumFilesAsync(EventAlbum album, string destinationFolder)
+    {
+        bool allMoved = true;
+        void Apply(EventAlbum current, string folder)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (var photo in current.Photos.ToList())
+            {
+                try
+                {
+                    // A photo already in its album folder stays where it is.
+                    if (string.Equals(Path.GetDirectoryName(photo.FilePath), folder, StringComparison.OrdinalIgnoreCase)) continue;
+
+                    string nameOnly = Path.GetFileNameWithoutExtension(photo.FilePath);
+                    string extOnly = Path.GetExtension(photo.FilePath);
+                    string destPath = Path.Combine(folder, nameOnly + extOnly);
+                    int counter = 1;
+                    while (File.Exists(destPath))
+                        destPath = Path.Combine(folder, $"{nameOnly}_{counter++}{extOnly}");
+
+                    MediaMetadataExtractor.TryRelocateSidecarExtended(photo.FilePath, folder, destPath, updateReferences: true, moveSidecarFile: true);
+                    File.Move(photo.FilePath, destPath);
+                    photo.FilePath = destPath;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "Failed to move {File} into its album folder", photo.FilePath);
+                    allMoved = false;
+                }
+            }
+
+            foreach (var sub in current.SubAlbums)
+            {
+                Apply(sub, !string.IsNullOrWhiteSpace(sub.DestinationFolderPath)
+                    ? sub.DestinationFolderPath
+                    : Path.Combine(folder, sub.Name ?? "SubAlbum"));
+            }
+        }
+
+        Apply(album, destinationFolder);
+        return Task.FromResult(allMoved);
+    }
+
     [RelayCommand]
     private async Task AddSelectedToAlbumAsync(EventAlbum album)
     {

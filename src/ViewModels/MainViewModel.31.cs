@@ -27,6 +27,7 @@ namespace PhotoOrganizerAI.ViewModels
         /// keeping each album's path relative to the scan top folder. Runs on the UI thread until
         /// the file work is handed to Task.Run.
         /// </summary>
+        [RelayCommand]
         public async Task MoveAllAlbumsAsync()
         {
             if (EventAlbums.Count == 0) { StatusText = "No albums found to move."; return; }
@@ -203,167 +204,10 @@ namespace PhotoOrganizerAI.ViewModels
         }
 
         /// <summary>
-        /// Moves each checked photo from _allPhotosList into a folder tree under the picked folder.
-        /// Each photo goes into one of six angle sub-folders, chosen from PanoramaAngle in
-        /// 60-degree steps.
-        /// </summary>
-        public async Task MoveSelectedPhotosAsync()
-        {
-            var selected = _allPhotosList.Where(p => p.IsSelected).ToList();
-            if (selected.Count == 0) { StatusText = "No photos selected to move."; return; }
-
-            var picker = new Windows.Storage.Pickers.FolderPicker { FileTypeFilter = { "*" } };
-            var hwnd = WindowNative.GetWindowHandle(App.MainWindow!);
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
-            var folder = await picker.PickSingleFolderAsync();
-            if (folder == null) return;
-
-            string destDir = folder.Path;
-            StatusText = $"Moving {selected.Count} selected photos to {folder.Name}…";
-
-            int successCount = 0, failCount = 0;
-            var movedPhotos = new List<PhotoScore>();
-
-            BeginProgress($"Moving {selected.Count} Photos...", $"Photo 0 of {selected.Count}");
-            try
-            {
-                await Task.Run(() =>
-                {
-                    foreach (var photo in selected)
-                    {
-                        try
-                        {
-                            // Determine the selected album root
-                            var albumDir = Path.GetDirectoryName(photo.FilePath);
-                            // A photo whose folder no longer exists is skipped without counting as
-                            // a failure.
-                            if (string.IsNullOrEmpty(albumDir) || !Directory.Exists(albumDir)) continue;
-
-                            var segments = GetAlbumSegmentsRelativeToScanTopFolder(albumDir);
-                            string selectedAlbumName = segments.Length > 0 ? segments[0] : new DirectoryInfo(albumDir).Name;
-                            // The album root is taken as a sibling of TopFolderPath named after
-                            // the first segment, or the photo's own folder when there are no
-                            // segments.
-                            var albumRootFolderPath = segments.Length > 0 ? Path.Combine(Path.GetDirectoryName(TopFolderPath ?? Directory.GetCurrentDirectory()), segments[0]) : albumDir;
-
-                            // Get all files recursively in the album tree
-                            var allFilesInAlbum = GetAllFilesInAlbumTreeRecursive(new DirectoryInfo(albumRootFolderPath));
-
-                            // Calculate relative path
-                            string relativePath;
-                            // segments[0] is read even when segments is empty. In that case the
-                            // IndexOutOfRangeException is caught below and counts as a failure.
-                            int baseIndex = albumRootFolderPath.LastIndexOf(segments[0], StringComparison.OrdinalIgnoreCase);
-                            if (baseIndex >= 0)
-                            {
-                                // The offset comes from albumRootFolderPath but is applied to
-                                // albumDir. The leading separator is then removed so Path.Combine
-                                // does not treat the rest as rooted.
-                                relativePath = albumDir.Substring(baseIndex + segments[0].Length);
-                                if (relativePath.StartsWith(Path.DirectorySeparatorChar.ToString()) || relativePath.StartsWith(Path.AltDirectorySeparatorChar.ToString()))
-                                    relativePath = relativePath.Substring(1);
-                            }
-                            else
-                            {
-                                relativePath = new DirectoryInfo(albumDir).Name;
-                            }
-
-                            // Every invalid file-name character, including the directory
-                            // separators, becomes '_', so nested folders collapse into a single
-                            // folder name. For example 2023\Day1 becomes 2023_Day1.
-                            string invalidChars = new string(Path.GetInvalidFileNameChars());
-                            foreach (char c in invalidChars)
-                                relativePath = relativePath.Replace(c, '_');
-
-                            string targetAlbumDir = Path.Combine(destDir, selectedAlbumName, relativePath);
-
-                            foreach (var pFile in allFilesInAlbum)
-                            {
-                                // Normalizes the angle into 0 to 360 before dividing by 60. For
-                                // example -30 becomes 330, which gives column 5, and 75 gives
-                                // column 1. The range check guards against NaN and other
-                                // out-of-range results.
-                                int colIdx = photo.PanoramaAngle.HasValue
-                                    ? (int)Math.Floor(((photo.PanoramaAngle.Value % 360 + 360) % 360) / 60
-)
-                                    : 0;
-                                if (colIdx < 0 || colIdx >= 6) colIdx = 0;
-
-                                string colName = TourAlbumService.PanoramaSubFolderNames[colIdx];
-                                string colDir = Path.Combine(targetAlbumDir, colName);
-
-                                if (!Directory.Exists(colDir)) Directory.CreateDirectory(colDir);
-
-                                // Handle sidecars/icons
-                                MediaMetadataExtractor.TryRelocateSidecarExtended(pFile.FilePath, albumDir, Path.Combine(colDir, Path.GetFileName(pFile.FilePath)), true, true);
-                            }
-
-                            // Copy root hero to selected destination column folder
-                            int heroColIdx = photo.PanoramaAngle.HasValue
-                                ? (int)Math.Floor(((photo.PanoramaAngle.Value % 360 + 360) % 360) / 60
-)
-                                : 0;
-                            if (heroColIdx < 0 || heroColIdx >= 6) heroColIdx = 0;
-
-                            string heroColName = TourAlbumService.PanoramaSubFolderNames[heroColIdx];
-                            string destHeroDir = Path.Combine(targetAlbumDir, heroColName);
-                            if (!Directory.Exists(destHeroDir)) Directory.CreateDirectory(destHeroDir);
-
-                            string destPath = Path.Combine(destHeroDir, Path.GetFileName(photo.FilePath));
-                            int suf = 1;
-                            // This suffix loop has no upper bound, unlike the album moves, which
-                            // stop after 999.
-                            while (File.Exists(destPath))
-                                destPath = Path.Combine(destHeroDir, $"{Path.GetFileNameWithoutExtension(photo.FilePath)}_{suf++}{Path.GetExtension(photo.FilePath)}");
-
-                            MediaMetadataExtractor.TryRelocateSidecarExtended(photo.FilePath, destHeroDir, destPath, true, true);
-
-                            // Sidecars are relocated before the main file moves. If the move then
-                            // throws, the photo counts as a failure but its sidecars have already
-                            // moved.
-                            File.Move(photo.FilePath, destPath);
-                            // Only the model object is stored. Its FilePath is never updated, so
-                            // movedPaths below holds the original paths, which is what the cache
-                            // removal expects.
-                            movedPhotos.Add(photo);
-                            successCount++;
-                        }
-                        catch { failCount++; }
-                    }
-                });
-            }
-            finally
-            {
-                // There is no catch here. An exception other than the per-photo ones propagates to
-                // the caller after progress ends.
-                await Task.Delay(300);
-                EndProgress();
-            }
-
-            // Remove moved photos from in-memory lists and cache asynchronously
-            if (movedPhotos.Count > 0)
-            {
-                var movedPaths = movedPhotos.Select(p => p.FilePath).ToList();
-                await _scanService.RemovePhotosFromCacheOnlyAsync(movedPaths);
-
-                // The album and photo lists are rebuilt on the UI thread. A null dispatcher skips
-                // the refresh but keeps the cache removal.
-                _dispatcher?.TryEnqueue(() =>
-                {
-                    GenerateAlbums();
-                    LoadPhotosAndClusters();
-                });
-            }
-
-            StatusText = failCount == 0
-                ? $"✅ Moved {successCount} photo(s) to {folder.Name}."
-                : $"⚠️ Moved {successCount} photo(s), {failCount} failed.";
-        }
-
-        /// <summary>
         /// Moves only the checked albums and their whole subtrees, with the same collision and
         /// sidecar rules as MoveAllAlbumsAsync, plus a special path mapping for a root-drive album.
         /// </summary>
+        [RelayCommand]
         public async Task MoveSelectedAlbumsAsync()
         {
             var selectedAlbums = GetCheckedAlbumsRecursive();
@@ -433,10 +277,10 @@ namespace PhotoOrganizerAI.ViewModels
                 await Task.Run(() =>
                 {
                     // Append a guaranteed terminating slash to ensure folder scoping precision
-                    string topFolderAligned = !string.IsNullOrEmpty(TopFolderPath)
-                        ? (TopFolderPath.EndsWith(Path.DirectorySeparatorChar) || TopFolderPath.EndsWith(Path.AltDirectorySeparatorChar)
-                            ? TopFolderPath
-                            : TopFolderPath + Path.DirectorySeparatorChar)
+                    string topFolderAligned = !string.IsNullOrEmpty(FolderPath)
+                        ? (FolderPath.EndsWith(Path.DirectorySeparatorChar) || FolderPath.EndsWith(Path.AltDirectorySeparatorChar)
+                            ? FolderPath
+                            : FolderPath + Path.DirectorySeparatorChar)
                         : Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
 
                     // 1. Move physical files of the selected albums in background thread (one-time operation)
@@ -487,9 +331,9 @@ namespace PhotoOrganizerAI.ViewModels
                                         // album folder.
                                         bool isRootMappingFix = (album.Name == "Root Drive" ||
                                                                album.FolderPath?.StartsWith("Root_Drive") == true ||
-                                                               album.DestinationFolderPath == Path.GetPathRoot(TopFolderPath ?? ""));
+                                                               album.DestinationFolderPath == Path.GetPathRoot(FolderPath ?? ""));
 
-                                        if (isRootMappingFix && !string.IsNullOrWhiteSpace(TopFolderPath) &&
+                                        if (isRootMappingFix && !string.IsNullOrWhiteSpace(FolderPath) &&
                                             currentDir.StartsWith(topFolderAligned, StringComparison.OrdinalIgnoreCase))
                                         {
                                             // Safe because the prefix check above matched. For
@@ -585,6 +429,72 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 await Task.Delay(300);
                 EndProgress();
+            }
+        }
+
+        // Names of the panorama column folders a tour album keeps; no tour-album layout is defined
+        // in this source, so the set is empty.
+        private static readonly HashSet<string> STANDARD_AND_CURRENT_PANORAMA_FOLDER_NAMES = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The album's folder chain below the event-album folder (or the scan top folder), for
+        /// example Top\2023\Trip gives 2023 and Trip. Empty when the album lies elsewhere.
+        /// </summary>
+        private string[] GetAlbumSegmentsRelativeToScanTopFolder(EventAlbum album)
+        {
+            var albumPath = album.DestinationFolderPath;
+            if (string.IsNullOrWhiteSpace(albumPath)) return Array.Empty<string>();
+            foreach (var top in new[] { EventAlbumFolderPath, FolderPath })
+            {
+                if (string.IsNullOrWhiteSpace(top)) continue;
+                var rel = Path.GetRelativePath(top, albumPath);
+                if (rel != "." && !rel.StartsWith("..") && !Path.IsPathRooted(rel))
+                    return rel.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+            }
+            return Array.Empty<string>();
+        }
+
+        /// <summary>
+        /// Moves or copies the XMP/JSON sidecars of a photo (photo.jpg.xmp or photo.xmp) next to its
+        /// new path, renamed with it; with updateReferences the old file name inside is replaced.
+        /// </summary>
+        private static class MediaMetadataExtractor
+        {
+            private static readonly string[] SidecarExtensions = { ".xmp", ".json" };
+
+            public static bool TryRelocateSidecarExtended(string sourceFilePath, string destFolder, string destFilePath, bool updateReferences, bool moveSidecarFile)
+            {
+                bool relocated = false;
+                string srcDir = Path.GetDirectoryName(sourceFilePath) ?? string.Empty;
+                string srcName = Path.GetFileName(sourceFilePath);
+                string destName = Path.GetFileName(destFilePath);
+                foreach (var ext in SidecarExtensions)
+                {
+                    var pairs = new[]
+                    {
+                        (srcName + ext, destName + ext),
+                        (Path.GetFileNameWithoutExtension(srcName) + ext, Path.GetFileNameWithoutExtension(destName) + ext)
+                    };
+                    foreach (var (src, dst) in pairs)
+                    {
+                        var srcPath = Path.Combine(srcDir, src);
+                        var dstPath = Path.Combine(destFolder, dst);
+                        if (!File.Exists(srcPath) || File.Exists(dstPath)) continue;
+                        try
+                        {
+                            if (updateReferences && srcName != destName)
+                            {
+                                File.WriteAllText(dstPath, File.ReadAllText(srcPath).Replace(srcName, destName));
+                                if (moveSidecarFile) File.Delete(srcPath);
+                            }
+                            else if (moveSidecarFile) File.Move(srcPath, dstPath);
+                            else File.Copy(srcPath, dstPath);
+                            relocated = true;
+                        }
+                        catch (Exception) { }
+                    }
+                }
+                return relocated;
             }
         }
 
