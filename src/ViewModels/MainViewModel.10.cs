@@ -124,7 +124,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        await DoDeletePhotosAsync(badPhotos, isCurrent: false);
+        await DoDeletePhotosAsync(badPhotos);
     }
 
     [RelayCommand]
@@ -136,7 +136,7 @@ public partial class MainViewModel : ObservableObject
         // The best photo is captured before the delete, because deleting can change the active
         // group. The view moves to it only if it differs from the deleted photo and survived.
         var best = BestPhotoInActiveGroup;
-        await DoDeletePhotosAsync(new List<PhotoScore> { current }, isCurrent: false);
+        await DoDeletePhotosAsync(new List<PhotoScore> { current });
 
         if (best != null && !ReferenceEquals(best, current) && !best.IsDeleted)
         {

@@ -517,7 +517,7 @@ namespace PhotoOrganizerAI.ViewModels
         /// </summary>
         private async Task SaveDebounceLoopAsync()
         {
-            await foreach (var _ in _saveSignal.Reader.ReadAllAsync())
+            await foreach (var signal in _saveSignal.Reader.ReadAllAsync())
             {
                 // Waiting one second after the first signal and then draining the rest collapses a
                 // burst of changes into a single save.

@@ -18,7 +18,6 @@ using Microsoft.UI.Xaml.Data;
 
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
-using PhotoOrganizerAI.Services.AI;
 
 using Windows.Storage;
 using Windows.Storage.Pickers;

@@ -206,7 +206,7 @@ public partial class MainViewModel : ObservableObject
         };
         // The task card is inserted at index 0 so the newest operation shows first. The same
         // syncTask instance is later updated and removed by reference.
-        SafeDispatcherQueue?.TryEnqueue(() => BackgroundTasks.Insert(0, syncTask));
+        _dispatcher?.TryEnqueue(() => BackgroundTasks.Insert(0, syncTask));
 
         try
         {
@@ -418,12 +418,12 @@ public partial class MainViewModel : ObservableObject
             // In finally, the task card switches to indeterminate, stays visible for 3 seconds,
             // and is then removed while the shared progress fields reset to "Ready". This runs on
             // success and on error alike.
-            SafeDispatcherQueue?.TryEnqueue(() =>
+            _dispatcher?.TryEnqueue(() =>
             {
                 syncTask.IsIndeterminate = true;
             });
             await Task.Delay(3000);
-            SafeDispatcherQueue?.TryEnqueue(() =>
+            _dispatcher?.TryEnqueue(() =>
             {
                 BackgroundTasks.Remove(syncTask);
                 OperationProgress = 0;

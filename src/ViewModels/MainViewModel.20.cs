@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Hardware.Info;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -31,6 +30,10 @@ namespace PhotoOrganizerAI.ViewModels
 {
     public partial class MainViewModel : ObservableObject
     {
+        // Interlocked flags of the trial-limit pass: a re-sort in progress, and an album load.
+        private int _resortStatus;
+        private int _isLoadingAlbums;
+
         private async Task SaveEventAlbumsToCacheAsync()
         {
             var snapshot = CloneAlbumsSnapshot();
@@ -368,7 +371,7 @@ namespace PhotoOrganizerAI.ViewModels
 
         private void RemoveFromListById(ObservableCollection<PhotoScore> photos, PhotoScore photo)
         {
-            ClearCaches();
+            ClearThumbnailCache();
         }
 
         private List<PhotoScore> GetAllPhotos()

@@ -76,10 +76,10 @@ public partial class MainViewModel : ObservableObject
         try
         {
             long lastTick = Environment.TickCount64;
-            await _scanService.DeletePhotosAsync(paths, (delSuccess, delFailed) =>
+            // The service reports (deleted so far, total); it does not report failures.
+            await _scanService.DeletePhotosAsync(paths, (delDone, delTotal) =>
             {
-                successCount = delSuccess;
-                failCount = delFailed;
+                successCount = delDone;
 
                 // Progress is throttled to one UI update per 250 ms. The counts above are still
                 // stored on every call, so the final summary uses the last values even when the
@@ -91,15 +91,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     int processed = successCount + failCount;
                     int total = toDelete.Count;
-                    UpdateProgress(
-                        statusText: $"Deleting Photos... ({successCount} ok, {failCount} failed)",
-                        detailText: $"Photo {processed} of {total}",
-                        leftPercentage: total > 0 ? (double)processed / total * 100.0 : 0,
-                        progressMax: 0,
-                        showProgress: true,
-                        showImportButton: false,
-                        failedCount: failCount,
-                        successCount: successCount);
+                    UpdateProgress(total > 0 ? (double)processed / total * 100.0 : 0, $"Photo {processed} of {total}");
                 });
             });
 
@@ -110,9 +102,6 @@ public partial class MainViewModel : ObservableObject
             {
                 reachedApplyFilter = true;
                 ApplyFilter();
-                UpdateDebugInfo(DebugFilterList);
-                _ = UpdateCacheEntriesCountAsync();
-                _ = RefreshDetailsPanelIfSelectedAsync();
                 EndProgress(successCount);
 
                 // This counts every photo attempted, including failures, so "Deleted N photos" is
@@ -381,7 +370,7 @@ public partial class MainViewModel : ObservableObject
             var faceSvc = _faceRecognitionService ?? App.Services?.GetService(typeof(FaceRecognitionService)) as FaceRecognitionService;
             faceSvc?.UpdateMonitoredFaceCounts(identities.Count, identifiedFaces, totalFaces);
 
-            _dispatcher?.TryEnqueue(() => ApplyFaceIdentities(identities, totalFaces, identifiedFaces));
+            _dispatcher?.TryEnqueue(() => PrepareFaceIdentities(identities, totalFaces, identifiedFaces));
         }
         catch (Exception ex)
         {

@@ -20,7 +20,7 @@ public partial class MainViewModel
     {
         _logger.LogInformation("Scanning Event folder for newly dropped subfolders to pull in as albums...");
         
-        string eventFolderCopy = _eventFolderPath ?? FolderPath;
+        string eventFolderCopy = EventAlbumFolderPath ?? FolderPath;
         if (!Directory.Exists(eventFolderCopy))
         {
             return;
@@ -37,18 +37,6 @@ public partial class MainViewModel
         finally
         {
             await _cacheService.SetSuspendedAsync(false);
-        }
-
-        // Duplicate detection runs only when at least one photo has a non-empty embedding; with
-        // none there is nothing to compare.
-        if (photosListSnapshot.Any(p => p.Embedding != null && p.Embedding.Length > 0))
-        {
-            var groups = DatabaseMigration.DetectDuplicateGroups(photosListSnapshot, 0.15f, 0.95f);
-            if (groups.Count > 0)
-            {
-                await DatabaseMigration.EnsureDedupColumns(_cacheDbPath);
-                await DatabaseMigration.ApplyDedupResult(_cacheDbPath, groups);
-            }
         }
 
         // Folder names are compared case-insensitively, so a folder differing from an album only
