@@ -532,8 +532,11 @@ public partial class MainViewModel : ObservableObject
         await Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Removes the album from the album tree; its files stay on disk (DeleteAlbumFromDiskAsync deletes them).
+    /// </summary>
     [RelayCommand]
-    private Task RemoveAlbumFromDiskAsync(EventAlbum album)
+    private Task RemoveAlbumAsync(EventAlbum album)
     {
         if (album == null) return Task.CompletedTask;
 
