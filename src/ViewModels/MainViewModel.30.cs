@@ -145,9 +145,14 @@ public partial class MainViewModel : ObservableObject
         if (!IsPremiumSubscribed)
         {
             var byStart = checkedAlbums.OrderBy(a => a.Photos != null && a.Photos.Count > 0 ? a.Photos.Min(p => p.DateTaken) : DateTime.MaxValue).ToList();
+            // Each source keeps the chain of its former folders, so unmerging can put it back.
+            foreach (var src in byStart.Skip(1))
+                src.OriginalSourcePaths = new List<string>(src.OriginalSourcePaths ?? new List<string>()) { src.DestinationFolderPath ?? "" };
             byStart[0].IsExpanded = true;
             await AddAlbumsToTargetAsync(byStart[0], byStart.Skip(1).ToList());
             StatusText = $"Merged {byStart.Count} albums.";
+            var mergeSnapshot = CloneAlbumsSnapshot();
+            _ = Task.Run(() => _cacheService.SaveAlbumsAsync(FolderPath, mergeSnapshot, false));
             return;
         }
 
