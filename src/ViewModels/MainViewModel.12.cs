@@ -145,7 +145,7 @@ namespace PhotoOrganizerAI.ViewModels
                 // first. Anything bound to the old collection instance has to pick up the property
                 // change to see the new order.
                 destAlbum!.Photos = [.. destAlbum.Photos.OrderByDescending(p => p.DateTaken)];
-                destAlbum.RaiseCoverPhotoUpdatedEvent();
+                destAlbum.NotifyChanges();
 
                 // When photos are cut, remove them from the source album
                 // so that metadata (cover photo, tags, IsChild state) stays consistent.
@@ -164,7 +164,7 @@ namespace PhotoOrganizerAI.ViewModels
                         // destination is the source album itself, the photos just pasted are
                         // removed from it again.
                         sourceAlbum.Photos = [.. sourceAlbum.Photos.Where(p => !clip.Paths.Contains(p.FilePath, StringComparer.OrdinalIgnoreCase))];
-                        sourceAlbum.RaiseCoverPhotoUpdatedEvent();
+                        sourceAlbum.NotifyChanges();
                     }
                 }
 
@@ -178,7 +178,7 @@ namespace PhotoOrganizerAI.ViewModels
                 // A cut clipboard is cleared after one paste, so a second paste reports an empty
                 // clipboard.
                 _clipboard = null;
-                StatusText = $"✅ Pasted {photosToPaste.Count} photo(s) into {destAlbum.DisplayLabel}.";
+                StatusText = $"✅ Pasted {photosToPaste.Count} photo(s) into {destAlbum.Name}.";
             }, DispatcherQueuePriority.Normal);
         }
 

@@ -213,7 +213,7 @@ public partial class MainViewModel : ObservableObject
             int successCount = 0;
             // totalPhotos spans the whole album, so progress here is cumulative across all
             // folders, unlike CreateAlbumFolders.
-            int totalPhotos = album.GetTotalPhotoCount();
+            int totalPhotos = album.TotalPhotosCount;
             int processedPhotos = 0;
 
             void ProcessAlbumRecursive(EventAlbum currentAlbum, string currentDestPath)
@@ -271,7 +271,7 @@ public partial class MainViewModel : ObservableObject
                                 // dispatcher is not flooded. With 12 photos the updates come at 5,
                                 // 10 and 12, and 5 of 12 shows 41.67 as "41%".
                                 var processed = Interlocked.Increment(ref processedPhotos);
-                                // If GetTotalPhotoCount counts photos this method never visits,
+                                // If TotalPhotosCount counts photos this method never visits,
                                 // such as deeper sub-albums, processed never reaches totalPhotos.
                                 // The final 100% update is then skipped.
                                 if (processed % 5 == 0 || processed == totalPhotos)

@@ -94,11 +94,11 @@ public partial class MainViewModel
         {
             // Counts photos recursively, so a parent with few direct photos but large sub-albums
             // can still rank high.
-            return result.OrderByDescending(a => a.GetTotalPhotoCount()).ToList();
+            return result.OrderByDescending(a => a.TotalPhotosCount).ToList();
         }
         else if (sortOption == "Photo Count (Low to High)")
         {
-            return result.OrderBy(a => a.GetTotalPhotoCount()).ToList();
+            return result.OrderBy(a => a.TotalPhotosCount).ToList();
         }
 
         // Fallback
