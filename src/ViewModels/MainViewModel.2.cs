@@ -94,11 +94,11 @@ public partial class MainViewModel
         {
             // Counts photos recursively, so a parent with few direct photos but large sub-albums
             // can still rank high.
-            return result.OrderByDescending(a => GetRecursivePhotoCount(a)).ToList();
+            return result.OrderByDescending(a => a.TotalPhotosCount).ToList();
         }
         else if (sortOption == "Photo Count (Low to High)")
         {
-            return result.OrderBy(a => GetRecursivePhotoCount(a)).ToList();
+            return result.OrderBy(a => a.TotalPhotosCount).ToList();
         }
 
         // Fallback
@@ -192,249 +192,12 @@ public partial class MainViewModel
     }
 
     [RelayCommand]
-    private async Task SaveAlbumsStateAsync()
-    {
-        var snapshot = CloneAlbumsSnapshot();
-        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
-    }
-
-    [RelayCommand]
-    private async Task MoveAllAlbumsAsync()
-    {
-        if (string.IsNullOrEmpty(EventAlbumFolderPath))
-        {
-            StatusText = "Error: Event Albums Destination Folder path is empty.";
-            return;
-        }
-
-        // Flatten nested albums to move all albums including sub-albums even if filtered out of the main view
-        var albumsToMove = new List<EventAlbum>();
-        // Parents are added before their children, so albums are processed top-down. Sub-albums
-        // are included even when they are hidden by the current filter.
-        void FlattenAlbums(ObservableCollection<EventAlbum> collection)
-        {
-            if (collection == null) return;
-            foreach (var album in collection)
-            {
-                albumsToMove.Add(album);
-                if (album.SubAlbums != null && album.SubAlbums.Count > 0)
-                {
-                    FlattenAlbums(album.SubAlbums);
-                }
-            }
-        }
-        FlattenAlbums(EventAlbums);
-
-        // An album that was moved earlier is skipped unless AlreadyExistsOnDisk is set. When every
-        // album is in that state, nothing runs.
-        bool hasAnyToShow = albumsToMove.Any(a => !a.HasBeenMoved || a.AlreadyExistsOnDisk);
-        if (!hasAnyToShow)
-        {
-            StatusText = "No new albums to organize in the app cache.";
-            return;
-        }
-
-        BeginProgress("Organizing Albums...", albumsToMove.Count);
-        int processed = 0;
-        
-        try
-        {
-            foreach (var album in albumsToMove)
-            {
-                if (album.HasBeenMoved && !album.AlreadyExistsOnDisk)
-                {
-                    processed++;
-                    continue;
-                }
-
-                // The per-album folder takes precedence; the global destination is only a
-                // fallback.
-                var destinationSubFolder = album.DestinationFolderPath ?? EventAlbumFolderPath;
-                if (string.IsNullOrEmpty(destinationSubFolder))
-                {
-                    processed++;
-                    continue;
-                }
-
-                StatusText = $"Organizing Album: {album.Name}...";
-                // Each album restarts the progress bar with its photo count. Math.Max keeps the
-                // maximum at 1 or more for an empty album.
-                BeginProgress($"Moving Album: {album.Name}...", Math.Max(album.Photos.Count, 1));
-
-                try
-                {
-                    // Photos are copied to a list first, so changes to the album's collection
-                    // during the awaited file work don't affect this enumeration.
-                    await ApplyAlbumFilesWithListProgressAsync(album.Photos.ToList(), destinationSubFolder);
-                    // Set only after the files succeed. An album that fails stays unmoved and is
-                    // retried on the next run, and the loop continues with the rest.
-                    album.HasBeenMoved = true;
-                    if (albumsToMove.Count == 1)
-                    {
-                        EndProgress(-1);
-                    }
-                    else
-                    {
-                        Progress = processed + 1;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    StatusText = $"Error moving album {album.Name}: {ex.Message}";
-                }
-
-                processed++;
-            }
-
-            if (albumsToMove.Count > 1)
-            {
-                EndProgress(-1);
-            }
-
-            StatusText = "Event Albums Organized, Removed AI Labels and Cataloged in MySQL Database";
-
-            // Instantly refresh album gallery list in the GUI and update statistics
-            RebuildAlbumsGroupingAndViews();
-            UpdateCounts();
-            OnSelectionChanged();
-            CompactMemory();
-
-            // The snapshot is taken after HasBeenMoved flags and regrouping, so the cache records
-            // which albums are already on disk.
-            var snapshot = CloneAlbumsSnapshot();
-            await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
-            SyncStateToDisk();
-
-            await ArchiveRejectedPhotosAsync();
-        }
-        catch (Exception ex)
-        {
-            StatusText = $"Error organizing albums: {ex.Message}";
-        }
-        finally
-        {
-            // The short delay lets the final status and progress render before the bar is cleared.
-            await Task.Delay(300);
-            EndProgress(-1);
-        }
-    }
-
-    [RelayCommand]
-    private async Task MoveSelectedAlbumsAsync()
-    {
-        if (string.IsNullOrEmpty(EventAlbumFolderPath))
-        {
-            StatusText = "Error: Event Albums Destination Folder path is empty.";
-            return;
-        }
-
-        var selectedAlbums = new List<EventAlbum>();
-        void CollectSelectedAlbums(ObservableCollection<EventAlbum> collection)
-        {
-            if (collection == null) return;
-            foreach (var album in collection)
-            {
-                if (album.IsSelectedForMove)
-                {
-                    selectedAlbums.Add(album);
-                }
-                if (album.SubAlbums != null && album.SubAlbums.Count > 0)
-                {
-                    CollectSelectedAlbums(album.SubAlbums);
-                }
-            }
-        }
-        CollectSelectedAlbums(EventAlbums);
-
-        if (selectedAlbums.Count == 0)
-        {
-            StatusText = "No albums checked for move.";
-            return;
-        }
-
-        BeginProgress("Moving Selected Albums...", selectedAlbums.Count);
-        int processed = 0;
-        
-        try
-        {
-            foreach (var album in selectedAlbums)
-            {
-                // Same skip rule as MoveAllAlbumsAsync: only albums that are checked and not yet
-                // moved, or that already exist on disk, are processed.
-                if (album.HasBeenMoved && !album.AlreadyExistsOnDisk)
-                {
-                    processed++;
-                    continue;
-                }
-
-                var destinationSubFolder = album.DestinationFolderPath ?? EventAlbumFolderPath;
-                if (string.IsNullOrEmpty(destinationSubFolder))
-                {
-                    processed++;
-                    continue;
-                }
-
-                StatusText = $"Moving Selected Album: {album.Name}...";
-                BeginProgress($"Moving Album: {album.Name}...", Math.Max(album.Photos.Count, 1));
-
-                try
-                {
-                    await ApplyAlbumFilesWithListProgressAsync(album.Photos.ToList(), destinationSubFolder);
-                    album.HasBeenMoved = true;
-                    if (selectedAlbums.Count == 1)
-                    {
-                        EndProgress(-1);
-                    }
-                    else
-                    {
-                        Progress = processed + 1;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    StatusText = $"Error moving album {album.Name}: {ex.Message}";
-                }
-
-                processed++;
-            }
-
-            if (selectedAlbums.Count > 1)
-            {
-                EndProgress(-1);
-            }
-
-            StatusText = "Selected Albums Organized and Files Copied/Moved.";
-
-            await UpdateUnplacedPhotosCountAsync();
-            RebuildAlbumsGroupingAndViews();
-            UpdateCounts();
-            OnSelectionChanged();
-            CompactMemory();
-
-            var snapshot = CloneAlbumsSnapshot();
-            await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
-            SyncStateToDisk();
-
-            await ArchiveRejectedPhotosAsync();
-        }
-        catch (Exception ex)
-        {
-            StatusText = $"Error moving selected albums: {ex.Message}";
-        }
-        finally
-        {
-            await Task.Delay(300);
-            EndProgress(-1);
-        }
-    }
-
-    [RelayCommand]
     private async Task SaveAllAlbumsToDiskAsync()
     {
         // Save albums state FIRST before performing any operation, ensuring we don't block GUI reads!
         var snapshot = CloneAlbumsSnapshot();
         await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
-        SyncStateToDisk();
+        FlushCacheSync();
 
         var selectionResult = await ShowMoveAlbumSelectionDialogAsync();
         if (!selectionResult.Confirmed)
@@ -546,6 +309,80 @@ public partial class MainViewModel
             await Task.Delay(300);
             EndProgress(-1);
         }
+    }
+
+    private async Task<(bool Confirmed, string Action)> ShowMoveAlbumSelectionDialogAsync()
+    {
+        // Without a window no choice can be made, so nothing is moved.
+        var xamlRoot = App.MainWindow?.Content?.XamlRoot;
+        if (xamlRoot == null) return (false, string.Empty);
+
+        var actions = new[] { "move_all", "move_selected", "select_all", "deselect_all" };
+        var choices = new RadioButtons
+        {
+            Header = "Choose how to save the event albums to disk:",
+            ItemsSource = new[] { "Move all albums", "Move checked albums", "Check all albums for move", "Uncheck all albums" },
+            SelectedIndex = 0
+        };
+        var dialog = new ContentDialog
+        {
+            Title = "Save Albums to Disk",
+            Content = choices,
+            PrimaryButtonText = "OK",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = xamlRoot
+        };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return (false, string.Empty);
+        return (true, actions[Math.Max(0, choices.SelectedIndex)]);
+    }
+
+    /// <summary>
+    /// Moves the album's photos into destinationFolder and each sub-album's photos into its own
+    /// folder, with the same collision and sidecar rules as MoveAllAlbumsAsync. True when every
+    /// photo was placed.
+    /// </summary>
+    private Task<bool> ApplyAlbumFilesAsync(EventAlbum album, string destinationFolder)
+    {
+        bool allMoved = true;
+        void Apply(EventAlbum current, string folder)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (var photo in current.Photos.ToList())
+            {
+                try
+                {
+                    // A photo already in its album folder stays where it is.
+                    if (string.Equals(Path.GetDirectoryName(photo.FilePath), folder, StringComparison.OrdinalIgnoreCase)) continue;
+
+                    string nameOnly = Path.GetFileNameWithoutExtension(photo.FilePath);
+                    string extOnly = Path.GetExtension(photo.FilePath);
+                    string destPath = Path.Combine(folder, nameOnly + extOnly);
+                    int counter = 1;
+                    while (File.Exists(destPath))
+                        destPath = Path.Combine(folder, $"{nameOnly}_{counter++}{extOnly}");
+
+                    MediaMetadataExtractor.TryRelocateSidecarExtended(photo.FilePath, folder, destPath, updateReferences: true, moveSidecarFile: true);
+                    File.Move(photo.FilePath, destPath);
+                    photo.FilePath = destPath;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "Failed to move {File} into its album folder", photo.FilePath);
+                    allMoved = false;
+                }
+            }
+
+            foreach (var sub in current.SubAlbums)
+            {
+                Apply(sub, !string.IsNullOrWhiteSpace(sub.DestinationFolderPath)
+                    ? sub.DestinationFolderPath
+                    : Path.Combine(folder, sub.Name ?? "SubAlbum"));
+            }
+        }
+
+        Apply(album, destinationFolder);
+        return Task.FromResult(allMoved);
     }
 
     [RelayCommand]

@@ -76,10 +76,10 @@ public partial class MainViewModel : ObservableObject
         try
         {
             long lastTick = Environment.TickCount64;
-            await _scanService.DeletePhotosAsync(paths, (delSuccess, delFailed) =>
+            // The service reports (deleted so far, total); it does not report failures.
+            await _scanService.DeletePhotosAsync(paths, (delDone, delTotal) =>
             {
-                successCount = delSuccess;
-                failCount = delFailed;
+                successCount = delDone;
 
                 // Progress is throttled to one UI update per 250 ms. The counts above are still
                 // stored on every call, so the final summary uses the last values even when the
@@ -91,15 +91,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     int processed = successCount + failCount;
                     int total = toDelete.Count;
-                    UpdateProgress(
-                        statusText: $"Deleting Photos... ({successCount} ok, {failCount} failed)",
-                        detailText: $"Photo {processed} of {total}",
-                        leftPercentage: total > 0 ? (double)processed / total * 100.0 : 0,
-                        progressMax: 0,
-                        showProgress: true,
-                        showImportButton: false,
-                        failedCount: failCount,
-                        successCount: successCount);
+                    UpdateProgress(total > 0 ? (double)processed / total * 100.0 : 0, $"Photo {processed} of {total}");
                 });
             });
 
@@ -110,9 +102,6 @@ public partial class MainViewModel : ObservableObject
             {
                 reachedApplyFilter = true;
                 ApplyFilter();
-                UpdateDebugInfo(DebugFilterList);
-                _ = UpdateCacheEntriesCountAsync();
-                _ = RefreshDetailsPanelIfSelectedAsync();
                 EndProgress(successCount);
 
                 // This counts every photo attempted, including failures, so "Deleted N photos" is
@@ -142,7 +131,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task MergeSelectedAlbumsAsync(object parameter)
+    private async Task MergeSelectedAlbumsAsync(object? parameter)
     {
         var checkedAlbums = GetCheckedAlbumsRecursive();
         if (checkedAlbums.Count < 2)
@@ -151,47 +140,71 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (parameter is not Microsoft.UI.Xaml.XamlRoot root) return;
-
-        var nameBox = new Microsoft.UI.Xaml.Controls.TextBox
+        // Naming a merged theme is a premium feature: without a subscription the later albums are
+        // merged into the earliest one, which keeps its name.
+        if (!IsPremiumSubscribed)
         {
-            Header = "Enter Merged Theme Name:",
-            PlaceholderText = "e.g., Summer Vacation 2026",
-            Width = 320,
-            Text = string.Empty
-        };
+            var byStart = checkedAlbums.OrderBy(a => a.Photos != null && a.Photos.Count > 0 ? a.Photos.Min(p => p.DateTaken) : DateTime.MaxValue).ToList();
+            // Each source keeps the chain of its former folders, so unmerging can put it back.
+            foreach (var src in byStart.Skip(1))
+                src.OriginalSourcePaths = new List<string>(src.OriginalSourcePaths ?? new List<string>()) { src.DestinationFolderPath ?? "" };
+            byStart[0].IsExpanded = true;
+            await AddAlbumsToTargetAsync(byStart[0], byStart.Skip(1).ToList());
+            StatusText = $"Merged {byStart.Count} albums.";
+            var mergeSnapshot = CloneAlbumsSnapshot();
+            _ = Task.Run(() => _cacheService.SaveAlbumsAsync(FolderPath, mergeSnapshot, false));
+            return;
+        }
 
-        var inputDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        // Without a window no dialog can be shown, and the merge goes ahead under the default name.
+        var root = parameter as Microsoft.UI.Xaml.XamlRoot ?? App.MainWindow?.Content?.XamlRoot;
+        string? enteredName = null;
+        if (root != null)
         {
-            Title = "Merge Selected Albums",
-            Content = nameBox,
-            PrimaryButtonText = "Merge",
-            CloseButtonText = "Cancel",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
-            XamlRoot = root
-        };
+            var nameBox = new Microsoft.UI.Xaml.Controls.TextBox
+            {
+                Header = "Enter Merged Theme Name:",
+                PlaceholderText = "e.g., Summer Vacation 2026",
+                Width = 320,
+                Text = string.Empty
+            };
 
-        var result = await inputDialog.ShowAsync();
-        if (result != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+            var inputDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+            {
+                Title = "Merge Selected Albums",
+                Content = nameBox,
+                PrimaryButtonText = "Merge",
+                CloseButtonText = "Cancel",
+                DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
+                XamlRoot = root
+            };
+
+            var result = await inputDialog.ShowAsync();
+            if (result != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+            enteredName = nameBox.Text;
+        }
 
         // A blank name falls back to "Merged Album" plus today's date, for example "Merged Album
         // 2024-05-01".
-        string themeName = string.IsNullOrWhiteSpace(nameBox.Text) 
+        string themeName = string.IsNullOrWhiteSpace(enteredName) 
             ? $"Merged Album {DateTime.Now:yyyy-MM-dd}" 
-            : nameBox.Text.Trim();
+            : enteredName.Trim();
 
-        var confirmDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        if (root != null)
         {
-            Title = "Confirm Album Merge",
-            Content = $"Are you sure you want to merge these {checkedAlbums.Count} selected albums into a new parent theme '{themeName}'?",
-            PrimaryButtonText = "Yes, Merge",
-            CloseButtonText = "Cancel",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
-            XamlRoot = root
-        };
+            var confirmDialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+            {
+                Title = "Confirm Album Merge",
+                Content = $"Are you sure you want to merge these {checkedAlbums.Count} selected albums into a new parent theme '{themeName}'?",
+                PrimaryButtonText = "Yes, Merge",
+                CloseButtonText = "Cancel",
+                DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
+                XamlRoot = root
+            };
 
-        var confirmRes = await confirmDialog.ShowAsync();
-        if (confirmRes != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+            var confirmRes = await confirmDialog.ShowAsync();
+            if (confirmRes != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+        }
 
         try
         {
@@ -315,7 +328,7 @@ public partial class MainViewModel : ObservableObject
             var snapshot = CloneAlbumsSnapshot();
             _ = Task.Run(async () =>
             {
-                await _cacheService.SaveEventAlbumsAsync(snapshot);
+                await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
             });
 
             StatusText = $"✅ Successfully merged {checkedAlbums.Count} albums under theme '{themeName}'.";
@@ -362,7 +375,7 @@ public partial class MainViewModel : ObservableObject
             var faceSvc = _faceRecognitionService ?? App.Services?.GetService(typeof(FaceRecognitionService)) as FaceRecognitionService;
             faceSvc?.UpdateMonitoredFaceCounts(identities.Count, identifiedFaces, totalFaces);
 
-            _dispatcher?.TryEnqueue(() => ApplyFaceIdentities(identities, totalFaces, identifiedFaces));
+            _dispatcher?.TryEnqueue(() => PrepareFaceIdentities(identities, totalFaces, identifiedFaces));
         }
         catch (Exception ex)
         {
