@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using OpenCvSharp;
-using PhotoOrganizerAI.Controls;
 using PhotoOrganizerAI.Helpers;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
@@ -44,7 +43,7 @@ namespace PhotoOrganizerAI.ViewModels
                 // 1. Run the clustered duplicates analysis to accurately model distributed album duplicates vs missing win copies
                 var resolvedGroups = groups != null && groups.Count > 0 
                     ? groups 
-                    : await AnalyzeClusteredDuplicatesAsync(folderPath, allDiskMissingPhotos: allDiskMissingPhotos);
+                    : await AnalyzeClusteredDuplicatesAsync(folderPath, diskMissingPhotos: allDiskMissingPhotos);
                 resolvedGroups ??= new List<AuditClusterGroup>();
 
                 // 2. Compile list of all physical unrecorded files in the selected disk folder
@@ -127,7 +126,7 @@ namespace PhotoOrganizerAI.ViewModels
                     {
                         // Only members that exist in an album feed the lookup. MissingOnDisk
                         // members are handled by the election.
-                        if (item.Origin == AuditPhotoOrigin.InAlbumOnly || item.Origin == AuditPhotoOrigin.Both)
+                        if (item.Origin == AuditPhotoOrigin.InAlbums || item.Origin == AuditPhotoOrigin.Both)
                         {
                             if (!string.IsNullOrEmpty(item.FileName)) albumFileNames.Add(item.FileName);
                             if (!string.IsNullOrEmpty(item.FilePath)) albumFilePaths.Add(item.FilePath);
@@ -172,7 +171,7 @@ namespace PhotoOrganizerAI.ViewModels
                     {
                         // The keeper already lives in an album, so all disk copies of this group
                         // stay put rather than splitting near-duplicates across albums.
-                        if (existingWinnerItem.Origin == AuditPhotoOrigin.InAlbumOnly || existingWinnerItem.Origin == AuditPhotoOrigin.Both)
+                        if (existingWinnerItem.Origin == AuditPhotoOrigin.InAlbums || existingWinnerItem.Origin == AuditPhotoOrigin.Both)
                         {
                             skippedDups += diskOnlyItems.Count; // Skip disk members of this organic cluster
                         }
@@ -339,7 +338,7 @@ namespace PhotoOrganizerAI.ViewModels
                             {
                                 targetAlbum.Photos.Add(photo);
                             }
-                        }, src: "MoveBestGoodScorePhotosToAlbumsAsync");
+                        }, caller: "MoveBestGoodScorePhotosToAlbumsAsync");
 
                         lock (_allPhotosLock)
                         {
@@ -353,8 +352,8 @@ namespace PhotoOrganizerAI.ViewModels
 
                         UiDispatcher.PostSync(() =>
                         {
-                            UpdatePhotosByLocation();
-                        }, src: "MoveBestGoodScorePhotosToAlbumsAsync");
+                            UpdateGlobalStats();
+                        }, caller: "MoveBestGoodScorePhotosToAlbumsAsync");
 
                         // Both the old and new paths are recorded so the missing list is filtered
                         // whichever path its entries still carry.
@@ -392,7 +391,7 @@ namespace PhotoOrganizerAI.ViewModels
                     {
                         DuplicatesCount = _allPhotosList.Count(p => !string.IsNullOrEmpty(p.DuplicateGroupId));
                     }
-                    UpdatePhotosByLocation();
+                    UpdateGlobalStats();
                     _ = UpdateMapPhotosAsync();
                     return Task.CompletedTask;
                 });
@@ -411,6 +410,16 @@ namespace PhotoOrganizerAI.ViewModels
                 EndProgress(op);
             }
         }
+
+        /// <summary>
+        /// True when the photo matches an album photo by name, path, name-and-size signature,
+        /// exact or close (≥ 0.88) perceptual hash, or duplicate group id.
+        /// </summary>
+        private static bool IsNearDuplicateOfAlbumCached(PhotoScore p, HashSet<string> fileNames, HashSet<string> filePaths, HashSet<string> signatures,
+            HashSet<ulong> exactHashes, List<ulong> validHashes, HashSet<string> dupGroupIds)
+            => fileNames.Contains(p.FileName) || filePaths.Contains(p.FilePath) || signatures.Contains($"{p.FileName.ToLowerInvariant()}_{p.FileSizeBytes}")
+               || (p.PerceptualHash != 0 && (exactHashes.Contains(p.PerceptualHash) || validHashes.Any(h => GpuAccelerationService.HashSimilarity(p.PerceptualHash, h) >= 0.88)))
+               || (!string.IsNullOrEmpty(p.DuplicateGroupId) && dupGroupIds.Contains(p.DuplicateGroupId));
 
         /// <summary>
         /// Dynamically matches a photo to its best-matching Event Album based on capture date overlap/proximity and coordinate space.
@@ -529,7 +538,7 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 if (!EventAlbums.Contains(newAlbum)) EventAlbums.Add(newAlbum);
                 if (!DisplayedEventAlbums.Contains(newAlbum)) DisplayedEventAlbums.Add(newAlbum);
-            }, src: "FindOrCreateMatchingAlbumForPhoto");
+            }, caller: "FindOrCreateMatchingAlbumForPhoto");
 
             return newAlbum;
         }

@@ -13,8 +13,6 @@ using Windows.Security.Credentials.UI;
 using Windows.Storage.Pickers;
 using Microsoft.UI;
 using OpenCvSharp;
-using PhotoOrganizerAI.Constants;
-using PhotoOrganizerAI.Converters;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.Views;
@@ -24,17 +22,17 @@ namespace PhotoOrganizerAI.ViewModels
     public partial class MainViewModel : ObservableObject
     {
         /// <summary>
-        /// Opens the duplicate-review dialog for the current folder; does nothing while the main
+        /// Opens the duplicate-review dialog for the analysed folder; does nothing while the main
         /// window or its content is unavailable.
         /// </summary>
-        private async Task LaunchAudit()
+        private async Task LaunchAudit(string folderPath, List<AuditClusterGroup> clusterGroups)
         {
             var xamlRoot = App.MainWindow?.Content?.XamlRoot;
             // A ContentDialog needs a XamlRoot to be shown, so without one the dialog is skipped
             // instead of failing.
             if (xamlRoot == null) return;
 
-            var dlg = new AuditDuplicatesDialog(IndexedFiles, folderPath, clusterGroups) { XamlRoot = xamlRoot };
+            var dlg = new AuditDuplicatesDialog(this, folderPath, clusterGroups) { XamlRoot = xamlRoot };
             await dlg.ShowAsync();
         }
     }

@@ -17,8 +17,17 @@ namespace PhotoOrganizerAI.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private sealed partial class PhotoAnalysisState
+    private sealed partial class PhotoAnalysisState(MainViewModel owner)
     {
+        internal int processedCount;
+        internal int totalUnscanned;
+        internal readonly List<PhotoScore> analysisPool = new();
+        internal readonly HashSet<string> poolSet = new(StringComparer.OrdinalIgnoreCase);
+        internal readonly HashSet<string> processed = new(StringComparer.OrdinalIgnoreCase);
+        internal HashSet<ulong> diskExactHashes = new();
+        internal Dictionary<ulong, List<ulong>> diskHashBuckets = new();
+        internal Dictionary<string, PhotoScore> albumPathMap = new(StringComparer.OrdinalIgnoreCase);
+
         internal void AnalyzePhoto(PhotoScore p)
         {
             // A failure to read the file size is logged and ignored. The size then stays
@@ -31,7 +40,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 catch (Exception ex)
                 {
-                    dgv.dgt._logger?.LogTrace(ex, "Could not query FileInfo length for {File}", p.FilePath);
+                    owner._logger?.LogTrace(ex, "Could not query FileInfo length for {File}", p.FilePath);
                 }
             }
 
@@ -52,14 +61,14 @@ public partial class MainViewModel : ObservableObject
                 try
                 {
                     using Mat mat = ImageDecoder.LoadAccelerated1024MatAsync(p.FilePath, null, 128, 0).GetAwaiter().GetResult().Item1;
-                    if (mat != null && !mat.Empty() && dgv.dgt._gpu != null)
+                    if (mat != null && !mat.Empty() && owner._gpu != null)
                     {
-                        p.PerceptualHash = dgv.dgt._gpu.ComputePerceptualHash(mat);
+                        p.PerceptualHash = owner._gpu.ComputePerceptualHash(mat);
                     }
                 }
                 catch (Exception ex)
                 {
-                    dgv.dgt._logger?.LogTrace(ex, "pHash computation skipped for {Path}", p.FilePath);
+                    owner._logger?.LogTrace(ex, "pHash computation skipped for {Path}", p.FilePath);
                 }
             }
 
@@ -73,7 +82,7 @@ public partial class MainViewModel : ObservableObject
                 // Analysis covers the 10 to 55 band of the overall progress bar. For example, 64
                 // of 128 photos gives 10 + 0.5 * 45 = 32.5.
                 double progress = 10d + (double)done / totalUnscanned * 45d;
-                dgv.dgt.UpdateProgress(progress, $"Analyzing photo {done} of {totalUnscanned}", $"{p.FileName} · Score: {p.OverallScore:F0} · pHash: {p.PerceptualHash:X16}");
+                owner.UpdateProgress(progress, $"Analyzing photo {done} of {totalUnscanned}", $"{p.FileName} · Score: {p.OverallScore:F0} · pHash: {p.PerceptualHash:X16}");
             }
         }
 
@@ -251,7 +260,7 @@ public partial class MainViewModel : ObservableObject
 
                 // The profile is captured before any work. Each await below is followed by a
                 // recheck, so results are never written into a different profile's cache.
-                string activeProfileAtStart = CurrentProfileId;
+                int activeProfileAtStart = CurrentProfileId;
                 PhotoScore? target = null;
                 lock (_allPhotosLock)
                 {
@@ -344,7 +353,7 @@ public partial class MainViewModel : ObservableObject
                         var photosToWrite = nearbyPhotos.ToList();
                         // This is fire-and-forget, so the EXIF writes do not hold up the geocoding
                         // loop. The list is copied before being handed to the task.
-                        _ = Task.Run(() => WriteLocationToExifAsync(photosToWrite, loc));
+                        _ = Task.Run(() => WriteLocationMetadataAsync(photosToWrite, loc, activeProfileAtStart));
                     }
                 }
                 else
@@ -365,6 +374,12 @@ public partial class MainViewModel : ObservableObject
             }
         }
     }
+
+    // "Unresolved" is not included, so a failed lookup is not picked again.
+    private static bool NeedsGeocoding(PhotoScore p) => HasCoordinates(p) && string.IsNullOrEmpty(p.LocationName);
+
+    private static bool IsNearbyUnresolvedPhoto(PhotoScore p, PhotoScore target) =>
+        IsMissingLocation(p) && Math.Abs(p.Latitude!.Value - target.Latitude!.Value) < 0.005 && Math.Abs(p.Longitude!.Value - target.Longitude!.Value) < 0.005;
 
     [RelayCommand]
     private async Task BrowseClusteredDuplicatesTargetAsync()

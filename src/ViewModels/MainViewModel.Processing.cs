@@ -15,6 +15,12 @@ namespace PhotoOrganizerAI.ViewModels
 {
     public partial class MainViewModel
     {
+        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _clusteredDuplicatesTargetPath = string.Empty;
+        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _lastAuditedFolderPath = string.Empty;
+        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _folderAuditReportText = string.Empty;
+        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private bool _hasAuditResults;
+        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private System.Collections.ObjectModel.ObservableCollection<PhotoScore> _missingFromAlbumsPhotos = new();
+
         public async Task AuditExternalFolderAsync(string folderPath)
         {
             if (string.IsNullOrWhiteSpace(folderPath) || !Directory.Exists(folderPath))
@@ -26,7 +32,7 @@ namespace PhotoOrganizerAI.ViewModels
             // ── Photo Albums Audit Logic ──
             LastAuditedFolderPath = folderPath;
             StatusText = $"🔍 Auditing folder against Photo Albums: {folderPath}...";
-            int auditToken = BeginProgress("Auditing Folder", $"Scanning photos in {Path.GetFileName(folderPath)}...", isIndeterminate: false);
+            int auditToken = BeginProgress("Auditing Folder", $"Scanning photos in {Path.GetFileName(folderPath)}...", indeterminate: false);
 
             try
             {
@@ -343,7 +349,7 @@ namespace PhotoOrganizerAI.ViewModels
                 return;
             }
 
-            int token = BeginProgress("Clustering Duplicates & Bursts", $"Analyzing duplicate bursts in {Path.GetFileName(folderPath)}...", isIndeterminate: false);
+            int token = BeginProgress("Clustering Duplicates & Bursts", $"Analyzing duplicate bursts in {Path.GetFileName(folderPath)}...", indeterminate: false);
 
             try
             {
@@ -358,450 +364,7 @@ namespace PhotoOrganizerAI.ViewModels
                     return;
                 }
 
-                await RunOnUiAsync(async () =>
-                {
-                    try
-                    {
-                        var window = App.MainWindow;
-                        if (window?.Content?.XamlRoot == null) return;
-
-                        var oldDialog = window.Content.XamlRoot.Content.FindDescendants<ContentDialog>().FirstOrDefault(d => d.Tag as string == "ClusteredDuplicatesDialog");
-                        if (oldDialog != null) oldDialog.Hide();
-
-                        var panel = new StackPanel { Spacing = 16 };
-
-                        var totalMissingPhotos = clusterGroups.SelectMany(g => g.Items).Count(i => i.Origin == AuditPhotoOrigin.MissingOnDisk);
-                        var summaryText = new StackPanel
-                        {
-                            VerticalAlignment = VerticalAlignment.Center,
-                            Margin = new Thickness(8, 0, 0, 0),
-                            Spacing = 4,
-                            Children =
-                            {
-                                new TextBlock { Text = "🚨 Duplicate Cluster & Burst Photo Analysis", FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 243, 232, 255)) },
-                                new TextBlock { Text = $"Grouped {totalMissingPhotos} missing photos into {clusterGroups.Count} clusters", FontSize = 20, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), TextWrapping = TextWrapping.Wrap, LineHeight = 26 },
-                                new TextBlock { Text = "Compare the high-res copy (Score) vs. low-res photos (Thumb) side-by-side. 🎯 Score is high-res, 🗜️ Thumb is smaller.", FontSize = 12, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 196, 181, 253)) }
-                            }
-                        };
-                        Grid.SetColumn(summaryText, 1);
-                        var summaryCard = new Border
-                        {
-                            Background = new Microsoft.UI.Xaml.Media.LinearGradientBrush
-                            {
-                                StartPoint = new Windows.Foundation.Point(0, 0),
-                                EndPoint = new Windows.Foundation.Point(1, 1),
-                                GradientStops = new GradientStopCollection
-                                {
-                                    new GradientStop { Color = Microsoft.UI.ColorHelper.FromArgb(255, 147, 51, 234), Offset = 0 },
-                                    new GradientStop { Color = Microsoft.UI.ColorHelper.FromArgb(255, 225, 29, 72), Offset = 1 }
-                                }
-                            },
-                            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(24),
-                            Padding = new Microsoft.UI.Xaml.Thickness(24),
-                            Child = new Grid
-                            {
-                                ColumnDefinitions =
-                                {
-                                    new ColumnDefinition { Width = new GridLength(64) },
-                                    new ColumnDefinition { Width = new GridLength(1, Microsoft.UI.Xaml.GridUnitType.Star) },
-                                    new ColumnDefinition { Width = GridLength.Auto }
-                                },
-                                Children =
-                                {
-                                    new Ellipse { Width = 64, Height = 64, Fill = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(50, 255, 255, 255)), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center },
-                                    new FontIcon { Glyph = "\uE716", FontSize = 32, Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
-                                    summaryText
-                                }
-                            }
-                        };
-                        panel.Children.Add(summaryCard);
-
-                        var scrollViewer = new ScrollViewer
-                        {
-                            MaxHeight = 520,
-                            VerticalScrollBarVisibility = Microsoft.UI.Xaml.Controls.ScrollBarVisibility.Auto,
-                            Padding = new Thickness(0, 0, 12, 0)
-                        };
-                        var groupsPanel = new StackPanel { Spacing = 16 };
-
-                        foreach (var group in clusterGroups)
-                        {
-                            var groupCard = new Border
-                            {
-                                Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 32, 32, 38)),
-                                CornerRadius = new CornerRadius(20),
-                                BorderThickness = new Thickness(1),
-                                BorderBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 55, 55, 65)),
-                                Padding = new Thickness(16)
-                            };
-
-                            var groupContent = new StackPanel { Spacing = 12 };
-
-                            var headerGrid = new Grid
-                            {
-                                ColumnDefinitions =
-                                {
-                                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
-                                    new ColumnDefinition { Width = GridLength.Auto }
-                                }
-                            };
-
-                            var titlePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
-                            titlePanel.Children.Add(new FontIcon { Glyph = "\uE71E", FontSize = 16, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 139, 92, 246)) });
-                            titlePanel.Children.Add(new TextBlock { Text = group.BaseName, FontSize = 15, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), VerticalAlignment = VerticalAlignment.Center });
-                            titlePanel.Children.Add(new TextBlock { Text = $"({group.Items.Count} missing photos in cluster)", FontSize = 12, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 156, 163, 175)), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) });
-
-                            headerGrid.Children.Add(titlePanel);
-
-                            // This is the same upgrade rule used by the swap handler and the
-                            // badge: a higher score, or a tie within 0.1 with a larger file. These
-                            // copies must change together.
-                            var hasHigherQuality = group.Items.Any(i => i.Origin == AuditPhotoOrigin.MissingOnDisk && i.MatchingAlbumItem != null &&
-                                (i.Photo.OverallScore > i.MatchingAlbumItem.Photo.OverallScore || 
-                                 (Math.Abs(i.Photo.OverallScore - i.MatchingAlbumItem.Photo.OverallScore) < 0.1 && i.Photo.FileSizeBytes > i.MatchingAlbumItem.Photo.FileSizeBytes)));
-
-                            if (hasHigherQuality)
-                            {
-                                var swapButton = new Button
-                                {
-                                    Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { new FontIcon { Glyph = "\uE8AB", FontSize = 12 }, new TextBlock { Text = "Swap with Higher Quality" } } },
-                                    Padding = new Thickness(12, 6, 12, 6),
-                                    CornerRadius = new CornerRadius(10),
-                                    Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 139, 92, 246)),
-                                    Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
-                                    FontSize = 11,
-                                    FontWeight = Microsoft.UI.Text.FontWeights.Bold
-                                };
-                                swapButton.Click += async (s, ev) =>
-                                {
-                                    swapButton.IsEnabled = false;
-                                    int swapped = 0;
-                                    foreach (var item in group.Items)
-                                    {
-                                        if (item.Origin == AuditPhotoOrigin.MissingOnDisk && item.MatchingAlbumItem != null &&
-                                            (item.Photo.OverallScore > item.MatchingAlbumItem.Photo.OverallScore ||
-                                             (Math.Abs(item.Photo.OverallScore - item.MatchingAlbumItem.Photo.OverallScore) < 0.1 && item.Photo.FileSizeBytes > item.MatchingAlbumItem.Photo.FileSizeBytes)))
-                                        {
-                                            // A swap that fails returns false and is not counted.
-                                            // The status text reports only the successful ones.
-                                            if (await SwapPhotoWithHigherQualityAsync(item.MatchingAlbumItem, item))
-                                            {
-                                                swapped++;
-                                            }
-                                        }
-                                    }
-                                    StatusText = $"🔄 Successfully swapped {swapped} photos in '{group.BaseName}' with higher-quality versions.";
-                                    if (window.Content?.XamlRoot != null)
-                                    {
-                                        var dlg = window.Content.XamlRoot.Content.FindDescendants<ContentDialog>().FirstOrDefault(d => d.Tag as string == "ClusteredDuplicatesDialog");
-                                        if (dlg != null) dlg.Hide();
-                                    }
-                                };
-                                Grid.SetColumn(swapButton, 1);
-                                headerGrid.Children.Add(swapButton);
-                            }
-
-                            groupContent.Children.Add(headerGrid);
-
-                            foreach (var item in group.Items)
-                            {
-                                var itemGrid = new Grid
-                                {
-                                    Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 18, 18, 22)),
-                                    CornerRadius = new CornerRadius(12),
-                                    Padding = new Thickness(12),
-                                    ColumnDefinitions =
-                                    {
-                                        new ColumnDefinition { Width = new GridLength(80) }, // Thumbnail
-                                        new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, // Name & Quality
-                                        new ColumnDefinition { Width = new GridLength(125) }, // Score
-                                        new ColumnDefinition { Width = new GridLength(185) }, // Album Result
-                                        new ColumnDefinition { Width = GridLength.Auto } // Actions
-                                    }
-                                };
-
-                                // 1. Thumbnail
-                                var imgBorder = new Border
-                                {
-                                    Width = 64,
-                                    Height = 64,
-                                    CornerRadius = new CornerRadius(8),
-                                    Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 40, 40, 45)),
-                                    BorderThickness = new Thickness(1),
-                                    BorderBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 55, 55, 65)),
-                                    HorizontalAlignment = HorizontalAlignment.Left,
-                                    VerticalAlignment = VerticalAlignment.Center,
-                                    Child = new FontIcon { Glyph = "\uEB9F", FontSize = 24, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 90, 90, 100)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
-                                };
-
-                                // When the item and its album match share a path, the thumbnail
-                                // service is used. Its result is passed back to the UI thread
-                                // through _queue, because Image may only be touched there.
-                                if (!string.IsNullOrWhiteSpace(item.FilePath) && item.MatchingAlbumItem != null && string.Equals(item.FilePath, item.MatchingAlbumItem.FilePath, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    var img = new Microsoft.UI.Xaml.Controls.Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill };
-                                    var item_ref = item;
-                                    _ = Task.Run(async () =>
-                                    {
-                                        try
-                                        {
-                                            var bmp = await _thumbnailService.GetThumbnailAsync(item_ref.FilePath, 128);
-                                            if (bmp != null)
-                                            {
-                                                _queue?.TryEnqueue(() =>
-                                                {
-                                                    img.Source = bmp;
-                                                    imgBorder.Child = img;
-                                                });
-                                            }
-                                        }
-                                        catch { }
-                                    });
-                                }
-                                else if (!string.IsNullOrWhiteSpace(item.FilePath) && File.Exists(item.FilePath))
-                                {
-                                    var img = new Microsoft.UI.Xaml.Controls.Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill };
-                                    _ = LoadPhotoImageSafelyAsync(item.FilePath, 128, img, imgBorder);
-                                }
-                                else if (!string.IsNullOrWhiteSpace(item.FilePath) && Directory.Exists(item.FilePath))
-                                {
-                                    try
-                                    {
-                                        string? firstFile = null;
-                                        var extensions = new[] { ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif", ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf" };
-                                        firstFile = Directory.EnumerateFiles(item.FilePath)
-                                            .FirstOrDefault(f => extensions.Contains(Path.GetExtension(f).ToLowerInvariant()));
-
-                                        if (firstFile != null)
-                                        {
-                                            var img = new Microsoft.UI.Xaml.Controls.Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill };
-                                            _ = LoadPhotoImageSafelyAsync(firstFile, 128, img, imgBorder);
-                                        }
-                                        else
-                                        {
-                                            // No image files in this folder
-                                            var iconPanel = new StackPanel 
-                                            { 
-                                                HorizontalAlignment = HorizontalAlignment.Center, 
-                                                VerticalAlignment = VerticalAlignment.Center,
-                                                Children = 
-                                                {
-                                                    new FontIcon { Glyph = "\uE8B7", FontSize = 24, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 139, 92, 246)) }
-                                                }
-                                            };
-                                            imgBorder.Child = iconPanel;
-                                        }
-                                    }
-                                    catch
-                                    {
-                                        var iconPanel = new StackPanel 
-                                        { 
-                                            HorizontalAlignment = HorizontalAlignment.Center, 
-                                            VerticalAlignment = VerticalAlignment.Center,
-                                            Children = 
-                                            {
-                                                new FontIcon { Glyph = "\uE8B7", FontSize = 24, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 139, 92, 246)) }
-                                            }
-                                        };
-                                        imgBorder.Child = iconPanel;
-                                    }
-                                }
-                                else
-                                {
-                                    var iconPanel = new StackPanel 
-                                    { 
-                                        HorizontalAlignment = HorizontalAlignment.Center, 
-                                        VerticalAlignment = VerticalAlignment.Center,
-                                        Children = 
-                                        {
-                                            new FontIcon { Glyph = "\uE730", FontSize = 24, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 139, 92, 246)) },
-                                            new TextBlock { Text = "Not on Disk", FontSize = 8, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 139, 92, 246)), Margin = new Thickness(0,2,0,0), HorizontalAlignment = HorizontalAlignment.Center }
-                                        }
-                                    };
-                                    imgBorder.Child = iconPanel;
-                                }
-                                Grid.SetColumn(imgBorder, 0);
-                                itemGrid.Children.Add(imgBorder);
-
-                                // 2. Name & Quality Badge
-                                var namePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 3 };
-                                namePanel.Children.Add(new TextBlock { Text = item.FileName, FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), TextTrimming = TextTrimming.CharacterEllipsis });
-                                
-                                string sizeStr1 = item.Photo.FileSizeBytes >= 1024 * 1024 ? $"{item.Photo.FileSizeBytes / (1024.0 * 1024.0):F1} MB" : $"{item.Photo.FileSizeBytes / 1024.0:F0} KB";
-                                namePanel.Children.Add(new TextBlock { Text = sizeStr1, FontSize = 11, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 156, 163, 175)) });
-
-                                var originBadge = new Border
-                                {
-                                    Padding = new Thickness(6, 2, 6, 2),
-                                    CornerRadius = new CornerRadius(6),
-                                    HorizontalAlignment = HorizontalAlignment.Left,
-                                    Margin = new Thickness(0, 2, 0, 0)
-                                };
-                                var badgeText = new TextBlock { FontSize = 9, FontWeight = Microsoft.UI.Text.FontWeights.Bold };
-
-                                // The same file showing on both sides is labeled IN ALBUM before
-                                // any origin check is made.
-                                if (item.MatchingAlbumItem != null && string.Equals(item.FilePath, item.MatchingAlbumItem.FilePath, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    originBadge.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 34, 197, 94));
-                                    badgeText.Text = "✅ IN ALBUM";
-                                    badgeText.Foreground = new SolidColorBrush(Microsoft.UI.Colors.White);
-                                }
-                                else if (item.Origin == AuditPhotoOrigin.MissingOnDisk)
-                                {
-                                    if (item.MatchingAlbumItem != null && (item.Photo.OverallScore > item.MatchingAlbumItem.Photo.OverallScore || 
-                                        (Math.Abs(item.Photo.OverallScore - item.MatchingAlbumItem.Photo.OverallScore) < 0.1 && item.Photo.FileSizeBytes > item.MatchingAlbumItem.Photo.FileSizeBytes)))
-                                    {
-                                        originBadge.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 236, 72, 153));
-                                        badgeText.Text = "🆙 HIGHER QUALITY";
-                                    }
-                                    else
-                                    {
-                                        originBadge.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 139, 92, 246));
-                                        badgeText.Text = "❌ MISSING ON DISK";
-                                    }
-                                    badgeText.Foreground = new SolidColorBrush(Microsoft.UI.Colors.White);
-                                }
-                                else
-                                {
-                                    originBadge.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 156, 163, 175));
-                                    badgeText.Text = "✅ EXISTING";
-                                    badgeText.Foreground = new SolidColorBrush(Microsoft.UI.Colors.White);
-                                }
-                                originBadge.Child = badgeText;
-                                namePanel.Children.Add(originBadge);
-
-                                Grid.SetColumn(namePanel, 1);
-                                itemGrid.Children.Add(namePanel);
-
-                                // 3. Photo Score
-                                var scorePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 3, Margin = new Thickness(8, 0, 8, 0) };
-                                scorePanel.Children.Add(new TextBlock { Text = "⭐ Photo Score", FontSize = 10, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 161, 161, 170)) });
-                                scorePanel.Children.Add(new TextBlock { Text = $"{item.Photo.OverallScore:F0} / 100", FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(item.Photo.OverallScore >= 80 ? Microsoft.UI.ColorHelper.FromArgb(255, 56, 189, 248) : item.Photo.OverallScore >= 50 ? Microsoft.UI.ColorHelper.FromArgb(255, 250, 204, 21) : Microsoft.UI.ColorHelper.FromArgb(255, 239, 68, 68)) });
-                                Grid.SetColumn(scorePanel, 2);
-                                itemGrid.Children.Add(scorePanel);
-
-                                // 4. Album Compare Result
-                                var comparePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 3, Margin = new Thickness(8, 0, 8, 0) };
-                                comparePanel.Children.Add(new TextBlock { Text = "📖 Album Copy Score", FontSize = 10, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 161, 161, 170)) });
-                                // Only MatchingAlbumItem being non-null decides this branch.
-                                if (item.MatchingAlbumItem != null && (item.Origin == AuditPhotoOrigin.Both || item.MatchingAlbumItem != null))
-                                {
-                                    comparePanel.Children.Add(new TextBlock { Text = $"{item.MatchingAlbumItem.Photo.OverallScore:F0} / 100", FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 56, 189, 248)) });
-                                    
-                                    string sizeStr3 = item.MatchingAlbumItem.Photo.FileSizeBytes >= 1024 * 1024 ? $"{item.MatchingAlbumItem.Photo.FileSizeBytes / (1024.0 * 1024.0):F1} MB" : $"{item.MatchingAlbumItem.Photo.FileSizeBytes / 1024.0:F0} KB";
-                                    comparePanel.Children.Add(new TextBlock { Text = sizeStr3, FontSize = 11, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 156, 163, 175)) });
-                                }
-                                else
-                                {
-                                    comparePanel.Children.Add(new TextBlock { Text = "Not in albums", FontSize = 12, FontStyle = Windows.UI.Text.FontStyle.Italic, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 156, 163, 175)), VerticalAlignment = VerticalAlignment.Center });
-                                }
-                                Grid.SetColumn(comparePanel, 3);
-                                itemGrid.Children.Add(comparePanel);
-
-                                // 5. Actions
-                                var actionsPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-                                var showFolderBtn = new Button
-                                {
-                                    Content = new FontIcon { Glyph = "\uE8B7", FontSize = 14 },
-                                    Width = 32,
-                                    Height = 32,
-                                    Padding = new Thickness(0),
-                                    CornerRadius = new CornerRadius(8),
-                                    Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 45, 45, 55)),
-                                    Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 161, 161, 170)),
-                                    Tag = string.IsNullOrWhiteSpace(item.FilePath) || item.IsMissingFile || !File.Exists(item.FilePath) ? (Directory.Exists(item.FilePath) ? item.FilePath : (Directory.Exists(item.FilePath + "_Missing") ? item.FilePath + "_Missing" : null)) : Path.GetDirectoryName(item.FilePath)
-                                };
-                                showFolderBtn.Click += async (s, ev) =>
-                                {
-                                    var targetFolder = showFolderBtn.Tag as string;
-                                    if (!string.IsNullOrWhiteSpace(targetFolder) && Directory.Exists(targetFolder))
-                                    {
-                                        if (window.Content?.XamlRoot != null)
-                                        {
-                                            var dlg = window.Content.XamlRoot.Content.FindDescendants<ContentDialog>().FirstOrDefault(d => d.Tag as string == "ClusteredDuplicatesDialog");
-                                            if (dlg != null) dlg.Hide();
-                                        }
-                                        await CreateInternalFolderAlbumAsync(targetFolder);
-                                    }
-                                };
-                                actionsPanel.Children.Add(showFolderBtn);
-
-                                if (item.MatchingAlbumItem != null && !string.IsNullOrWhiteSpace(item.MatchingAlbumItem.FilePath))
-                                {
-                                    var showAlbumBtn = new Button
-                                    {
-                                        Content = new FontIcon { Glyph = "\uE734", FontSize = 14 },
-                                        Width = 32,
-                                        Height = 32,
-                                        Padding = new Thickness(0),
-                                        CornerRadius = new CornerRadius(8),
-                                        Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 30, 120, 180)),
-                                        Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
-                                        Tag = Path.GetDirectoryName(item.MatchingAlbumItem.FilePath)
-                                    };
-                                    showAlbumBtn.Click += async (s, ev) =>
-                                    {
-                                        var targetFolder = showAlbumBtn.Tag as string;
-                                        if (!string.IsNullOrWhiteSpace(targetFolder) && Directory.Exists(targetFolder))
-                                        {
-                                            if (window.Content?.XamlRoot != null)
-                                            {
-                                                var dlg = window.Content.XamlRoot.Content.FindDescendants<ContentDialog>().FirstOrDefault(d => d.Tag as string == "ClusteredDuplicatesDialog");
-                                                if (dlg != null) dlg.Hide();
-                                            }
-                                            await CreateInternalFolderAlbumAsync(targetFolder);
-                                        }
-                                    };
-                                    actionsPanel.Children.Add(showAlbumBtn);
-                                }
-
-                                Grid.SetColumn(actionsPanel, 4);
-                                itemGrid.Children.Add(actionsPanel);
-
-                                groupContent.Children.Add(itemGrid);
-                            }
-
-                            groupCard.Child = groupContent;
-                            groupsPanel.Children.Add(groupCard);
-                        }
-
-                        scrollViewer.Content = groupsPanel;
-                        panel.Children.Add(scrollViewer);
-
-                        var closeBtn = new Button
-                        {
-                            Content = "Done",
-                            Style = App.Current.Resources["AccentButtonStyle"] as Microsoft.UI.Xaml.Style,
-                            HorizontalAlignment = HorizontalAlignment.Right,
-                            Padding = new Thickness(24, 8, 24, 8),
-                            CornerRadius = new CornerRadius(12)
-                        };
-                        closeBtn.Click += (s, e) => { if (window.Content?.XamlRoot != null) { var dlg = window.Content.XamlRoot.Content.FindDescendants<ContentDialog>().FirstOrDefault(d => d.Tag as string == "ClusteredDuplicatesDialog"); if (dlg != null) dlg.Hide(); } };
-
-                        var footer = new Grid
-                        {
-                            ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } },
-                            Children = { closeBtn }
-                        };
-                        Grid.SetColumn(closeBtn, 2);
-                        panel.Children.Add(footer);
-
-                        var dialog = new ContentDialog
-                        {
-                            XamlRoot = window.Content.XamlRoot,
-                            Content = panel,
-                            MaxWidth = 950,
-                            Background = Application.Current.Resources["CardBackgroundFillColorDefaultBrush"] as Microsoft.UI.Xaml.Media.Brush,
-                            Tag = "ClusteredDuplicatesDialog"
-                        };
-                        await dialog.ShowAsync();
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger?.LogError(ex, "Failed to render clustered duplicates dialog");
-                    }
-                });
+                await RunOnUiAsync(() => LaunchAudit(folderPath, clusterGroups));
             }
             catch (Exception ex)
             {
@@ -932,7 +495,7 @@ namespace PhotoOrganizerAI.ViewModels
                                 FileName = Path.GetFileName(photo.FilePath),
                                 FilePath = photo.FilePath,
                                 IsSelected = false,
-                                Origin = isMissing ? PhotoOrganizerAI.Models.AuditPhotoOrigin.MissingOnDisk : PhotoOrganizerAI.Models.AuditPhotoOrigin.ExistingInAlbum,
+                                Origin = isMissing ? PhotoOrganizerAI.Models.AuditPhotoOrigin.MissingOnDisk : AuditPhotoOrigin.InAlbums,
                                 IsMissingFile = isMissing
                             };
 
@@ -1156,7 +719,7 @@ namespace PhotoOrganizerAI.ViewModels
                                         FileName = Path.GetFileName(foundMatchPhoto.FilePath),
                                         FilePath = foundMatchPhoto.FilePath,
                                         IsMissingFile = false,
-                                        Origin = PhotoOrganizerAI.Models.AuditPhotoOrigin.ExistingInAlbum
+                                        Origin = AuditPhotoOrigin.InAlbums
                                     };
                                     item.Origin = PhotoOrganizerAI.Models.AuditPhotoOrigin.Both;
                                     item.ComparisonResult = foundMatchPhoto.OverallScore > photo.OverallScore ? "Exists in Album with higher score." : "Exists in Album.";
@@ -1185,7 +748,7 @@ namespace PhotoOrganizerAI.ViewModels
                                 // Two scores count as tied when they differ by less than 0.1. File
                                 // size then breaks the tie.
                                 var higherQualityOnDisk = group.Items.FirstOrDefault(i =>
-                                    i.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.ExistingInAlbum &&
+                                    i.Origin == AuditPhotoOrigin.InAlbums &&
                                     (i.Photo.OverallScore > item.Photo.OverallScore ||
                                      (Math.Abs(i.Photo.OverallScore - item.Photo.OverallScore) < 0.1 && i.Photo.FileSizeBytes > item.Photo.FileSizeBytes)));
                                 if (higherQualityOnDisk != null)
@@ -1194,7 +757,7 @@ namespace PhotoOrganizerAI.ViewModels
                                     item.ComparisonResult = $"Target missing on disk (score: {item.Photo.OverallScore:F0}). Higher quality copy found on disk (score: {higherQualityOnDisk.Photo.OverallScore:F0})! Click 'Swap with Higher Quality' to upgrade.";
                                 }
                             }
-                            else if (item.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.ExistingInAlbum)
+                            else if (item.Origin == AuditPhotoOrigin.InAlbums)
                             {
                                 // Flags existing copies that are worse than a missing version.
                                 // This pass only changes the text; MatchingAlbumItem is left as it
@@ -1232,7 +795,7 @@ namespace PhotoOrganizerAI.ViewModels
             if (items == null || items.Count == 0) return 0;
 
             int deleted = 0;
-            int token = BeginProgress($"Deleting {items.Count} Missing Photos...", $"Photo 0 of {items.Count}", isIndeterminate: false);
+            int token = BeginProgress($"Deleting {items.Count} Missing Photos...", $"Photo 0 of {items.Count}", indeterminate: false);
 
             try
             {
@@ -1348,7 +911,7 @@ namespace PhotoOrganizerAI.ViewModels
             }
 
             int moved = 0;
-            int token = BeginProgress($"Moving {items.Count} Missing Photos...", $"Photo 0 of {items.Count}", isIndeterminate: false);
+            int token = BeginProgress($"Moving {items.Count} Missing Photos...", $"Photo 0 of {items.Count}", indeterminate: false);
 
             try
             {
@@ -1447,7 +1010,7 @@ namespace PhotoOrganizerAI.ViewModels
 
             // Paths are deduplicated, so the returned count can be lower than items.Count.
             var toDeletePaths = items.Select(i => i.FilePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            int token = BeginProgress($"Deleting {items.Count} In-Album Photos...", $"Photo 0 of {items.Count}", isIndeterminate: false);
+            int token = BeginProgress($"Deleting {items.Count} In-Album Photos...", $"Photo 0 of {items.Count}", indeterminate: false);
 
             try
             {
@@ -1500,7 +1063,7 @@ namespace PhotoOrganizerAI.ViewModels
             // batch's progress token stays in charge, and token 0 means none was started here.
             if (!IsOperationActive)
             {
-                token = BeginProgress($"Swapping '{albumItem.FileName}'...", "Upgrading album photo with higher quality copy...", isIndeterminate: true);
+                token = BeginProgress($"Swapping '{albumItem.FileName}'...", "Upgrading album photo with higher quality copy...", indeterminate: true);
             }
 
             try
@@ -1541,7 +1104,7 @@ namespace PhotoOrganizerAI.ViewModels
                 albumItem.Photo.ThumbnailLoaded = false;
                 if (_thumbnailService != null)
                 {
-                    albumItem.Photo.LoadThumbnailAsync(_thumbnailService, 220, force: false);
+                    albumItem.Photo.LoadThumbnailAsync(_thumbnailService, 220, forceUpgrade: false);
                 }
 
                 // Save updated metadata to the cache and flush it to disk
@@ -1597,7 +1160,7 @@ namespace PhotoOrganizerAI.ViewModels
             var candidates = new List<(AuditClusterItem AlbumItem, AuditClusterItem MissingItem)>();
             foreach (var group in groups)
             {
-                var albumItems = group.Items.Where(i => i.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.ExistingInAlbum || i.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.Both).ToList();
+                var albumItems = group.Items.Where(i => i.Origin == AuditPhotoOrigin.InAlbums || i.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.Both).ToList();
                 var missingItems = group.Items.Where(i => i.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.MissingOnDisk).ToList();
 
                 foreach (var ai in albumItems)
@@ -1624,7 +1187,7 @@ namespace PhotoOrganizerAI.ViewModels
                 return 0;
             }
 
-            int token = BeginProgress($"Swapping {candidates.Count} Higher-Quality Photos...", "Starting swap...", isIndeterminate: false);
+            int token = BeginProgress($"Swapping {candidates.Count} Higher-Quality Photos...", "Starting swap...", indeterminate: false);
             try
             {
                 for (int i = 0; i < candidates.Count; i++)
@@ -1704,5 +1267,12 @@ namespace PhotoOrganizerAI.ViewModels
             StatusText = $"⚡ Deleted {deleted} identical same-hash duplicate photos from Missing on disk.";
             return deleted;
         }
+
+        /// <summary>
+        /// True when an album hash in the same top-16-bit bucket is at least 0.88 similar, the
+        /// threshold the cluster analysis uses.
+        /// </summary>
+        private static bool HasCloseAlbumHashMatch(ulong hash, Dictionary<ulong, List<ulong>> albumBuckets)
+            => albumBuckets.TryGetValue(hash & 0xFFFF000000000000UL, out var bucket) && bucket.Any(h => Services.GpuAccelerationService.HashSimilarity(hash, h) >= 0.88);
     }
 }
