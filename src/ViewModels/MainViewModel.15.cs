@@ -151,7 +151,7 @@ namespace PhotoOrganizerAI.ViewModels
                 int skippedLowScore = 0;
 
                 // --- COHORTAL WIN ELECTION ---
-                // A group is organically resolved if ANY of its members are recorded in an album (Both or InAlbumOnly).
+                // A group is organically resolved if ANY of its members are recorded in an album (Both or InAlbums).
                 // If drafting from disk is permitted for organic clusters, doing so would split visually identical
                 // near-duplicates across different albums, ruining album cohesion.
                 //

@@ -337,7 +337,7 @@ namespace PhotoOrganizerAI.ViewModels
         }
 
         /// <summary>
-        /// Runs the analysis with the progress bar shown, then builds the comparison dialog. When
+        /// Runs the analysis with the progress bar shown, then shows AuditDuplicatesDialog. When
         /// no cluster has two or more photos, it reports that in the status text and returns
         /// without a dialog.
         /// </summary>
