@@ -205,7 +205,7 @@ public partial class MainViewModel : ObservableObject
 
     private async Task LoadFacesAsync()
     {
-        var identities = await _cacheService.GetIdentitiesAsync();
+        var identities = await _cacheService.GetAllIdentitiesAsync();
         _allFaceIdentities.Clear();
         foreach (var item in identities)
         {
@@ -221,12 +221,6 @@ public partial class MainViewModel : ObservableObject
         {
             UpdateFaceSelectionCount();
         }
-    }
-
-    public int SelectedFaceIdentitiesCount
-    {
-        get => _selectedFaceIdentitiesCount;
-        set => SetProperty(ref _selectedFaceIdentitiesCount, value);
     }
 
     public void UpdateFaceSelectionCount()
@@ -263,6 +257,8 @@ public partial class MainViewModel : ObservableObject
             });
         });
     }
+
+    private void SetStatusTextSafe(string text) => Helpers.UiDispatcher.EnsureOnUi(() => StatusText = text);
 
     [RelayCommand]
     private void SelectAllFaceIdentities()
@@ -420,8 +416,7 @@ public partial class MainViewModel : ObservableObject
 
         const string title = "Merging Identities";
         var progressToken = BeginProgress(title,
-            $"Merging {selected.Count - 1} identities into '{targetIdentity?.Name ?? selected.First().Name}'...",
-            isIndeterminate: true);
+            $"Merging {selected.Count - 1} identities into '{targetIdentity?.Name ?? selected.First().Name}'...");
 
         try
         {
@@ -467,7 +462,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task ReclusterFacesAsync()
     {
-        var progressToken = BeginProgress("Re-clustering Faces", "Resetting face identities...", isIndeterminate: true);
+        var progressToken = BeginProgress("Re-clustering Faces", "Resetting face identities...");
         try
         {
             StatusText = "Resetting face identities...";
@@ -511,7 +506,7 @@ public partial class MainViewModel : ObservableObject
     private async Task ReclusterSingleIdentityAsync(FaceIdentity? identity)
     {
         if (identity == null) return;
-        var progressToken = BeginProgress("Re-clustering Identity", $"Resetting and re-clustering {identity.Name}...", isIndeterminate: true);
+        var progressToken = BeginProgress("Re-clustering Identity", $"Resetting and re-clustering {identity.Name}...");
         try
         {
             StatusText = $"Resetting identity {identity.Name}...";
@@ -548,7 +543,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task MergeSameNameIdentitiesAsync()
     {
-        var progressToken = BeginProgress("Merging Duplicate People", "Consolidating face clusters with matching names or emails...", isIndeterminate: true);
+        var progressToken = BeginProgress("Merging Duplicate People", "Consolidating face clusters with matching names or emails...");
         try
         {
             var (mergedCount, peopleCount, mergedNames) = await _cacheService.MergeSameNameIdentitiesAsync();
@@ -591,7 +586,7 @@ public partial class MainViewModel : ObservableObject
         if (outliers.Count == 0) return;
 
         var count = outliers.Count;
-        var progressToken = BeginProgress("Removing Outliers", $"Removing {count} outlier face(s) from {SelectedFaceIdentity.Name}...", isIndeterminate: true);
+        var progressToken = BeginProgress("Removing Outliers", $"Removing {count} outlier face(s) from {SelectedFaceIdentity.Name}...");
         try
         {
             await _cacheService.RemoveAllOutliersFromIdentityAsync(SelectedFaceIdentity.Id, 0.4);

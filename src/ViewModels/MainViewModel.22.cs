@@ -83,61 +83,6 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task ResolveLocationAsync(PhotoScore target)
-    {
-        var activeProfileAtStart = CurrentProfileId;
-
-        async Task action(PhotoScore p)
-        {
-            var result = await resolver.ResolveAsync(p.Latitude, p.Longitude);
-            if (result != null && !string.IsNullOrEmpty(result.Name))
-            {
-                var loc = result.Name;
-                p.LocationName = loc;
-
-                // Identify similar photos
-                var nearbyPhotos = photoScores.Where(p => 
-                    p.Latitude.HasValue && p.Longitude.HasValue && 
-                    (string.IsNullOrEmpty(p.LocationName) || p.LocationName == "Unknown" || p.LocationName == "Unresolved" || p.LocationName == "Scenic Spot" || p.LocationName == "Office" || p.LocationName == "Event Hall" || p.LocationName == "Seaside") && 
-                    Math.Abs(p.Latitude.Value - target.Latitude!.Value) < 0.005 && 
-                    Math.Abs(p.Longitude.Value - target.Longitude!.Value) < 0.005).ToList();
-
-                if (nearbyPhotos.Count > 0)
-                {
-                    foreach (var np in nearbyPhotos)
-                    {
-                        // Nearby photos are renamed through the dispatcher, while p was set
-                        // directly above; the two updates can land at different times.
-                        _dispatcher?.TryEnqueue(() => np.LocationName = loc);
-                    }
-                    UpdateAlbumLocations(nearbyPhotos, loc);
-                    _dispatcher?.TryEnqueue(() => ApplyFilterAndSort());
-
-                    // BEST-EFFORT: Write location back to the source file's EXIF.
-                    // NEVER block the operation if the file is read-only.
-                    var photosToWrite = new List<PhotoScore> { p };
-                    // p may also be in nearbyPhotos if its earlier name was a placeholder, so its
-                    // file can be written twice.
-                    photosToWrite.AddRange(nearbyPhotos);
-                    // Not awaited: file writes run in the background and finish after the batch
-                    // reports done.
-                    _ = WriteLocationMetadataAsync(photosToWrite, loc, activeProfileAtStart);
-                }
-            }
-        }
-
-        // Example: with coordinates the step is 0.05 / 64 ≈ 0.00078; without them it is the full
-        // 0.05.
-        double progressDelta = target.Latitude.HasValue && target.Longitude.HasValue ? 0.05 / 64.0 : 0.05;
-        await ProcessSuggestionBatchAsync(
-            new[] { target },
-            "Resolving Location",
-            "Resolving location",
-            action,
-            progressDelta,
-            enableBackgroundRefreshHook: true);
-    }
-
     private void RecalculateUpdatedAlbumGeoProperties(List<PhotoScore> updates)
     {
         void recalculate(IEnumerable<EventAlbum> albums)
@@ -174,7 +119,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged("HasSuggestedFaces");
     }
 
-    private void PrepareFaceIdentities(List<FaceIdentity> identities, int totalFaces, int identifiedFaces)
+    private void ApplyFaceIdentities(List<FaceIdentity> identities, int totalFaces, int identifiedFaces)
     {
         TotalFacesCount = totalFaces;
         IdentifiedFacesCount = identifiedFaces;

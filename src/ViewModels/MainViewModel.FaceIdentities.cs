@@ -31,7 +31,7 @@ public partial class MainViewModel
     {
         if (identity == null) return;
 
-        BeginProgress("Opening Photos", $"Loading photos for {identity.Name}...", showCancel: true);
+        BeginProgress("Opening Photos", $"Loading photos for {identity.Name}...");
 
         // The face filter is set before the search text changes, so whatever that change triggers
         // already sees this identity.
@@ -99,7 +99,7 @@ public partial class MainViewModel
 
         // No cancel button here, unlike the merge and open-grid progress, so the whole load runs
         // to completion or to an exception.
-        var progressToken = BeginProgress("Loading Identity", $"Loading faces for {identity.Name}...", showCancel: false);
+        var progressToken = BeginProgress("Loading Identity", $"Loading faces for {identity.Name}...");
         try
         {
             SelectedIdentityFaces.Clear();
@@ -212,10 +212,10 @@ public partial class MainViewModel
                 break;
             case "Age (Youngest first)":
                 // Faces in the same age bucket are ordered by quality, highest first.
-                sortedFaces = sortedFaces.OrderBy(f => GetNumericAgeFromGroup(f.AgeGroup)).ThenByDescending(f => f.QualityScore);
+                sortedFaces = sortedFaces.OrderBy(f => GetAgeWeight(f.AgeGroup)).ThenByDescending(f => f.QualityScore);
                 break;
             case "Age (Oldest first)":
-                sortedFaces = sortedFaces.OrderByDescending(f => GetNumericAgeFromGroup(f.AgeGroup)).ThenByDescending(f => f.QualityScore);
+                sortedFaces = sortedFaces.OrderByDescending(f => GetAgeWeight(f.AgeGroup)).ThenByDescending(f => f.QualityScore);
                 break;
             case "Emotion (Happy)":
                 // A boolean key sorted descending puts matching faces (true) first; the rest
@@ -292,7 +292,7 @@ public partial class MainViewModel
     {
         if (SelectedFaceIdentity == null || SuggestedFaces.Count == 0) return;
 
-        var progressToken = BeginProgress("Merging Faces", "Merging all suggested faces...", showCancel: true);
+        var progressToken = BeginProgress("Merging Faces", "Merging all suggested faces...");
         try
         {
             var faceIds = SuggestedFaces.Select(f => f.Id).ToList();
@@ -354,7 +354,7 @@ public partial class MainViewModel
             return;
         }
 
-        var progressToken = BeginProgress("Merging Faces", $"Merging {selectedFaces.Count} suggested faces...", showCancel: true);
+        var progressToken = BeginProgress("Merging Faces", $"Merging {selectedFaces.Count} suggested faces...");
         try
         {
             var faceIds = selectedFaces.Select(f => f.Id).ToList();

@@ -52,8 +52,7 @@ namespace PhotoOrganizerAI.ViewModels
 
             int progressToken = BeginProgress(
                 targetCount == 1 ? "Reverting Contact Label" : "Reverting Contact Labels",
-                targetCount == 1 ? $"Reverting label for {oldFirstName}..." : $"Reverting labels for {targetCount} identities...",
-                isIndeterminate: true);
+                targetCount == 1 ? $"Reverting label for {oldFirstName}..." : $"Reverting labels for {targetCount} identities...");
 
             try
             {
@@ -167,6 +166,32 @@ namespace PhotoOrganizerAI.ViewModels
                 // the user.
                 _logger.LogDebug(ex, "Background periodic contact sync check skipped.");
             }
+        }
+
+        private async Task SyncContactsWithFacesAsync()
+        {
+            // Contacts of the signed-in profile are fetched with their photos, embedded, stored, and
+            // then linked to unnamed identities by the post-clustering contact match.
+            var profile = (await _cacheService.GetProfilesAsync().ConfigureAwait(false)).FirstOrDefault(p => p.Id == CurrentProfileId);
+            if (profile?.EncryptedToken == null) return;
+            if (await _authService.EnsureTokenRefreshedAsync(profile).ConfigureAwait(false)) await _cacheService.SaveProfileAsync(profile).ConfigureAwait(false);
+            var accessToken = _authService.DecryptToken(profile.EncryptedToken);
+            if (string.IsNullOrEmpty(accessToken)) return;
+
+            var contactSync = App.Services.GetRequiredService<ContactSyncService>();
+            var result = profile.Provider == "Microsoft"
+                ? await contactSync.FetchMicrosoftContactsAsync(accessToken).ConfigureAwait(false)
+                : await contactSync.FetchGoogleContactsAsync(accessToken).ConfigureAwait(false);
+            if (!result.IsSuccess) return;
+            await contactSync.DownloadContactPhotosAsync(result.Contacts).ConfigureAwait(false);
+            foreach (var contact in result.Contacts.Where(c => c.PhotoBytes?.Length > 0))
+            {
+                contact.FaceEmbedding = await _faceRecognitionService.ExtractFaceEmbeddingFromImageBytesAsync(contact.PhotoBytes!).ConfigureAwait(false);
+            }
+            await _cacheService.SaveContactsAsync(result.Contacts, CurrentProfileId).ConfigureAwait(false);
+
+            await _faceRecognitionService.ClusterFacesAsync(FaceMatchThreshold).ConfigureAwait(false);
+            await LoadFacesAsync().ConfigureAwait(false);
         }
 
         private void TryDeleteFile(string path)
