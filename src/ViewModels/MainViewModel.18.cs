@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
-using PhotoOrganizerAI.Logic;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using System;

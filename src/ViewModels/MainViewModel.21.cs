@@ -250,7 +250,7 @@ namespace PhotoOrganizerAI.ViewModels
             await _cacheService.MergeIdentitiesAsync(targetId, sourceIds);
             // Reloading the clusters also switches to the People tab.
             await LoadPeopleClusters();
-            ApplyFilter();
+            await ApplyFilter();
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace PhotoOrganizerAI.ViewModels
             var sourceList = sources.ToList();
             await _cacheService.MergeIdentitiesAsync(target.Id, sourceList.Select(c => c.Id).ToList());
             await LoadPeopleClusters();
-            ApplyFilter();
+            await ApplyFilter();
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace PhotoOrganizerAI.ViewModels
             await _cacheService.UpdateIdentityCentroidAsync(newId);
             await _cacheService.UpdateIdentityCentroidAsync(sourceId);
             await LoadPeopleClusters();
-            ApplyFilter();
+            await ApplyFilter();
         }
 
         #endregion
