@@ -248,7 +248,7 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            _dispatcher?.TryEnqueue(() =>
+            RunOnUi(() =>
             {
                 if (token == _updateFaceSelectionToken)
                 {
@@ -479,7 +479,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     // Progress arrives on a worker thread, so it is marshalled to the UI; the bar
                     // stays at 50 because the callback gives a count, not a total.
-                    _dispatcher?.TryEnqueue(() =>
+                    RunOnUi(() =>
                     {
                         StatusText = $"Clustered {count} faces...";
                         UpdateProgress(50, $"Clustered {count} faces...");

@@ -463,7 +463,7 @@ public partial class MainViewModel
             SelectedIdentityFaces.Remove(face);
             // Queued to the UI dispatcher and not awaited, so the status text below may show
             // before the grid updates; the lock guards the shared photo list.
-            _dispatcher?.TryEnqueue(() =>
+            RunOnUi(() =>
             {
                 lock (_allPhotosLock)
                 {
