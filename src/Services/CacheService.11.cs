@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using OpenCvSharp;
-using PhotoOrganizerAI.Services.ONNX;
-using PhotoOrganizerAI.Services.Platform;
 
 namespace PhotoOrganizerAI.Services;
 

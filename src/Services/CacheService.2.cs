@@ -130,6 +130,7 @@ public partial class CacheService : IDisposable
         }
 
         _diskPath = newDiskPath;
+        s_folderDbPaths[normalizedPath] = newDiskPath;
         _thumbDiskPath = Path.ChangeExtension(_diskPath, ".thumbnails.db");
         _loadedFolderPath = folderPath;
 
@@ -319,6 +320,12 @@ public partial class CacheService : IDisposable
         _isDirty = false;
     }
 
+    // Disk database of each folder opened in this process, for readers without a CacheService instance.
+    private static readonly ConcurrentDictionary<string, string> s_folderDbPaths = new(StringComparer.OrdinalIgnoreCase);
+
+    internal static string? GetFolderDbPath(string folderPath)
+        => s_folderDbPaths.TryGetValue(NormalizeFolderPath(folderPath), out var path) ? path : null;
+
     private static async Task<string> ResolveDbPathAsync(string cacheDir, string normalizedPath)
     {
         var indexPath = Path.Combine(cacheDir, "folder_index.json");
@@ -375,8 +382,8 @@ public partial class CacheService : IDisposable
 
         var path = folderPath.Trim();
 
-        // Convert forward slashes to backslashes (Windows native)
-        path = path.Replace('/', '\\');
+        // Convert forward slashes to the native separator (backslashes on Windows)
+        path = path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
         // Collapse double backslashes (must preserve UNC prefix if present)
         var isUncShare = path.StartsWith(@"\\");

@@ -583,4 +583,24 @@ public partial class CacheService : IDisposable
         // Reset so a later StartWriteQueue begins cleanly and a repeat flush returns early.
         _writerTask = null;
     }
+
+    /// <summary>Queues several scores, waiting for room when the queue is full.</summary>
+    public void EnqueueSaveBatch(List<PhotoScore> scores)
+    {
+        foreach (var score in scores)
+        {
+            EnqueueSaveAsync(score).GetAwaiter().GetResult();
+        }
+    }
+
+    /// <summary>
+    /// Waits until every queued score is written and the database is on disk, then starts a fresh
+    /// queue for later saves.
+    /// </summary>
+    public async Task FlushAndWaitAsync()
+    {
+        await FlushAndStopWriteQueueAsync();
+        await FlushToDiskAsync();
+        StartWriteQueue();
+    }
 }

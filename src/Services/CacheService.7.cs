@@ -18,7 +18,7 @@ public partial class CacheService : IDisposable
     /// columns are read inside their own try blocks so older records still load. The score columns
     /// are read outside any try, so a record missing one of them throws to the caller.
     /// </summary>
-    private static PhotoScore ReadScore(SqliteDataReader r, FileInfo fi)
+    internal static PhotoScore ReadScore(SqliteDataReader r, FileInfo fi)
     {
         // Falls back to the file's last write time (UTC) when DateTaken is absent, null or
         // unparseable.

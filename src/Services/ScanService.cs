@@ -315,6 +315,9 @@ public class ScanService : IDisposable
         int cachedCount = allScores.Count;
         int newCount = newFiles.Count;
 
+        // The background writer that EnqueueSave feeds runs for the whole scan.
+        _cache.StartWriteQueue();
+
         if (newCount > 0)
         {
             var damagedFiles = new ConcurrentBag<string>();

@@ -122,7 +122,7 @@ namespace PhotoOrganizerAI.Services
             if (_isMockMode)
             {
                 _logger.LogInformation("CheckSubscriptionAsync: MockMode active. Simulating active premium.");
-                _settings.ActivatePremium(DateTimeOffset.UtcNow.AddDays(30), isLifetime: true, licenseType: "MockGrant");
+                _settings.ActivatePremium(DateTimeOffset.UtcNow.AddDays(30), isMockGrant: true, licenseType: "MockGrant");
                 return true;
             }
 
@@ -132,7 +132,7 @@ namespace PhotoOrganizerAI.Services
                 if (context == null)
                 {
                     _logger.LogWarning("CheckSubscriptionAsync: StoreContext unavailable in packaged build. Falling back to local settings.");
-                    return _settings.VerifyAndGetSubscriptionStatus(isStoreBuild: true);
+                    return _settings.VerifyAndGetSubscriptionStatus(isPackaged: true);
                 }
                 
                 _logger.LogInformation("Querying Microsoft Store for application license...");
@@ -144,7 +144,7 @@ namespace PhotoOrganizerAI.Services
                 if (appLicense == null)
                 {
                     _logger.LogWarning("Retrieved null app license from Microsoft Store. Falling back to local settings.");
-                    return _settings.VerifyAndGetSubscriptionStatus(isStoreBuild: true);
+                    return _settings.VerifyAndGetSubscriptionStatus(isPackaged: true);
                 }
 
                 // Find the license to activate. Priority is given to the license with the latest ExpirationDate.
@@ -201,7 +201,7 @@ namespace PhotoOrganizerAI.Services
 
                 if (foundAny)
                 {
-                    _settings.ActivatePremium(bestExpiry, isLifetime: false, licenseType: bestLicenseType);
+                    _settings.ActivatePremium(bestExpiry, isMockGrant: false, licenseType: bestLicenseType);
                     _logger.LogInformation("Premium granted via best license: {Type} until {Expiry}",
                         bestLicenseType, bestExpiry);
                     return true;
@@ -215,7 +215,7 @@ namespace PhotoOrganizerAI.Services
                 {
                     _logger.LogWarning("Store returned 0 add-ons. This may be a transient Store API issue. " +
                                        "Falling back to local settings rather than resetting.");
-                    return _settings.VerifyAndGetSubscriptionStatus(isStoreBuild: true);
+                    return _settings.VerifyAndGetSubscriptionStatus(isPackaged: true);
                 }
 
                 // Store returned add-ons but none matched an active licence.
@@ -227,7 +227,7 @@ namespace PhotoOrganizerAI.Services
             {
                 // Fallback: Read from local settings if Store call fails (e.g. network error)
                 _logger.LogError(ex, "Failed to check subscription license from Microsoft Store. Falling back to local settings.");
-                return _settings.VerifyAndGetSubscriptionStatus(isStoreBuild: true);
+                return _settings.VerifyAndGetSubscriptionStatus(isPackaged: true);
             }
 
         }
@@ -369,7 +369,7 @@ namespace PhotoOrganizerAI.Services
             {
                 _logger.LogInformation("RequestSubscriptionPurchaseAsync: MockMode active. Simulating purchase (mock grant, lifetime).");
                 await Task.Delay(1000);
-                _settings.ActivatePremium(DateTimeOffset.UtcNow.AddYears(100), isLifetime: true, licenseType: "Unknown");
+                _settings.ActivatePremium(DateTimeOffset.UtcNow.AddYears(100), isMockGrant: true, licenseType: "Unknown");
                 return StorePurchaseStatus.Succeeded;
             }
 

@@ -1,0 +1,9 @@
+namespace PhotoOrganizerAI.Services
+{
+    public interface IInputService
+    {
+        bool IsCtrlDown { get; }
+        bool IsShiftDown { get; }
+        bool IsAltDown { get; }
+    }
+}
