@@ -26,7 +26,16 @@ namespace PhotoOrganizerAI.Services
     public partial class CacheService : IDisposable
     {
         /// <summary>
-        /// Find is not shown; the roots it returns decide the merge.
+        /// Returns the root of i's set, compressing the path on the way back.
+        /// </summary>
+        private static int Find(int i, ref UnionFind uf)
+        {
+            if (uf.parent[i] == i) return i;
+            return uf.parent[i] = Find(uf.parent[i], ref uf);
+        }
+
+        /// <summary>
+        /// The roots Find returns decide the merge.
         /// </summary>
         private static void Union(int i, int j, ref UnionFind uf)
         {

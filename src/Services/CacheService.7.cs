@@ -260,15 +260,15 @@ public partial class CacheService : IDisposable
                 // as valid and is not deleted.
                 validGuids.Add(albumGuidStr);
 
-                // A precomputed PhotosJson takes precedence. Otherwise the list of file paths is
+                // A precomputed CachedPhotosJson takes precedence. Otherwise the list of file paths is
                 // serialised, so the comparison below is an exact string match on that JSON.
-                var photosJson = album.PhotosJson ?? JsonSerializer.Serialize(album.Photos.Select(p => p.FilePath).ToList());
+                var photosJson = album.CachedPhotosJson ?? JsonSerializer.Serialize(album.Photos.Select(p => p.FilePath).ToList());
 
                 // Any mismatch in a field triggers a full rewrite of the row. Name, range and
                 // destination are compared as they stand, so a null on the album never equals the
                 // empty string that replaced a stored null.
                 if (existingDbAlbums.TryGetValue(albumGuidStr, out var db) &&
-                    db.Name == album.AlbumName &&
+                    db.Name == album.Name &&
                     db.Range == album.DateRangeText &&
                     db.Dest == album.DestinationFolderPath &&
                     db.ParentId == parentId &&
@@ -276,7 +276,7 @@ public partial class CacheService : IDisposable
                     db.IsExpanded == album.IsExpanded &&
                     db.CLat == album.CentroidLatitude &&
                     db.CLon == album.CentroidLongitude &&
-                    Math.Abs((db.GeoRadius ?? 0.0) - (album.GeofenceRadiusMeters ?? 0.0)) < 0.01 &&
+                    Math.Abs((db.GeoRadius ?? 0.0) - (album.GeoFenceRadiusMeters ?? 0.0)) < 0.01 &&
                     db.DomLocName == (album.DominantLocationName ?? string.Empty) &&
                     db.ClusterName == (album.ClusterEventName ?? string.Empty) &&
                     db.IsSpatial == album.IsSpatiotemporalEvent)
@@ -291,7 +291,7 @@ public partial class CacheService : IDisposable
                     if (existingDbAlbums.TryGetValue(albumGuidStr, out db))
                     {
                         pUpdId.Value = db.Id;
-                        pUpdName.Value = album.AlbumName ?? (object)DBNull.Value;
+                        pUpdName.Value = album.Name ?? (object)DBNull.Value;
                         pUpdRange.Value = album.DateRangeText ?? (object)DBNull.Value;
                         pUpdDest.Value = album.DestinationFolderPath ?? (object)DBNull.Value;
                         pUpdParentId.Value = parentId.HasValue ? parentId.Value : (object)DBNull.Value;
@@ -299,7 +299,7 @@ public partial class CacheService : IDisposable
                         pUpdIsExpanded.Value = album.IsExpanded ? 1 : 0;
                         pUpdLat.Value = album.CentroidLatitude.HasValue ? album.CentroidLatitude.Value : (object)DBNull.Value;
                         pUpdLon.Value = album.CentroidLongitude.HasValue ? album.CentroidLongitude.Value : (object)DBNull.Value;
-                        pUpdRadius.Value = album.GeofenceRadiusMeters.HasValue ? album.GeofenceRadiusMeters.Value : (object)DBNull.Value;
+                        pUpdRadius.Value = album.GeoFenceRadiusMeters.HasValue ? album.GeoFenceRadiusMeters.Value : (object)DBNull.Value;
                         pUpdDomLoc.Value = album.DominantLocationName ?? (object)DBNull.Value;
                         pUpdClusterName.Value = album.ClusterEventName ?? (object)DBNull.Value;
                         pUpdIsSpatial.Value = album.IsSpatiotemporalEvent ? 1 : 0;
@@ -308,7 +308,7 @@ public partial class CacheService : IDisposable
                     else
                     {
                         pInsFolder.Value = scanFolder;
-                        pInsName.Value = album.AlbumName ?? (object)DBNull.Value;
+                        pInsName.Value = album.Name ?? (object)DBNull.Value;
                         pInsRange.Value = album.DateRangeText ?? (object)DBNull.Value;
                         pInsDest.Value = album.DestinationFolderPath ?? (object)DBNull.Value;
                         pInsParentId.Value = parentId.HasValue ? parentId.Value : (object)DBNull.Value;
@@ -317,7 +317,7 @@ public partial class CacheService : IDisposable
                         pInsIsExpanded.Value = album.IsExpanded ? 1 : 0;
                         pInsLat.Value = album.CentroidLatitude.HasValue ? album.CentroidLatitude.Value : (object)DBNull.Value;
                         pInsLon.Value = album.CentroidLongitude.HasValue ? album.CentroidLongitude.Value : (object)DBNull.Value;
-                        pInsRadius.Value = album.GeofenceRadiusMeters.HasValue ? album.GeofenceRadiusMeters.Value : (object)DBNull.Value;
+                        pInsRadius.Value = album.GeoFenceRadiusMeters.HasValue ? album.GeoFenceRadiusMeters.Value : (object)DBNull.Value;
                         pInsDomLoc.Value = album.DominantLocationName ?? (object)DBNull.Value;
                         pInsClusterName.Value = album.ClusterEventName ?? (object)DBNull.Value;
                         pInsIsSpatial.Value = album.IsSpatiotemporalEvent ? 1 : 0;

@@ -252,7 +252,7 @@ namespace PhotoOrganizerAI.Services
                     if (albumMap.TryGetValue(item.Id, out var album))
                     {
                         // Drop the geo-fence of albums whose geotagged photos span several locations
-                        var geoPhotos = album.Photos?.Where(p => p.HasGeoData).ToList();
+                        var geoPhotos = album.Photos?.Where(p => p.HasLocation).ToList();
                         // An album needs at least two geotagged photos before it can be judged
                         // spread out. With zero or one, any stored fence is kept as loaded.
                         if (geoPhotos != null && geoPhotos.Count > 1)

@@ -128,7 +128,7 @@ namespace PhotoOrganizerAI.Services
             _ = Task.Run(InitRecognizerPool);
         }
 
-        private static string ResolveModelPath(params string[] candidateNames)
+        internal static string ResolveModelPath(params string[] candidateNames)
         {
             // Runtime folder by process architecture.
             var runtimeFolder = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture ==
@@ -1205,16 +1205,16 @@ namespace PhotoOrganizerAI.Services
                         // matchThreshold.
                         if (hnswIndex.Count > 32)
                         {
-                            var knnResults = hnswIndex.SearchKnn(fEmbed, 1, efSearch: 32);
-                            if (knnResults.Count > 0 && knnResults[0].distance < (float)matchThreshold)
+                            var knnResults = hnswIndex.SearchKnn(fEmbed, 1, ef: 32);
+                            if (knnResults.Count > 0 && knnResults[0].Distance < (float)matchThreshold)
                             {
                                 // A label can be missing from the map after a pending identity
                                 // failed to save. The face is then treated as unmatched and starts
                                 // a new identity.
-                                if (labelToIdentityId.TryGetValue(knnResults[0].label, out int mappedId))
+                                if (labelToIdentityId.TryGetValue(knnResults[0].Id, out int mappedId))
                                 {
                                     identityId = mappedId;
-                                    minDistance = knnResults[0].distance;
+                                    minDistance = knnResults[0].Distance;
                                 }
                             }
                         }

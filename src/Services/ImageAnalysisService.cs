@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Utilities;
 using OpenCvSharp;
+using MetadataExtractor;
 
 namespace PhotoOrganizerAI.Services
 {
@@ -115,9 +116,9 @@ namespace PhotoOrganizerAI.Services
             int hMat = 0;
 
             var decodeResult = await ImageDecoder.LoadAccelerated1024MatAsync(fi.FullName, fileBytes, 512, (int)score.FileSizeBytes);
-            workMat = decodeResult.mat;
-            wMat = decodeResult.w;
-            hMat = decodeResult.h;
+            workMat = decodeResult.Mat1024;
+            wMat = decodeResult.originalWidth;
+            hMat = decodeResult.originalHeight;
 
             // An empty decode is marked for review and the mat is disposed here, because the
             // caller receives null.
@@ -387,7 +388,7 @@ namespace PhotoOrganizerAI.Services
                         {
                             var loc = gps.GetGeoLocation();
                             // A 0,0 location is ignored and not stored as a position.
-                            if (loc.HasValue && !loc.Value.IsZero) { score.Latitude = loc.Value.Latitude; score.Longitude = loc.Value.Longitude; }
+                            if (loc != null && !loc.IsZero) { score.Latitude = loc.Latitude; score.Longitude = loc.Longitude; }
                         }
                     }
                 }

@@ -88,7 +88,7 @@ public class MultimodalVisionService : IDisposable
     public MultimodalVisionService(ILogger<MultimodalVisionService>? logger = null)
     {
         _logger = logger;
-        _index = new HnswVectorIndex(dim: 512, M: 16, efConstruction: 64);
+        _index = new HnswVectorIndex(dimension: 512, m: 16, efConstruction: 64);
 
         // Start model initialization on a background thread (non-blocking)
         _initTask = Task.Run(InitializeModelsAsync);
@@ -488,9 +488,9 @@ public class MultimodalVisionService : IDisposable
 
         float[] queryVector = GenerateTextEmbedding(textQuery);
 
-        // efSearch is fixed at 64, so a topK larger than that may return fewer results, depending
+        // ef is fixed at 64, so a topK larger than that may return fewer results, depending
         // on the index.
-        var knnResults = _index.SearchKnn(queryVector, k: topK, efSearch: 64);
+        var knnResults = _index.SearchKnn(queryVector, k: topK, ef: 64);
 
         var mappedResults = new List<(string FilePath, float Similarity)>(knnResults.Count);
         foreach (var (id, cosineDist) in knnResults)
