@@ -68,6 +68,14 @@ namespace PhotoOrganizerAI.Services
 
         public bool IsPackaged => _isPackaged ?? false;
 
+        /// <summary>Event albums a trial keeps unlocked.</summary>
+        public const int TrialAlbumsLimit = 100;
+
+        public Task<int> GetTrialAlbumsLimitAsync() => Task.FromResult(TrialAlbumsLimit);
+
+        /// <summary>Albums still open to the trial: none once it has expired.</summary>
+        public Task<int> GetTrialAlbumRemainingAsync() => Task.FromResult(_settings.IsTrialExpired() ? 0 : TrialAlbumsLimit);
+
         /// <summary>
         /// Lazily retrieves the default StoreContext. Returns null in MockMode or when it cannot be retrieved.
         /// </summary>
