@@ -342,9 +342,9 @@ namespace PhotoOrganizerAI.ViewModels
 
                         lock (_allPhotosLock)
                         {
-                            // Matching on path or id keeps the master list free of a second entry
-                            // for a photo it already held.
-                            if (!_allPhotosList.Any(x => x.FilePath == photo.FilePath || x.Id == photo.Id))
+                            // Matching on path keeps the master list free of a second entry for a
+                            // photo it already held.
+                            if (!_allPhotosList.Any(x => x.FilePath == photo.FilePath))
                             {
                                 _allPhotosList.Add(photo);
                             }
@@ -397,7 +397,7 @@ namespace PhotoOrganizerAI.ViewModels
                 });
 
                 // Save the physical album metadata structure so they are correctly bound after restart
-                await _cacheService.SaveAlbumsAsync(FolderPath, CloneAlbumsSnapshot(), persistToGoogle: false);
+                await _cacheService.SaveAlbumsAsync(FolderPath, CloneAlbumsSnapshot());
                 await _cacheService.FlushToDiskAsync();
 
                 StatusText = $"✅ Moved {movedSuccess} best photo(s) to albums! (Skipped {skippedDups} inferior duplicates, {skippedLowScore} low score).";

@@ -15,8 +15,6 @@ namespace PhotoOrganizerAI.ViewModels
 {
     public partial class MainViewModel
     {
-        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _clusteredDuplicatesTargetPath = string.Empty;
-        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _lastAuditedFolderPath = string.Empty;
         [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _folderAuditReportText = string.Empty;
         [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private bool _hasAuditResults;
         [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private System.Collections.ObjectModel.ObservableCollection<PhotoScore> _missingFromAlbumsPhotos = new();
