@@ -20,6 +20,9 @@ public partial class App : Application
     /// </summary>
     public static Window? MainWindow { get; private set; }
 
+    /// <summary>The same window as <see cref="MainWindow"/>, under the name the view model uses.</summary>
+    public static Window? MainWindowInstance => MainWindow;
+
     /// <summary>
     /// Static convenience accessor for ILogger resolved from the root service provider.
     /// Returns null safe when Services has not yet been initialized (pre-launch).
@@ -226,7 +229,7 @@ public partial class App : Application
     /// </summary>
     public static IServiceProvider? Services { get; private set; } = null;
 
-    private static IServiceProvider ConfigureServices()
+    internal static IServiceProvider ConfigureServices()
     {
         var services = new ServiceCollection();
 
@@ -334,6 +337,10 @@ public partial class App : Application
             return;
         }
 
+        // The splash shows while the main window and its view model are built.
+        var splash = new SplashWindow();
+        splash.Activate();
+
         MainWindow = new MainWindow();
 
         // Maximize the main window when it uses an overlapped presenter
@@ -348,6 +355,7 @@ public partial class App : Application
         }
 
         MainWindow.Activate();
+        splash.Close();
     }
 }
 

@@ -308,7 +308,7 @@ namespace PhotoOrganizerAI.Views
         {
             // Focusing is deferred onto the dispatcher so it runs after the current layout or tab
             // change has settled.
-            DispatcherQueue?.TryEnqueue(DispatcherQueuePriority.Normal, FocusActiveWorkspace);
+            DispatcherQueue?.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, FocusActiveWorkspace);
         }
 
         private void FocusActiveWorkspace()
@@ -370,20 +370,14 @@ namespace PhotoOrganizerAI.Views
             }
         }
 
-        private void OnViewModelPropertyChanged(object s, PropertyChangedEventArgs ev)
+        private void OnViewModelPropertyChanged(object? s, PropertyChangedEventArgs ev)
         {
             if (ev.PropertyName == "CullerGridItemSize" || ev.PropertyName == "AlbumGridItemSize")
             {
                 // Layout is re-applied on the dispatcher after a tile-size change rather than
                 // inline, so it runs after the property change has fully propagated.
-                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, ApplyTileAlignedLayout);
+                DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, ApplyTileAlignedLayout);
             }
-        }
-
-        private sealed class MvHoverCache
-        {
-            public Border Border;
-            public RadialGradientBrush Brush;
         }
     }
 }

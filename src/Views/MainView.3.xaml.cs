@@ -25,12 +25,6 @@ public sealed partial class MainView : UserControl
 {
     public static System.Collections.Generic.Dictionary<ProfileChipControl, Profile> ChipBindings { get; } = new();
 
-    /// <summary>
-    /// Captured from App.MainVM when the control is constructed. That view model must exist before
-    /// any MainView is created, or every binding here targets null.
-    /// </summary>
-    public MainViewModel ViewModel { get; } = App.MainVM;
-
     // Progress bar, sidebar, background-task button, face statistics and tab hosts follow the view model.
     private void BindShellElements(
         ProgressBar operationProgressBar,

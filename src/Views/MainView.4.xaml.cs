@@ -95,12 +95,4 @@ public sealed partial class MainView : UserControl
         }
         target.SetBinding(property, binding);
     }
-
-    private IValueConverter LookupConverter(string key)
-    {
-        // A converter defined in this control's own resources takes precedence over an
-        // application-wide one with the same key, so a view can override a shared converter
-        // locally.
-        return (IValueConverter)(Resources.ContainsKey(key) ? Resources[key] : Application.Current.Resources[key]);
-    }
 }

@@ -19,52 +19,6 @@ namespace PhotoOrganizerAI.Views
         /// it, so it stays 0 here.
         /// </summary>
         private int _filterAddVersion = 0;
-        public MainView()
-        {
-            this.InitializeComponent();
-            // Loaded can fire again when the control re-enters the tree, which would subscribe
-            // every handler a second time.
-            this.Loaded += async (s, e) => 
-            {
-                if (ViewModel != null) 
-                {
-                    ViewModel.PropertyChanged += ViewModel_PropertyChanged;
-                    ViewModel.ScrollToAlbumRequested += ViewModel_ScrollToAlbumRequested;
-                    ViewModel.ShowSettingsRequested += ViewModel_ShowSettingsRequested;
-                    ViewModel.RequestPhotoGridFocus += () =>
-                    {
-                        // Low priority lets pending layout and binding work run before focus is
-                        // moved, so the photo grid exists and can take focus.
-                        this.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
-                        {
-                            CullerTabView?.FocusPhotoGridAsFallback();
-                        });
-                    };
-                    // Global initialization is awaited before the interrupted-scan check, so that
-                    // check runs against loaded state; the check needs XamlRoot, which is only set
-                    // once the control is loaded.
-                    await ViewModel.InitializeGlobalAsync();
-                    await ViewModel.CheckForInterruptedScanAsync(this.XamlRoot);
-                }
-
-                // Size handlers are attached after the awaits, so resize events during
-                // initialization are not handled here; they are also attached even when ViewModel
-                // is null.
-                CullerTabView.LeftGridColumnElement.SizeChanged += LeftGridColumn_SizeChanged;
-                
-                // Three sources feed the same min-width logic, each passing its own new width
-                // rather than a shared one.
-                CullerTabView.MainGridWorkspaceElement.SizeChanged += (s, ev) => ApplyAutoMinWidths(ev.NewSize.Width);
-                AlbumsTabView.SizeChanged += (s, ev) => ApplyAutoMinWidths(ev.NewSize.Width);
-                WorkspaceGrid.SizeChanged += (s, ev) => ApplyAutoMinWidths(ev.NewSize.Width);
-                
-                CullerTabView.PhotoGridElement.SizeChanged += OnPhotoGridSizeChanged;
-                
-                AppLayoutConfig.Instance.PropertyChanged += OnAppLayoutConfigPropertyChanged;
-            };
-        }
-
-
         private async void AddToAlbum_Click(object sender, RoutedEventArgs e)
         {
             if (sender is FrameworkElement fe && fe.DataContext is EventAlbum targetAlbum)

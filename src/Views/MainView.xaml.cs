@@ -87,19 +87,19 @@ namespace PhotoOrganizerAI.Views
                 // This handler is a lambda, so it cannot be unsubscribed later.
                 ViewModel.RequestPhotoGridFocus += () =>
                 {
-                    CullerTabView.PhotoGridElement.FocusKeyboard(Microsoft.UI.Xaml.FocusState.Keyboard);
+                    CullerTabView.PhotoGridElement.FocusPhotoGrid();
                 };
                 await ViewModel.InitializeGlobalAsync();
                 await ViewModel.CheckForInterruptedScanAsync(this.XamlRoot);
             }
 
             CullerTabView.LeftGridColumnElement.SizeChanged += LeftGridColumn_SizeChanged;
-            CullerTabView.MainGridWorkspaceElement.SizeChanged += MainGridWorkspace_SizeChanged;
-            AlbumsTabView.SizeChanged += AlbumsTab_SizeChanged;
-            WorkspaceGrid.SizeChanged += MainGridWorkspace_SizeChanged;
-            CullerTabView.PhotoGridElement.SizeChanged += PhotoGrid_SizeChanged;
+            CullerTabView.MainGridWorkspaceElement.SizeChanged += OnCullerHostSizeChanged;
+            AlbumsTabView.SizeChanged += OnAlbumsHostSizeChanged;
+            WorkspaceGrid.SizeChanged += OnRootSizeChanged;
+            CullerTabView.PhotoGridElement.SizeChanged += OnCullerGridSizeChanged;
 
-            AppLayoutConfig.Instance.PropertyChanged += AppLayoutConfig_PropertyChanged;
+            AppLayoutConfig.Instance.PropertyChanged += OnViewModelPropertyChanged;
         }
 
         private async void ViewModel_ShowSettingsRequested(string settingsFilePath)

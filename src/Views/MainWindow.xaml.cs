@@ -16,13 +16,15 @@ using Windows.UI.Core;
 using System.Threading.Tasks;
 using PhotoOrganizerAI.Services;
 using System.IO;
-using PhotoOrganizerAI.Database;
 
 namespace PhotoOrganizerAI.Views;
 
 public sealed partial class MainWindow : Window
 {
     private readonly ILogger<MainWindow>? _logger;
+
+    /// <summary>The window App.OnLaunched created (<see cref="App.MainWindow"/>).</summary>
+    public static MainWindow? Instance => App.MainWindow as MainWindow;
 
     public MainViewModel ViewModel { get; }
 

@@ -3,15 +3,6 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using Windows.UI.Xaml;
-using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
-using Windows.UI.Xaml.Documents;
-using Windows.UI.Xaml.Input;
-using Windows.UI.Xaml.Media;
-using Windows.UI.Xaml.Media.Animation;
-using Windows.UI.Xaml.Navigation;
-using Windows.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -22,9 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
-using PhotoOrganizerAI_Views_Tabs_CullerViewWinRTTypeDetails = global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_Tabs_CullerViewWinRTTypeDetails;
-using PhotoOrganizerAI_Views_MainWindow_MainWindow_obj1_BindingsWinRTTypeDetails = global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainWindow_MainWindow_obj1_BindingsWinRTTypeDetails;
-using PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails = global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails;
 
 
 
@@ -32,7 +20,6 @@ using PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails = 
 namespace PhotoOrganizerAI.Views.Tabs
 {
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IUIElementOverrides")]
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_Tabs_FacesViewWinRTTypeDetails))]
     public sealed class CullerView: global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector {
 
 
@@ -52,7 +39,7 @@ namespace PhotoOrganizerAI.Views.Tabs
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         private global::Microsoft.UI.Xaml.Controls.TextBox LocationTextBox; 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private global::PhotoOrganizerAI.Controls.PhotoGridControl PhotoGrid; 
+        private global::PhotoOrganizerAI.Views.PhotoGridControl PhotoGrid; 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         private global::Microsoft.UI.Xaml.Controls.TextBox CullerSearchBox; 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
@@ -98,7 +85,7 @@ namespace PhotoOrganizerAI.Views.Tabs
             }
         }
 
-        public global::PhotoOrganizerAI.Controls.PhotoGridControl PhotoGridElement
+        public global::PhotoOrganizerAI.Views.PhotoGridControl PhotoGridElement
         {
             get
             {
@@ -220,7 +207,7 @@ namespace PhotoOrganizerAI.Views.Tabs
 
             case 19:
                 {
-                    this.PhotoGrid = WinRT.CastExtensions.As<global::PhotoOrganizerAI.Controls.PhotoGridControl>(target);
+                    this.PhotoGrid = WinRT.CastExtensions.As<global::PhotoOrganizerAI.Views.PhotoGridControl>(target);
                 }
                 break;
             case 20:
@@ -308,7 +295,6 @@ namespace PhotoOrganizerAI.Views.Tabs
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCode]
         [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails))]
         private class CullerView_obj8_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, ICullerView_Bindings
         {
 
@@ -657,7 +643,6 @@ Update_(WinRT.CastExtensions.As<PhotoOrganizerAI.Models.PhotoScore>(item), 1 << 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCode]
         [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.Markup.IComponentConnector")]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainWindow_MainWindow_obj1_BindingsWinRTTypeDetails))]
         private class CullerView_obj1_Bindings: global::Microsoft.UI.Xaml.Markup.IComponentConnector, ICullerView_Bindings
         {
 
