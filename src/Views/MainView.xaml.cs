@@ -150,17 +150,17 @@ namespace PhotoOrganizerAI.Views
         /// </summary>
         private async void OpenSettings_Click(object sender, RoutedEventArgs e)
         {
-            var store = PhotoOrganizerAI.Services.SettingsStore.Instance;
-            string current = store.Mode == PhotoOrganizerAI.Services.SettingsStorageMode.Custom
+            var store = PhotoOrganizerAI.Controls.SettingsStore.Instance;
+            string current = store.Mode == PhotoOrganizerAI.Controls.SettingsStorageMode.Custom
                 ? store.CustomFolder
-                : PhotoOrganizerAI.Services.SettingsStore.DefaultSettingsDirectory;
-            string newFolder = await PhotoOrganizerAI.Services.DialogService.Instance.PickFolderAsync(this.XamlRoot, initialDir: current);
+                : PhotoOrganizerAI.Controls.SettingsStore.DefaultSettingsDirectory;
+            string newFolder = await PhotoOrganizerAI.Controls.DialogService.Instance.PickFolderAsync(this.XamlRoot, initialDir: current);
             if (!string.IsNullOrWhiteSpace(newFolder))
             {
                 string target = System.IO.Path.Combine(newFolder, "photo_organizer_settings.json");
                 if (System.IO.File.Exists(target))
                 {
-                    bool ok = await PhotoOrganizerAI.Services.DialogService.Instance.ConfirmDestructiveAsync(
+                    bool ok = await PhotoOrganizerAI.Controls.DialogService.Instance.ConfirmDestructiveAsync(
                         "Target Already Contains Settings",
                         "A existing settings file was found at the target folder. Do you want to overwrite it with your current settings?",
                         "Overwrite",
@@ -171,15 +171,16 @@ namespace PhotoOrganizerAI.Views
                 }
 
                 string? current2 = null;
-                // Save and copy failures are swallowed; the store still switches to the new
-                // folder, which then may hold the old file or none at all.
-                try { current2 = ViewModel?.SaveConfig(); } catch { }
+                // The settings file is written on every change, so its current path is copied as is.
+                // Copy failures are swallowed; the store still switches to the new folder, which
+                // then may hold the old file or none at all.
+                try { current2 = App.Services?.GetService<LocalSettingsService>()?.SettingsPath; } catch { }
                 if (!string.IsNullOrWhiteSpace(current2) && System.IO.File.Exists(current2))
                 {
                     try { System.IO.File.Copy(current2, target, overwrite: true); } catch { }
                 }
 
-                store.SetAndPersist(PhotoOrganizerAI.Services.SettingsStorageMode.Custom, newFolder, store.Tag);
+                store.SetAndPersist(PhotoOrganizerAI.Controls.SettingsStorageMode.Custom, newFolder, store.Tag);
                 ViewModel?.ApplyEnvironment(store.Mode, newFolder, store.Tag);
             }
         }

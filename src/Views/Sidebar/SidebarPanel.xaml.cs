@@ -31,6 +31,11 @@ public sealed partial class SidebarPanel : UserControl
     /// </summary>
     public ComboBox ThemeComboBoxElement => ThemeComboBox;
 
+    /// <summary>The Tools/Settings pivot, its scroller and the settings-path box, which MainView opens on ShowSettingsRequested.</summary>
+    public Pivot SettingsPivotElement => SettingsPivot;
+    public ScrollViewer ScrollViewerElement => SidebarScrollViewer;
+    public TextBox CfgSettingsPathElement => CfgSettingsPath;
+
     public SidebarPanel()
     {
         InitializeComponent();
