@@ -335,9 +335,9 @@ namespace PhotoOrganizerAI.Views
                 Text = "Create New Album",
                 Icon = new FontIcon { Glyph = "\uE710" }
             };
-            // Passes null to the command instead of the clicked album, so the new album is created
-            // independently of where the menu was opened.
-            createNewAlbumItem.Click += async (_, __) => await ViewModel.CreateEventCommand.ExecuteAsync(null);
+            // Passes no parent, so the new album is created at the top level independently of where
+            // the menu was opened.
+            createNewAlbumItem.Click += (_, __) => ViewModel.CreateNewAlbum();
 
             flyout.Items.Add(createNewAlbumItem);
             flyout.Items.Add(new MenuFlyoutSeparator());
@@ -401,7 +401,7 @@ namespace PhotoOrganizerAI.Views
                 Text = "Save Album(s) to Disk",
                 Icon = new FontIcon { Glyph = "\uE8B5" }
             };
-            saveParentItem.Click += (_, __) => ViewModel.SaveAlbumToDiskCommand.Execute(album);
+            saveParentItem.Click += (_, __) => ViewModel.SaveSingleAlbumCommand.Execute(album);
             flyout.Items.Add(saveParentItem);
 
             var saveAllAlbums = new MenuFlyoutItem
@@ -409,7 +409,7 @@ namespace PhotoOrganizerAI.Views
                 Text = "Save Photo Albums State",
                 Icon = new FontIcon { Glyph = "\uE74E" }
             };
-            saveAllAlbums.Click += (_, __) => ViewModel.SaveAlbumStateToAppDataCommand.Execute(album);
+            saveAllAlbums.Click += (_, __) => ViewModel.SaveAlbumsStateCommand.Execute(null);
             flyout.Items.Add(saveAllAlbums);
 
             flyout.Items.Add(new MenuFlyoutSeparator());
@@ -419,7 +419,7 @@ namespace PhotoOrganizerAI.Views
                 Text = "Remove Album (Keep Files)",
                 Icon = new FontIcon { Glyph = "\uE74D" }
             };
-            removeAlbumItem.Click += (_, __) => ViewModel.RemoveAlbumCommand.Execute(album);
+            removeAlbumItem.Click += (_, __) => ViewModel.DeleteAlbumCommand.Execute(album);
             flyout.Items.Add(removeAlbumItem);
 
             var deleteFromDiskAlbum = new MenuFlyoutItem
@@ -427,7 +427,7 @@ namespace PhotoOrganizerAI.Views
                 Text = "Delete Album From Disk",
                 Icon = new FontIcon { Glyph = "\uE74D" }
             };
-            deleteFromDiskAlbum.Click += (_, __) => ViewModel.DeleteAlbumFromDiskCommand.Execute(album);
+            deleteFromDiskAlbum.Click += (_, __) => ViewModel.RemoveAlbumFromDiskCommand.Execute(album);
             flyout.Items.Add(deleteFromDiskAlbum);
 
             flyout.Items.Add(new MenuFlyoutSeparator());
@@ -442,7 +442,7 @@ namespace PhotoOrganizerAI.Views
                 Text = "Expand",
                 Icon = new FontIcon { Glyph = "\uE70D" }
             };
-            expandItem.Click += (_, __) => ViewModel.SetAlbumExpandedCommand.Execute((album, true));
+            expandItem.Click += (_, __) => album.IsExpanded = true;
             flyout.Items.Add(expandItem);
 
             var collapseItem = new MenuFlyoutItem
@@ -450,7 +450,7 @@ namespace PhotoOrganizerAI.Views
                 Text = "Collapse",
                 Icon = new FontIcon { Glyph = "\uE70E" }
             };
-            collapseItem.Click += (_, __) => ViewModel.SetAlbumExpandedCommand.Execute((album, false));
+            collapseItem.Click += (_, __) => album.IsExpanded = false;
             flyout.Items.Add(collapseItem);
 
             var expandAllInParent = new MenuFlyoutItem
@@ -464,9 +464,9 @@ namespace PhotoOrganizerAI.Views
                 // album moves between levels while the menu is open, the click still uses the old
                 // scope.
                 if (isTopLevel)
-                    ViewModel.SetExpandAllTopLevelFoldersCommand.Execute(true);
+                    ViewModel.ExpandAllAlbumsCommand.Execute(null);
                 else
-                    ViewModel.SetSubAlbumExpandAllCommand.Execute((album, true));
+                    ViewModel.ExpandParentAlbumCommand.Execute(album);
             };
             flyout.Items.Add(expandAllInParent);
 
@@ -478,9 +478,9 @@ namespace PhotoOrganizerAI.Views
             collapseAllInParent.Click += (_, __) =>
             {
                 if (isTopLevel)
-                    ViewModel.SetExpandAllTopLevelFoldersCommand.Execute(false);
+                    ViewModel.CollapseAllAlbumsCommand.Execute(null);
                 else
-                    ViewModel.SetSubAlbumExpandAllCommand.Execute((album, false));
+                    ViewModel.CollapseParentAlbumCommand.Execute(album);
             };
             flyout.Items.Add(collapseAllInParent);
 
@@ -494,7 +494,7 @@ namespace PhotoOrganizerAI.Views
                     Text = "Create Sub-Album",
                     Icon = new FontIcon { Glyph = "\uE8B7" }
                 };
-                createSubAlbumItem.Click += (_, __) => ViewModel.CreateSubAlbumCommand.Execute(album);
+                createSubAlbumItem.Click += (_, __) => ViewModel.InsertAlbumCommand.Execute(album);
                 flyout.Items.Add(createSubAlbumItem);
 
                 var insertSubAlbumItem = new MenuFlyoutItem
@@ -502,7 +502,7 @@ namespace PhotoOrganizerAI.Views
                     Text = "Insert Sub-Album",
                     Icon = new FontIcon { Glyph = "\uE109" }
                 };
-                insertSubAlbumItem.Click += (_, __) => ViewModel.InsertSubAlbumCommand.Execute(album);
+                insertSubAlbumItem.Click += (_, __) => AddToAlbum_Click(fe, new RoutedEventArgs());
                 flyout.Items.Add(insertSubAlbumItem);
 
                 var mergeSubAlbumsItem = new MenuFlyoutItem
@@ -510,7 +510,7 @@ namespace PhotoOrganizerAI.Views
                     Text = "Merge Sub-Albums",
                     Icon = new FontIcon { Glyph = "\uE8D3" }
                 };
-                mergeSubAlbumsItem.Click += (_, __) => ViewModel.MergeSubAlbumsCommand.Execute(album);
+                mergeSubAlbumsItem.Click += (_, __) => ViewModel.MergeSelectedAlbumsCommand.Execute(album);
                 flyout.Items.Add(mergeSubAlbumsItem);
 
                 // UnMerge is offered only when the album already has at least one sub-album. A
@@ -523,7 +523,7 @@ namespace PhotoOrganizerAI.Views
                         Text = "UnMerge",
                         Icon = new FontIcon { Glyph = "\uE8E3" }
                     };
-                    unmergeItem.Click += (_, __) => ViewModel.UnMergeSubAlbumsCommand.Execute(album);
+                    unmergeItem.Click += (_, __) => ViewModel.UnmergeAlbumCommand.Execute(album);
                     flyout.Items.Add(unmergeItem);
                 }
             }

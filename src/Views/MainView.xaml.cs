@@ -55,6 +55,8 @@ namespace PhotoOrganizerAI.Views
                     CullerTabView.PhotoGridElement.Thumbnails = ts;
                 }
             }
+            SidebarView.PinSidebarButtonElement.Checked += PinSidebarButton_Checked;
+            SidebarView.PinSidebarButtonElement.Unchecked += PinSidebarButton_Unchecked;
             if (SidebarView.ThemeComboBoxElement is not null)
             {
                 SidebarView.ThemeComboBoxElement.SelectedIndex = 0;
@@ -484,27 +486,13 @@ namespace PhotoOrganizerAI.Views
             if (targetAlbum is null || ViewModel is null) return;
 
             var sourceGuidStr = split[0];
-            // The source album GUID is parsed out but not used below; only the file paths decide
-            // which photos move.
             var filePaths = split[1].Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
-            var selectedPhotos = new List<PhotoScore>();
-            foreach (var path in filePaths)
+            // Paths no longer in the library, for example photos deleted since the drag started,
+            // are skipped by the move, so a drop can move fewer photos than were dragged.
+            if (filePaths.Length > 0)
             {
-                // Paths that are no longer in PhotoIndex, for example photos deleted since the
-                // drag started, are skipped silently, so a drop can move fewer photos than were
-                // dragged.
-                var photo = ViewModel.PhotoIndex.TryGetValue(path, out var p) ? p : null;
-                if (photo is not null)
-                {
-                    selectedPhotos.Add(photo);
-                }
-            }
-
-            if (selectedPhotos.Count > 0)
-            {
-                if (ViewModel.MovePhotosToTargetAlbumCommand.CanExecute((targetAlbum, selectedPhotos)))
-                    await ViewModel.MovePhotosToTargetAlbumCommand.ExecuteAsync((targetAlbum, selectedPhotos));
+                await ViewModel.MovePhotosToAlbumAsync(filePaths.ToList(), targetAlbum, sourceGuidStr);
             }
         }
 
@@ -581,7 +569,7 @@ namespace PhotoOrganizerAI.Views
                     if (ViewModel is not null) ViewModel.SelectedPhoto = ps;
                 }
             }
-            ViewModel?.SyncSelectionFromGrid();
+            ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
         }
 
         private void PhotoThumbnail_PointerPressed(object sender, PointerRoutedEventArgs e)

@@ -83,7 +83,7 @@ public sealed partial class PhotoGridControl : UserControl
                 // changes that raised the request.
                 ViewModel.RequestPhotoGridFocus += () =>
                 {
-                    DispatcherQueue?.TryEnqueue(DispatcherQueuePriority.Normal, FocusPhotoGrid);
+                    DispatcherQueue?.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, FocusPhotoGrid);
                 };
             }
 
@@ -192,7 +192,7 @@ public sealed partial class PhotoGridControl : UserControl
         {
             if (photo.HasThumbnailRef && !photo.IsThumbnailLoading && photo.Thumbnail == null)
             {
-                _ = photo.LoadThumbnailAsync(thumb, size: 512);
+                _ = photo.LoadThumbnailAsync(thumb, targetSize: 512);
             }
         }
     }
@@ -268,7 +268,7 @@ public sealed partial class PhotoGridControl : UserControl
     {
         // Posted to the dispatcher so the async removal runs as a queued task instead of inside
         // the click handler.
-        UiDispatcher.Post(() => OnRemovePhotoClickAsync(sender, e), DispatcherQueuePriority.Normal, nameof(OnRemovePhotoClick));
+        UiDispatcher.Post(() => OnRemovePhotoClickAsync(sender, e), Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, nameof(OnRemovePhotoClick));
     }
 
     private async Task OnRemovePhotoClickAsync(object sender, RoutedEventArgs e)
@@ -303,7 +303,7 @@ public sealed partial class PhotoGridControl : UserControl
         {
             p.IsSelected = true;
         }
-        ViewModel?.SyncSelectionFromGrid();
+        ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
     }
 
     private void OnCullerDeselectAllClick(object sender, RoutedEventArgs e)
@@ -313,7 +313,7 @@ public sealed partial class PhotoGridControl : UserControl
         {
             p.IsSelected = false;
         }
-        ViewModel?.SyncSelectionFromGrid();
+        ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
     }
 
     /// <summary>
@@ -374,7 +374,7 @@ public sealed partial class PhotoGridControl : UserControl
                 }
                 else if (photo.Thumbnail == null && !photo.IsThumbnailLoading)
                 {
-                    _ = photo.LoadThumbnailAsync(thumbService, size: 512);
+                    _ = photo.LoadThumbnailAsync(thumbService, targetSize: 512);
                 }
             }
             // Asks for another callback so phase 1 runs next; without it the later retry phases
@@ -386,7 +386,7 @@ public sealed partial class PhotoGridControl : UserControl
             if (args.Item is PhotoScore photo && thumbService != null)
             {
                 if (photo.Thumbnail == null && !photo.IsThumbnailLoading)
-                    _ = photo.LoadThumbnailAsync(thumbService, size: 512);
+                    _ = photo.LoadThumbnailAsync(thumbService, targetSize: 512);
             }
             // Registers for phase 2, the last phase this handler handles; phase 2 registers
             // nothing further.
@@ -398,14 +398,14 @@ public sealed partial class PhotoGridControl : UserControl
             {
                 // Final pass: retry any tile still lacking a thumbnail.
                 if (photo.Thumbnail == null && !photo.IsThumbnailLoading)
-                    _ = photo.LoadThumbnailAsync(thumbService, size: 512);
+                    _ = photo.LoadThumbnailAsync(thumbService, targetSize: 512);
             }
         }
     }
 
     private void OnKeyboardDelete(object sender, KeyRoutedEventArgs e)
     {
-        UiDispatcher.Post(() => OnKeyboardDeleteAsync(sender, e), DispatcherQueuePriority.Normal, nameof(OnKeyboardDelete));
+        UiDispatcher.Post(() => OnKeyboardDeleteAsync(sender, e), Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, nameof(OnKeyboardDelete));
     }
 
     /// <summary>
@@ -458,7 +458,7 @@ public sealed partial class PhotoGridControl : UserControl
         if (sender is ToggleButton ck &&
             ck.DataContext is PhotoScore photo)
         {
-            ViewModel?.SyncSelectionFromGrid();
+            ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
         }
     }
 
@@ -652,7 +652,7 @@ public sealed partial class PhotoGridControl : UserControl
 
     private void OnCullerRemoveClick(object sender, RoutedEventArgs e)
     {
-        UiDispatcher.Post(() => OnCullerRemoveClickAsync(sender, e), DispatcherQueuePriority.Normal, nameof(OnCullerRemoveClick));
+        UiDispatcher.Post(() => OnCullerRemoveClickAsync(sender, e), Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, nameof(OnCullerRemoveClick));
     }
 
     private async Task OnCullerRemoveClickAsync(object sender, RoutedEventArgs e)
@@ -670,7 +670,7 @@ public sealed partial class PhotoGridControl : UserControl
 
     private void OnCullerDeleteClick(object sender, RoutedEventArgs e)
     {
-        UiDispatcher.Post(() => OnCullerDeleteClickAsync(sender, e), DispatcherQueuePriority.Normal, nameof(OnCullerDeleteClick));
+        UiDispatcher.Post(() => OnCullerDeleteClickAsync(sender, e), Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, nameof(OnCullerDeleteClick));
     }
 
     private async Task OnCullerDeleteClickAsync(object sender, RoutedEventArgs e)
