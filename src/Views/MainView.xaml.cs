@@ -478,7 +478,7 @@ namespace PhotoOrganizerAI.Views
             string text = await e.DataView.GetTextAsync();
             // The payload is "sourceGuid::path|path|...". A file path containing "::" yields more
             // than two parts and the whole drop is ignored; a path containing '|' is split apart
-            // and will not match any entry in PhotoIndex.
+            // and will not match any photo in the library.
             var split = text.Split(new[] { "::" }, StringSplitOptions.None);
             if (split.Length != 2) return;
 

@@ -63,10 +63,83 @@ namespace PhotoOrganizerAI.Views.Tabs
     
         private void AlbumPhotosListView_ContainerContentChanging(global::Microsoft.UI.Xaml.Controls.ListViewBase sender, global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
         {
+            // A recycled container gives up its thumbnail reference, which balances the
+            // AddThumbnailRef taken in phase 0.
+            if (args.InRecycleQueue)
+        {
+            if (args.Item is PhotoOrganizerAI.Models.PhotoScore recyclePhoto)
+            {
+                recyclePhoto.ReleaseThumbnailRef();
+            }
+            return;
         }
 
-        private void LocationTextBox_KeyDown(object sender, global::Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+            var thumbnailSvc = App.Services?.GetService(typeof(PhotoOrganizerAI.Services.ThumbnailService)) as PhotoOrganizerAI.Services.ThumbnailService;
+
+            if (args.Phase == 0)
+            {
+                if (args.Item is PhotoOrganizerAI.Models.PhotoScore item && thumbnailSvc != null)
+                {
+                    // The HasThumbnailRef guard keeps a container that is realized again for the
+                    // same photo from adding a second reference that recycling would only release
+                    // once.
+                    if (!item.HasThumbnailRef) item.AddThumbnailRef();
+                    var bmp = thumbnailSvc.GetCachedBitmap(item.FilePath);
+                    // A cache hit is applied synchronously so the tile shows its image without
+                    // waiting for a load.
+                    if (bmp != null)
+                    {
+                        item.Thumbnail = bmp;
+                        item.ThumbnailLoaded = true;
+                    }
+                    else if (item.Thumbnail == null && !item.IsThumbnailLoading)
+                    {
+                        _ = item.LoadThumbnailAsync(thumbnailSvc);
+                    }
+                }
+                args.RegisterUpdateCallback(AlbumPhotosListView_ContainerContentChanging);
+            }
+            else if (args.Phase == 1)
+            {
+                if (args.Item is PhotoOrganizerAI.Models.PhotoScore item && thumbnailSvc != null)
+                {
+                    // Phases 1 and 2 only retry the load for items that still have no bitmap and
+                    // no load in flight.
+                    if (item.Thumbnail == null && !item.IsThumbnailLoading)
+                    {
+                        _ = item.LoadThumbnailAsync(thumbnailSvc);
+                    }
+                }
+                args.RegisterUpdateCallback(AlbumPhotosListView_ContainerContentChanging);
+            }
+            else if (args.Phase == 2)
+            {
+                if (args.Item is PhotoOrganizerAI.Models.PhotoScore item && thumbnailSvc != null)
+                {
+                    if (item.Thumbnail == null && !item.IsThumbnailLoading)
+                    {
+                        _ = item.LoadThumbnailAsync(thumbnailSvc);
+                    }
+                }
+            }
+        }
+
+        private async void LocationTextBox_KeyDown(object sender, global::Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
         {
+            if (e.Key == global::Windows.System.VirtualKey.Enter && sender is TextBox textBox)
+            {
+                // Marking the key handled stops Enter from bubbling further. The binding is pushed
+                // explicitly because the TextBox's own binding may not have written the typed text
+                // to its source yet.
+                e.Handled = true;
+                // Force the TextBox binding to update its source
+                textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                
+                if (ViewModel != null)
+                {
+                    await ViewModel.UpdateManualLocationCommand.ExecuteAsync(textBox.Text);
+                }
+            }
         }
 
         private void ClusterPhoto_ItemClick(object sender, global::Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
