@@ -219,96 +219,13 @@ namespace PhotoOrganizerAI.Views
         /// this same handler for the next one, so a photo can get its cached bitmap at once and
         /// fall back to an async load in a later phase.
         /// </summary>
-        private void AlbumPhotosListView_ContainerContentChanging(ListViewBase sender, ContainerContentChangingEventArgs args)
-        {
-            // A recycled container gives up its thumbnail reference, which balances the
-            // AddThumbnailRef taken in phase 0.
-            if (args.InRecycleQueue)
-        {
-            if (args.Item is PhotoScore recyclePhoto)
-            {
-                recyclePhoto.ReleaseThumbnailRef();
-            }
-            return;
-        }
-
-            var thumbnailSvc = App.Services?.GetService(typeof(ThumbnailService)) as ThumbnailService;
-
-            if (args.Phase == 0)
-            {
-                if (args.Item is PhotoScore item && thumbnailSvc != null)
-                {
-                    // The HasThumbnailRef guard keeps a container that is realized again for the
-                    // same photo from adding a second reference that recycling would only release
-                    // once.
-                    if (!item.HasThumbnailRef) item.AddThumbnailRef();
-                    var bmp = thumbnailSvc.GetCachedBitmap(item.FilePath);
-                    // A cache hit is applied synchronously so the tile shows its image without
-                    // waiting for a load.
-                    if (bmp != null)
-                    {
-                        item.Thumbnail = bmp;
-                        item.ThumbnailLoaded = true;
-                    }
-                    else if (item.Thumbnail == null && !item.IsThumbnailLoading)
-                    {
-                        _ = item.LoadThumbnailAsync(thumbnailSvc);
-                    }
-                }
-                args.RegisterUpdateCallback(AlbumPhotosListView_ContainerContentChanging);
-            }
-            else if (args.Phase == 1)
-            {
-                if (args.Item is PhotoScore item && thumbnailSvc != null)
-                {
-                    // Phases 1 and 2 only retry the load for items that still have no bitmap and
-                    // no load in flight.
-                    if (item.Thumbnail == null && !item.IsThumbnailLoading)
-                    {
-                        _ = item.LoadThumbnailAsync(thumbnailSvc);
-                    }
-                }
-                args.RegisterUpdateCallback(AlbumPhotosListView_ContainerContentChanging);
-            }
-            else if (args.Phase == 2)
-            {
-                if (args.Item is PhotoScore item && thumbnailSvc != null)
-                {
-                    if (item.Thumbnail == null && !item.IsThumbnailLoading)
-                    {
-                        _ = item.LoadThumbnailAsync(thumbnailSvc);
-                    }
-                }
-            }
-        }
-
-        // --- Editable ListView Cell Event Handlers ---
-
-        private async void LocationTextBox_KeyDown(object sender, KeyRoutedEventArgs e)
-        {
-            if (e.Key == VirtualKey.Enter && sender is TextBox textBox)
-            {
-                // Marking the key handled stops Enter from bubbling further. The binding is pushed
-                // explicitly because the TextBox's own binding may not have written the typed text
-                // to its source yet.
-                e.Handled = true;
-                // Force the TextBox binding to update its source
-                textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
-                
-                if (ViewModel != null)
-                {
-                    await ViewModel.UpdateManualLocationCommand.ExecuteAsync(textBox.Text);
-                }
-            }
-        }
-
         // --- Focus and Layout Handlers ---
 
         private void QueueWorkspaceFocus()
         {
             // Focusing is deferred onto the dispatcher so it runs after the current layout or tab
             // change has settled.
-            DispatcherQueue?.TryEnqueue(DispatcherQueuePriority.Normal, FocusActiveWorkspace);
+            DispatcherQueue?.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, FocusActiveWorkspace);
         }
 
         private void FocusActiveWorkspace()
@@ -370,20 +287,14 @@ namespace PhotoOrganizerAI.Views
             }
         }
 
-        private void OnViewModelPropertyChanged(object s, PropertyChangedEventArgs ev)
+        private void OnViewModelPropertyChanged(object? s, PropertyChangedEventArgs ev)
         {
             if (ev.PropertyName == "CullerGridItemSize" || ev.PropertyName == "AlbumGridItemSize")
             {
                 // Layout is re-applied on the dispatcher after a tile-size change rather than
                 // inline, so it runs after the property change has fully propagated.
-                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, ApplyTileAlignedLayout);
+                DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, ApplyTileAlignedLayout);
             }
-        }
-
-        private sealed class MvHoverCache
-        {
-            public Border Border;
-            public RadialGradientBrush Brush;
         }
     }
 }

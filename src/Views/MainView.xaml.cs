@@ -55,6 +55,8 @@ namespace PhotoOrganizerAI.Views
                     CullerTabView.PhotoGridElement.Thumbnails = ts;
                 }
             }
+            SidebarView.PinSidebarButtonElement.Checked += PinSidebarButton_Checked;
+            SidebarView.PinSidebarButtonElement.Unchecked += PinSidebarButton_Unchecked;
             if (SidebarView.ThemeComboBoxElement is not null)
             {
                 SidebarView.ThemeComboBoxElement.SelectedIndex = 0;
@@ -87,19 +89,19 @@ namespace PhotoOrganizerAI.Views
                 // This handler is a lambda, so it cannot be unsubscribed later.
                 ViewModel.RequestPhotoGridFocus += () =>
                 {
-                    CullerTabView.PhotoGridElement.FocusKeyboard(Microsoft.UI.Xaml.FocusState.Keyboard);
+                    CullerTabView.PhotoGridElement.FocusPhotoGrid();
                 };
                 await ViewModel.InitializeGlobalAsync();
                 await ViewModel.CheckForInterruptedScanAsync(this.XamlRoot);
             }
 
             CullerTabView.LeftGridColumnElement.SizeChanged += LeftGridColumn_SizeChanged;
-            CullerTabView.MainGridWorkspaceElement.SizeChanged += MainGridWorkspace_SizeChanged;
-            AlbumsTabView.SizeChanged += AlbumsTab_SizeChanged;
-            WorkspaceGrid.SizeChanged += MainGridWorkspace_SizeChanged;
-            CullerTabView.PhotoGridElement.SizeChanged += PhotoGrid_SizeChanged;
+            CullerTabView.MainGridWorkspaceElement.SizeChanged += OnCullerHostSizeChanged;
+            AlbumsTabView.SizeChanged += OnAlbumsHostSizeChanged;
+            WorkspaceGrid.SizeChanged += OnRootSizeChanged;
+            CullerTabView.PhotoGridElement.SizeChanged += OnCullerGridSizeChanged;
 
-            AppLayoutConfig.Instance.PropertyChanged += AppLayoutConfig_PropertyChanged;
+            AppLayoutConfig.Instance.PropertyChanged += OnViewModelPropertyChanged;
         }
 
         private async void ViewModel_ShowSettingsRequested(string settingsFilePath)
@@ -150,17 +152,17 @@ namespace PhotoOrganizerAI.Views
         /// </summary>
         private async void OpenSettings_Click(object sender, RoutedEventArgs e)
         {
-            var store = PhotoOrganizerAI.Services.SettingsStore.Instance;
-            string current = store.Mode == PhotoOrganizerAI.Services.SettingsStorageMode.Custom
+            var store = PhotoOrganizerAI.Controls.SettingsStore.Instance;
+            string current = store.Mode == PhotoOrganizerAI.Controls.SettingsStorageMode.Custom
                 ? store.CustomFolder
-                : PhotoOrganizerAI.Services.SettingsStore.DefaultSettingsDirectory;
-            string newFolder = await PhotoOrganizerAI.Services.DialogService.Instance.PickFolderAsync(this.XamlRoot, initialDir: current);
+                : PhotoOrganizerAI.Controls.SettingsStore.DefaultSettingsDirectory;
+            string newFolder = await PhotoOrganizerAI.Controls.DialogService.Instance.PickFolderAsync(this.XamlRoot, initialDir: current);
             if (!string.IsNullOrWhiteSpace(newFolder))
             {
                 string target = System.IO.Path.Combine(newFolder, "photo_organizer_settings.json");
                 if (System.IO.File.Exists(target))
                 {
-                    bool ok = await PhotoOrganizerAI.Services.DialogService.Instance.ConfirmDestructiveAsync(
+                    bool ok = await PhotoOrganizerAI.Controls.DialogService.Instance.ConfirmDestructiveAsync(
                         "Target Already Contains Settings",
                         "A existing settings file was found at the target folder. Do you want to overwrite it with your current settings?",
                         "Overwrite",
@@ -171,15 +173,16 @@ namespace PhotoOrganizerAI.Views
                 }
 
                 string? current2 = null;
-                // Save and copy failures are swallowed; the store still switches to the new
-                // folder, which then may hold the old file or none at all.
-                try { current2 = ViewModel?.SaveConfig(); } catch { }
+                // The settings file is written on every change, so its current path is copied as is.
+                // Copy failures are swallowed; the store still switches to the new folder, which
+                // then may hold the old file or none at all.
+                try { current2 = App.Services?.GetService<LocalSettingsService>()?.SettingsPath; } catch { }
                 if (!string.IsNullOrWhiteSpace(current2) && System.IO.File.Exists(current2))
                 {
                     try { System.IO.File.Copy(current2, target, overwrite: true); } catch { }
                 }
 
-                store.SetAndPersist(PhotoOrganizerAI.Services.SettingsStorageMode.Custom, newFolder, store.Tag);
+                store.SetAndPersist(PhotoOrganizerAI.Controls.SettingsStorageMode.Custom, newFolder, store.Tag);
                 ViewModel?.ApplyEnvironment(store.Mode, newFolder, store.Tag);
             }
         }
@@ -475,7 +478,7 @@ namespace PhotoOrganizerAI.Views
             string text = await e.DataView.GetTextAsync();
             // The payload is "sourceGuid::path|path|...". A file path containing "::" yields more
             // than two parts and the whole drop is ignored; a path containing '|' is split apart
-            // and will not match any entry in PhotoIndex.
+            // and will not match any photo in the library.
             var split = text.Split(new[] { "::" }, StringSplitOptions.None);
             if (split.Length != 2) return;
 
@@ -483,27 +486,13 @@ namespace PhotoOrganizerAI.Views
             if (targetAlbum is null || ViewModel is null) return;
 
             var sourceGuidStr = split[0];
-            // The source album GUID is parsed out but not used below; only the file paths decide
-            // which photos move.
             var filePaths = split[1].Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
-            var selectedPhotos = new List<PhotoScore>();
-            foreach (var path in filePaths)
+            // Paths no longer in the library, for example photos deleted since the drag started,
+            // are skipped by the move, so a drop can move fewer photos than were dragged.
+            if (filePaths.Length > 0)
             {
-                // Paths that are no longer in PhotoIndex, for example photos deleted since the
-                // drag started, are skipped silently, so a drop can move fewer photos than were
-                // dragged.
-                var photo = ViewModel.PhotoIndex.TryGetValue(path, out var p) ? p : null;
-                if (photo is not null)
-                {
-                    selectedPhotos.Add(photo);
-                }
-            }
-
-            if (selectedPhotos.Count > 0)
-            {
-                if (ViewModel.MovePhotosToTargetAlbumCommand.CanExecute((targetAlbum, selectedPhotos)))
-                    await ViewModel.MovePhotosToTargetAlbumCommand.ExecuteAsync((targetAlbum, selectedPhotos));
+                await ViewModel.MovePhotosToAlbumAsync(filePaths.ToList(), targetAlbum, sourceGuidStr);
             }
         }
 
@@ -580,7 +569,7 @@ namespace PhotoOrganizerAI.Views
                     if (ViewModel is not null) ViewModel.SelectedPhoto = ps;
                 }
             }
-            ViewModel?.SyncSelectionFromGrid();
+            ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
         }
 
         private void PhotoThumbnail_PointerPressed(object sender, PointerRoutedEventArgs e)

@@ -3,15 +3,6 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using Windows.UI.Xaml;
-using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
-using Windows.UI.Xaml.Documents;
-using Windows.UI.Xaml.Input;
-using Windows.UI.Xaml.Media;
-using Windows.UI.Xaml.Media.Animation;
-using Windows.UI.Xaml.Navigation;
-using Windows.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -22,9 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
-using PhotoOrganizerAI_Views_Tabs_CullerViewWinRTTypeDetails = global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_Tabs_CullerViewWinRTTypeDetails;
-using PhotoOrganizerAI_Views_MainWindow_MainWindow_obj1_BindingsWinRTTypeDetails = global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainWindow_MainWindow_obj1_BindingsWinRTTypeDetails;
-using PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails = global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails;
 
 
 
@@ -32,7 +20,6 @@ using PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails = 
 namespace PhotoOrganizerAI.Views.Tabs
 {
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IUIElementOverrides")]
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_Tabs_FacesViewWinRTTypeDetails))]
     public sealed class CullerView: global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector {
 
 
@@ -52,7 +39,7 @@ namespace PhotoOrganizerAI.Views.Tabs
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         private global::Microsoft.UI.Xaml.Controls.TextBox LocationTextBox; 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private global::PhotoOrganizerAI.Controls.PhotoGridControl PhotoGrid; 
+        private global::PhotoOrganizerAI.Views.PhotoGridControl PhotoGrid; 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         private global::Microsoft.UI.Xaml.Controls.TextBox CullerSearchBox; 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
@@ -76,10 +63,83 @@ namespace PhotoOrganizerAI.Views.Tabs
     
         private void AlbumPhotosListView_ContainerContentChanging(global::Microsoft.UI.Xaml.Controls.ListViewBase sender, global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
         {
+            // A recycled container gives up its thumbnail reference, which balances the
+            // AddThumbnailRef taken in phase 0.
+            if (args.InRecycleQueue)
+        {
+            if (args.Item is PhotoOrganizerAI.Models.PhotoScore recyclePhoto)
+            {
+                recyclePhoto.ReleaseThumbnailRef();
+            }
+            return;
         }
 
-        private void LocationTextBox_KeyDown(object sender, global::Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+            var thumbnailSvc = App.Services?.GetService(typeof(PhotoOrganizerAI.Services.ThumbnailService)) as PhotoOrganizerAI.Services.ThumbnailService;
+
+            if (args.Phase == 0)
+            {
+                if (args.Item is PhotoOrganizerAI.Models.PhotoScore item && thumbnailSvc != null)
+                {
+                    // The HasThumbnailRef guard keeps a container that is realized again for the
+                    // same photo from adding a second reference that recycling would only release
+                    // once.
+                    if (!item.HasThumbnailRef) item.AddThumbnailRef();
+                    var bmp = thumbnailSvc.GetCachedBitmap(item.FilePath);
+                    // A cache hit is applied synchronously so the tile shows its image without
+                    // waiting for a load.
+                    if (bmp != null)
+                    {
+                        item.Thumbnail = bmp;
+                        item.ThumbnailLoaded = true;
+                    }
+                    else if (item.Thumbnail == null && !item.IsThumbnailLoading)
+                    {
+                        _ = item.LoadThumbnailAsync(thumbnailSvc);
+                    }
+                }
+                args.RegisterUpdateCallback(AlbumPhotosListView_ContainerContentChanging);
+            }
+            else if (args.Phase == 1)
+            {
+                if (args.Item is PhotoOrganizerAI.Models.PhotoScore item && thumbnailSvc != null)
+                {
+                    // Phases 1 and 2 only retry the load for items that still have no bitmap and
+                    // no load in flight.
+                    if (item.Thumbnail == null && !item.IsThumbnailLoading)
+                    {
+                        _ = item.LoadThumbnailAsync(thumbnailSvc);
+                    }
+                }
+                args.RegisterUpdateCallback(AlbumPhotosListView_ContainerContentChanging);
+            }
+            else if (args.Phase == 2)
+            {
+                if (args.Item is PhotoOrganizerAI.Models.PhotoScore item && thumbnailSvc != null)
+                {
+                    if (item.Thumbnail == null && !item.IsThumbnailLoading)
+                    {
+                        _ = item.LoadThumbnailAsync(thumbnailSvc);
+                    }
+                }
+            }
+        }
+
+        private async void LocationTextBox_KeyDown(object sender, global::Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
         {
+            if (e.Key == global::Windows.System.VirtualKey.Enter && sender is TextBox textBox)
+            {
+                // Marking the key handled stops Enter from bubbling further. The binding is pushed
+                // explicitly because the TextBox's own binding may not have written the typed text
+                // to its source yet.
+                e.Handled = true;
+                // Force the TextBox binding to update its source
+                textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                
+                if (ViewModel != null)
+                {
+                    await ViewModel.UpdateManualLocationCommand.ExecuteAsync(textBox.Text);
+                }
+            }
         }
 
         private void ClusterPhoto_ItemClick(object sender, global::Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
@@ -98,7 +158,7 @@ namespace PhotoOrganizerAI.Views.Tabs
             }
         }
 
-        public global::PhotoOrganizerAI.Controls.PhotoGridControl PhotoGridElement
+        public global::PhotoOrganizerAI.Views.PhotoGridControl PhotoGridElement
         {
             get
             {
@@ -220,7 +280,7 @@ namespace PhotoOrganizerAI.Views.Tabs
 
             case 19:
                 {
-                    this.PhotoGrid = WinRT.CastExtensions.As<global::PhotoOrganizerAI.Controls.PhotoGridControl>(target);
+                    this.PhotoGrid = WinRT.CastExtensions.As<global::PhotoOrganizerAI.Views.PhotoGridControl>(target);
                 }
                 break;
             case 20:
@@ -308,7 +368,6 @@ namespace PhotoOrganizerAI.Views.Tabs
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCode]
         [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainView_MainView_obj61_BindingsWinRTTypeDetails))]
         private class CullerView_obj8_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, ICullerView_Bindings
         {
 
@@ -657,7 +716,6 @@ Update_(WinRT.CastExtensions.As<PhotoOrganizerAI.Models.PhotoScore>(item), 1 << 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCode]
         [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.Markup.IComponentConnector")]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PhotoOrganizerAIVtableClasses.PhotoOrganizerAI_Views_MainWindow_MainWindow_obj1_BindingsWinRTTypeDetails))]
         private class CullerView_obj1_Bindings: global::Microsoft.UI.Xaml.Markup.IComponentConnector, ICullerView_Bindings
         {
 
