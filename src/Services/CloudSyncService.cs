@@ -18,6 +18,7 @@ namespace PhotoOrganizerAI.Services
     public class CloudSyncService
     {
         private readonly ILogger<CloudSyncService> _logger;
+        private readonly string? _apiEndpoint;
         private readonly AuthenticationService _authService;
         private readonly HttpClient _httpClient;
         private readonly LocalSettingsService _settingsService;
@@ -34,6 +35,7 @@ namespace PhotoOrganizerAI.Services
             _authService = authService;
             _settingsService = settingsService;
             _cacheService = cacheService;
+            _apiEndpoint = settingsService.Get(AuthenticationService.CloudApiEndpointKey);
             // A handler can be passed in to replace the network stack. The HttpClient is created
             // once per service and reused for every request.
             _httpClient = handler != null ? new HttpClient(handler) : new HttpClient();
@@ -136,9 +138,11 @@ namespace PhotoOrganizerAI.Services
             }
         }
 
+        private string ApiUrl(string url) => AuthenticationService.ReplaceHost(url, _apiEndpoint);
+
         private async Task<bool> PullFromMicrosoftAsync(string accessToken, string localSettingsPath)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/drive/special/approot:/settings.json:/content");
+            var request = new HttpRequestMessage(HttpMethod.Get, ApiUrl("https://graph.microsoft.com/v1.0/me/drive/special/approot:/settings.json:/content"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
             var res = await _httpClient.SendAsync(request);
@@ -173,7 +177,7 @@ namespace PhotoOrganizerAI.Services
         {
             // The PUT to the approot path creates settings.json or replaces it, so the Microsoft
             // push needs no separate create step.
-            var request = new HttpRequestMessage(HttpMethod.Put, "https://graph.microsoft.com/v1.0/me/drive/special/approot:/settings.json:/content");
+            var request = new HttpRequestMessage(HttpMethod.Put, ApiUrl("https://graph.microsoft.com/v1.0/me/drive/special/approot:/settings.json:/content"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             
             var bytes = await File.ReadAllBytesAsync(localSettingsPath);
@@ -207,7 +211,7 @@ namespace PhotoOrganizerAI.Services
                 return cachedId;
             }
 
-            var request = new HttpRequestMessage(HttpMethod.Get, "https://www.googleapis.com/drive/v3/files?spaces=appDataFolder&q=name='settings.json'&fields=files(id)");
+            var request = new HttpRequestMessage(HttpMethod.Get, ApiUrl("https://www.googleapis.com/drive/v3/files?spaces=appDataFolder&q=name='settings.json'&fields=files(id)"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
             var response = await _httpClient.SendAsync(request);
@@ -242,7 +246,7 @@ namespace PhotoOrganizerAI.Services
                 return true;
             }
 
-            var request = new HttpRequestMessage(HttpMethod.Get, $"https://www.googleapis.com/drive/v3/files/{fileId}?alt=media");
+            var request = new HttpRequestMessage(HttpMethod.Get, ApiUrl($"https://www.googleapis.com/drive/v3/files/{fileId}?alt=media"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
             var res = await _httpClient.SendAsync(request);
@@ -272,7 +276,7 @@ namespace PhotoOrganizerAI.Services
             if (string.IsNullOrEmpty(fileId))
             {
                 // Create new file
-                var createRequest = new HttpRequestMessage(HttpMethod.Post, "https://www.googleapis.com/drive/v3/files");
+                var createRequest = new HttpRequestMessage(HttpMethod.Post, ApiUrl("https://www.googleapis.com/drive/v3/files"));
                 createRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 
                 // A parent of "appDataFolder" puts the file in the app's hidden Drive folder, the
@@ -303,7 +307,7 @@ namespace PhotoOrganizerAI.Services
             if (!string.IsNullOrEmpty(fileId))
             {
                 // Upload content
-                var uploadRequest = new HttpRequestMessage(HttpMethod.Patch, $"https://www.googleapis.com/upload/drive/v3/files/{fileId}?uploadType=media");
+                var uploadRequest = new HttpRequestMessage(HttpMethod.Patch, ApiUrl($"https://www.googleapis.com/upload/drive/v3/files/{fileId}?uploadType=media"));
                 uploadRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 
                 var bytes = await File.ReadAllBytesAsync(localSettingsPath);

@@ -15,16 +15,20 @@ public class ContactSyncService
 {
     private readonly ILogger<ContactSyncService> _logger;
     private readonly HttpClient _httpClient;
+    private readonly string? _apiEndpoint;
 
     /// <summary>
     /// An injected handler lets the HTTP traffic be replaced. Without one, a default HttpClient is
-    /// created.
+    /// created. The API base address comes from the settings (AuthenticationService.CloudApiEndpointKey).
     /// </summary>
-    public ContactSyncService(ILogger<ContactSyncService> logger, HttpMessageHandler? handler = null)
+    public ContactSyncService(ILogger<ContactSyncService> logger, HttpMessageHandler? handler = null, LocalSettingsService? settingsService = null)
     {
         _logger = logger;
         _httpClient = handler != null ? new HttpClient(handler) : new HttpClient();
+        _apiEndpoint = settingsService?.Get(AuthenticationService.CloudApiEndpointKey);
     }
+
+    private string ApiUrl(string url) => AuthenticationService.ReplaceHost(url, _apiEndpoint);
 
     public async Task<ContactFetchResult> FetchGoogleContactsAsync(string accessToken)
     {
@@ -33,7 +37,7 @@ public class ContactSyncService
         {
             try
             {
-                var meUrl = "https://people.googleapis.com/v1/people/me?personFields=names,emailAddresses,phoneNumbers,photos";
+                var meUrl = ApiUrl("https://people.googleapis.com/v1/people/me?personFields=names,emailAddresses,phoneNumbers,photos");
                 using var reqMe = new HttpRequestMessage(HttpMethod.Get, meUrl);
                 reqMe.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 using var resMe = await _httpClient.SendAsync(reqMe).ConfigureAwait(false);
@@ -71,7 +75,7 @@ public class ContactSyncService
             int pageCount = 0;
             do
             {
-                var url = $"https://people.googleapis.com/v1/people/me/connections?personFields=names,emailAddresses,phoneNumbers,photos&pageSize=1000"
+                var url = ApiUrl($"https://people.googleapis.com/v1/people/me/connections?personFields=names,emailAddresses,phoneNumbers,photos&pageSize=1000")
                           + (pageToken != null ? $"&pageToken={Uri.EscapeDataString(pageToken)}" : "");
 
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -116,7 +120,7 @@ public class ContactSyncService
             {
                 try
                 {
-                    var otherUrl = $"https://people.googleapis.com/v1/otherContacts?readMask=names,emailAddresses,phoneNumbers,photos&pageSize=1000";
+                    var otherUrl = ApiUrl($"https://people.googleapis.com/v1/otherContacts?readMask=names,emailAddresses,phoneNumbers,photos&pageSize=1000");
                     using var reqOpt = new HttpRequestMessage(HttpMethod.Get, otherUrl);
                     reqOpt.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                     using var resOpt = await _httpClient.SendAsync(reqOpt).ConfigureAwait(false);
@@ -408,7 +412,7 @@ public class ContactSyncService
             // 0. Fetch personal profile info
             try
             {
-                var meUrl = $"https://graph.microsoft.com/v1.0/me?$select=id,displayName,mail,userPrincipalName,mobilePhone,businessPhones";
+                var meUrl = ApiUrl($"https://graph.microsoft.com/v1.0/me?$select=id,displayName,mail,userPrincipalName,mobilePhone,businessPhones");
                 using var reqMe = new HttpRequestMessage(HttpMethod.Get, meUrl);
                 reqMe.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 using var resMe = await _httpClient.SendAsync(reqMe).ConfigureAwait(false);
@@ -424,7 +428,7 @@ public class ContactSyncService
                         // Try to fetch current user photo
                         try
                         {
-                            var meIdUrl = $"https://graph.microsoft.com/v1.0/me/photo/$value";
+                            var meIdUrl = ApiUrl($"https://graph.microsoft.com/v1.0/me/photo/$value");
                             using var reqPhoto = new HttpRequestMessage(HttpMethod.Get, meIdUrl);
                             reqPhoto.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                             using var resPhoto = await _httpClient.SendAsync(reqPhoto).ConfigureAwait(false);
@@ -448,7 +452,7 @@ public class ContactSyncService
 
             // "$top=999" with at most 20 pages caps the import at 19980 contacts. Unlike the
             // Google path, entries here are not de-duplicated by name.
-            string? url = $"https://graph.microsoft.com/v1.0/me/contacts?$select=id,displayName,emailAddresses,mobilePhone,businessPhones&$top=999";
+            string? url = ApiUrl($"https://graph.microsoft.com/v1.0/me/contacts?$select=id,displayName,emailAddresses,mobilePhone,businessPhones&$top=999");
             int pageCount = 0;
             while (url != null && pageCount < 20)
             {
@@ -602,7 +606,7 @@ public class ContactSyncService
                     }
 
                     var batchRequest = new { requests = requestsList };
-                    using var req = new HttpRequestMessage(HttpMethod.Post, "https://graph.microsoft.com/v1.0/$batch");
+                    using var req = new HttpRequestMessage(HttpMethod.Post, ApiUrl("https://graph.microsoft.com/v1.0/$batch"));
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                     req.Content = JsonContent.Create(batchRequest);
 
