@@ -554,7 +554,7 @@ namespace PhotoOrganizerAI.ViewModels
             _authCts = new CancellationTokenSource();
             var ct = _authCts.Token;
 
-            int loginToken = BeginProgress("Signing In", "Contacting Google (Waiting for browser sign-in)...", isCancellable: true);
+            int loginToken = BeginProgress("Signing In", "Contacting Google (Waiting for browser sign-in)...");
             IsOperationCancellable = true;
             try
             {
@@ -640,7 +640,7 @@ namespace PhotoOrganizerAI.ViewModels
             _authCts = new CancellationTokenSource();
             var ct = _authCts.Token;
 
-            int loginToken = BeginProgress("Signing In", "Contacting Microsoft (Waiting for browser sign-in)...", isCancellable: true);
+            int loginToken = BeginProgress("Signing In", "Contacting Microsoft (Waiting for browser sign-in)...");
             IsOperationCancellable = true;
             try
             {

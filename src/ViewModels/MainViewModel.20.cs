@@ -163,14 +163,14 @@ namespace PhotoOrganizerAI.ViewModels
             await tcs.Task;
         }
 
-        private async void ShowTrialUpgradeDialog(string message, string title)
+        /// <summary>
+        /// Shown where a trial limit is reached. Buying goes through the one purchase flow,
+        /// PurchasePremiumAsync. Without a window there is nothing to show and it returns at once.
+        /// </summary>
+        private async Task ShowTrialUpgradeDialogAsync(string title, string message)
         {
             var tcs = new TaskCompletionSource();
-            var dispatcherQueue = DispatcherQueue.GetForCurrentThread();
-            if (dispatcherQueue == null)
-            {
-                dispatcherQueue = App.MainWindow?.DispatcherQueue;
-            }
+            var dispatcherQueue = _dispatcher ?? App.MainWindow?.DispatcherQueue;
             if (dispatcherQueue == null)
             {
                 return;
@@ -203,40 +203,7 @@ namespace PhotoOrganizerAI.ViewModels
                     var result = await dialog.ShowAsync();
                     if (result == ContentDialogResult.Primary)
                     {
-                        var purchaseStatus = await _storeService.RequestSubscriptionPurchaseAsync();
-                        bool success = purchaseStatus == Windows.Services.Store.StorePurchaseStatus.Succeeded || 
-                                       purchaseStatus == Windows.Services.Store.StorePurchaseStatus.AlreadyPurchased;
-                        
-                        bool isVerified = false;
-                        if (success)
-                        {
-                            isVerified = await _storeService.CheckSubscriptionAsync();
-                        }
-
-                        if (isVerified || success)
-                        {
-                            IsPremiumSubscribed = true;
-                            var thankYou = new ContentDialog
-                            {
-                                Title = "Premium License Activated!",
-                                Content = "Thank you for purchasing Photo Organizer AI Premium! All trial limits have been permanently lifted, and you now have unrestricted lifetime access.",
-                                CloseButtonText = "Awesome",
-                                XamlRoot = xamlRoot
-                            };
-                            await thankYou.ShowAsync();
-                        }
-                        else if (purchaseStatus != Windows.Services.Store.StorePurchaseStatus.NotPurchased && 
-                                 purchaseStatus != Windows.Services.Store.StorePurchaseStatus.Succeeded)
-                        {
-                            var failDialog = new ContentDialog
-                            {
-                                Title = "Purchase Failed",
-                                Content = $"We were unable to complete your purchase. Status: {purchaseStatus}. Please try again later.",
-                                CloseButtonText = "Close",
-                                XamlRoot = xamlRoot
-                            };
-                            await failDialog.ShowAsync();
-                        }
+                        await PurchasePremiumAsync(xamlRoot);
                     }
                 }
                 catch (Exception ex)

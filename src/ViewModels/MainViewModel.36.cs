@@ -10,7 +10,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using PhotoOrganizerAI.Data;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using Windows.Storage;
@@ -21,6 +20,7 @@ namespace PhotoOrganizerAI.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
+    [RelayCommand(CanExecute = nameof(CanSubscribePremium))]
     private async Task SubscribePremiumAsync(object? parameter = null)
     {
         // The command parameter is used as the dialog host when it is a XamlRoot; otherwise the
@@ -45,48 +45,60 @@ public partial class MainViewModel : ObservableObject
             var result = await confirmDialog.ShowAsync();
             if (result != ContentDialogResult.Primary) return;
 
-            var status = await _storeService.RequestSubscriptionPurchaseAsync();
-
-            // Subscriptions can already be owned from an earlier verified purchase.
-            if (status == Windows.Services.Store.StorePurchaseStatus.Succeeded ||
-                status == Windows.Services.Store.StorePurchaseStatus.AlreadyPurchased)
-            {
-                // Premium is enabled only after the store reports an active license, not on the
-                // purchase status alone, so a success status without a confirmed license changes
-                // nothing and shows no dialog.
-                var isSub = await _storeService.CheckSubscriptionAsync();
-                if (isSub)
-                {
-                    // Lift trial limits gate
-                    IsPremiumSubscribed = true;
-
-                    var successDialog = new ContentDialog
-                    {
-                        Title = "Premium License Activated!",
-                        Content = "Thank you for purchasing Photo Organizer AI Premium! All trial limits have been permanently lifted, and you now have unrestricted lifetime access.",
-                        CloseButtonText = "Awesome",
-                        XamlRoot = xamlRoot
-                    };
-                    await successDialog.ShowAsync();
-                }
-            }
-            else if (status != Windows.Services.Store.StorePurchaseStatus.NotPurchased && status != Windows.Services.Store.StorePurchaseStatus.AlreadyPurchased)
-            {
-                var failDialog = new ContentDialog
-                {
-                    Title = "Purchase Failed",
-                    Content = $"We were unable to complete your purchase. Status: {status}. Please try again later.",
-                    CloseButtonText = "Close",
-                    XamlRoot = xamlRoot
-                };
-                await failDialog.ShowAsync();
-            }
+            await PurchasePremiumAsync(xamlRoot);
         }
         catch (Exception ex)
         {
             // Errors from the dialogs or the store are logged and swallowed, so the user sees no
             // message and the premium flag keeps its earlier value.
             _logger.LogError(ex, "SubscribePremiumAsync: Unexpected error during purchase flow.");
+        }
+    }
+
+    private bool CanSubscribePremium() => !IsPremiumSubscribed;
+
+    /// <summary>
+    /// The one purchase flow, used by this command and by the trial upgrade dialog: asks the Store
+    /// to buy, and lifts the trial limits only once the Store reports an active license.
+    /// </summary>
+    private async Task PurchasePremiumAsync(XamlRoot xamlRoot)
+    {
+        var status = await _storeService.RequestSubscriptionPurchaseAsync();
+
+        // Subscriptions can already be owned from an earlier verified purchase.
+        if (status == Windows.Services.Store.StorePurchaseStatus.Succeeded ||
+            status == Windows.Services.Store.StorePurchaseStatus.AlreadyPurchased)
+        {
+            // Premium is enabled only after the store reports an active license, not on the
+            // purchase status alone, so a success status without a confirmed license changes
+            // nothing and shows no dialog.
+            var isSub = await _storeService.CheckSubscriptionAsync();
+            if (isSub)
+            {
+                // Lift trial limits gate
+                IsPremiumSubscribed = true;
+                await RefreshSubscriptionStateAsync();
+
+                var successDialog = new ContentDialog
+                {
+                    Title = "Premium License Activated!",
+                    Content = "Thank you for purchasing Photo Organizer AI Premium! All trial limits have been permanently lifted, and you now have unrestricted lifetime access.",
+                    CloseButtonText = "Awesome",
+                    XamlRoot = xamlRoot
+                };
+                await successDialog.ShowAsync();
+            }
+        }
+        else if (status != Windows.Services.Store.StorePurchaseStatus.NotPurchased && status != Windows.Services.Store.StorePurchaseStatus.AlreadyPurchased)
+        {
+            var failDialog = new ContentDialog
+            {
+                Title = "Purchase Failed",
+                Content = $"We were unable to complete your purchase. Status: {status}. Please try again later.",
+                CloseButtonText = "Close",
+                XamlRoot = xamlRoot
+            };
+            await failDialog.ShowAsync();
         }
     }
 }
