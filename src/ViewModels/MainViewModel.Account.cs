@@ -111,6 +111,7 @@ public partial class MainViewModel : ObservableObject
                 HeaderDisplayName = profile.Id == 1 ? "Guest" : profile.FullName;
                 ActiveProfilePictureBytes = profile.ProfilePictureBytes;
             });
+            await LoadProfilesAsync();
 
             ResetWorkspaceCollections();
             LoadSettingsFromService();
