@@ -563,7 +563,7 @@ namespace PhotoOrganizerAI.ViewModels
             _authCts = new CancellationTokenSource();
             var ct = _authCts.Token;
 
-            int loginToken = BeginProgress("Signing In", "Contacting Google (Waiting for browser sign-in)...", isCancellable: true);
+            int loginToken = BeginProgress("Signing In", "Contacting Google (Waiting for browser sign-in)...");
             IsOperationCancellable = true;
             try
             {
@@ -649,7 +649,7 @@ namespace PhotoOrganizerAI.ViewModels
             _authCts = new CancellationTokenSource();
             var ct = _authCts.Token;
 
-            int loginToken = BeginProgress("Signing In", "Contacting Microsoft (Waiting for browser sign-in)...", isCancellable: true);
+            int loginToken = BeginProgress("Signing In", "Contacting Microsoft (Waiting for browser sign-in)...");
             IsOperationCancellable = true;
             try
             {
