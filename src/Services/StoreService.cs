@@ -37,16 +37,15 @@ namespace PhotoOrganizerAI.Services
             {
                 // Check if we have package identity (Store build)
                 _isPackaged = global::Windows.ApplicationModel.Package.Current != null;
-                _isMockMode = !_isPackaged.Value;
 
                 _logger.LogInformation("StoreService initialized. Packaged: {Packaged}, MockMode: {MockMode}",
                     _isPackaged, _isMockMode);
             }
             catch (InvalidOperationException)
             {
+                // MockMode is only ever set by a test: an unpackaged build keeps the Store and local license checks.
                 _isPackaged = false;
-                _isMockMode = true;
-                _logger.LogInformation("Unpackaged build detected (expected). Defaulting StoreService to MockMode.");
+                _logger.LogInformation("Unpackaged build detected (expected). StoreService will keep using Store and local license checks.");
             }
             catch (Exception ex)
             {
