@@ -241,7 +241,8 @@ public partial class App : Application
         });
 
         // Core Services
-        services.AddSingleton<LocalSettingsService>();
+        // A settings folder the user chose (SettingsStore) overrides the default settings file.
+        services.AddSingleton(sp => new LocalSettingsService(sp.GetRequiredService<ILogger<LocalSettingsService>>(), SettingsStore.Instance.CustomSettingsPath));
         // Every service is a singleton, so one instance is shared for the process lifetime.
         services.AddSingleton<GpuAccelerationService>();
         services.AddSingleton<IHardwareClassificationService, HardwareClassificationService>();

@@ -11,7 +11,7 @@ public class ExifWriterService
         _logger = logger;
     }
 
-    public async Task<(bool Ok, string Message)> WriteLocationExifAsync(string filePath, double latitude, double longitude)
+    public async Task<(bool Success, string ErrorMessage)> WriteLocationExifAsync(string filePath, double latitude, double longitude)
     {
         return await WriteLocationMetadataAsync(filePath, latitude, longitude, null);
     }

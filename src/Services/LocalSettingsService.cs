@@ -86,6 +86,17 @@ namespace PhotoOrganizerAI.Services
             _cache.Clear();
         }
 
+        /// <summary>
+        /// Moves the settings to a file the user chose (MainView's settings relocation); the next read loads it.
+        /// </summary>
+        public void SetSettingsPath(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            _settingsPath = path;
+            _loaded = false;
+            _cache.Clear();
+        }
+
         public string? Get(string key)
         {
             EnsureLoaded();

@@ -82,7 +82,7 @@ namespace PhotoOrganizerAI.Services
         /// (latitude, longitude) and a canonical display name. Returns null if no match is
         /// found. Resolves entirely against the offline database; no network calls.
         /// </summary>
-        public virtual Task<(double Latitude, double Longitude, string Formatted)?> ForwardGeocodeAsync(
+        public virtual Task<(double Latitude, double Longitude, string DisplayName)?> ForwardGeocodeAsync(
             string locationQuery, System.Threading.CancellationToken token = default)
         {
             if (string.IsNullOrWhiteSpace(locationQuery))

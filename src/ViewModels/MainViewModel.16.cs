@@ -708,7 +708,7 @@ public partial class MainViewModel : ObservableObject
                 // An empty album path in the checkpoint falls back to the last saved album folder,
                 // or to an empty string.
                 EventAlbumFolderPath = string.IsNullOrWhiteSpace(checkpoint.EventAlbumFolderPath) 
-                    ? _settingsService.Get("LastEventAlbumFolderPath", string.Empty) 
+                    ? (_settingsService.Get("LastEventAlbumFolderPath") ?? string.Empty) 
                     : checkpoint.EventAlbumFolderPath;
                 
                 // Fire scan (this will clear LastFolderPath in ScanAsync, triggering resumption in EventDrivenPhotoScannerCore)
@@ -721,7 +721,7 @@ public partial class MainViewModel : ObservableObject
                 
                 FolderPath = checkpoint.FolderPath;
                 EventAlbumFolderPath = string.IsNullOrWhiteSpace(checkpoint.EventAlbumFolderPath) 
-                    ? _settingsService.Get("LastEventAlbumFolderPath", string.Empty) 
+                    ? (_settingsService.Get("LastEventAlbumFolderPath") ?? string.Empty) 
                     : checkpoint.EventAlbumFolderPath;
                 
                 // Clear the checkpoint so it doesn't linger
@@ -740,7 +740,7 @@ public partial class MainViewModel : ObservableObject
                 
                 FolderPath = checkpoint.FolderPath;
                 EventAlbumFolderPath = string.IsNullOrWhiteSpace(checkpoint.EventAlbumFolderPath) 
-                    ? _settingsService.Get("LastEventAlbumFolderPath", string.Empty) 
+                    ? (_settingsService.Get("LastEventAlbumFolderPath") ?? string.Empty) 
                     : checkpoint.EventAlbumFolderPath;
                 
                 _ = ScanCommand.ExecuteAsync(null);

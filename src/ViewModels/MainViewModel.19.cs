@@ -199,7 +199,7 @@ public partial class MainViewModel : ObservableObject
         
         var syncTask = new BackgroundTaskItem
         {
-            Title = $"Saving album '{album.Name}' to Disk",
+            Name = $"Saving album '{album.Name}' to Disk",
             IsIndeterminate = false,
             Progress = 0,
             Description = "Creating physical directories and copying photos..."

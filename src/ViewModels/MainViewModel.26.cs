@@ -140,6 +140,8 @@ public partial class MainViewModel : ObservableObject
         // Parallelism is at least 2 even on a single core and at most 8 on large machines.
         var poolParallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Clamp(Environment.ProcessorCount, 2, 8) };
 
+        var state = new PhotoAnalysisState(this) { totalUnscanned = totalUnscanned };
+
         if (totalUnscanned > 0)
         {
             Parallel.ForEach(unscanned, poolParallelOptions, photo =>
@@ -153,7 +155,7 @@ public partial class MainViewModel : ObservableObject
                     {
                         photo.PerceptualHash = cached.PerceptualHash;
                         photo.DHash = cached.DHash;
-                        photo.AHash = cached.AHash;
+                        photo.AverageHash = cached.AverageHash;
                         photo.WHash = cached.WHash;
                         photo.SharpnessScore = cached.SharpnessScore;
                         photo.ExposureScore = cached.ExposureScore;
@@ -166,25 +168,8 @@ public partial class MainViewModel : ObservableObject
                     }
                     else
                     {
-                        // Initialize runs before every analysis on worker threads. The engine
-                        // therefore has to tolerate repeated and concurrent calls.
-                        _scoringEngine.Initialize();
-                        var scored = _scoringEngine.AnalyzeAndScore(photo.FilePath);
-                        if (scored != null)
-                        {
-                            photo.PerceptualHash = scored.PerceptualHash;
-                            photo.DHash = scored.DHash;
-                            photo.AHash = scored.AHash;
-                            photo.WHash = scored.WHash;
-                            photo.SharpnessScore = scored.SharpnessScore;
-                            photo.ExposureScore = scored.ExposureScore;
-                            photo.ContrastScore = scored.ContrastScore;
-                            photo.FaceCount = scored.FaceCount;
-                            photo.TechnicalQuality = scored.TechnicalQuality;
-                            photo.OverallScore = scored.OverallScore;
-                            photo.DuplicateGroupId = scored.DuplicateGroupId;
-                            photo.IsSmartKeeper = scored.IsSmartKeeper;
-                        }
+                        // The headless analysis fills the size, a heuristic score and the pHash.
+                        state.AnalyzePhoto(photo);
                     }
                 }
                 catch (Exception ex)
@@ -239,7 +224,8 @@ public partial class MainViewModel : ObservableObject
                                                           .Select(d => d.FileName), StringComparer.OrdinalIgnoreCase);
         var diskExactHashes = new HashSet<ulong>(diskPhotos.Where(d => d.PerceptualHash != 0)
                                                            .Select(d => d.PerceptualHash));
-        var diskHashBuckets = new Dictionary<ulong, List<ulong>>();
+        var diskHashBuckets = state.diskHashBuckets;
+        state.diskExactHashes = diskExactHashes;
         foreach (var d in diskPhotos)
         {
             if (d.PerceptualHash != 0)
@@ -261,7 +247,7 @@ public partial class MainViewModel : ObservableObject
             bool inFolder = !string.IsNullOrEmpty(p.FolderPath) && p.FolderPath.Contains(folderPath, StringComparison.OrdinalIgnoreCase);
             bool sharesGroup = !string.IsNullOrEmpty(p.DuplicateGroupId) && diskGroupIds.Contains(p.DuplicateGroupId);
             bool sharesName = !string.IsNullOrEmpty(p.FileName) && diskFileNames.Contains(p.FileName);
-            bool sharesHash = p.PerceptualHash != 0 && MatchesDiskHash(p.PerceptualHash, diskExactHashes, diskHashBuckets);
+            bool sharesHash = p.PerceptualHash != 0 && state.MatchesDiskHash(p.PerceptualHash);
             // A library of 500 photos or fewer goes into the pool whole. A larger library
             // contributes only the photos related to this folder.
             if (inFolder || sharesGroup || sharesName || sharesHash || allPhotos.Count <= 500)

@@ -110,8 +110,8 @@ public partial class MainViewModel : ObservableObject
         {
             var similarFaces = await _cacheService.GetSimilarFacesAsync(
                 SelectedFaceIdentity.RepresentativeEmbedding,
-                excludeIdentityId: SelectedFaceIdentity.Id,
-                threshold: 0.5,
+                currentIdentityId: SelectedFaceIdentity.Id,
+                maxDistance: 0.5,
                 limit: 50
             );
 

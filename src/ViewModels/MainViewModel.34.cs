@@ -350,20 +350,16 @@ public partial class MainViewModel : ObservableObject
 
                             if (files.Count > 0 || matched.Count > 0)
                             {
-                                // The count is the larger of the supported files on disk and the
-                                // scanned photos under that folder, so either source alone can
-                                // create the album.
-                                int photoCount = Math.Max(files.Count, matched.Count);
                                 // files holds only ScanSettings.DefaultExtensions, which lists no video type.
                                 int videoCount = 0;
 
                                 var album = new EventAlbum
                                 {
                                     Name = dirName,
-                                    Location = "Imported",
+                                    DominantLocationName = "Imported",
                                     StartDate = DateTime.Now,
                                     EndDate = DateTime.Now,
-                                    TotalPhotosCount = photoCount,
+                                    Photos = new ObservableCollection<PhotoScore>(matched),
                                     VideoCount = videoCount,
                                     ThumbnailPath = matched.FirstOrDefault()?.FilePath ?? files.FirstOrDefault()
                                 };
@@ -433,8 +429,7 @@ public partial class MainViewModel : ObservableObject
             _activityLogService?.ClearHistory();
 
             // Pre-generate thumbnails in background
-            _ = Task.Run(() => _thumbnailService.PreGenerateGridThumbnailsAsync());
-            _ = Task.Run(() => _thumbnailService.PreGenerateDetailThumbnailsAsync());
+            _ = Task.Run(() => _thumbnailService.PreloadAllThumbnailsAsync());
 
             // Build the photo grid
             scanGridToken = BeginProgress("Building Photo Grid", $"Preparing {finalResult.Count:N0} photos...", true);

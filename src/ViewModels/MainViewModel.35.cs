@@ -196,13 +196,11 @@ namespace PhotoOrganizerAI.ViewModels
             analyzeDbBtn.Click += async (s, e) =>
             {
                 dialog.Hide();
-                // Scope and settings are set before the command runs, so the analyzer works in the
-                // Culler view with settings freshly reloaded from disk.
+                // The Culler tab is selected before the analyzer runs.
                 await RunOnUiAsync(() =>
                 {
-                    ActiveScope = AppViewScope.Culler;
-                    Settings = SettingsService.Load();
-                    AnalyzeLowScoreNearDuplicatesCommand.Execute(null);
+                    SelectedTabIndex = 0;
+                    return SubmitClusteredDuplicatesAnalyzerAsync();
                 });
             };
             analyzerPanel.Children.Add(analyzeDbBtn);
@@ -246,16 +244,15 @@ namespace PhotoOrganizerAI.ViewModels
                     Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 46, 125, 50)),
                     Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255))
                 };
-                // Same pattern as the analyzer button: hide first, then switch to Culler and
-                // reload settings before starting the batch command.
+                // Same pattern as the analyzer button: hide first, then switch to Culler before
+                // moving this folder's best photos into albums.
                 autoMoveBtn.Click += async (s, e) =>
                 {
                     dialog.Hide();
                     await RunOnUiAsync(() =>
                     {
-                        ActiveScope = AppViewScope.Culler;
-                        Settings = SettingsService.Load();
-                        BatchApproveFolderCommand.Execute(null);
+                        SelectedTabIndex = 0;
+                        return MoveBestGoodScorePhotosToAlbumsAsync(folderPath, allDiskMissingPhotos: missingPhotos);
                     });
                 };
                 movePanel.Children.Add(autoMoveBtn);
@@ -283,11 +280,9 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 await RunOnUiAsync(() =>
                 {
-                    ActiveScope = AppViewScope.Culler;
-                    Settings = SettingsService.Load();
-                    // The filter is set after the scope switch and settings reload, so the Culler
-                    // opens already showing only the photos found missing by the scan.
-                    ResultsFilter = "ScanMissing";
+                    SelectedTabIndex = 0;
+                    // The photos found missing by the scan become the audit's missing list.
+                    MissingFromAlbumsPhotos = new System.Collections.ObjectModel.ObservableCollection<PhotoScore>(missingPhotos);
                 });
             }
             else if (dialogResult == ContentDialogResult.Secondary && missingCount > 0)

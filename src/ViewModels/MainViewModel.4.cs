@@ -22,6 +22,7 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] private bool _isOperationIndeterminate;
         [ObservableProperty] private bool _isOperationActive;
         [ObservableProperty] private int _duplicatesCount;
+        [ObservableProperty] private bool _isIndexPopupOpen;
         [ObservableProperty] private string _operationTitle = "";
         [ObservableProperty] private double _operationProgress;
         [ObservableProperty] private string _operationProgressText = "";

@@ -282,6 +282,16 @@ public partial class MainViewModel
     /// if a setter throws. Any value that is missing or does not parse keeps the property's current
     /// value.
     /// </summary>
+    /// <summary>
+    /// Points the settings at the file in the storage folder the user chose, then reloads them.
+    /// </summary>
+    public void ApplyEnvironment(SettingsStorageMode mode, string folder, string tag)
+    {
+        if (mode == SettingsStorageMode.Custom)
+            _settingsService.SetSettingsPath(Path.Combine(folder, SettingsStore.SettingsFileName));
+        LoadSettingsFromService();
+    }
+
     private void LoadSettingsFromService()
     {
         _isApplyingSettings = true;

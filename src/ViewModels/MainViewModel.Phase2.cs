@@ -27,17 +27,8 @@ public partial class MainViewModel
         }
 
         // 1. First, query photos in database DISREGARDING paths to get absolute snapshot of all files
-        List<PhotoScore> photosListSnapshot;
-        // Suspension is lifted in finally so a failing read never leaves the cache suspended.
-        await _cacheService.SetSuspendedAsync(true);
-        try
-        {
-            photosListSnapshot = await Task.Run(() => _cacheService.GetAllPhotosIncludeUnreferenced());
-        }
-        finally
-        {
-            await _cacheService.SetSuspendedAsync(false);
-        }
+        // The cache publishes its scores as a complete snapshot, so the read takes no lock.
+        List<PhotoScore> photosListSnapshot = await Task.Run(() => _cacheService.GetAllCachedScores());
 
         // Folder names are compared case-insensitively, so a folder differing from an album only
         // in case counts as an existing album and is skipped.
@@ -282,9 +273,7 @@ public partial class MainViewModel
                 {
                     try
                     {
-                        // clearExisting is false, so saved albums are merged with stored ones
-                        // rather than replacing them.
-                        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, clearExisting: false);
+                        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot);
                     }
                     catch (Exception ex)
                     {
@@ -444,7 +433,7 @@ public partial class MainViewModel
                     {
                         // Like the full move, this saves every album, not only the moved ones,
                         // merging with existing data.
-                        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, clearExisting: false);
+                        await _cacheService.SaveAlbumsAsync(FolderPath, snapshot);
                     }
                     catch (Exception ex)
                     {

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using CommunityToolkit.WinUI;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Ellipse = Microsoft.UI.Xaml.Shapes.Ellipse;
@@ -597,7 +598,6 @@ namespace PhotoOrganizerAI.ViewModels
                                                         // found on disk. Anything else holding the same
                                                         // instance sees the new path.
                                                         photo.FilePath = found;
-                                                        photo.FileName = Path.GetFileName(found);
                                                         photo.FileSizeBytes = fi.Length;
                                                         photo.IsMissingFile = false;
                                                         foundMatch = true;
@@ -693,7 +693,6 @@ namespace PhotoOrganizerAI.ViewModels
                                                         // for a file found under the grandparent of the
                                                         // photo's own folder.
                                                         photo.FilePath = foundPath;
-                                                        photo.FileName = Path.GetFileName(foundPath);
                                                         photo.FileSizeBytes = fi.Length;
                                                         photo.IsMissingFile = false;
                                                         foundMatch = true;
@@ -962,7 +961,6 @@ namespace PhotoOrganizerAI.ViewModels
                                 moved++;
 
                                 item.Photo.FilePath = destPath;
-                                item.Photo.FileName = Path.GetFileName(destPath);
                                 item.FilePath = destPath;
                                 item.FileName = Path.GetFileName(destPath);
 
@@ -974,7 +972,6 @@ namespace PhotoOrganizerAI.ViewModels
                                     if (existing != null)
                                     {
                                         existing.FilePath = destPath;
-                                        existing.FileName = Path.GetFileName(destPath);
                                     }
                                 }
                             }

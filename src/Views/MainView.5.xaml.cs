@@ -195,7 +195,7 @@ private async void Album_MoveToAlbum(object sender, RoutedEventArgs e)
         private async void Album_RemoveFromDisk(object sender, RoutedEventArgs e)
         {
             if (sender is not FrameworkElement fe || fe.DataContext is not EventAlbum album) return;
-            await ViewModel.RemoveAlbumFromDiskCommand.ExecuteAsync(album);
+            await ViewModel.DeleteAlbumFromDiskCommand.ExecuteAsync(album);
         }
 
         /// <summary>

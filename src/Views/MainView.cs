@@ -427,7 +427,7 @@ namespace PhotoOrganizerAI.Views
                 Text = "Delete Album From Disk",
                 Icon = new FontIcon { Glyph = "\uE74D" }
             };
-            deleteFromDiskAlbum.Click += (_, __) => ViewModel.RemoveAlbumFromDiskCommand.Execute(album);
+            deleteFromDiskAlbum.Click += (_, __) => ViewModel.DeleteAlbumFromDiskCommand.Execute(album);
             flyout.Items.Add(deleteFromDiskAlbum);
 
             flyout.Items.Add(new MenuFlyoutSeparator());

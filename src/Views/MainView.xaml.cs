@@ -152,17 +152,17 @@ namespace PhotoOrganizerAI.Views
         /// </summary>
         private async void OpenSettings_Click(object sender, RoutedEventArgs e)
         {
-            var store = PhotoOrganizerAI.Controls.SettingsStore.Instance;
-            string current = store.Mode == PhotoOrganizerAI.Controls.SettingsStorageMode.Custom
+            var store = PhotoOrganizerAI.Services.SettingsStore.Instance;
+            string current = store.Mode == PhotoOrganizerAI.Services.SettingsStorageMode.Custom
                 ? store.CustomFolder
-                : PhotoOrganizerAI.Controls.SettingsStore.DefaultSettingsDirectory;
-            string newFolder = await PhotoOrganizerAI.Controls.DialogService.Instance.PickFolderAsync(this.XamlRoot, initialDir: current);
+                : PhotoOrganizerAI.Services.SettingsStore.DefaultSettingsDirectory;
+            string newFolder = await PhotoOrganizerAI.Services.DialogService.Instance.PickFolderAsync(this.XamlRoot, initialDir: current);
             if (!string.IsNullOrWhiteSpace(newFolder))
             {
                 string target = System.IO.Path.Combine(newFolder, "photo_organizer_settings.json");
                 if (System.IO.File.Exists(target))
                 {
-                    bool ok = await PhotoOrganizerAI.Controls.DialogService.Instance.ConfirmDestructiveAsync(
+                    bool ok = await PhotoOrganizerAI.Services.DialogService.Instance.ConfirmDestructiveAsync(
                         "Target Already Contains Settings",
                         "A existing settings file was found at the target folder. Do you want to overwrite it with your current settings?",
                         "Overwrite",
@@ -182,7 +182,7 @@ namespace PhotoOrganizerAI.Views
                     try { System.IO.File.Copy(current2, target, overwrite: true); } catch { }
                 }
 
-                store.SetAndPersist(PhotoOrganizerAI.Controls.SettingsStorageMode.Custom, newFolder, store.Tag);
+                store.SetAndPersist(PhotoOrganizerAI.Services.SettingsStorageMode.Custom, newFolder, store.Tag);
                 ViewModel?.ApplyEnvironment(store.Mode, newFolder, store.Tag);
             }
         }

@@ -757,7 +757,7 @@ namespace PhotoOrganizerAI.Views.Tabs
                 Text = "Remove Album (Keep Files)",
                 Icon = new FontIcon { Glyph = "\uE74D" }
             };
-            removeAlbum.Click += async (_, __) => await ViewModel.RemoveAlbumFromDiskCommand.ExecuteAsync(album);
+            removeAlbum.Click += async (_, __) => await ViewModel.RemoveAlbumCommand.ExecuteAsync(album);
             flyout.Items.Add(removeAlbum);
 
             var deleteAlbum = new MenuFlyoutItem
@@ -765,7 +765,7 @@ namespace PhotoOrganizerAI.Views.Tabs
                 Text = "Delete Album From Disk",
                 Icon = new FontIcon { Glyph = "\uE74D" }
             };
-            deleteAlbum.Click += async (_, __) => await ViewModel.DeleteSpecificAlbumCommand.ExecuteAsync(album);
+            deleteAlbum.Click += async (_, __) => await ViewModel.DeleteAlbumFromDiskCommand.ExecuteAsync(album);
             flyout.Items.Add(deleteAlbum);
 
             flyout.Items.Add(new MenuFlyoutSeparator());

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text.Json;
 
-namespace PhotoOrganizerAI.Controls;
+namespace PhotoOrganizerAI.Services;
 
 public enum SettingsStorageMode
 {
@@ -23,9 +23,15 @@ public sealed class SettingsStore
 
     public static SettingsStore Instance { get; } = Load();
 
+    /// <summary>The settings file's name in a chosen folder.</summary>
+    public const string SettingsFileName = "photo_organizer_settings.json";
+
     public SettingsStorageMode Mode { get; set; } = SettingsStorageMode.Default;
     public string CustomFolder { get; set; } = string.Empty;
     public string Tag { get; set; } = string.Empty;
+
+    /// <summary>The settings file in the chosen folder, or null in Default mode.</summary>
+    public string? CustomSettingsPath => Mode == SettingsStorageMode.Custom && CustomFolder.Length > 0 ? Path.Combine(CustomFolder, SettingsFileName) : null;
 
     public void SetAndPersist(SettingsStorageMode mode, string customFolder, string tag)
     {

@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 
-namespace PhotoOrganizerAI.Controls;
+namespace PhotoOrganizerAI.Services;
 
 /// <summary>
 /// The folder picker and the confirmation dialog the views show (MainView's settings relocation).
