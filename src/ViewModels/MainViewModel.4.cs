@@ -102,7 +102,7 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] private string _selectedClusterStatusText = "Select a photo to view details & cluster";
 
         [ObservableProperty]
-        private ObservableCollection<FaceIdentity>? _faceIdentities;
+        private ObservableCollection<FaceIdentity>? _faceIdentities = new();
 
         [ObservableProperty]
         private bool _showSinglePhotoFaces = false;
@@ -170,10 +170,10 @@ namespace PhotoOrganizerAI.ViewModels
         private FaceIdentity? _selectedFaceIdentity;
 
         [ObservableProperty]
-        private ObservableCollection<DetectedFace>? _selectedIdentityFaces;
+        private ObservableCollection<DetectedFace>? _selectedIdentityFaces = new();
 
         [ObservableProperty]
-        private ObservableCollection<DetectedFace>? _suggestedFaces;
+        private ObservableCollection<DetectedFace>? _suggestedFaces = new();
 
         [ObservableProperty]
         private int _maxParallelism = 1;
