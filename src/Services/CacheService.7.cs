@@ -283,6 +283,7 @@ public partial class CacheService : IDisposable
                 {
                     // Unchanged album -> skip update
                     pUpdId.Value = db.Id;
+                    album.Id = db.Id;
                 }
                 else
                 {
@@ -291,6 +292,7 @@ public partial class CacheService : IDisposable
                     if (existingDbAlbums.TryGetValue(albumGuidStr, out db))
                     {
                         pUpdId.Value = db.Id;
+                        album.Id = db.Id;
                         pUpdName.Value = album.Name ?? (object)DBNull.Value;
                         pUpdRange.Value = album.DateRangeText ?? (object)DBNull.Value;
                         pUpdDest.Value = album.DestinationFolderPath ?? (object)DBNull.Value;
@@ -321,7 +323,7 @@ public partial class CacheService : IDisposable
                         pInsDomLoc.Value = album.DominantLocationName ?? (object)DBNull.Value;
                         pInsClusterName.Value = album.ClusterEventName ?? (object)DBNull.Value;
                         pInsIsSpatial.Value = album.IsSpatiotemporalEvent ? 1 : 0;
-                        await insertAlbumCmd.ExecuteScalarAsync();
+                        album.Id = Convert.ToInt64(await insertAlbumCmd.ExecuteScalarAsync());
                     }
                 }
 
