@@ -125,8 +125,11 @@ public class ModelTests
         }
         var read = Assert.Single(await cache.GetCachedScoresAsync(new[] { path }));
         Assert.Equal((score.SceneType, PhotoStatus.ClosedEyes), (read.SceneType, read.Status));
-        await cache.LoadAllCachedScoresAsync();
-        var loaded = Assert.Single(cache.GetAllCachedScores());
+        // A new cache (the next start of the program) loads the row from disk.
+        var restarted = ActivatorUtilities.CreateInstance<CacheService>(services);
+        await restarted.InitializeAsync(folder);
+        await restarted.LoadAllCachedScoresAsync();
+        var loaded = Assert.Single(restarted.GetAllCachedScores());
         Assert.Equal((score.SceneType, PhotoStatus.ClosedEyes), (loaded.SceneType, loaded.Status));
         Assert.True(loaded.SceneType.HasFlag(SceneType.All));
 

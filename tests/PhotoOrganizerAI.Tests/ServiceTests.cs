@@ -32,11 +32,17 @@ public class ServiceTests
         var copy = Path.Combine(folder, "a_copy.jpg");
         File.Copy(a, copy);
         var b = WriteImage(folder, "b.jpg", 2);
+        var broken = Path.Combine(folder, "broken.jpg");
+        File.WriteAllBytes(broken, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a photo");
 
         var scan = services.GetRequiredService<ScanService>();
         var photos = await scan.ScanFolderAsync(new ScanSettings { FolderPath = folder });
 
-        Assert.Equal(3, photos.Count);
+        // The unreadable file is kept for review, unscored; the text file is not a photo.
+        Assert.Equal(4, photos.Count);
+        Assert.Equal(PhotoStatus.Review, photos.Single(p => p.FilePath == broken).Status);
+        photos = photos.Where(p => p.FilePath != broken).ToList();
         Assert.All(photos, p => Assert.True(p.OverallScore > 0 && p.Width == 96 && p.PerceptualHash != 0));
         var pair = photos.Where(p => p.FilePath != b).ToList();
         Assert.Single(pair.Select(p => p.DuplicateGroupId).Distinct());
@@ -51,13 +57,14 @@ public class ServiceTests
 
         // The culler's first page is read from the folder's database on disk, best first, with the groups saved.
         var top = DbCullerPaginationService.GetTop2500PhotoScores(folder, services.GetRequiredService<ILogger<ScanService>>());
-        Assert.Equal(photos.OrderByDescending(p => p.OverallScore).Select(p => p.FilePath), top.Select(p => p.FilePath));
+        Assert.Equal(broken, top[^1].FilePath);
+        Assert.Equal(photos.OrderByDescending(p => p.OverallScore).Select(p => p.FilePath), top.SkipLast(1).Select(p => p.FilePath));
         Assert.Equal(PhotoStatus.Duplicate, top.Single(p => !p.IsBestInGroup && p.DuplicateGroupId != null).Status);
 
         // A second scan of the unchanged folder answers from the cache, groups included.
         var again = await scan.ScanFolderAsync(new ScanSettings { FolderPath = folder });
         Assert.Equal(photos.Select(p => (p.FilePath, p.DuplicateGroupId, p.Status)).OrderBy(t => t.FilePath),
-                     again.Select(p => (p.FilePath, p.DuplicateGroupId, p.Status)).OrderBy(t => t.FilePath));
+                     again.Where(p => p.FilePath != broken).Select(p => (p.FilePath, p.DuplicateGroupId, p.Status)).OrderBy(t => t.FilePath));
     }
 
     [Fact]
