@@ -52,6 +52,9 @@ public class ServiceTests
         var other = photos.Single(p => p.FilePath == b);
         Assert.Null(other.DuplicateGroupId);
         Assert.Equal(PhotoStatus.Keep, other.Status);
+        // Each photo's thumbnail is stored with it.
+        var thumb = await services.GetRequiredService<CacheService>().GetThumbnailAsync(b, 512);
+        using (var decoded = Cv2.ImDecode(thumb!, ImreadModes.Color)) Assert.Equal(96, decoded.Width);
         // Every photo is indexed for the semantic search.
         Assert.Equal(3, services.GetRequiredService<MultimodalVisionService>().Index.Count);
 
