@@ -1,4 +1,6 @@
+using System.Collections.ObjectModel;
 using System.Text;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using PhotoOrganizerAI.CloudStandIn;
@@ -89,5 +91,98 @@ public class AccountTests
         Assert.Empty(vm.MicrosoftProfiles);
         Assert.False(Directory.Exists(microsoftCache));
         Assert.DoesNotContain(await cache.GetProfilesAsync(), p => p.Id > 1);
+    }
+
+    [Fact]
+    public async Task SettingsArePushedToAndPulledFromTheCloudKeepingTheLicenceLocal()
+    {
+        using var signIn = new SignInStandIn();
+        using var cloud = new CloudApiStandIn();
+        var (services, vm) = await StartAsync(signIn, cloud);
+        var settings = services.GetRequiredService<LocalSettingsService>();
+        vm.EnableCloudSync = true;
+        await vm.LoginMicrosoftCommand.ExecuteAsync(null);
+        var profile = vm.MicrosoftProfiles.Single();
+
+        settings.Set("PreferredLanguage", "de");
+        await vm.SyncSettingsToCloudAsync();
+        var pushed = JsonSerializer.Deserialize<Dictionary<string, string>>(cloud.OneDriveSettingsFile!)!;
+        Assert.Equal("de", pushed["PreferredLanguage"]);
+        Assert.Equal(signIn.LastAccessToken, cloud.LastBearerToken);
+
+        // Another device changed the settings and its file claims premium: the setting comes down,
+        // the licence keys stay as this device has them.
+        pushed["PreferredLanguage"] = "fr";
+        pushed[LocalSettingsService.PremiumSubscribedKey] = "True";
+        pushed[LocalSettingsService.PremiumExpiryKey] = DateTimeOffset.UtcNow.AddYears(50).ToString("o");
+        cloud.OneDriveSettingsFile = JsonSerializer.SerializeToUtf8Bytes(pushed);
+        await vm.ReloadAppStateAsync(profile);
+        Assert.Equal("fr", settings.Get("PreferredLanguage"));
+        Assert.NotEqual("True", settings.Get(LocalSettingsService.PremiumSubscribedKey));
+        Assert.False(vm.IsPremiumSubscribed);
+    }
+
+    [Fact]
+    public async Task TheSubscriptionCheckAnswersTrialWithoutTheStore()
+    {
+        var services = AppHost.Start();
+        var vm = services.ViewModel();
+        await vm.InitializeGlobalAsync();
+        var store = services.GetRequiredService<StoreService>();
+
+        Assert.False(store.IsMockMode);
+        await vm.RefreshSubscriptionStateAsync();
+        Assert.False(vm.IsPremiumSubscribed);
+        Assert.Equal("Trial", vm.SubscriptionStatusText);
+        Assert.Equal("Trial", vm.LicenseTypeText);
+        Assert.StartsWith("Trial · ", vm.SubscriptionUsageText);
+
+        // Without the Store a purchase cannot complete and grants nothing.
+        var status = await store.RequestSubscriptionPurchaseAsync();
+        Assert.NotEqual(Windows.Services.Store.StorePurchaseStatus.Succeeded, status);
+        await vm.SubscribePremiumCommand.ExecuteAsync(null);
+        await vm.RefreshSubscriptionStateAsync();
+        Assert.False(vm.IsPremiumSubscribed);
+        Assert.Empty(vm.ActiveLicenses);
+    }
+
+    [Fact]
+    public async Task TrialCapsTheLibraryAt5000PhotosAnd100Albums()
+    {
+        var services = AppHost.Start();
+        var vm = services.ViewModel();
+        await vm.InitializeGlobalAsync();
+        var cache = services.GetRequiredService<CacheService>();
+        var folder = AppHost.NewFolder();
+        await cache.InitializeAsync(folder);
+        var photos = Enumerable.Range(0, 5001).Select(i => new PhotoScore
+        {
+            FilePath = Path.Combine(folder, $"p{i}.jpg"),
+            OverallScore = i % 100,
+            DateTaken = new DateTime(2024, 1, 1).AddHours(i)
+        }).ToList();
+        cache.StartWriteQueue();
+        cache.EnqueueSaveBatch(photos);
+        await cache.FlushAndWaitAsync();
+        var albums = Enumerable.Range(0, 101).Select(i => new EventAlbum
+        {
+            Name = $"Event {i}",
+            Photos = new ObservableCollection<PhotoScore>(photos.Skip(i * 10).Take(10)),
+            DestinationFolderPath = Path.Combine(folder, "Albums", $"Event {i}"),
+            DateRangeText = photos[i * 10].DateTaken.ToString("g")
+        }).ToList();
+        await cache.SaveAlbumsAsync(folder, albums);
+
+        vm.FolderPath = folder;
+        var local = (await cache.GetProfilesAsync()).Single(p => p.Id == 1);
+        await vm.ReloadAppStateAsync(local);
+        Assert.Equal(5000, vm.TotalPhotos);
+        Assert.Equal(100, vm.EventAlbums.Count);
+
+        // A premium licence (here only the test's mock Store grants one) lifts both caps.
+        services.GetRequiredService<StoreService>().IsMockMode = true;
+        await vm.ReloadAppStateAsync(local);
+        Assert.Equal(5001, vm.TotalPhotos);
+        Assert.Equal(101, vm.EventAlbums.Count);
     }
 }
