@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using OpenCvSharp;
 using PhotoOrganizerAI.CloudStandIn;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
@@ -29,6 +30,7 @@ public class AccountTests
         settings.Set("MicrosoftClientId", "test-client");
         var auth = new AuthenticationService(services.GetRequiredService<ILogger<AuthenticationService>>(), settings, null, SignInStandIn.OpenAsBrowserAsync);
         var vm = ActivatorUtilities.CreateInstance<MainViewModel>(services, auth);
+        services.GetRequiredService<ContactSyncService>();
         await vm.InitializeGlobalAsync();
         return (services, vm);
     }
@@ -184,5 +186,38 @@ public class AccountTests
         await vm.ReloadAppStateAsync(local);
         Assert.Equal(5001, vm.TotalPhotos);
         Assert.Equal(101, vm.EventAlbums.Count);
+    }
+
+    [Fact]
+    public async Task ContactsAreFetchedAndMatchedToIdentities()
+    {
+        using var signIn = new SignInStandIn();
+        using var cloud = new CloudApiStandIn();
+        using (var face = new Mat(64, 64, MatType.CV_8UC3, new Scalar(90, 120, 200)))
+            cloud.Contacts.Add(new StandInContact { DisplayName = "Ada Lovelace", GivenName = "Ada", Email = "ada@standin.test", Phone = "+1 555 0100", Photo = face.ImEncode(".jpg") });
+        cloud.Contacts.Add(new StandInContact { DisplayName = "Bob Builder", Email = "bob@standin.test" });
+        var (services, vm) = await StartAsync(signIn, cloud);
+        var cache = services.GetRequiredService<CacheService>();
+        await vm.LoginGoogleCommand.ExecuteAsync(null);
+        await cache.InitializeAsync(AppHost.NewFolder());
+
+        await vm.CheckAndSyncContactsPeriodicallyAsync();
+        Assert.Equal(signIn.LastAccessToken, cloud.LastBearerToken);
+        var contacts = await cache.GetContactsAsync(vm.CurrentProfileId);
+        Assert.Equal(new[] { "Ada Lovelace", "Bob Builder" }, contacts.Select(c => c.Name).OrderBy(n => n));
+        var ada = contacts.Single(c => c.Name == "Ada Lovelace");
+        Assert.Equal(cloud.Contacts[0].Photo, ada.PhotoBytes);
+
+        // The face model is absent here: the contact's face and an unnamed identity get the same
+        // embedding, and the clustering's contact match names the identity after the contact.
+        var embedding = new float[128];
+        embedding[3] = 1f;
+        var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(embedding.AsSpan()).ToArray();
+        await cache.UpdateContactFaceEmbeddingAsync(ada.Id, bytes);
+        int identityId = await cache.CreateIdentityAsync("", bytes);
+        await services.GetRequiredService<FaceRecognitionService>().ClusterFacesAsync(vm.FaceMatchThreshold);
+        var identity = (await cache.GetAllIdentitiesAsync()).Single(i => i.Id == identityId);
+        Assert.Equal("Ada Lovelace", identity.Name);
+        Assert.Equal("ada@standin.test", identity.EmailAddress);
     }
 }
