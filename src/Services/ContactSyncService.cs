@@ -19,13 +19,14 @@ public class ContactSyncService
 
     /// <summary>
     /// An injected handler lets the HTTP traffic be replaced. Without one, a default HttpClient is
-    /// created. The API base address comes from the settings (AuthenticationService.CloudApiEndpointKey).
+    /// created. The API base address is the one in force at start (AuthenticationService.CloudApiEndpoint):
+    /// this service is first resolved by a contact sync, after a profile switch has changed the settings file.
     /// </summary>
-    public ContactSyncService(ILogger<ContactSyncService> logger, HttpMessageHandler? handler = null, LocalSettingsService? settingsService = null)
+    public ContactSyncService(ILogger<ContactSyncService> logger, HttpMessageHandler? handler = null, AuthenticationService? authService = null)
     {
         _logger = logger;
         _httpClient = handler != null ? new HttpClient(handler) : new HttpClient();
-        _apiEndpoint = settingsService?.Get(AuthenticationService.CloudApiEndpointKey);
+        _apiEndpoint = authService?.CloudApiEndpoint;
     }
 
     private string ApiUrl(string url) => AuthenticationService.ReplaceHost(url, _apiEndpoint);

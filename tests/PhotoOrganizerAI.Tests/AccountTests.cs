@@ -30,7 +30,6 @@ public class AccountTests
         settings.Set("MicrosoftClientId", "test-client");
         var auth = new AuthenticationService(services.GetRequiredService<ILogger<AuthenticationService>>(), settings, null, SignInStandIn.OpenAsBrowserAsync);
         var vm = ActivatorUtilities.CreateInstance<MainViewModel>(services, auth);
-        services.GetRequiredService<ContactSyncService>();
         await vm.InitializeGlobalAsync();
         return (services, vm);
     }
