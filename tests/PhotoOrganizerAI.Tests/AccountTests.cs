@@ -41,6 +41,13 @@ public class AccountTests
         using var cloud = new CloudApiStandIn();
         var (services, vm) = await StartAsync(signIn, cloud);
 
+        // A declined sign-in saves nothing.
+        signIn.Deny = true;
+        await vm.LoginGoogleCommand.ExecuteAsync(null);
+        Assert.Empty(vm.GoogleProfiles);
+        Assert.Equal(1, vm.CurrentProfileId);
+
+        signIn.Deny = false;
         await vm.LoginGoogleCommand.ExecuteAsync(null);
 
         var cache = services.GetRequiredService<CacheService>();
@@ -49,8 +56,7 @@ public class AccountTests
         Assert.Equal(signIn.Email, saved.Email);
         var token = signIn.LastAccessToken!;
         Assert.DoesNotContain(token, Encoding.UTF8.GetString(saved.EncryptedToken!));
-        var auth = new AuthenticationService(services.GetRequiredService<ILogger<AuthenticationService>>(), services.GetRequiredService<LocalSettingsService>());
-        Assert.Equal(token, auth.DecryptToken(saved.EncryptedToken!));
+        Assert.Equal(token, services.GetRequiredService<AuthenticationService>().DecryptToken(saved.EncryptedToken!));
         Assert.Contains(vm.GoogleProfiles, p => p.Id == saved.Id && p.IsActive);
     }
 
@@ -102,6 +108,8 @@ public class AccountTests
         var (services, vm) = await StartAsync(signIn, cloud);
         var settings = services.GetRequiredService<LocalSettingsService>();
         vm.EnableCloudSync = true;
+        // Tokens that expire within five minutes are refreshed before each call and saved.
+        signIn.ExpiresInSeconds = 60;
         await vm.LoginMicrosoftCommand.ExecuteAsync(null);
         var profile = vm.MicrosoftProfiles.Single();
 
@@ -109,7 +117,10 @@ public class AccountTests
         await vm.SyncSettingsToCloudAsync();
         var pushed = JsonSerializer.Deserialize<Dictionary<string, string>>(cloud.OneDriveSettingsFile!)!;
         Assert.Equal("de", pushed["PreferredLanguage"]);
+        Assert.True(signIn.RefreshCount > 0);
         Assert.Equal(signIn.LastAccessToken, cloud.LastBearerToken);
+        var saved = (await services.GetRequiredService<CacheService>().GetProfilesAsync()).Single(p => p.Id == profile.Id);
+        Assert.Equal(signIn.LastAccessToken, services.GetRequiredService<AuthenticationService>().DecryptToken(saved.EncryptedToken!));
 
         // Another device changed the settings and its file claims premium: the setting comes down,
         // the licence keys stay as this device has them.
