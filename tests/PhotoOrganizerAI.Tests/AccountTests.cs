@@ -132,6 +132,18 @@ public class AccountTests
         Assert.Equal("fr", settings.Get("PreferredLanguage"));
         Assert.NotEqual("True", settings.Get(LocalSettingsService.PremiumSubscribedKey));
         Assert.False(vm.IsPremiumSubscribed);
+
+        // Google Drive: the first push creates the file in the app-data folder and uploads it; a
+        // device that has not cached the file id finds it by listing.
+        signIn.Email = "google@standin.test";
+        await vm.LoginGoogleCommand.ExecuteAsync(null);
+        settings.Set("PreferredLanguage", "it");
+        await vm.SyncSettingsToCloudAsync();
+        Assert.Equal("it", JsonSerializer.Deserialize<Dictionary<string, string>>(cloud.GoogleDriveSettingsFile!)!["PreferredLanguage"]);
+        settings.Remove("GoogleDriveFileId");
+        settings.Set("PreferredLanguage", "es");
+        await vm.ReloadAppStateAsync(vm.GoogleProfiles.Single());
+        Assert.Equal("it", settings.Get("PreferredLanguage"));
     }
 
     [Fact]
