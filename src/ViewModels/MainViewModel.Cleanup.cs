@@ -42,7 +42,9 @@ public partial class MainViewModel
         {
             foreach (var item in group.Items)
             {
-                if (item.Origin != AuditPhotoOrigin.MissingOnDisk) continue;
+                // A copy already swapped or deleted (an earlier clean-up phase) is skipped: the delete
+                // routine would otherwise fall back to a different file named like it.
+                if (item.Origin != AuditPhotoOrigin.MissingOnDisk || !File.Exists(item.FilePath)) continue;
                 if (!bestScoreMap.TryGetValue(item.FileName, out var bestCopy)) continue;
 
                 // Only delete if the missing photo has lower or equal score than its best copy

@@ -852,7 +852,7 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 foreach (var item in group.Items)
                 {
-                    if (item.Origin == AuditPhotoOrigin.MissingOnDisk && item.Photo.PerceptualHash != 0)
+                    if (item.Origin == AuditPhotoOrigin.MissingOnDisk && item.Photo.PerceptualHash != 0 && File.Exists(item.FilePath))
                     {
                         if (HasCloseAlbumHashMatch(item.Photo.PerceptualHash, albumBuckets))
                         {
