@@ -77,7 +77,8 @@ public class AuditTests
         vm.ClusteredDuplicatesTargetPath = ext;
         await vm.SubmitClusteredDuplicatesAnalyzerCommand.ExecuteAsync(null);
         Assert.Equal(ext, vm.LastAuditedFolderPath);
-        Assert.DoesNotContain("No duplicate clusters", vm.StatusText);
+        // The command reaches the dialog (none opens without a window): no error, and clusters were found.
+        Assert.DoesNotMatch("error|No duplicate clusters", vm.StatusText);
 
         var groups = await vm.AnalyzeClusteredDuplicatesAsync(ext);
 
@@ -158,7 +159,6 @@ public class AuditTests
         Assert.Equal(target, album.Photos.Single().FilePath);
         Assert.True(File.Exists(target));
         Assert.False(File.Exists(Path.Combine(ext, "big.png")));
-        Assert.DoesNotContain(vm.MissingFromAlbumsPhotos, p => p.FileName == "big.png");
         Assert.Equal(new[] { "b_renamed.jpg", "c.jpg", "d.jpg", "d_1.jpg", "new.jpg" }, vm.MissingFromAlbumsPhotos.Select(p => p.FileName).Order(StringComparer.Ordinal));
     }
 
