@@ -395,6 +395,419 @@ namespace PhotoOrganizerAI.ViewModels
         }
 
         /// <summary>
+        /// The earlier analysis: clusters by normalized file name only and marks no keepers. The callers use
+        /// AnalyzeClusteredDuplicatesAsync, whose multi-layer analysis (RunFolderAnalysis) groups by hash too.
+        /// </summary>
+        public async Task<List<AuditClusterGroup>> AnalyzeClusteredDuplicatesByNameAsync(string folderPath, List<PhotoScore>? diskMissingPhotos = null)
+        {
+            var results = new List<AuditClusterGroup>();
+
+            // All file-system probing runs off the UI thread. Any exception is logged and whatever
+            // groups were built before it are returned, so callers get a list that is never null.
+            await Task.Run(() =>
+            {
+                try
+                {
+                    var clusters = new Dictionary<string, List<PhotoScore>>(StringComparer.OrdinalIgnoreCase);
+
+                    string normalizeClusterKey(string fileName)
+                    {
+                        var stem = Path.GetFileNameWithoutExtension(fileName);
+                        // Burst, duplicate and copy suffixes are stripped first. For example,
+                        // "IMG_0042_burst_3a" becomes "IMG_0042". When that happens, the
+                        // trailing-number rule is skipped, so "IMG_0042" keeps its own number.
+                        var normalized = System.Text.RegularExpressions.Regex.Replace(stem, @"_(burst|duplicate|copy)_[a-z0-9_-]+$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        if (normalized != stem) return normalized;
+                        // Only one trailing "_<digits>", "_old" or "_new" is removed. For example,
+                        // "IMG_0042_old" becomes "IMG_0042", and "IMG_0042" itself becomes "IMG".
+                        return System.Text.RegularExpressions.Regex.Replace(normalized, @"_(\d+|old|new)$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    }
+
+                    void addPhotoToClusters(PhotoScore p)
+                    {
+                        var key = normalizeClusterKey(p.FileName);
+                        if (!clusters.TryGetValue(key, out var list))
+                        {
+                            list = new List<PhotoScore>();
+                            clusters[key] = list;
+                        }
+                        // The same file can arrive both from diskMissingPhotos and from the
+                        // library snapshot. This path check keeps it to one entry per cluster.
+                        if (!list.Any(x => x.FilePath.Equals(p.FilePath, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            list.Add(p);
+                        }
+                    }
+
+                    if (diskMissingPhotos != null)
+                    {
+                        foreach (var p in diskMissingPhotos) addPhotoToClusters(p);
+                    }
+
+                    // The library snapshot is copied under the lock. The non-empty _allPhotosList
+                    // takes priority; otherwise the visible Photos collection is used.
+                    lock (_allPhotosLock)
+                    {
+                        var snapshot = _allPhotosList.Count > 0 ? _allPhotosList.ToList() : Photos.ToList();
+                        foreach (var p in snapshot)
+                        {
+                            // This is a plain prefix test, so a sibling folder such as "<folder>2"
+                            // also counts as inside. Paths under "<folder>_Missing" are included
+                            // on purpose.
+                            bool inFolder = p.FilePath.StartsWith(folderPath, StringComparison.OrdinalIgnoreCase) ||
+                                           p.FilePath.StartsWith(folderPath + "_Missing", StringComparison.OrdinalIgnoreCase);
+                            bool isMissing = p.IsMissingFile || !File.Exists(p.FilePath);
+
+                            // For missing photos that failed the prefix test, a second check
+                            // treats the path as inside when the next character after the root is
+                            // a directory separator.
+                            if (!inFolder && isMissing)
+                            {
+                                var normRoot = folderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                                var normFile = p.FilePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                                if (normFile.Length > normRoot.Length && normFile[normRoot.Length] == Path.DirectorySeparatorChar)
+                                {
+                                    inFolder = true;
+                                }
+                            }
+
+                            // Every missing library photo is clustered, even outside the folder,
+                            // so it can be paired with an on-disk copy by name.
+                            if (inFolder || isMissing)
+                            {
+                                addPhotoToClusters(p);
+                            }
+                        }
+                    }
+
+                    foreach (var kvp in clusters)
+                    {
+                        var clusterPhotos = kvp.Value;
+                        // Clusters with a single photo have nothing to compare, so only groups of
+                        // two or more are returned.
+                        if (clusterPhotos.Count < 2) continue;
+
+                        var group = new AuditClusterGroup
+                        {
+                            BaseName = kvp.Key,
+                            FolderPath = folderPath,
+                            IsExpanded = true
+                        };
+
+                        foreach (var photo in clusterPhotos)
+                        {
+                            bool isMissing = false;
+                            if (photo.IsMissingFile || photo.FilePath.Contains("_Missing"))
+                            {
+                                isMissing = true;
+                            }
+                            else
+                            {
+                                try
+                                {
+                                    if (!File.Exists(photo.FilePath))
+                                    {
+                                        isMissing = true;
+                                    }
+                                }
+                                catch { }
+                            }
+
+                            var item = new AuditClusterItem
+                            {
+                                Photo = photo,
+                                FileName = Path.GetFileName(photo.FilePath),
+                                FilePath = photo.FilePath,
+                                IsSelected = false,
+                                Origin = isMissing ? PhotoOrganizerAI.Models.AuditPhotoOrigin.MissingOnDisk : AuditPhotoOrigin.InAlbums,
+                                IsMissingFile = isMissing
+                            };
+
+                            if (item.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.MissingOnDisk)
+                            {
+                                string baseName = normalizeClusterKey(photo.FileName);
+                                bool foundMatch = false;
+
+                                PhotoScore? foundMatchPhoto = null;
+
+                                lock (_allPhotosLock)
+                                {
+                                    var snapshot = _allPhotosList.Count > 0 ? _allPhotosList.ToList() : Photos.ToList();
+                                    // Candidates either share the normalized cluster key or have
+                                    // exactly the same file name. The reference check keeps the
+                                    // photo from matching itself.
+                                    var possible = snapshot.Where(p => p != photo && (normalizeClusterKey(p.FileName).Equals(baseName, StringComparison.OrdinalIgnoreCase) || string.Equals(p.FileName, photo.FileName, StringComparison.OrdinalIgnoreCase))).ToList();
+                                    foreach (var cand in possible)
+                                    {
+                                        // A path containing "_Missing" counts as missing without
+                                        // touching the disk. The other checks run only when that
+                                        // flag check passes.
+                                        bool candMissing = cand.IsMissingFile || cand.FilePath.Contains("_Missing");
+                                        if (!candMissing)
+                                        {
+                                            try
+                                            {
+                                                if (!File.Exists(cand.FilePath))
+                                                {
+                                                    candMissing = true;
+                                                }
+                                                else
+                                                {
+                                                    var fi = new FileInfo(cand.FilePath);
+                                                    // A zero-length file, or one written more than two
+                                                    // minutes in the future, is treated as missing
+                                                    // rather than as a usable album copy.
+                                                    if (fi.Length == 0 || fi.LastWriteTimeUtc > DateTime.UtcNow.AddMinutes(2))
+                                                    {
+                                                        candMissing = true;
+                                                    }
+                                                }
+                                            }
+                                            catch { }
+                                        }
+
+                                        if (!candMissing)
+                                        {
+                                            foundMatchPhoto = cand;
+                                            foundMatch = true;
+                                            break;
+                                        }
+                                    }
+                                }
+
+                                if (!foundMatch)
+                                {
+                                    try
+                                    {
+                                        // The search starts one level above the audited folder, so
+                                        // sibling folders are searched as possible album
+                                        // locations.
+                                        var rootDir = Path.GetDirectoryName(folderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                                        if (!string.IsNullOrWhiteSpace(rootDir) && Directory.Exists(rootDir))
+                                        {
+                                            var seenFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+                                            void searchAlbumsInFolder(string dir, int depth)
+                                            {
+                                                if (foundMatch) return;
+                                                // The audited folder and any "_Missing" folder are
+                                                // skipped, so a missing photo can never be matched
+                                                // back to the place it is missing from.
+                                                if (dir.Equals(folderPath, StringComparison.OrdinalIgnoreCase) || dir.EndsWith("_Missing", StringComparison.OrdinalIgnoreCase)) return;
+                                                if (!seenFolders.Add(dir)) return;
+
+                                                // Each folder is capped at its first 50 files and
+                                                // the search goes one level deep through at most 30
+                                                // subfolders. This keeps the search bounded, at the
+                                                // cost of possibly missing a match.
+                                                var files = Directory.EnumerateFiles(dir).Take(50).ToList();
+                                                var candidates = files.Where(f =>
+                                                {
+                                                    var fName = Path.GetFileNameWithoutExtension(f);
+                                                    // Matching by prefix in either direction is loose.
+                                                    // "IMG" and "IMG_0042_edit" both match the key
+                                                    // "IMG_0042".
+                                                    return normalizeClusterKey(fName).Equals(baseName, StringComparison.OrdinalIgnoreCase) ||
+                                                           fName.Equals(photo.FileName, StringComparison.OrdinalIgnoreCase) ||
+                                                           fName.StartsWith(baseName, StringComparison.OrdinalIgnoreCase) ||
+                                                           baseName.StartsWith(fName, StringComparison.OrdinalIgnoreCase);
+                                                }).ToList();
+
+                                                foreach (var found in candidates)
+                                                {
+                                                    var fi = new FileInfo(found);
+                                                    if (fi.Length > 0)
+                                                    {
+                                                        // This rewrites the shared PhotoScore in place:
+                                                        // FilePath, FileName and size now point at the file
+                                                        // found on disk. Anything else holding the same
+                                                        // instance sees the new path.
+                                                        photo.FilePath = found;
+                                                        photo.FileSizeBytes = fi.Length;
+                                                        photo.IsMissingFile = false;
+                                                        foundMatch = true;
+                                                        break;
+                                                    }
+                                                }
+
+                                                if (!foundMatch && depth > 0)
+                                                {
+                                                    foreach (var subDir in Directory.EnumerateDirectories(dir).Take(30))
+                                                    {
+                                                        searchAlbumsInFolder(subDir, depth - 1);
+                                                        if (foundMatch) break;
+                                                    }
+                                                }
+                                            }
+
+                                            searchAlbumsInFolder(rootDir, 1);
+                                        }
+                                    }
+                                    catch { }
+                                }
+
+                                if (!foundMatch)
+                                {
+                                    try
+                                    {
+                                        var parentDir = Path.GetDirectoryName(photo.FilePath);
+                                        if (!string.IsNullOrWhiteSpace(parentDir))
+                                        {
+                                            var grandParent = Path.GetDirectoryName(parentDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                                            if (!string.IsNullOrWhiteSpace(grandParent) && Directory.Exists(grandParent))
+                                            {
+                                                string? foundExact = null;
+                                                string? foundWithExt = null;
+                                                var exts = new[] { ".jpg", ".jpeg", ".png", ".webp", ".heic", ".dng", ".cr2", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf" };
+                                                var checkedDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+                                                void scanForMatch(string dir, int depth)
+                                                {
+                                                    // The first hit at any level stops the whole
+                                                    // recursive scan. The checkedDirs set keeps each
+                                                    // folder from being scanned twice.
+                                                    if (foundExact != null || foundWithExt != null || !checkedDirs.Add(dir)) return;
+                                                    var files = Directory.EnumerateFiles(dir).Take(80).ToList();
+                                                    foreach (var f in files)
+                                                    {
+                                                        var stem = Path.GetFileNameWithoutExtension(f);
+                                                        var ext = Path.GetExtension(f);
+                                                        var normF = normalizeClusterKey(f);
+                                                        
+                                                        if (stem.Equals(baseName, StringComparison.OrdinalIgnoreCase) || normF.Equals(baseName, StringComparison.OrdinalIgnoreCase))
+                                                        {
+                                                            // A match with a listed image extension is stored
+                                                            // separately from one with any other extension. When
+                                                            // both exist, the listed extension wins at the line
+                                                            // that picks the found path.
+                                                            if (exts.Contains(ext.ToLowerInvariant()))
+                                                                foundWithExt = f;
+                                                            else
+                                                                foundExact = f;
+                                                        }
+                                                        else if (foundExact == null && foundWithExt == null && (stem.StartsWith(baseName, StringComparison.OrdinalIgnoreCase) || baseName.StartsWith(stem, StringComparison.OrdinalIgnoreCase)))
+                                                        {
+                                                            if (exts.Contains(ext.ToLowerInvariant()))
+                                                                foundWithExt = f;
+                                                            else
+                                                                foundExact = f;
+                                                        }
+                                                    }
+
+                                                    if (foundExact == null && foundWithExt == null && depth > 0)
+                                                    {
+                                                        foreach (var sub in Directory.EnumerateDirectories(dir).Take(50))
+                                                        {
+                                                            scanForMatch(sub, depth - 1);
+                                                            if (foundExact != null || foundWithExt != null) break;
+                                                        }
+                                                    }
+                                                };
+
+                                                // The scan goes three levels below the grandparent,
+                                                // visiting at most 50 subfolders per level and 80
+                                                // files per folder.
+                                                scanForMatch(grandParent, 3);
+                                                var foundPath = foundWithExt ?? foundExact;
+                                                if (foundPath != null)
+                                                {
+                                                    var fi = new FileInfo(foundPath);
+                                                    if (fi.Length > 0)
+                                                    {
+                                                        // Same in-place relink as the album-folder scan, but
+                                                        // for a file found under the grandparent of the
+                                                        // photo's own folder.
+                                                        photo.FilePath = foundPath;
+                                                        photo.FileSizeBytes = fi.Length;
+                                                        photo.IsMissingFile = false;
+                                                        foundMatch = true;
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                    catch { }
+                                }
+
+                                // A pairing with an album copy is only recorded when the snapshot
+                                // search found a live album photo. If only the folder scans found
+                                // bytes, the item is relinked to those bytes but gets no
+                                // MatchingAlbumItem.
+                                if (foundMatchPhoto != null && foundMatch)
+                                {
+                                    item.MatchingAlbumItem = new AuditClusterItem
+                                    {
+                                        Photo = foundMatchPhoto,
+                                        FileName = Path.GetFileName(foundMatchPhoto.FilePath),
+                                        FilePath = foundMatchPhoto.FilePath,
+                                        IsMissingFile = false,
+                                        Origin = AuditPhotoOrigin.InAlbums
+                                    };
+                                    item.Origin = PhotoOrganizerAI.Models.AuditPhotoOrigin.Both;
+                                    item.ComparisonResult = foundMatchPhoto.OverallScore > photo.OverallScore ? "Exists in Album with higher score." : "Exists in Album.";
+                                }
+                                else if (!foundMatch)
+                                {
+                                    item.ComparisonResult = "Missing. Does not exist in albums.";
+                                }
+                                else
+                                {
+                                    item.ComparisonResult = "File bytes found next to albums folder.";
+                                }
+                            }
+
+                            group.Items.Add(item);
+                        }
+
+                        // After all items in cluster are processed, check for higher-quality copies on disk or re-assign matches
+                        foreach (var item in group.Items)
+                        {
+                            // Second pass, run once the whole cluster is built. Any missing item
+                            // that has an existing copy in the same cluster with a better score,
+                            // or an equal score and larger size, is re-pointed at that copy.
+                            if (item.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.MissingOnDisk)
+                            {
+                                // Two scores count as tied when they differ by less than 0.1. File
+                                // size then breaks the tie.
+                                var higherQualityOnDisk = group.Items.FirstOrDefault(i =>
+                                    i.Origin == AuditPhotoOrigin.InAlbums &&
+                                    (i.Photo.OverallScore > item.Photo.OverallScore ||
+                                     (Math.Abs(i.Photo.OverallScore - item.Photo.OverallScore) < 0.1 && i.Photo.FileSizeBytes > item.Photo.FileSizeBytes)));
+                                if (higherQualityOnDisk != null)
+                                {
+                                    item.MatchingAlbumItem = higherQualityOnDisk;
+                                    item.ComparisonResult = $"Target missing on disk (score: {item.Photo.OverallScore:F0}). Higher quality copy found on disk (score: {higherQualityOnDisk.Photo.OverallScore:F0})! Click 'Swap with Higher Quality' to upgrade.";
+                                }
+                            }
+                            else if (item.Origin == AuditPhotoOrigin.InAlbums)
+                            {
+                                // Flags existing copies that are worse than a missing version.
+                                // This pass only changes the text; MatchingAlbumItem is left as it
+                                // is.
+                                var missingOnDiskVersion = group.Items.FirstOrDefault(i =>
+                                    i.Origin == PhotoOrganizerAI.Models.AuditPhotoOrigin.MissingOnDisk &&
+                                    (i.Photo.OverallScore > item.Photo.OverallScore ||
+                                     (Math.Abs(i.Photo.OverallScore - item.Photo.OverallScore) < 0.1 && i.Photo.FileSizeBytes > item.Photo.FileSizeBytes)));
+                                if (missingOnDiskVersion != null)
+                                {
+                                    item.ComparisonResult = $"Current photo in disk folder has lower quality (score: {item.Photo.OverallScore:F0}) than the higher-quality version MISSING on disk (score: {missingOnDiskVersion.Photo.OverallScore:F0})!";
+                                }
+                            }
+                        }
+
+                        results.Add(group);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger?.LogError(ex, "Cluster analysis failed");
+                }
+            });
+
+            return results;
+        }
+
+        /// <summary>
         /// For each item this tries, in order: a folder at the path, a "&lt;path&gt;_Missing"
         /// folder, the file itself, and finally the first file in the parent folder whose name
         /// starts with the base name. Failures are swallowed per item, so the loop always finishes.
