@@ -111,6 +111,7 @@ namespace PhotoOrganizerAI.ViewModels
             }
         }
 
+        [RelayCommand]
         private async Task RemoveEmptyDirectoriesAsync()
         {
             static async Task<string?> PickFolderPathAsync()
