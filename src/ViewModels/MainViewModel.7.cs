@@ -278,8 +278,7 @@ namespace PhotoOrganizerAI.ViewModels
             try
             {
                 // This captures the dispatcher only when the view model is built on a thread that
-                // has one. Otherwise it stays null, and the loaded history below is never copied
-                // into ActivityHistory.
+                // has one. Otherwise (no window) it stays null and the history is copied inline.
                 _uiDispatcher = DispatcherQueue.GetForCurrentThread();
             }
             catch (Exception)
@@ -293,14 +292,16 @@ namespace PhotoOrganizerAI.ViewModels
                 var history = _activityLogService.GetHistory();
                 // The UI-bound collection is cleared and refilled on the captured dispatcher, not
                 // on the pool thread that loaded the history.
-                _uiDispatcher?.TryEnqueue(() =>
+                void Refill()
                 {
                     ActivityHistory.Clear();
                     foreach (var msg in history)
                     {
                         ActivityHistory.Add(msg);
                     }
-                });
+                }
+                if (_uiDispatcher is null) Refill();
+                else _uiDispatcher.TryEnqueue(Refill);
             });
 
             // Subscribe to real-time activity logs

@@ -215,6 +215,12 @@ public class ShellTests
             history.Select(m => (m.Message, m.Severity)));
         Assert.Equal("Albums saved", vm.ActivityHistory[0].Message);
 
+        // The next start shows the history kept on disk.
+        await log.SaveTaskForTests!;
+        var next = App.ConfigureServices().ViewModel();
+        for (int i = 0; i < 300 && next.ActivityHistory.Count < 2; i++) await Task.Delay(10);
+        Assert.Equal(history.Select(m => m.Message), next.ActivityHistory.Select(m => m.Message));
+
         vm.ClearHistoryCommand.Execute(null);
         await log.SaveTaskForTests!;
         Assert.Empty(vm.ActivityHistory);
