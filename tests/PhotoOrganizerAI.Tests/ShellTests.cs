@@ -143,15 +143,34 @@ public class ShellTests
         Assert.Equal(("Dark", 4, 1, false, 12, false),
             (again.AppTheme, again.CullerThumbnailSizePreset, again.AlbumThumbnailSizePreset, again.IsUIThemeExpanded, again.MinimumClusterSize, again.ResumeScanOnAbruptClosure));
 
+        // Relocating, as MainView.OpenSettings_Click does with the folder the picker returns.
         var defaultPath = settings.SettingsPath;
         var chosen = AppHost.NewFolder("settings");
-        File.Copy(settings.SettingsPath, Path.Combine(chosen, SettingsStore.SettingsFileName));
-        vm.ApplyEnvironment(SettingsStorageMode.Custom, chosen, "");
-        vm.AppTheme = "Light";
-        var moved = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(chosen, SettingsStore.SettingsFileName)))!;
-        Assert.Equal(("Light", "4"), (moved["AppTheme"], moved["CullerThumbnailSizePreset"]));
-        Assert.Equal(4, vm.CullerThumbnailSizePreset);
-        Assert.Contains("\"Dark\"", File.ReadAllText(defaultPath));
+        var target = Path.Combine(chosen, SettingsStore.SettingsFileName);
+        File.Copy(defaultPath, target);
+        var store = SettingsStore.Instance;
+        try
+        {
+            store.SetAndPersist(SettingsStorageMode.Custom, chosen, store.Tag);
+            vm.ApplyEnvironment(store.Mode, chosen, store.Tag);
+            vm.AppTheme = "Light";
+            var moved = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(target))!;
+            Assert.Equal(("Light", "4"), (moved["AppTheme"], moved["CullerThumbnailSizePreset"]));
+            Assert.Contains("\"Dark\"", File.ReadAllText(defaultPath));
+            string? shown = null;
+            vm.ShowSettingsRequested += path => shown = path;
+            vm.OpenSettingsCommand.Execute(null);
+            Assert.Equal(target, shown);
+
+            // The next start opens the relocated file.
+            var restarted = App.ConfigureServices();
+            Assert.Equal(target, restarted.GetRequiredService<LocalSettingsService>().SettingsPath);
+            Assert.Equal("Light", restarted.ViewModel().AppTheme);
+        }
+        finally
+        {
+            store.SetAndPersist(SettingsStorageMode.Default, string.Empty, store.Tag);
+        }
     }
 
     /// <summary>J5: the theme reaches the window through ThemeChanged; size presets and the grid capacity set the item sizes and page sizes.</summary>
