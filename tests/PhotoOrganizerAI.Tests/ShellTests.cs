@@ -102,8 +102,7 @@ public class ShellTests
         Assert.Contains(nameof(MainViewModel.IsFaceToolsVisible), changed);
 
         vm.SelectedTabIndex = 2;
-        var next = ActivatorUtilities.CreateInstance<MainViewModel>(services);
-        Assert.Equal(2, next.SelectedTabIndex);
+        Assert.Equal(2, App.ConfigureServices().ViewModel().SelectedTabIndex); // the next start
     }
 
     /// <summary>J3: the about dialog's statistics count the library's photos and the geotagged ones.</summary>
@@ -258,9 +257,12 @@ public class ShellTests
         await vm.InitializeGlobalAsync();
         await vm.InitialCacheLoadTaskForTests;
 
+        var paris = vm.DisplayedPhotos.Single(p => p.FileName == "paris.jpg");
         var album = vm.CreateNewAlbum("Trip to Paris")!;
-        album.AddPhotos(vm.DisplayedPhotos.Where(p => p.FileName == "paris.jpg").ToList());
+        album.AddPhotos(new List<PhotoScore> { paris });
         await vm.ForceSaveAlbumsAsync();
+        paris.OverallScore = 99;
+        await services.GetRequiredService<CacheService>().SaveScoreAsync(paris); // in the in-memory cache until flushed
         await vm.FlushCacheAsync();
 
         var next = App.ConfigureServices().GetRequiredService<CacheService>();
@@ -270,6 +272,7 @@ public class ShellTests
         var albums = await next.LoadAlbumsAsync(folder, next.GetAllCachedScores().ToDictionary(p => p.FilePath));
         var saved = Assert.Single(albums, a => a.Name == "Trip to Paris");
         Assert.Equal("paris.jpg", Assert.Single(saved.Photos).FileName);
+        Assert.Equal(99, next.GetAllCachedScores().Single(p => p.FilePath == paris.FilePath).OverallScore);
     }
 
     /// <summary>J8: the diagnostics text names the tier, the pipeline bounds and the compute device.</summary>
