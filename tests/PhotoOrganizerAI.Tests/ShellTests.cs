@@ -49,7 +49,6 @@ public class ShellTests
         Assert.True(vm.IsOperationActive); // "Starting Photo Organizer AI"
 
         await vm.InitializeGlobalAsync();
-        await vm.InitialCacheLoadTaskForTests;
 
         Assert.Equal(1, vm.CurrentProfileId);
         Assert.Equal(folder, vm.FolderPath);
@@ -255,7 +254,6 @@ public class ShellTests
         var folder = await CachedLibraryAsync(services);
         var vm = services.ViewModel();
         await vm.InitializeGlobalAsync();
-        await vm.InitialCacheLoadTaskForTests;
 
         var paris = vm.DisplayedPhotos.Single(p => p.FileName == "paris.jpg");
         var album = vm.CreateNewAlbum("Trip to Paris")!;
@@ -298,7 +296,6 @@ public class ShellTests
         await CachedLibraryAsync(services);
         var vm = services.ViewModel();
         await vm.InitializeGlobalAsync();
-        await vm.InitialCacheLoadTaskForTests;
 
         await vm.UpdateMapPhotosAsync();
         Assert.Equal("paris.jpg", Assert.Single(vm.MapPhotos).FileName);
