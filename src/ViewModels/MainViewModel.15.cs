@@ -629,9 +629,8 @@ namespace PhotoOrganizerAI.ViewModels
                     !p.IsDeleted
                 ).ToList();
 
-                // Results are applied on the UI thread. With no dispatcher the snapshot is
-                // silently dropped.
-                _dispatcher?.TryEnqueue(() =>
+                // Results are applied on the UI thread.
+                RunOnUi(() =>
                 {
                     MapPhotos = mapPhotosSnapshot;
                     OnPropertyChanged(nameof(MapPhotos));

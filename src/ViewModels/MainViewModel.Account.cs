@@ -97,6 +97,7 @@ public partial class MainViewModel : ObservableObject
         {
             // Settings, caches and logs follow the profile's e-mail.
             _settingsService.SetProfileEmail(profile.Email);
+            await _activityLogService.UpdateLogPathAsync(profile.Email);
 
             if (profile.Id != 1 && !string.Equals(_settingsService.Get("EnableCloudSync"), "False", StringComparison.OrdinalIgnoreCase))
             {
