@@ -70,8 +70,10 @@ namespace PhotoOrganizerAI.ViewModels
         }
 
         [RelayCommand]
-        private void CopyPhotos(PhotoScore? photo)
+        private void CopyPhotos(object? parameter)
         {
+            // The album menus pass the album: the copy starts from its first selected photo.
+            var photo = parameter as PhotoScore ?? (parameter as EventAlbum)?.Photos.FirstOrDefault(p => p.IsAlbumSelected || p.IsSelected);
             if (photo is null) return;
 
             var parentAlbum = FindParentAlbum(photo);

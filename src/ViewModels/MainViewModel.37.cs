@@ -72,12 +72,12 @@ public partial class MainViewModel : ObservableObject
 
             album.SubAlbums.Clear();
             int insertCursor = mergedAlbumIndex + 1;
-            string eventRoot = EventAlbumFolderPath ?? string.Empty;
+            // Without an event album folder the albums go back beside the merged album's folder.
+            string eventRoot = !string.IsNullOrEmpty(EventAlbumFolderPath) ? EventAlbumFolderPath : Path.GetDirectoryName(album.DestinationFolderPath) ?? string.Empty;
             foreach (var subAlbum in subAlbums)
             {
                 subAlbum.IsCheckedForMerge = false;
-                // A null or empty name gives the event root itself. A null root gives just the
-                // name, for example "Trip".
+                // A null or empty name gives the event root itself.
                 subAlbum.DestinationFolderPath = Path.Combine(eventRoot, subAlbum.Name ?? string.Empty);
                 EventAlbums.Insert(insertCursor, subAlbum);
                 // The displayed and pending lists can be shorter than EventAlbums, and Insert
@@ -90,9 +90,14 @@ public partial class MainViewModel : ObservableObject
                 insertCursor++;
             }
 
-            EventAlbums.Remove(album);
-            DisplayedEventAlbums.Remove(album);
-            _pendingAlbumsToLoad?.Remove(album);
+            // A trial merge folds the albums into the earliest one, which keeps photos of its own
+            // and stays; a merged theme holds only its sub-albums' photos and goes.
+            if (album.Photos.All(p => subAlbums.Any(s => s.Photos.Contains(p))))
+            {
+                EventAlbums.Remove(album);
+                DisplayedEventAlbums.Remove(album);
+                _pendingAlbumsToLoad?.Remove(album);
+            }
             album.IsCheckedForMerge = false;
             // Sorting runs after the inserts, so sub-albums may end up away from the parent's
             // former position.
@@ -173,8 +178,8 @@ public partial class MainViewModel : ObservableObject
                 mergedAlbum.SubAlbums.Clear();
 
                 int insertCursor = mergedAlbumIndex + 1;
-                // The root is read on each pass; it is the same for every parent.
-                string eventRoot = EventAlbumFolderPath ?? string.Empty;
+                // Without an event album folder the albums go back beside the merged album's folder.
+                string eventRoot = !string.IsNullOrEmpty(EventAlbumFolderPath) ? EventAlbumFolderPath : Path.GetDirectoryName(mergedAlbum.DestinationFolderPath) ?? string.Empty;
 
                 foreach (var subAlbum in subAlbums)
                 {
@@ -189,9 +194,12 @@ public partial class MainViewModel : ObservableObject
                     totalExtracted++;
                 }
 
-                EventAlbums.Remove(mergedAlbum);
-                DisplayedEventAlbums.Remove(mergedAlbum);
-                _pendingAlbumsToLoad?.Remove(mergedAlbum);
+                if (mergedAlbum.Photos.All(p => subAlbums.Any(s => s.Photos.Contains(p))))
+                {
+                    EventAlbums.Remove(mergedAlbum);
+                    DisplayedEventAlbums.Remove(mergedAlbum);
+                    _pendingAlbumsToLoad?.Remove(mergedAlbum);
+                }
             }
 
             // Check marks are cleared on every selected album, including ineligible ones, so none

@@ -1,0 +1,341 @@
+using Microsoft.Extensions.DependencyInjection;
+using OpenCvSharp;
+using PhotoOrganizerAI.Models;
+using PhotoOrganizerAI.Services;
+using PhotoOrganizerAI.ViewModels;
+using Xunit;
+
+namespace PhotoOrganizerAI.Tests;
+
+public class AlbumTests
+{
+    static readonly DateTime March = new(2024, 3, 2, 9, 0, 0), June = new(2024, 6, 1, 10, 0, 0), August = new(2024, 8, 15, 9, 0, 0);
+    const double ParisLat = 48.8566, ParisLon = 2.3522, RomeLat = 41.9028, RomeLon = 12.4964;
+
+    /// <summary>Photos an hour apart from start at one place; with files, small images on disk.</summary>
+    static List<PhotoScore> Shots(string dir, string prefix, DateTime start, double? lat, double? lon, bool files = false, int count = 5)
+    {
+        Directory.CreateDirectory(dir);
+        var list = new List<PhotoScore>();
+        for (int i = 0; i < count; i++)
+        {
+            var path = Path.Combine(dir, $"{prefix}{i}.jpg");
+            if (files)
+            {
+                using var img = new Mat(32, 32, MatType.CV_8UC3, new Scalar(40 * i, 90, 160));
+                Cv2.ImWrite(path, img);
+            }
+            list.Add(new PhotoScore { FilePath = path, DateTaken = start.AddHours(i), Latitude = lat, Longitude = lon });
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// The library as the app opens it: the photos' rows in the folder's cache, then the profile's
+    /// reload, which loads them and builds the albums (Paris in June, Rome in August, each photo
+    /// set in its own subfolder).
+    /// </summary>
+    static async Task<(IServiceProvider Services, MainViewModel Vm, string Folder)> LibraryAsync(bool files = false)
+    {
+        var folder = AppHost.NewFolder("library");
+        var services = AppHost.Start();
+        var vm = services.ViewModel();
+        vm.FolderPath = folder;
+        await vm.InitializeGlobalAsync();
+        var cache = services.GetRequiredService<CacheService>();
+        foreach (var p in Shots(Path.Combine(folder, "a"), "p", June, ParisLat, ParisLon, files)
+                     .Concat(Shots(Path.Combine(folder, "b"), "r", August, RomeLat, RomeLon, files)))
+            await cache.SaveScoreAsync(p);
+        await vm.ReloadAppStateAsync((await cache.GetLastActiveProfileAsync())!);
+        Assert.Equal(2, vm.EventAlbums.Count);
+        return (services, vm, folder);
+    }
+
+    static async Task Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task ScanPhotosBecomeAlbumsByTimeAndPlace()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = AppHost.NewFolder();
+        var paris = Shots(dir, "p", June, ParisLat, ParisLon);
+        var rome = Shots(dir, "r", August, RomeLat, RomeLon);
+        // One Paris shot without coordinates takes the event's place.
+        paris[2].Latitude = paris[2].Longitude = null;
+        var undated = new PhotoScore { FilePath = Path.Combine(dir, "x.jpg") };
+
+        await vm.AutoClusterSpatiotemporalEventsAsync([.. rome, undated, .. paris]);
+
+        Assert.Equal(["Paris, Ile-de-France, France, 2024", "Rome, Lazio, Italy, 2024", "Unclassified photos"], vm.EventAlbums.Select(a => a.Name));
+        var (a, b, rest) = (vm.EventAlbums[0], vm.EventAlbums[1], vm.EventAlbums[2]);
+        Assert.Equal($"{June:g} - {June.AddHours(4):g}", a.DateRangeText);
+        Assert.Equal($"{August:g} - {August.AddHours(4):g}", b.DateRangeText);
+        Assert.Equal(paris, a.Photos);
+        Assert.Equal(ParisLat, paris[2].Latitude!.Value, 3);
+        Assert.Equal([undated], rest.Photos);
+        Assert.Equal(Path.Combine(Path.GetTempPath(), a.Name), a.DestinationFolderPath);
+        Assert.True(vm.IsPhotoAlbumsTabVisible);
+    }
+
+    [Fact]
+    public async Task TrialKeepsAtMostOneHundredAlbums()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = AppHost.NewFolder();
+        var photos = Enumerable.Range(0, 101).SelectMany(i => Shots(dir, $"e{i}_", March.AddDays(3 * i), ParisLat, ParisLon)).ToList();
+
+        await vm.AutoClusterSpatiotemporalEventsAsync(photos);
+
+        Assert.False(vm.IsPremiumSubscribed);
+        Assert.Equal(100, vm.EventAlbums.Count);
+    }
+
+    [Fact]
+    public async Task AlbumsAreSortedSearchedAndPaged()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = AppHost.NewFolder();
+        // Eight events a week apart, the last one in Rome.
+        var photos = Enumerable.Range(0, 8).SelectMany(i => i == 7
+            ? Shots(dir, "r", August, RomeLat, RomeLon)
+            : Shots(dir, $"e{i}_", March.AddDays(7 * i), ParisLat, ParisLon)).ToList();
+        await vm.AutoClusterSpatiotemporalEventsAsync(photos);
+
+        // The first page of six albums, oldest first; scrolling loads the rest.
+        Assert.Equal(vm.EventAlbums.Take(6), vm.DisplayedEventAlbums);
+        vm.LoadMoreAlbums();
+        Assert.Equal(vm.EventAlbums, vm.DisplayedEventAlbums);
+
+        vm.SelectedAlbumSortOption = "Date (Newest First)";
+        await vm.AlbumFilterTaskForTests!;
+        Assert.Equal(vm.EventAlbums[7], vm.DisplayedEventAlbums[0]);
+
+        vm.AlbumSearchQuery = "rome";
+        await vm.AlbumFilterTaskForTests!;
+        Assert.Equal([vm.EventAlbums[7]], vm.DisplayedEventAlbums);
+
+        // Photos inside an album are paged too.
+        var album = vm.EventAlbums[0];
+        album.PageSize = 2;
+        Assert.Equal(album.Photos.Take(2), album.DisplayedPhotos);
+        album.NextPage();
+        Assert.Equal(album.Photos.Skip(2).Take(2), album.DisplayedPhotos);
+    }
+
+    [Fact]
+    public async Task AlbumsExpandCollapseAndSelectTheirPhotos()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = AppHost.NewFolder();
+        await vm.AutoClusterSpatiotemporalEventsAsync([.. Shots(dir, "p", June, ParisLat, ParisLon), .. Shots(dir, "r", August, RomeLat, RomeLon)]);
+        var trip = vm.EventAlbums[0];
+        var sub = vm.CreateNewAlbum(trip)!;
+
+        vm.CollapseAllAlbumsCommand.Execute(null);
+        Assert.All(vm.GetAllAlbumsFlattened(), a => Assert.False(a.IsExpanded));
+        vm.ExpandParentAlbumCommand.Execute(sub);
+        Assert.True(trip.IsExpanded && sub.IsExpanded && trip.SubAlbums[0].IsExpanded);
+        Assert.False(vm.EventAlbums[1].IsExpanded);
+
+        // Selecting an album selects the photos of its sub-albums too.
+        vm.SelectAllInAlbumGlobalCommand.Execute(trip);
+        Assert.All(trip.SubAlbums[0].Photos, p => Assert.True(p.IsAlbumSelected));
+        vm.DeselectAllInAlbumCommand.Execute(trip);
+        Assert.All(trip.SubAlbums[0].Photos, p => Assert.False(p.IsAlbumSelected));
+    }
+
+    [Fact]
+    public async Task AlbumsAreCreatedAndInsertedIntoOthers()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = AppHost.NewFolder();
+        vm.EventAlbumFolderPath = dir;
+        var paris = Shots(dir, "p", June, ParisLat, ParisLon);
+        await vm.AutoClusterSpatiotemporalEventsAsync([.. paris, .. Shots(dir, "r", August, RomeLat, RomeLon)]);
+        var (trip, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
+
+        var created = vm.CreateNewAlbum("Weekend")!;
+        Assert.Same(created, vm.EventAlbums[0]);
+        await vm.AlbumFilterTaskForTests!;
+        Assert.Contains(created, vm.DisplayedEventAlbums);
+        Assert.Equal(dir, created.DestinationFolderPath);
+
+        // A sub-album in an album with photos: its photos move to an "(Original Photos)" child.
+        var sub = vm.CreateNewAlbum(trip)!;
+        Assert.Empty(trip.Photos);
+        Assert.Equal([trip.Name + " (Original Photos)", "New Sub-Album"], trip.SubAlbums.Select(a => a.Name));
+        Assert.Equal(paris, trip.SubAlbums[0].Photos);
+
+        await vm.InsertSelectedAlbumsAsync(trip, [rome]);
+        Assert.DoesNotContain(rome, vm.EventAlbums);
+        Assert.Same(rome, trip.SubAlbums[2]);
+        Assert.Equal(15 - 5, trip.TotalPhotosCount);
+
+        // An album never goes into its own descendant.
+        await vm.InsertSelectedAlbumsAsync(sub, [trip]);
+        Assert.Contains(trip, vm.EventAlbums);
+        Assert.Empty(sub.SubAlbums);
+    }
+
+    [Fact]
+    public async Task MergedAlbumsUnmergeToTheirFormerShape()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = AppHost.NewFolder();
+        await vm.AutoClusterSpatiotemporalEventsAsync([.. Shots(dir, "p", June, ParisLat, ParisLon), .. Shots(dir, "r", August, RomeLat, RomeLon), .. Shots(dir, "m", March, ParisLat, ParisLon)]);
+        var before = vm.EventAlbums.Select(a => (a.Name, a.DestinationFolderPath, Photos: a.Photos.ToList())).ToList();
+        var (march, rome) = (vm.EventAlbums[0], vm.EventAlbums[2]);
+
+        rome.IsCheckedForMerge = march.IsCheckedForMerge = true;
+        await vm.MergeSelectedAlbumsCommand.ExecuteAsync(null);
+
+        // In the trial a merge names no new theme: the later album goes into the earliest one.
+        Assert.Equal([march, vm.EventAlbums[1]], vm.EventAlbums);
+        Assert.Equal(before[0].Name, march.Name);
+        Assert.Same(rome, Assert.Single(march.SubAlbums));
+        Assert.Equal(Path.Combine(march.DestinationFolderPath, rome.Name), rome.DestinationFolderPath);
+
+        await vm.UnmergeAlbumCommand.ExecuteAsync(march);
+
+        await vm.AlbumFilterTaskForTests!;
+        Assert.Equal(before, vm.EventAlbums.OrderBy(a => a.Photos.Min(p => p.DateTaken)).Select(a => (a.Name, a.DestinationFolderPath, Photos: a.Photos.ToList())).ToList());
+        Assert.All(vm.EventAlbums, a => Assert.Empty(a.SubAlbums));
+    }
+
+    [Fact]
+    public async Task PhotosAreCutCopiedPastedAndDraggedBetweenAlbums()
+    {
+        var (_, vm, _) = await LibraryAsync();
+        var (paris, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
+        var (p0, p1, r0) = (paris.Photos[0], paris.Photos[1], rome.Photos[0]);
+
+        p0.IsAlbumSelected = p1.IsAlbumSelected = true;
+        vm.CutPhotosCommand.Execute(paris);
+        await vm.PastePhotosCommand.ExecuteAsync(rome);
+        Assert.Equal(3, paris.Photos.Count);
+        Assert.Equal(7, rome.Photos.Count);
+        Assert.Contains(p0, rome.Photos);
+
+        // A copy leaves the photo where it was; the album menu copies the album's selection.
+        vm.CopyPhotosCommand.Execute(r0);
+        await vm.PastePhotosCommand.ExecuteAsync(paris);
+        Assert.Contains(r0, paris.Photos);
+        Assert.Contains(r0, rome.Photos);
+        p0.IsAlbumSelected = true;
+        vm.CopyPhotosCommand.Execute(rome);
+        await vm.PastePhotosCommand.ExecuteAsync(paris);
+        Assert.Contains(p0, paris.Photos);
+        Assert.Contains(p0, rome.Photos);
+
+        // Dragging photos from one album onto another moves them.
+        await vm.MovePhotosToAlbumAsync([p1.FilePath], paris, rome.AlbumGuid);
+        Assert.DoesNotContain(p1, rome.Photos);
+        Assert.Contains(p1, paris.Photos);
+    }
+
+    [Fact]
+    public async Task RenamedAlbumsDestinationFollowsAndIsSaved()
+    {
+        var (services, vm, folder) = await LibraryAsync();
+        var album = vm.EventAlbums[0];
+        var sub = vm.CreateNewAlbum(album)!;
+
+        album.Name = "Summer in Paris";
+
+        Assert.Equal(Path.Combine(folder, "Summer in Paris"), album.DestinationFolderPath);
+        Assert.Equal(Path.Combine(folder, "Summer in Paris", sub.Name), sub.DestinationFolderPath);
+        // The debounced save puts the new name in the cache.
+        var cache = services.GetRequiredService<CacheService>();
+        var none = new Dictionary<string, PhotoScore>();
+        for (int i = 0; i < 60 && !(await cache.LoadAlbumsAsync(folder, none)).Any(a => a.Name == "Summer in Paris"); i++) await Task.Delay(50);
+        Assert.Contains(await cache.LoadAlbumsAsync(folder, none), a => a.Name == "Summer in Paris");
+    }
+
+    [Fact]
+    public async Task AlbumThumbnailsRefreshAndAMissingFolderIsReported()
+    {
+        var (_, vm, _) = await LibraryAsync(files: true);
+        var album = vm.EventAlbums[0];
+
+        // The bitmaps themselves need WinUI; the refresh clears and reloads every photo of the album.
+        await vm.RefreshAlbumThumbnailsCommand.ExecuteAsync(album);
+        Assert.Equal($"Refreshed thumbnails for album '{album.Name}'.", vm.StatusText);
+
+        // The album was never written to disk, so its folder cannot be opened.
+        await vm.OpenAlbumFolderCommand.ExecuteAsync(album);
+        Assert.Equal($"⚠️ Folder does not exist: {album.DestinationFolderPath}", vm.StatusText);
+    }
+
+    [Fact]
+    public async Task AlbumsAreRemovedKeepingFilesOrDeletedFromDisk()
+    {
+        var (_, vm, folder) = await LibraryAsync(files: true);
+        var (paris, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
+
+        // Removing an album keeps its photos on disk and in the library.
+        await vm.RemoveAlbumCommand.ExecuteAsync(paris);
+        await Until(() => !vm.EventAlbums.Contains(paris));
+        Assert.All(paris.Photos, p => Assert.True(File.Exists(p.FilePath)));
+        Assert.Equal(10, vm.TotalPhotos);
+
+        // Deleting one from disk removes its files and the folder they leave empty.
+        var romeFiles = rome.Photos.Select(p => p.FilePath).ToList();
+        await vm.DeleteAlbumFromDiskCommand.ExecuteAsync(rome);
+        Assert.Empty(vm.EventAlbums);
+        Assert.All(romeFiles, f => Assert.False(File.Exists(f)));
+        Assert.False(Directory.Exists(Path.Combine(folder, "b")));
+        Assert.True(Directory.Exists(Path.Combine(folder, "a")));
+        Assert.Equal(5, vm.TotalPhotos);
+    }
+
+    [Fact]
+    public async Task AlbumStateIsSavedAndReloadedInANewSession()
+    {
+        var (_, vm, folder) = await LibraryAsync();
+        var (paris, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
+        paris.Name = "Summer in Paris";
+        await vm.InsertSelectedAlbumsAsync(paris, [rome]);
+
+        await vm.SaveAlbumsStateCommand.ExecuteAsync(null);
+        Assert.Contains("Album state successfully saved.", vm.StatusText);
+        // Closing the window saves and flushes the cache, as MainWindow does.
+        await vm.ForceSaveAlbumsAsync();
+        await vm.FlushCacheAsync();
+
+        // A new session over the same app data.
+        var services = App.ConfigureServices();
+        typeof(App).GetProperty(nameof(App.Services))!.SetValue(null, services);
+        var next = services.ViewModel();
+        await next.InitializeGlobalAsync();
+
+        var album = Assert.Single(next.EventAlbums);
+        Assert.Equal("Summer in Paris", album.Name);
+        Assert.Equal(paris.Photos.Select(p => p.FilePath).Order(), album.SubAlbums.SelectMany(s => s.Photos).Take(5).Select(p => p.FilePath).Order());
+        Assert.Equal(["Summer in Paris (Original Photos)", rome.Name], album.SubAlbums.Select(s => s.Name));
+        Assert.Equal(10, album.TotalPhotosCount);
+    }
+
+    [Fact]
+    public async Task AnAlbumIsWrittenToDiskAsFolders()
+    {
+        var (_, vm, folder) = await LibraryAsync(files: true);
+        var (paris, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
+        await vm.InsertSelectedAlbumsAsync(paris, [rome]);
+        var original = paris.SubAlbums[0];
+
+        await vm.SaveSingleAlbumCommand.ExecuteAsync(paris);
+
+        Assert.True(paris.HasBeenMoved);
+        foreach (var sub in paris.SubAlbums)
+            Assert.All(sub.Photos, p =>
+            {
+                Assert.Equal(sub.DestinationFolderPath, Path.GetDirectoryName(p.FilePath));
+                Assert.True(File.Exists(p.FilePath));
+            });
+        Assert.Empty(Directory.GetFiles(Path.Combine(folder, "b")));
+    }
+}
