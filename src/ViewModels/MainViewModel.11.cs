@@ -483,9 +483,9 @@ namespace PhotoOrganizerAI.ViewModels
         /// </summary>
         private EventAlbum CloneAlbumRecursive(EventAlbum src)
         {
-            // Only naming, paths, photos and cached data are copied; the photo list is a new
-            // collection holding the same photo objects, so later adds or removes on the UI side
-            // do not affect the snapshot.
+            // Everything the cache stores is copied; the photo list is a new collection holding the
+            // same photo objects, so later adds or removes on the UI side do not affect the
+            // snapshot.
             var clone = new EventAlbum
             {
                 Name = src.Name,
@@ -493,6 +493,12 @@ namespace PhotoOrganizerAI.ViewModels
                 DestinationFolderPath = src.DestinationFolderPath,
                 IsExpanded = src.IsExpanded,
                 Photos = new ObservableCollection<PhotoScore>(src.Photos != null ? src.Photos.ToList() : new List<PhotoOrganizerAI.Models.PhotoScore>()),
+                CentroidLatitude = src.CentroidLatitude,
+                CentroidLongitude = src.CentroidLongitude,
+                GeoFenceRadiusMeters = src.GeoFenceRadiusMeters,
+                DominantLocationName = src.DominantLocationName,
+                ClusterEventName = src.ClusterEventName,
+                IsSpatiotemporalEvent = src.IsSpatiotemporalEvent,
 
                 CachedPhotosJson = src.CachedPhotosJson,
                 AlbumGuid = src.AlbumGuid

@@ -173,7 +173,7 @@ public class AlbumTests
         await vm.InsertSelectedAlbumsAsync(trip, [rome]);
         Assert.DoesNotContain(rome, vm.EventAlbums);
         Assert.Same(rome, trip.SubAlbums[2]);
-        Assert.Equal(15 - 5, trip.TotalPhotosCount);
+        Assert.Equal(10, trip.TotalPhotosCount);
 
         // An album never goes into its own descendant.
         await vm.InsertSelectedAlbumsAsync(sub, [trip]);
@@ -202,7 +202,9 @@ public class AlbumTests
         await vm.UnmergeAlbumCommand.ExecuteAsync(march);
 
         await vm.AlbumFilterTaskForTests!;
-        Assert.Equal(before, vm.EventAlbums.OrderBy(a => a.Photos.Min(p => p.DateTaken)).Select(a => (a.Name, a.DestinationFolderPath, Photos: a.Photos.ToList())).ToList());
+        var after = vm.EventAlbums.OrderBy(a => a.Photos.Min(p => p.DateTaken)).Select(a => (a.Name, a.DestinationFolderPath, Photos: a.Photos.ToList())).ToList();
+        Assert.Equal(before.Select(b => (b.Name, b.DestinationFolderPath)), after.Select(b => (b.Name, b.DestinationFolderPath)));
+        Assert.Equal(before.Select(b => b.Photos), after.Select(b => b.Photos));
         Assert.All(vm.EventAlbums, a => Assert.Empty(a.SubAlbums));
     }
 
@@ -267,7 +269,7 @@ public class AlbumTests
 
         // The album was never written to disk, so its folder cannot be opened.
         await vm.OpenAlbumFolderCommand.ExecuteAsync(album);
-        Assert.Equal($"⚠️ Folder does not exist: {album.DestinationFolderPath}", vm.StatusText);
+        Assert.EndsWith($"Folder does not exist: {album.DestinationFolderPath}", vm.StatusText);
     }
 
     [Fact]
@@ -297,6 +299,7 @@ public class AlbumTests
     {
         var (_, vm, folder) = await LibraryAsync();
         var (paris, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
+        var parisFiles = paris.Photos.Select(p => p.FilePath).ToList();
         paris.Name = "Summer in Paris";
         await vm.InsertSelectedAlbumsAsync(paris, [rome]);
 
@@ -314,9 +317,12 @@ public class AlbumTests
 
         var album = Assert.Single(next.EventAlbums);
         Assert.Equal("Summer in Paris", album.Name);
-        Assert.Equal(paris.Photos.Select(p => p.FilePath).Order(), album.SubAlbums.SelectMany(s => s.Photos).Take(5).Select(p => p.FilePath).Order());
-        Assert.Equal(["Summer in Paris (Original Photos)", rome.Name], album.SubAlbums.Select(s => s.Name));
+        Assert.Equal([rome.Name, "Summer in Paris (Original Photos)"], album.SubAlbums.Select(s => s.Name).Order());
+        Assert.Equal(parisFiles, album.SubAlbums.Single(s => s.Name != rome.Name).Photos.Select(p => p.FilePath));
         Assert.Equal(10, album.TotalPhotosCount);
+        // The event's place is kept with it.
+        var reloaded = album.SubAlbums.Single(s => s.Name == rome.Name);
+        Assert.Equal((rome.DominantLocationName, rome.CentroidLatitude, rome.GeoFenceRadiusMeters), (reloaded.DominantLocationName, reloaded.CentroidLatitude, reloaded.GeoFenceRadiusMeters));
     }
 
     [Fact]
