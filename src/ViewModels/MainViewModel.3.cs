@@ -75,11 +75,11 @@ public partial class MainViewModel : ObservableObject
                 }
 
                 var sortedList = sortedAlbums;
-                // The sorted list is cut to the same count as the loaded list. With 140 sorted and
-                // 100 kept, the first 100 sorted entries remain.
+                // The sorted list is cut to the albums kept in the loaded list, in sorted order.
+                // With 140 sorted and 100 kept, those 100 remain.
                 if (sortedList.Count > albumsList.Count)
                 {
-                    sortedList = sortedList.Take(albumsList.Count).ToList();
+                    sortedList = sortedList.Where(albumsList.Contains).ToList();
                 }
 
                 // A page size of zero or less falls back to the app layout setting.

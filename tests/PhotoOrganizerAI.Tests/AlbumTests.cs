@@ -89,9 +89,20 @@ public class AlbumTests
         var photos = Enumerable.Range(0, 101).SelectMany(i => Shots(dir, $"e{i}_", March.AddDays(3 * i), ParisLat, ParisLon)).ToList();
 
         await vm.AutoClusterSpatiotemporalEventsAsync(photos);
-
         Assert.False(vm.IsPremiumSubscribed);
         Assert.Equal(100, vm.EventAlbums.Count);
+
+        // 101 albums in a library's cache (stored Z to A) load as 100, and the view pages through those 100 only.
+        var folder = AppHost.NewFolder("library");
+        var services = AppHost.Start();
+        vm = services.ViewModel();
+        vm.FolderPath = folder;
+        await vm.InitializeGlobalAsync();
+        await services.GetRequiredService<CacheService>().SaveAlbumsAsync(folder, [.. Enumerable.Range(0, 101).Select(i => new EventAlbum { Name = $"Album {100 - i:D3}" })]);
+        await vm.LoadCachedAlbumsAsync();
+        Assert.Equal(100, vm.EventAlbums.Count);
+        while (vm.DisplayedEventAlbums.Count < 100) vm.LoadMoreAlbums();
+        Assert.Equal(vm.EventAlbums.OrderBy(a => a.Name), vm.DisplayedEventAlbums);
     }
 
     [Fact]
