@@ -433,7 +433,7 @@ public partial class MainViewModel : ObservableObject
                     EventAlbums.Add(album);
                 }
             }
-            SelectedTabIndex = 2; // Switch to Photo Albums Hierarchy Tab
+            SelectedTabIndex = 1; // Switch to Photo Albums Hierarchy Tab
             return Task.CompletedTask;
         });
 
@@ -751,7 +751,7 @@ public partial class MainViewModel : ObservableObject
             await _cacheService.SaveAlbumsAsync(FolderPath, CloneAlbumsSnapshot());
 
             StatusText = $"✅ {photosToMove.Count} Photos Moved to '{destAlbum.Name}'";
-            SelectedTabIndex = 2; // Switch to Photo Albums Hierarchy Tab
+            SelectedTabIndex = 1; // Switch to Photo Albums Hierarchy Tab
         });
     }
 

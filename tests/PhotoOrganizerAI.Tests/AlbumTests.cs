@@ -244,10 +244,11 @@ public class AlbumTests
         Assert.Contains(p0, paris.Photos);
         Assert.Contains(p0, rome.Photos);
 
-        // Dragging photos from one album onto another moves them.
+        // Dragging photos from one album onto another moves them; the albums tab stays in view.
         await vm.MovePhotosToAlbumAsync([p1.FilePath], paris, rome.AlbumGuid);
         Assert.DoesNotContain(p1, rome.Photos);
         Assert.Contains(p1, paris.Photos);
+        Assert.True(vm.IsAlbumsTabSelected);
     }
 
     [Fact]
