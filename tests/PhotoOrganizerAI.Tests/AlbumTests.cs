@@ -249,6 +249,17 @@ public class AlbumTests
         Assert.DoesNotContain(p1, rome.Photos);
         Assert.Contains(p1, paris.Photos);
         Assert.True(vm.IsAlbumsTabSelected);
+
+        // Photos checked in the culler are added, one is removed, and the album is split at a photo.
+        await vm.RemovePhotoFromAlbumCommand.ExecuteAsync(p1);
+        p1.IsSelected = true;
+        await vm.AddSelectedToAlbumCommand.ExecuteAsync(rome);
+        Assert.Contains(p1, rome.Photos);
+        var tail = rome.Photos.Skip(3).ToList();
+        await vm.SplitPhotoFromAlbumCommand.ExecuteAsync(tail[0]);
+        Assert.Equal(tail, vm.EventAlbums[^1].Photos);
+        Assert.EndsWith("(Split)", vm.EventAlbums[^1].Name);
+        Assert.DoesNotContain(tail[0], rome.Photos);
     }
 
     [Fact]
