@@ -179,16 +179,12 @@ public partial class MainViewModel
 
         SelectedTabIndex = 1; // Photo Albums tab index
         IsPhotoAlbumsTabVisible = true;
-        // The album is inserted first in the list and the filter is reapplied on the UI thread. If
-        // no dispatcher is set, the tab still switches but no album is added.
-        if (_dispatcher != null)
+        // The album is inserted first in the list and the filter is reapplied on the UI thread.
+        RunOnUi(() =>
         {
-            _dispatcher.TryEnqueue(() =>
-            {
-                EventAlbums.Insert(0, mapAlbum);
-                ApplyAlbumFilter();
-            });
-        }
+            EventAlbums.Insert(0, mapAlbum);
+            ApplyAlbumFilter();
+        });
     }
 
     [RelayCommand]
