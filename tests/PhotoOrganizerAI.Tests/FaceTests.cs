@@ -1,0 +1,300 @@
+using System.Runtime.InteropServices;
+using Microsoft.Extensions.DependencyInjection;
+using OpenCvSharp;
+using PhotoOrganizerAI.Services;
+using PhotoOrganizerAI.ViewModels;
+using Xunit;
+
+namespace PhotoOrganizerAI.Tests;
+
+/// <summary>
+/// Faces and people (J40–J48) on face rows and embeddings written through CacheService; the
+/// detection models are absent here.
+/// </summary>
+public class FaceTests
+{
+    private sealed record Library(MainViewModel Vm, CacheService Cache, FaceRecognitionService Faces, string Folder);
+
+    private static async Task<Library> OpenAsync()
+    {
+        var services = AppHost.Start();
+        var vm = services.ViewModel();
+        var cache = services.GetRequiredService<CacheService>();
+        await vm.InitializeGlobalAsync();
+        var folder = AppHost.NewFolder();
+        await cache.InitializeAsync(folder);
+        return new Library(vm, cache, services.GetRequiredService<FaceRecognitionService>(), folder);
+    }
+
+    private static readonly byte[] Crop = Cv2.ImEncode(".jpg", new Mat(32, 32, MatType.CV_8UC3, Scalar.All(128)), out var b) ? b : [];
+
+    /// <summary>A 128-float embedding pointing along one axis, tilted slightly by wobble.</summary>
+    private static byte[] Embedding(int axis, float wobble = 0f)
+    {
+        var v = new float[128];
+        v[axis] = 1f;
+        v[(axis + 64) % 128] = wobble;
+        return MemoryMarshal.AsBytes(v.AsSpan()).ToArray();
+    }
+
+    /// <summary>Writes a small photo file and an unassigned face row for it; returns the face id.</summary>
+    private static async Task<int> AddFaceAsync(Library lib, string name, int axis, float wobble = 0f, double quality = 0.5)
+    {
+        var path = Path.Combine(lib.Folder, name + ".jpg");
+        if (!File.Exists(path))
+        {
+            using var img = new Mat(48, 48, MatType.CV_8UC3, Scalar.All(90));
+            Cv2.ImWrite(path, img);
+        }
+        return await lib.Cache.SaveDetectedFaceAsync(new DetectedFace
+        {
+            PhotoPath = path,
+            BoundingBox = new Rect(4, 4, 32, 32),
+            Embedding = Embedding(axis, wobble),
+            FaceCropBytes = Crop,
+            QualityScore = quality
+        });
+    }
+
+    /// <summary>Creates an identity on the axis and assigns the given faces to it.</summary>
+    private static async Task<int> AddIdentityAsync(Library lib, string name, int axis, params int[] faceIds)
+    {
+        var id = await lib.Cache.CreateIdentityAsync(name, Embedding(axis), Crop);
+        await lib.Cache.AssignFacesToIdentityAsync(faceIds.ToList(), id);
+        return id;
+    }
+
+    private static async Task LoadFacesTabAsync(MainViewModel vm)
+    {
+        // Opening the Faces tab (index 3) reloads the identities.
+        vm.SelectedTabIndex = 0;
+        vm.FaceIdentities.Clear();
+        vm.SelectedTabIndex = 3;
+        for (int i = 0; i < 200 && vm.FaceIdentities.Count == 0; i++) await Task.Delay(10);
+    }
+
+    /// <summary>Ids of the identities, without the reserved "Unknown Person" row 0 every database has.</summary>
+    private static IEnumerable<int> Ids(IEnumerable<FaceIdentity> identities) => identities.Where(i => i.Id > 0).Select(i => i.Id);
+
+    private static FaceIdentity Shown(MainViewModel vm, int id) => vm.FaceIdentities.Single(f => f.Id == id);
+
+    [Fact]
+    public async Task ClusteringGroupsNearEmbeddingsAndSeparatesFarOnes()
+    {
+        var lib = await OpenAsync();
+        int a1 = await AddFaceAsync(lib, "a1", 0, 0.00f), a2 = await AddFaceAsync(lib, "a2", 0, 0.10f), a3 = await AddFaceAsync(lib, "a3", 0, 0.20f);
+        int b1 = await AddFaceAsync(lib, "b1", 1, 0.05f), b2 = await AddFaceAsync(lib, "b2", 1, 0.15f);
+        int c1 = await AddFaceAsync(lib, "c1", 2);
+
+        await lib.Faces.ClusterFacesAsync();
+
+        var identities = (await lib.Cache.GetAllIdentitiesAsync()).Where(i => i.Id > 0);
+        var groups = identities.Select(i => i.AssociatedFaces.Select(f => Path.GetFileNameWithoutExtension(f.PhotoPath)).OrderBy(n => n).ToArray())
+                               .OrderByDescending(g => g.Length).ToList();
+        Assert.Equal(3, groups.Count);
+        Assert.Equal(["a1", "a2", "a3"], groups[0]);
+        Assert.Equal(["b1", "b2"], groups[1]);
+        Assert.Equal(["c1"], groups[2]);
+        Assert.Empty(await lib.Cache.GetUnassignedHighQualityFacesAsync());
+    }
+
+    [Fact]
+    public async Task IdentitiesListSortsSearchesAndCounts()
+    {
+        var lib = await OpenAsync();
+        int alice = await AddIdentityAsync(lib, "Alice", 0, await AddFaceAsync(lib, "al1", 0));
+        int three = await AddIdentityAsync(lib, "", 1, await AddFaceAsync(lib, "t1", 1), await AddFaceAsync(lib, "t2", 1), await AddFaceAsync(lib, "t3", 1));
+        int two = await AddIdentityAsync(lib, "", 2, await AddFaceAsync(lib, "w1", 2), await AddFaceAsync(lib, "w2", 2));
+        int single = await AddIdentityAsync(lib, "", 3, await AddFaceAsync(lib, "s1", 3));
+        var vm = lib.Vm;
+
+        await LoadFacesTabAsync(vm);
+
+        // Named first, then by face count; the single unnamed face is hidden by default.
+        Assert.Equal([alice, three, two], vm.FaceIdentities.Select(f => f.Id));
+        Assert.Equal(3, vm.RecurringIdentitiesCount);
+
+        vm.SelectedFacesSortOption = "Face Count (Ascending)";
+        Assert.Equal([alice, two, three], vm.FaceIdentities.Select(f => f.Id));
+
+        vm.FacesSearchQuery = "ALI";
+        Assert.Equal([alice], vm.FaceIdentities.Select(f => f.Id));
+        vm.FacesSearchQuery = "count:>=2";
+        Assert.Equal([two, three], vm.FaceIdentities.Select(f => f.Id));
+        vm.FacesSearchQuery = "is:single";
+        Assert.Equal([single], Ids(vm.FaceIdentities));
+        vm.FacesSearchQuery = "";
+        vm.ShowSinglePhotoFaces = true;
+        Assert.Equal(4, Ids(vm.FaceIdentities).Count());
+    }
+
+    [Fact]
+    public async Task OpeningAnIdentityListsItsFacesAndSuggestions()
+    {
+        var lib = await OpenAsync();
+        int best = await AddFaceAsync(lib, "p1", 0, 0f, quality: 0.9);
+        int worse = await AddFaceAsync(lib, "p2", 0, 0.1f, quality: 0.3);
+        int id = await AddIdentityAsync(lib, "Pat", 0, best, worse);
+        int near = await AddFaceAsync(lib, "near", 0, 0.3f);
+        await AddFaceAsync(lib, "far", 5);
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, id));
+
+        Assert.Equal(id, vm.SelectedFaceIdentity?.Id);
+        Assert.Equal([best, worse], vm.SelectedIdentityFaces.Select(f => f.Id));
+        Assert.Equal([near], vm.SuggestedFaces.Select(f => f.Id));
+        Assert.True(vm.HasSuggestedFaces);
+    }
+
+    [Fact]
+    public async Task NamingAnIdentitySavesItAndSetsItsMainPicture()
+    {
+        var lib = await OpenAsync();
+        int f1 = await AddFaceAsync(lib, "n1", 0), f2 = await AddFaceAsync(lib, "n2", 0, 0.2f);
+        int id = await AddIdentityAsync(lib, "", 0, f1, f2);
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, id));
+
+        var face2 = vm.SelectedIdentityFaces.Single(f => f.Id == f2);
+        await vm.SetAsMainPictureCommand.ExecuteAsync(face2);
+        vm.SelectedFaceIdentity!.Name = "Robin";
+        vm.SelectedFaceIdentity.EmailAddress = "robin@example.test";
+        await vm.SaveFaceIdentityCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.SelectedFaceIdentity);
+        var saved = (await lib.Cache.GetAllIdentitiesAsync()).Single(i => i.Id == id);
+        Assert.Equal("Robin", saved.Name);
+        Assert.Equal("robin@example.test", saved.EmailAddress);
+        Assert.Equal(Embedding(0, 0.2f), saved.RepresentativeEmbedding);
+    }
+
+    [Fact]
+    public async Task MergingIdentitiesMovesTheirFaces()
+    {
+        var lib = await OpenAsync();
+        int target = await AddIdentityAsync(lib, "Kim", 0, await AddFaceAsync(lib, "k1", 0), await AddFaceAsync(lib, "k2", 0));
+        int source = await AddIdentityAsync(lib, "", 7, await AddFaceAsync(lib, "x1", 7), await AddFaceAsync(lib, "x2", 7));
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+
+        await vm.ExecuteMergeIdentityCommand.ExecuteAsync(Tuple.Create(Shown(vm, source), Shown(vm, target)));
+
+        Assert.Equal([target], Ids(await lib.Cache.GetAllIdentitiesAsync()));
+        Assert.Equal(4, (await lib.Cache.GetPhotosForIdentityAsync(target)).Count);
+        Assert.Equal([target], vm.FaceIdentities.Select(f => f.Id));
+        Assert.Equal(4, vm.FaceIdentities[0].AssociatedFaces.Count);
+    }
+
+    [Fact]
+    public async Task RemovingFacesAndDeletingIdentitiesKeepsOrDeletesPhotos()
+    {
+        var lib = await OpenAsync();
+        int r1 = await AddFaceAsync(lib, "r1", 0), r2 = await AddFaceAsync(lib, "r2", 0);
+        int keep = await AddIdentityAsync(lib, "Keep", 0, r1, r2);
+        int gone = await AddIdentityAsync(lib, "Gone", 1, await AddFaceAsync(lib, "g1", 1), await AddFaceAsync(lib, "g2", 1));
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+
+        // Remove one face, keeping its photo.
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, keep));
+        await vm.RemoveFaceKeepPhotoCommand.ExecuteAsync(vm.SelectedIdentityFaces.Single(f => f.Id == r1));
+        Assert.Equal([r2], vm.SelectedIdentityFaces.Select(f => f.Id));
+        Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
+        Assert.True(File.Exists(Path.Combine(lib.Folder, "r1.jpg")));
+        vm.CloseFaceIdentityCommand.Execute(null);
+
+        // Delete an identity, keeping its photos.
+        await vm.DeleteFaceIdentityKeepPhotosCommand.ExecuteAsync(Shown(vm, keep));
+        Assert.DoesNotContain(vm.FaceIdentities, f => f.Id == keep);
+        Assert.True(File.Exists(Path.Combine(lib.Folder, "r2.jpg")));
+
+        // Delete an identity with its photos.
+        await vm.DeleteFaceIdentityAndPhotosCommand.ExecuteAsync(Shown(vm, gone));
+        Assert.Empty(Ids(vm.FaceIdentities));
+        Assert.False(File.Exists(Path.Combine(lib.Folder, "g1.jpg")));
+        Assert.False(File.Exists(Path.Combine(lib.Folder, "g2.jpg")));
+        Assert.Empty(Ids(await lib.Cache.GetAllIdentitiesAsync()));
+        Assert.Equal(4, await lib.Cache.GetTotalFacesCountAsync());
+    }
+
+    [Fact]
+    public async Task ReclusteringRebuildsIdentitiesFromTheFaces()
+    {
+        var lib = await OpenAsync();
+        // One wrong identity holds faces of two people.
+        await AddIdentityAsync(lib, "Mixed", 0, await AddFaceAsync(lib, "m1", 0), await AddFaceAsync(lib, "m2", 0, 0.1f),
+                               await AddFaceAsync(lib, "m3", 9), await AddFaceAsync(lib, "m4", 9, 0.1f));
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+
+        await vm.ReclusterFacesCommand.ExecuteAsync(null);
+
+        Assert.Equal(2, vm.FaceIdentities.Count);
+        Assert.All(vm.FaceIdentities, f => Assert.Equal(2, f.AssociatedFaces.Count));
+        Assert.DoesNotContain(vm.FaceIdentities, f => f.Name == "Mixed");
+
+        // Re-clustering one identity gives it back the same faces.
+        var one = vm.FaceIdentities[0];
+        var paths = one.AssociatedFaces.Select(f => f.PhotoPath).Order().ToList();
+        await vm.ReclusterSingleIdentityCommand.ExecuteAsync(one);
+        Assert.Equal(2, vm.FaceIdentities.Count);
+        Assert.Contains(vm.FaceIdentities, f => f.AssociatedFaces.Select(x => x.PhotoPath).Order().SequenceEqual(paths));
+    }
+
+    [Fact]
+    public async Task OpeningAPersonsPhotosSetsTheGridSearch()
+    {
+        var lib = await OpenAsync();
+        int id = await AddIdentityAsync(lib, "Sam", 0, await AddFaceAsync(lib, "sam", 0));
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+
+        vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, id));
+
+        Assert.Equal("Person: Sam", vm.CullerSearchQuery);
+        Assert.Equal(0, vm.SelectedTabIndex);
+    }
+
+    [Fact]
+    public async Task RevertingAContactLabelResetsTheIdentityAndPurgesEmptyOnes()
+    {
+        var lib = await OpenAsync();
+        int linked = await AddIdentityAsync(lib, "", 0, await AddFaceAsync(lib, "c1", 0), await AddFaceAsync(lib, "c2", 0));
+        await lib.Cache.UpdateFaceIdentityContactAsync(linked, "Jo Contact", "jo@example.test", "555");
+        int ghost = await AddIdentityAsync(lib, "", 1);
+        await lib.Cache.UpdateFaceIdentityContactAsync(ghost, "Ghost Contact", "ghost@example.test", null);
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+        Shown(vm, linked).IsSelected = true;
+        Shown(vm, ghost).IsSelected = true;
+
+        await vm.RevertIdentityContactLabelCommand.ExecuteAsync(Shown(vm, linked));
+
+        var reverted = Shown(vm, linked);
+        Assert.Equal("Unknown Person", reverted.Name);
+        Assert.Equal("", reverted.EmailAddress);
+        Assert.False(reverted.IsUserVerified);
+        Assert.DoesNotContain(vm.FaceIdentities, f => f.Id == ghost);
+        var stored = (await lib.Cache.GetAllIdentitiesAsync()).Where(i => i.Id > 0).ToList();
+        Assert.Equal([linked], Ids(stored));
+        Assert.Equal("Unknown Person", stored[0].Name);
+    }
+
+    [Fact]
+    public async Task WithoutModelFilesDetectionFindsNothingAndDoesNotThrow()
+    {
+        var lib = await OpenAsync();
+        var photo = Path.Combine(lib.Folder, "portrait.jpg");
+        using (var img = new Mat(96, 96, MatType.CV_8UC3, new Scalar(120, 150, 200))) Cv2.ImWrite(photo, img);
+        using var aligned = new Mat(112, 112, MatType.CV_8UC3, Scalar.All(100));
+
+        Assert.False(File.Exists(FaceRecognitionService.ResolveModelPath("face_detection_yunet_2026may.onnx", "face_detection_yunet.onnx")));
+        Assert.Empty(await lib.Faces.ProcessImageForFacesAsync(photo));
+        Assert.Empty(await lib.Faces.ProcessImageBytesForFacesAsync(File.ReadAllBytes(photo)));
+        Assert.Null(await lib.Faces.ExtractFaceEmbeddingFromImageBytesAsync(File.ReadAllBytes(photo)));
+        Assert.Null(lib.Faces.ComputeFaceEmbeddingFrom112x112Mat(aligned));
+    }
+}
