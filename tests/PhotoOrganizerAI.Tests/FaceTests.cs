@@ -79,18 +79,26 @@ public class FaceTests
     private static FaceIdentity Shown(MainViewModel vm, int id) => vm.FaceIdentities.Single(f => f.Id == id);
 
     [Fact]
-    public async Task ClusteringGroupsNearEmbeddingsAndSeparatesFarOnes()
+    public async Task BackgroundClusteringGroupsNearEmbeddingsAndSeparatesFarOnes()
     {
         var lib = await OpenAsync();
-        int a1 = await AddFaceAsync(lib, "a1", 0, 0.00f), a2 = await AddFaceAsync(lib, "a2", 0, 0.10f), a3 = await AddFaceAsync(lib, "a3", 0, 0.20f);
-        int b1 = await AddFaceAsync(lib, "b1", 1, 0.05f), b2 = await AddFaceAsync(lib, "b2", 1, 0.15f);
-        int c1 = await AddFaceAsync(lib, "c1", 2);
+        await AddFaceAsync(lib, "a1", 0, 0.00f); await AddFaceAsync(lib, "a2", 0, 0.10f); await AddFaceAsync(lib, "a3", 0, 0.20f);
+        await AddFaceAsync(lib, "b1", 1, 0.05f); await AddFaceAsync(lib, "b2", 1, 0.15f);
+        await AddFaceAsync(lib, "c1", 2);
+        var clustered = new TaskCompletionSource();
+        lib.Faces.FacesClustered += (_, _) => clustered.TrySetResult();
+        using var stop = new CancellationTokenSource();
 
-        await lib.Faces.ClusterFacesAsync();
+        // The scan's last stage wakes the background loop, which clusters at once.
+        var loop = Task.Run(() => lib.Faces.StartBackgroundProcessingLoopAsync(stop.Token));
+        lib.Faces.TriggerBackgroundClustering();
+        await clustered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        stop.Cancel();
+        await loop;
 
-        var identities = (await lib.Cache.GetAllIdentitiesAsync()).Where(i => i.Id > 0);
-        var groups = identities.Select(i => i.AssociatedFaces.Select(f => Path.GetFileNameWithoutExtension(f.PhotoPath)).OrderBy(n => n).ToArray())
-                               .OrderByDescending(g => g.Length).ToList();
+        var groups = (await lib.Cache.GetAllIdentitiesAsync()).Where(i => i.Id > 0)
+            .Select(i => i.AssociatedFaces.Select(f => Path.GetFileNameWithoutExtension(f.PhotoPath)).Order().ToArray())
+            .OrderByDescending(g => g.Length).ToList();
         Assert.Equal(3, groups.Count);
         Assert.Equal(["a1", "a2", "a3"], groups[0]);
         Assert.Equal(["b1", "b2"], groups[1]);
@@ -218,6 +226,27 @@ public class FaceTests
         Assert.False(File.Exists(Path.Combine(lib.Folder, "g2.jpg")));
         Assert.Empty(Ids(await lib.Cache.GetAllIdentitiesAsync()));
         Assert.Equal(4, await lib.Cache.GetTotalFacesCountAsync());
+    }
+
+    [Fact]
+    public async Task OutliersFarFromTheCentroidAreFlaggedAndRemoved()
+    {
+        var lib = await OpenAsync();
+        int in1 = await AddFaceAsync(lib, "i1", 0), in2 = await AddFaceAsync(lib, "i2", 0, 0.2f), stray = await AddFaceAsync(lib, "o1", 8);
+        int id = await AddIdentityAsync(lib, "Lee", 0, in1, in2, stray);
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, id));
+
+        Assert.True(vm.HasOutliersInSelectedIdentity);
+        Assert.Equal(1, vm.OutliersCountInSelectedIdentity);
+        Assert.True(vm.SelectedIdentityFaces.Single(f => f.Id == stray).IsOutlier);
+
+        await vm.RemoveAllOutliersFromSelectedIdentityCommand.ExecuteAsync(null);
+
+        Assert.Equal([in1, in2], vm.SelectedIdentityFaces.Select(f => f.Id).Order());
+        Assert.Equal(2, (await lib.Cache.GetPhotosForIdentityAsync(id)).Count);
+        Assert.False(vm.HasOutliersInSelectedIdentity);
     }
 
     [Fact]
