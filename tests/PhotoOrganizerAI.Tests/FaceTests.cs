@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
 using OpenCvSharp;
+using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.ViewModels;
 using Xunit;
@@ -194,6 +195,22 @@ public class FaceTests
         Assert.Equal(4, (await lib.Cache.GetPhotosForIdentityAsync(target)).Count);
         Assert.Equal([target], vm.FaceIdentities.Select(f => f.Id));
         Assert.Equal(4, vm.FaceIdentities[0].AssociatedFaces.Count);
+
+        // Accepting the suggested faces of an open identity.
+        int near = await AddFaceAsync(lib, "near", 0, 0.3f);
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, target));
+        Assert.Equal([near], vm.SuggestedFaces.Select(f => f.Id));
+        await vm.MergeAllSuggestedFacesCommand.ExecuteAsync(null);
+        Assert.Empty(vm.SuggestedFaces);
+        Assert.Contains(vm.SelectedIdentityFaces, f => f.Id == near);
+        Assert.Equal(5, (await lib.Cache.GetPhotosForIdentityAsync(target)).Count);
+        vm.CloseFaceIdentityCommand.Execute(null);
+
+        // Two identities with the same name become one.
+        int twin = await AddIdentityAsync(lib, "kim", 3, await AddFaceAsync(lib, "t1", 3));
+        await vm.MergeSameNameIdentitiesCommand.ExecuteAsync(null);
+        Assert.Equal([target], Ids(vm.FaceIdentities));
+        Assert.Equal(6, (await lib.Cache.GetPhotosForIdentityAsync(target)).Count);
     }
 
     [Fact]
@@ -212,6 +229,15 @@ public class FaceTests
         Assert.Equal([r2], vm.SelectedIdentityFaces.Select(f => f.Id));
         Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
         Assert.True(File.Exists(Path.Combine(lib.Folder, "r1.jpg")));
+
+        // Remove another face with its photo.
+        int r3 = await AddFaceAsync(lib, "r3", 0);
+        await lib.Cache.AssignFacesToIdentityAsync([r3], keep);
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, keep));
+        await vm.RemoveFaceDeletePhotoCommand.ExecuteAsync(vm.SelectedIdentityFaces.Single(f => f.Id == r3));
+        Assert.Equal([r2], vm.SelectedIdentityFaces.Select(f => f.Id));
+        Assert.False(File.Exists(Path.Combine(lib.Folder, "r3.jpg")));
+        Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
         vm.CloseFaceIdentityCommand.Execute(null);
 
         // Delete an identity, keeping its photos.
@@ -225,7 +251,7 @@ public class FaceTests
         Assert.False(File.Exists(Path.Combine(lib.Folder, "g1.jpg")));
         Assert.False(File.Exists(Path.Combine(lib.Folder, "g2.jpg")));
         Assert.Empty(Ids(await lib.Cache.GetAllIdentitiesAsync()));
-        Assert.Equal(4, await lib.Cache.GetTotalFacesCountAsync());
+        Assert.Equal(0, await lib.Cache.GetIdentifiedFacesCountAsync());
     }
 
     [Fact]
@@ -288,28 +314,33 @@ public class FaceTests
     }
 
     [Fact]
-    public async Task RevertingAContactLabelResetsTheIdentityAndPurgesEmptyOnes()
+    public async Task ClusteringLinksAContactAndRevertingTheLabelUndoesIt()
     {
         var lib = await OpenAsync();
-        int linked = await AddIdentityAsync(lib, "", 0, await AddFaceAsync(lib, "c1", 0), await AddFaceAsync(lib, "c2", 0));
-        await lib.Cache.UpdateFaceIdentityContactAsync(linked, "Jo Contact", "jo@example.test", "555");
+        await AddFaceAsync(lib, "c1", 0); await AddFaceAsync(lib, "c2", 0, 0.1f);
+        await lib.Cache.SaveContactsAsync([new ContactInfo { Name = "Jo Contact", Email = "jo@example.test", Phone = "555", FaceEmbedding = Embedding(0, 0.05f) }]);
         int ghost = await AddIdentityAsync(lib, "", 1);
         await lib.Cache.UpdateFaceIdentityContactAsync(ghost, "Ghost Contact", "ghost@example.test", null);
         var vm = lib.Vm;
+
+        // The contact's face matches the new identity, which takes the contact's name.
+        await lib.Faces.ClusterFacesAsync();
         await LoadFacesTabAsync(vm);
-        Shown(vm, linked).IsSelected = true;
+        var jo = vm.FaceIdentities.Single(f => f.Name == "Jo Contact");
+        Assert.Equal(("jo@example.test", "555", true, 2), (jo.EmailAddress, jo.PhoneNumber, jo.IsUserVerified, jo.AssociatedFaces.Count));
+        Assert.Equal(jo.Id, (await lib.Cache.GetContactsAsync()).Single().MatchedIdentityId);
+
+        // Reverting both selected labels: the identity with faces goes back to unknown, the one without is purged.
+        jo.IsSelected = true;
         Shown(vm, ghost).IsSelected = true;
+        await vm.RevertIdentityContactLabelCommand.ExecuteAsync(jo);
 
-        await vm.RevertIdentityContactLabelCommand.ExecuteAsync(Shown(vm, linked));
-
-        var reverted = Shown(vm, linked);
-        Assert.Equal("Unknown Person", reverted.Name);
-        Assert.Equal("", reverted.EmailAddress);
-        Assert.False(reverted.IsUserVerified);
+        Assert.Equal(("Unknown Person", "", false), (jo.Name, jo.EmailAddress, jo.IsUserVerified));
         Assert.DoesNotContain(vm.FaceIdentities, f => f.Id == ghost);
         var stored = (await lib.Cache.GetAllIdentitiesAsync()).Where(i => i.Id > 0).ToList();
-        Assert.Equal([linked], Ids(stored));
+        Assert.Equal([jo.Id], Ids(stored));
         Assert.Equal("Unknown Person", stored[0].Name);
+        Assert.Null((await lib.Cache.GetContactsAsync()).Single().MatchedIdentityId);
     }
 
     [Fact]
