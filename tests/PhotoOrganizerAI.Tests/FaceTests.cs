@@ -1,6 +1,8 @@
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using OpenCvSharp;
+using PhotoOrganizerAI.CloudStandIn;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.ViewModels;
@@ -341,6 +343,36 @@ public class FaceTests
         Assert.Equal([jo.Id], Ids(stored));
         Assert.Equal("Unknown Person", stored[0].Name);
         Assert.Null((await lib.Cache.GetContactsAsync()).Single().MatchedIdentityId);
+    }
+
+    [Fact]
+    public async Task PeriodicContactSyncStoresTheAccountsContactsOncePerDay()
+    {
+        using var signIn = new SignInStandIn();
+        using var cloud = new CloudApiStandIn();
+        cloud.Contacts.Add(new StandInContact { DisplayName = "Ann Lee", GivenName = "Ann", FamilyName = "Lee", Email = "ann@standin.test" });
+        var services = AppHost.Start();
+        var settings = services.GetRequiredService<LocalSettingsService>();
+        settings.Set(AuthenticationService.SignInEndpointKey, signIn.BaseAddress);
+        settings.Set(AuthenticationService.CloudApiEndpointKey, cloud.BaseAddress);
+        settings.Set("GoogleClientId", "test-client");
+        settings.Set("EnableCloudSync", "False");
+        // Built before sign-in switches to the profile's settings file, as the endpoint is read once.
+        services.GetRequiredService<ContactSyncService>();
+        // App opens the system browser for sign-in; here the stand-in's browser answers.
+        var auth = new AuthenticationService(services.GetRequiredService<ILogger<AuthenticationService>>(), settings, null, SignInStandIn.OpenAsBrowserAsync);
+        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(services, auth);
+        await vm.InitializeGlobalAsync();
+        await vm.LoginGoogleCommand.ExecuteAsync(null);
+        var cache = services.GetRequiredService<CacheService>();
+
+        await vm.CheckAndSyncContactsPeriodicallyAsync();
+        Assert.Equal(["Ann Lee"], (await cache.GetContactsAsync(vm.CurrentProfileId)).Select(c => c.Name));
+
+        // Contacts synced within the last day are not fetched again.
+        cloud.Contacts.Add(new StandInContact { DisplayName = "Bo Day", Email = "bo@standin.test" });
+        await vm.CheckAndSyncContactsPeriodicallyAsync();
+        Assert.Single(await cache.GetContactsAsync(vm.CurrentProfileId));
     }
 
     [Fact]
