@@ -157,6 +157,10 @@ public class FaceTests
         Assert.Equal([best, worse], vm.SelectedIdentityFaces.Select(f => f.Id));
         Assert.Equal([near], vm.SuggestedFaces.Select(f => f.Id));
         Assert.True(vm.HasSuggestedFaces);
+
+        vm.SelectedDetailSortOption = "Quality (Lowest first)";
+        Assert.Equal([worse, best], vm.SelectedIdentityFaces.Select(f => f.Id));
+        Assert.False(vm.IsOperationActive);
     }
 
     [Fact]
@@ -213,6 +217,33 @@ public class FaceTests
         await vm.MergeSameNameIdentitiesCommand.ExecuteAsync(null);
         Assert.Equal([target], Ids(vm.FaceIdentities));
         Assert.Equal(6, (await lib.Cache.GetPhotosForIdentityAsync(target)).Count);
+    }
+
+    [Fact]
+    public async Task SelectedIdentitiesAreCountedMergedAndDeleted()
+    {
+        var lib = await OpenAsync();
+        int kim = await AddIdentityAsync(lib, "Kim", 0, await AddFaceAsync(lib, "k1", 0));
+        int other = await AddIdentityAsync(lib, "", 4, await AddFaceAsync(lib, "o1", 4), await AddFaceAsync(lib, "o2", 4));
+        int third = await AddIdentityAsync(lib, "", 6, await AddFaceAsync(lib, "z1", 6), await AddFaceAsync(lib, "z2", 6));
+        var vm = lib.Vm;
+        await LoadFacesTabAsync(vm);
+
+        vm.SelectAllFaceIdentitiesCommand.Execute(null);
+        for (int i = 0; i < 100 && vm.SelectedFaceIdentitiesCount != 3; i++) await Task.Delay(10);
+        Assert.Equal(3, vm.SelectedFaceIdentitiesCount);
+
+        // Merging the selection into one of them.
+        Shown(vm, third).IsSelected = false;
+        await vm.MergeSelectedFaceIdentitiesCommand.ExecuteAsync(Shown(vm, kim));
+        Assert.Equal([kim, third], Ids(vm.FaceIdentities));
+        Assert.Equal(3, Shown(vm, kim).AssociatedFaces.Count);
+
+        // Deleting the selection keeps the faces, unassigned.
+        Shown(vm, third).IsSelected = true;
+        await vm.DeleteSelectedFaceIdentitiesCommand.ExecuteAsync(null);
+        Assert.Equal([kim], Ids(vm.FaceIdentities));
+        Assert.Equal(2, (await lib.Cache.GetUnassignedHighQualityFacesAsync()).Count);
     }
 
     [Fact]
@@ -313,6 +344,7 @@ public class FaceTests
 
         Assert.Equal("Person: Sam", vm.CullerSearchQuery);
         Assert.Equal(0, vm.SelectedTabIndex);
+        Assert.False(vm.IsOperationActive);
     }
 
     [Fact]
