@@ -1709,7 +1709,11 @@ namespace PhotoOrganizerAI.Services
                     
                     bool verI = identI != null && (identI.IsUserVerified || (!string.IsNullOrEmpty(identI.Name) && identI.Name != "Unknown Person"));
                     bool verJ = identJ != null && (identJ.IsUserVerified || (!string.IsNullOrEmpty(identJ.Name) && identJ.Name != "Unknown Person"));
-                    
+
+                    // Two differently named people are not joined through an unnamed identity
+                    // close to both.
+                    if (verI && verJ && !string.Equals(identI!.Name, identJ!.Name, StringComparison.OrdinalIgnoreCase)) return;
+
                     if (verI && !verJ)
                     {
                         parent[rootJ] = rootI;

@@ -110,6 +110,23 @@ public class FaceTests
     }
 
     [Fact]
+    public async Task AutoMergeJoinsNearIdentitiesButNeverTwoDifferentlyNamedPeople()
+    {
+        var lib = await OpenAsync();
+        // Kim and Lee are 70 degrees apart; the unnamed identity lies 35 degrees from each.
+        int kim = await AddIdentityAsync(lib, "Kim", 0, await AddFaceAsync(lib, "kim", 0));
+        int lee = await lib.Cache.CreateIdentityAsync("Lee", Embedding(0, 2.747f), Crop);
+        await lib.Cache.AssignFacesToIdentityAsync([await AddFaceAsync(lib, "lee", 0, 2.747f)], lee);
+        int unknown = await lib.Cache.CreateIdentityAsync("", Embedding(0, 0.700f), Crop);
+        await lib.Cache.AssignFacesToIdentityAsync([await AddFaceAsync(lib, "unk", 0, 0.700f)], unknown);
+
+        await lib.Faces.AutoMergeIdentitiesAsync();
+
+        var byName = (await lib.Cache.GetAllIdentitiesAsync()).Where(i => i.Id > 0).ToDictionary(i => i.Name, i => i.AssociatedFaces.Count);
+        Assert.Equal(new Dictionary<string, int> { ["Kim"] = 2, ["Lee"] = 1 }, byName);
+    }
+
+    [Fact]
     public async Task IdentitiesListSortsSearchesAndCounts()
     {
         var lib = await OpenAsync();
