@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using OpenCvSharp;
 using PhotoOrganizerAI.CloudStandIn;
+using PhotoOrganizerAI.Helpers;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.ViewModels;
@@ -347,10 +348,11 @@ public class FaceTests
         await vm.ReclusterSingleIdentityCommand.ExecuteAsync(one);
         Assert.Equal(2, vm.FaceIdentities.Count);
         Assert.Contains(vm.FaceIdentities, f => f.AssociatedFaces.Select(x => x.PhotoPath).Order().SequenceEqual(paths));
+        Assert.False(vm.IsOperationActive);
     }
 
     [Fact]
-    public async Task OpeningAPersonsPhotosSetsTheGridSearch()
+    public async Task OpeningAPersonsPhotosSetsTheGridSearchAndOpensAFacesPhoto()
     {
         var lib = await OpenAsync();
         int id = await AddIdentityAsync(lib, "Sam", 0, await AddFaceAsync(lib, "sam", 0));
@@ -362,6 +364,13 @@ public class FaceTests
         Assert.Equal("Person: Sam", vm.CullerSearchQuery);
         Assert.Equal(0, vm.SelectedTabIndex);
         Assert.False(vm.IsOperationActive);
+
+        // A face's own photo opens in the system viewer.
+        string? launched = null;
+        PhotoLauncher.LauncherHandler = (path, _) => { launched = path; return Task.FromResult(true); };
+        try { await vm.OpenFaceSourcePhotoCommand.ExecuteAsync(new DetectedFace { PhotoPath = Path.Combine(lib.Folder, "sam.jpg") }); }
+        finally { PhotoLauncher.LauncherHandler = null; }
+        Assert.Equal(Path.Combine(lib.Folder, "sam.jpg"), launched);
     }
 
     [Fact]
