@@ -179,6 +179,11 @@ public class FaceTests
         vm.SelectedDetailSortOption = "Quality (Lowest first)";
         Assert.Equal([worse, best], vm.SelectedIdentityFaces.Select(f => f.Id));
         Assert.False(vm.IsOperationActive);
+
+        // A dismissed suggestion stays dismissed when the identity is opened again.
+        await vm.RemoveSuggestedFaceCommand.ExecuteAsync(vm.SuggestedFaces.Single());
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, id));
+        Assert.Empty(vm.SuggestedFaces);
     }
 
     [Fact]
