@@ -649,6 +649,34 @@ public partial class CacheService : IDisposable
     }
 
     /// <summary>
+    /// The stored embedding of each of an identity's faces, by face id. GetFaceCropsForIdentityAsync
+    /// reads no embeddings, and the outlier check in the identity view needs them.
+    /// </summary>
+    public async Task<Dictionary<int, byte[]>> GetFaceEmbeddingsForIdentityAsync(int identityId)
+    {
+        var embeddings = new Dictionary<int, byte[]>();
+        if (_memConnection == null) return embeddings;
+
+        await _dbWriteLock.WaitAsync();
+        try
+        {
+            using var cmd = _memConnection.CreateCommand();
+            cmd.CommandText = "SELECT Id, Embedding FROM Faces WHERE IdentityId = @id AND Embedding IS NOT NULL";
+            cmd.Parameters.AddWithValue("@id", identityId);
+            using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                embeddings[reader.GetInt32(0)] = (byte[])reader.GetValue(1);
+            }
+        }
+        finally
+        {
+            _dbWriteLock.Release();
+        }
+        return embeddings;
+    }
+
+    /// <summary>
     /// Returns only Id and path, and includes faces without a crop, unlike
     /// GetFaceCropsForIdentityAsync.
     /// </summary>

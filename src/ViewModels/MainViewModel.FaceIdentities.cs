@@ -108,6 +108,11 @@ public partial class MainViewModel
 
             // 1. Pre-load up to 1500 faces
             var primaryFaces = await _cacheService.GetFaceCropsForIdentityAsync(identity.Id, 1500);
+            var embeddings = await _cacheService.GetFaceEmbeddingsForIdentityAsync(identity.Id);
+            foreach (var f in primaryFaces)
+            {
+                if (embeddings.TryGetValue(f.Id, out var embedding)) f.Embedding = embedding;
+            }
             // The detail grid, sorting and merge additions all work from this list, so it must be
             // set before ApplyDetailSortAndRenderAsync runs.
             _loadedDetailFaces = primaryFaces;
