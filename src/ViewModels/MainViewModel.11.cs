@@ -175,10 +175,10 @@ namespace PhotoOrganizerAI.ViewModels
             absorbedPhotos.AddRange(unknownDatePhotos);
 
             // If no cluster reached the minimum size, every dated photo is regrouped by its file's
-            // directory, discarding the merges above; photos already in absorbedPhotos from that
-            // pass can be added again here.
+            // directory, discarding the merges above, including the dated photos they absorbed.
             if (finalClusters.Count == 0 && sortedPhotos.Count > 0)
             {
+                absorbedPhotos.RemoveAll(p => !unknownDatePhotos.Contains(p));
                 foreach (var folderGroup in sortedPhotos.GroupBy(p => Path.GetDirectoryName(p.FilePath)).ToList())
                 {
                     var group = folderGroup.ToList();
