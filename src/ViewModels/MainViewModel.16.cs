@@ -41,8 +41,8 @@ public partial class MainViewModel : ObservableObject
         }
         catch (Exception ex) { _logger.LogDebug(ex, "ScanCommand.NotifyCanExecuteChanged failed on FolderPath change."); }
         
-        // Auto-load cache if _dispatcher is initialized (meaning the ViewModel is active) and user manually changed the folder
-        if (_dispatcher != null && !_isApplyingSettings && !string.IsNullOrWhiteSpace(value) && Directory.Exists(value) && !ForceRescan)
+        // Auto-load cache when the user changed the folder (not while settings are being restored)
+        if (!_isApplyingSettings && !string.IsNullOrWhiteSpace(value) && Directory.Exists(value) && !ForceRescan)
         {
             InitialCacheLoadTaskForTests = AutoLoadCacheAsync(value);
         }

@@ -211,10 +211,10 @@ namespace PhotoOrganizerAI.ViewModels
         private bool _enableSimilarityDetection = false;
 
         [ObservableProperty] 
-        private double _duplicateThreshold = 5.0;
+        private double _duplicateThreshold = 0.99;
 
         [ObservableProperty] 
-        private double _similarityThreshold = 15.0;
+        private double _similarityThreshold = 0.92;
 
         [ObservableProperty]
         private ObservableCollection<PhotoScore>? _selectedIdentityPhotoScores;
