@@ -42,6 +42,7 @@ public class LibraryTests
         var vm = services.ViewModel();
         var dir = AppHost.NewFolder();
         var cache = services.GetRequiredService<CacheService>();
+        cache.ActiveProfileId = vm.CurrentProfileId; // rows of the current (guest) profile
         await cache.InitializeAsync(dir);
         cache.StartWriteQueue();
         cache.EnqueueSaveBatch(Enumerable.Range(0, 5001)
