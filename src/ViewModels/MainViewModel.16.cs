@@ -71,7 +71,7 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            ApplyFilter();
+            ApplyFilter(-1);
         }
         catch (Exception ex) { _logger.LogWarning(ex, "ApplyFilter failed on ShowBucket toggle."); }
     }
@@ -98,7 +98,7 @@ public partial class MainViewModel : ObservableObject
             HasSelection = false;
             // ApplyFilter runs last so the filtered views are rebuilt from the now-empty source
             // list.
-            ApplyFilter();
+            ApplyFilter(-1);
         }
     }
 
@@ -193,7 +193,7 @@ public partial class MainViewModel : ObservableObject
     partial void OnIsCullerPaginationEnabledChanged(bool value)
     {
         _settingsService?.Set("IsCullerPaginationEnabled", value.ToString());
-        ApplyFilter();
+        ApplyFilter(-1);
     }
 
     partial void OnTotalPhotosChanged(int oldValue, int newValue)

@@ -254,11 +254,11 @@ namespace PhotoOrganizerAI.ViewModels
                     else if (_locationFilter != LocationFilter.None)
                     {
                         if (_locationFilter == LocationFilter.WithLocation)
-                            photosSource = photosSource.Where(p => !IsMissingLocation(p) || HasCoordinates(p));
+                            photosSource = photosSource.Where(p => !IsUnresolvedLocation(p) || HasCoordinates(p));
                         else if (_locationFilter == LocationFilter.WithoutLocationWithCoordinates)
                             photosSource = photosSource.Where(p => IsMissingLocation(p) && HasCoordinates(p));
                         else
-                            photosSource = photosSource.Where(p => IsMissingLocation(p) && !HasCoordinates(p));
+                            photosSource = photosSource.Where(p => IsUnresolvedLocation(p) && !HasCoordinates(p));
                     }
                     else
                     {

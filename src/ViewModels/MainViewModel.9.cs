@@ -86,7 +86,7 @@ public partial class MainViewModel : ObservableObject
             // Mark removed photos as logically deleted
             foreach (var p in photoList) p.IsDeleted = true;
 
-            ApplyFilter();
+            ApplyFilter(-1);
             UpdateSelectionCount();
             StatusText = $"Removed {photoList.Count} photo reference(s).";
         });
