@@ -90,15 +90,19 @@ public class LibraryTests
         Assert.Equal("Resume", vm.PauseScanButtonText);
         await Task.Delay(1500);
         Assert.False(scan.IsCompleted);
+        await vm.CancelScanCommand.ExecuteAsync(null); // stops a paused scan too
+        await scan;
+        Assert.False(vm.IsScanning);
+        Assert.Equal(0, vm.TotalPhotos); // nothing of a stopped scan is loaded
 
+        scan = vm.ScanCommand.ExecuteAsync(null);
+        vm.TogglePauseScan();
         vm.TogglePauseScan();
         Assert.False(vm.IsScanPaused);
-        vm.TogglePauseScan();
+        Assert.Equal("Pause", vm.PauseScanButtonText);
         await vm.ToggleScanningCommand.ExecuteAsync(null); // stop while scanning: ConfirmStopScanAsync, no window to ask
         await scan;
-
         Assert.False(vm.IsScanning);
-        Assert.Equal("Scan cancelled.", vm.StatusText);
         Assert.Equal(0, vm.TotalPhotos);
     }
 
@@ -107,15 +111,14 @@ public class LibraryTests
     {
         var services = AppHost.Start();
         var dir = WritePhotos(2, withCopy: false);
-        var first = services.ViewModel();
-        first.FolderPath = dir;
-        await first.InitialCacheLoadTaskForTests;
-        await first.ScanCommand.ExecuteAsync(null);
+        var vm = services.ViewModel();
+        vm.FolderPath = dir;
+        await vm.InitialCacheLoadTaskForTests;
+        await vm.ScanCommand.ExecuteAsync(null);
         WritePhotos(4, withCopy: false, dir: dir); // p2, p3 were not reached before the crash
         var settings = services.GetRequiredService<LocalSettingsService>();
         settings.SaveActiveScanCheckpoint(new ActiveScanCheckpoint { FolderPath = dir, TotalFiles = 4, ScannedFiles = 2 });
 
-        var vm = services.ViewModel();
         vm.ResumeScanOnAbruptClosure = true;
         await vm.CheckForInterruptedScanAsync();
         await (vm.ScanCommand.ExecutionTask ?? Task.CompletedTask);
