@@ -86,7 +86,7 @@ public partial class MainViewModel : ObservableObject
 
             // Counts and the filtered view are refreshed on the UI thread; -1 is passed to
             // ApplyFilter here and in DeletePhotoAsync.
-            _dispatcher?.TryEnqueue(() =>
+            RunOnUi(() =>
             {
                 TotalPhotos = _allPhotosList.Count;
                 ApplyFilter(-1);

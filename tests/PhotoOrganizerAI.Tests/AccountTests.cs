@@ -198,6 +198,7 @@ public class AccountTests
         await cache.SaveAlbumsAsync(folder, albums);
 
         vm.FolderPath = folder;
+        await vm.InitialCacheLoadTaskForTests;
         var local = (await cache.GetProfilesAsync()).Single(p => p.Id == 1);
         await vm.ReloadAppStateAsync(local);
         Assert.Equal(5000, vm.TotalPhotos);

@@ -41,6 +41,7 @@ public class AlbumTests
         var services = AppHost.Start();
         var vm = services.ViewModel();
         vm.FolderPath = folder;
+        await vm.InitialCacheLoadTaskForTests;
         await vm.InitializeGlobalAsync();
         var cache = services.GetRequiredService<CacheService>();
         foreach (var p in Shots(Path.Combine(folder, "a"), "p", June, ParisLat, ParisLon, files)
@@ -97,6 +98,7 @@ public class AlbumTests
         var services = AppHost.Start();
         vm = services.ViewModel();
         vm.FolderPath = folder;
+        await vm.InitialCacheLoadTaskForTests;
         await vm.InitializeGlobalAsync();
         await services.GetRequiredService<CacheService>().SaveAlbumsAsync(folder, [.. Enumerable.Range(0, 101).Select(i => new EventAlbum { Name = $"Album {100 - i:D3}" })]);
         await vm.LoadCachedAlbumsAsync();

@@ -49,6 +49,7 @@ public class AuditTests
         Photo(ext, "new.jpg", 12, hoursAgo: 60);
 
         vm.FolderPath = lib;
+        await vm.InitialCacheLoadTaskForTests;
         await vm.ScanCommand.ExecuteAsync(null);
         Assert.Equal(4, vm.Photos.Count);
         return (vm, lib, ext);
