@@ -20,9 +20,6 @@ public partial class App : Application
     /// </summary>
     public static Window? MainWindow { get; private set; }
 
-    /// <summary>The same window as <see cref="MainWindow"/>, under the name the view model uses.</summary>
-    public static Window? MainWindowInstance => MainWindow;
-
     /// <summary>
     /// Static convenience accessor for ILogger resolved from the root service provider.
     /// Returns null safe when Services has not yet been initialized (pre-launch).

@@ -23,9 +23,6 @@ public sealed partial class MainWindow : Window
 {
     private readonly ILogger<MainWindow>? _logger;
 
-    /// <summary>The window App.OnLaunched created (<see cref="App.MainWindow"/>).</summary>
-    public static MainWindow? Instance => App.MainWindow as MainWindow;
-
     public MainViewModel ViewModel { get; }
 
     public MainWindow()
