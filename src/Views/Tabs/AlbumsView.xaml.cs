@@ -617,6 +617,14 @@ namespace PhotoOrganizerAI.Views.Tabs
             removePhotoFromAlbum.Click += async (_, __) => await ViewModel.RemovePhotoFromAlbumCommand.ExecuteAsync(photo);
             flyout.Items.Add(removePhotoFromAlbum);
 
+            var splitPhoto = new MenuFlyoutItem
+            {
+                Text = "Split Into New Album",
+                Icon = new FontIcon { Glyph = "\uE8A5" }
+            };
+            splitPhoto.Click += async (_, __) => await ViewModel.SplitPhotoFromAlbumCommand.ExecuteAsync(photo);
+            flyout.Items.Add(splitPhoto);
+
             var deletePhotoFromDisk = new MenuFlyoutItem
             {
                 Text = "Delete Photo From Disk",
@@ -706,6 +714,14 @@ namespace PhotoOrganizerAI.Views.Tabs
             pasteAlbum.Click += async (_, __) => await ViewModel.PastePhotosCommand.ExecuteAsync(album);
             flyout.Items.Add(pasteAlbum);
 
+            var addSelected = new MenuFlyoutItem
+            {
+                Text = "Add Selected Photos",
+                Icon = new FontIcon { Glyph = "\uE710" }
+            };
+            addSelected.Click += async (_, __) => await ViewModel.AddSelectedToAlbumCommand.ExecuteAsync(album);
+            flyout.Items.Add(addSelected);
+
             flyout.Items.Add(new MenuFlyoutSeparator());
 
             var selectAlbum = new MenuFlyoutItem
@@ -733,6 +749,14 @@ namespace PhotoOrganizerAI.Views.Tabs
             };
             refreshAlbum.Click += (_, __) => ViewModel.RefreshAlbumThumbnailsCommand.Execute(album);
             flyout.Items.Add(refreshAlbum);
+
+            var openFolder = new MenuFlyoutItem
+            {
+                Text = "Open Album Folder",
+                Icon = new FontIcon { Glyph = "\uE838" }
+            };
+            openFolder.Click += async (_, __) => await ViewModel.OpenAlbumFolderCommand.ExecuteAsync(album);
+            flyout.Items.Add(openFolder);
 
             var saveAlbum = new MenuFlyoutItem
             {
