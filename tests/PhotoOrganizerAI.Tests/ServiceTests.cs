@@ -148,13 +148,15 @@ public class ServiceTests
         var facts = new HardwareInfo();
         facts.RefreshCPUList();
         facts.RefreshMemoryStatus();
-        Assert.Equal((uint)Environment.ProcessorCount, facts.CpuList.Single().NumberOfLogicalProcessors);
+        // The machine's own count: at least what this process may use (an affinity mask or quota can narrow that).
+        var threads = facts.CpuList.Single().NumberOfLogicalProcessors;
+        Assert.InRange(threads, (uint)Environment.ProcessorCount, uint.MaxValue);
         Assert.True(facts.MemoryStatus.TotalPhysical > 0);
 
         // The description names the machine's CPU and memory once the background refresh has read them.
         var ramGb = facts.MemoryStatus.TotalPhysical / (1024UL * 1024 * 1024);
         for (int i = 0; i < 100 && !hardware.GetHardwareDescription().Contains($"RAM: {ramGb}GB"); i++) await Task.Delay(20);
-        Assert.Contains($"({Environment.ProcessorCount} threads), RAM: {ramGb}GB", hardware.GetHardwareDescription());
+        Assert.Contains($"({threads} threads), RAM: {ramGb}GB", hardware.GetHardwareDescription());
 
         var tier = hardware.ClassifySystem();
         Assert.True(Enum.IsDefined(tier));
