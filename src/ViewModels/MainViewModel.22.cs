@@ -83,6 +83,61 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    private async Task ResolveLocationAsync(PhotoScore target)
+    {
+        var activeProfileAtStart = CurrentProfileId;
+
+        async Task action(PhotoScore p)
+        {
+            // A photo without coordinates is looked up as NaN, which resolves to no name.
+            var result = await _locationService.GetLocationNameAsync(p.Latitude ?? double.NaN, p.Longitude ?? double.NaN);
+            if (!string.IsNullOrEmpty(result))
+            {
+                var loc = result;
+                p.LocationName = loc;
+
+                // Identify similar photos
+                var nearbyPhotos = _allPhotosList.Where(p => 
+                    p.Latitude.HasValue && p.Longitude.HasValue && 
+                    (string.IsNullOrEmpty(p.LocationName) || p.LocationName == "Unknown" || p.LocationName == "Unresolved" || p.LocationName == "Scenic Spot" || p.LocationName == "Office" || p.LocationName == "Event Hall" || p.LocationName == "Seaside") && 
+                    Math.Abs(p.Latitude.Value - target.Latitude!.Value) < 0.005 && 
+                    Math.Abs(p.Longitude.Value - target.Longitude!.Value) < 0.005).ToList();
+
+                if (nearbyPhotos.Count > 0)
+                {
+                    foreach (var np in nearbyPhotos)
+                    {
+                        // Nearby photos are renamed through the dispatcher, while p was set
+                        // directly above; the two updates can land at different times.
+                        _dispatcher?.TryEnqueue(() => np.LocationName = loc);
+                    }
+                    UpdateAlbumLocations(nearbyPhotos, loc);
+                    _dispatcher?.TryEnqueue(() => ApplyFilter(-1));
+
+                    // BEST-EFFORT: Write location back to the source file's EXIF.
+                    // NEVER block the operation if the file is read-only.
+                    var photosToWrite = new List<PhotoScore> { p };
+                    // p may also be in nearbyPhotos if its earlier name was a placeholder, so its
+                    // file can be written twice.
+                    photosToWrite.AddRange(nearbyPhotos);
+                    // Not awaited: file writes run in the background and finish after the batch
+                    // reports done.
+                    _ = WriteLocationMetadataAsync(photosToWrite, loc, activeProfileAtStart);
+                }
+            }
+        }
+
+        var progressToken = BeginProgress("Resolving Location", "Resolving location");
+        try
+        {
+            await action(target);
+        }
+        finally
+        {
+            EndProgress(progressToken);
+        }
+    }
+
     private void RecalculateUpdatedAlbumGeoProperties(List<PhotoScore> updates)
     {
         void recalculate(IEnumerable<EventAlbum> albums)
