@@ -8,8 +8,6 @@ public enum AuditPhotoOrigin
     MissingOnDisk,
     InAlbums,
     Both,
-    // The view model's names for a photo already in the albums; the badges, counts and columns know only InAlbums.
-    ExistingInAlbum = InAlbums,
+    // The folder analysis' name for a photo already in the albums; the badges, counts and columns know only InAlbums.
     InLibrary = InAlbums,
-    InAlbumOnly = InAlbums,
 }

@@ -732,7 +732,6 @@ public partial class EventAlbum : ObservableObject
     public bool IsSelectedForMove { get; set; }
     public bool IsInheritedChecked { get; set; }
     public bool HasBeenMoved { get; set; }
-    public bool AlreadyExistsOnDisk { get; set; }
     public bool IsAlbumLimited { get; set; }
 
     public DateTime? StartDate { get; set; }

@@ -742,10 +742,7 @@ namespace PhotoOrganizerAI.Models
         public double TechnicalQuality { get; set; }
         public bool IsSmartKeeper { get; set; }
         public float[]? Embedding { get; set; }
-        public double? PanoramaAngle { get; set; }
-        public bool IsVideo { get; set; }
         public bool IsMissingFile { get; set; }
-        public bool IsEventOrganized { get; set; }
         public string? Folder { get; set; }
         public EventAlbum? AlbumReference { get; set; }
         public string? ContactEmail { get; set; }
@@ -755,13 +752,6 @@ namespace PhotoOrganizerAI.Models
         /// The face identities (clusters) whose faces were found in this photo.
         /// </summary>
         public List<int> FaceClusterIds => ExtractedFaces?.Where(f => f.IdentityId.HasValue).Select(f => f.IdentityId!.Value).Distinct().ToList() ?? new List<int>();
-
-        // Slideshow playback of an encrypted photo or video: the decrypted copy, the file and the player showing it.
-        public string? TemporaryDecryptedPath { get; set; }
-        public global::Windows.Storage.StorageFile? file;
-        public Microsoft.UI.Xaml.Controls.MediaPlayerElement? VideoPlayer { get; set; }
-
-        public void ClearFileSource() => file = null;
 
         public DateTime DateTaken { get; set; }
         public DateTime LastModifiedUtc { get; set; }

@@ -253,13 +253,4 @@ public partial class MainViewModel
         StatusText = msg;
         return updatedCount;
     }
-
-    /// <summary>
-    /// One pass of the empty-folder clean-up; the folders it removes are added to deletedFolders.
-    /// </summary>
-    private void CleanEmptyFoldersRecursive(string dir, bool isRoot, ref int passDeleted, ref List<string> deletedFolders)
-    {
-        var context = new DeleteEmptyFoldersContext { deletedList = deletedFolders };
-        EmptyFolderPass(dir, isRoot, ref passDeleted, ref context);
-    }
 }
