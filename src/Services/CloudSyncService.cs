@@ -18,7 +18,6 @@ namespace PhotoOrganizerAI.Services
     public class CloudSyncService
     {
         private readonly ILogger<CloudSyncService> _logger;
-        private readonly string? _apiEndpoint;
         private readonly AuthenticationService _authService;
         private readonly HttpClient _httpClient;
         private readonly LocalSettingsService _settingsService;
@@ -35,7 +34,6 @@ namespace PhotoOrganizerAI.Services
             _authService = authService;
             _settingsService = settingsService;
             _cacheService = cacheService;
-            _apiEndpoint = settingsService.Get(AuthenticationService.CloudApiEndpointKey);
             // A handler can be passed in to replace the network stack. The HttpClient is created
             // once per service and reused for every request.
             _httpClient = handler != null ? new HttpClient(handler) : new HttpClient();
@@ -138,7 +136,7 @@ namespace PhotoOrganizerAI.Services
             }
         }
 
-        private string ApiUrl(string url) => AuthenticationService.ReplaceHost(url, _apiEndpoint);
+        private string ApiUrl(string url) => AuthenticationService.ReplaceHost(url, _authService.CloudApiEndpoint);
 
         private async Task<bool> PullFromMicrosoftAsync(string accessToken, string localSettingsPath)
         {

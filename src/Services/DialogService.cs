@@ -13,7 +13,7 @@ public sealed class DialogService
 {
     public static DialogService Instance { get; } = new();
 
-    /// <summary>Returns the picked folder, or an empty string when cancelled. The picker cannot start in an arbitrary folder, so initialDir is only a hint.</summary>
+    /// <summary>Returns the picked folder, or an empty string when cancelled. The picker cannot start in an arbitrary folder, so initialDir goes unused.</summary>
     public async Task<string> PickFolderAsync(XamlRoot xamlRoot, string? initialDir = null)
     {
         var picker = new FolderPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary, FileTypeFilter = { "*" } };
