@@ -13,7 +13,8 @@ namespace PhotoOrganizerAI.Views.Tabs
 {
     /// <summary>
     /// The Map tab: a WebView2 running Assets/Map/map.html. MainView navigates it with the tab and posts
-    /// setTheme/applySettings; this view sends the photo markers (setPhotos) and opens a clicked date's album.
+    /// setTheme/applySettings when they change; this view sends them when the page loads, sends the photo
+    /// markers (setPhotos) and opens a clicked date's album.
     /// </summary>
     public sealed partial class MapView : UserControl
     {
@@ -53,7 +54,7 @@ namespace PhotoOrganizerAI.Views.Tabs
                 PhotoMapWebView.CoreWebView2.Navigate(MapPageUri);
         }
 
-        internal static string MapPageUri =>
+        private static string MapPageUri =>
             new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "Map", "map.html")).AbsoluteUri;
 
         private async void PhotoMapWebView_NavigationCompleted(WebView2 sender, CoreWebView2NavigationCompletedEventArgs args)
@@ -64,7 +65,7 @@ namespace PhotoOrganizerAI.Views.Tabs
             await SendPhotosAsync();
         }
 
-        /// <summary>The page posts {type:"openDate", payload:"MMM dd, yyyy|…"} when a marker is clicked.</summary>
+        /// <summary>The page posts {type:"openDate", payload:"MMM dd, yyyy"} (the marker's date) when a marker is clicked.</summary>
         private void PhotoMapWebView_WebMessageReceived(WebView2 sender, CoreWebView2WebMessageReceivedEventArgs args)
         {
             try
@@ -86,7 +87,8 @@ namespace PhotoOrganizerAI.Views.Tabs
         /// </summary>
         private async Task SendPhotosAsync()
         {
-            if (ViewModel is null || PhotoMapWebView.CoreWebView2 is null) return;
+            // While another tab is shown the WebView2 holds about:blank; the markers are sent when the map page loads.
+            if (ViewModel is null || PhotoMapWebView.Source?.AbsoluteUri != MapPageUri) return;
             var photos = ViewModel.MapPhotos.ToList();
             var thumbs = App.Services?.GetService(typeof(ThumbnailService)) as ThumbnailService;
             var withThumb = photos.OrderByDescending(p => p.OverallScore).Take(ViewModel.MapThumbnailCount).ToHashSet();

@@ -6,7 +6,6 @@ namespace PhotoOrganizerAI.Views.Tabs;
 
 partial class MapView
 {
-    private global::Microsoft.UI.Xaml.Controls.UserControl Root = null!;
     private global::Microsoft.UI.Xaml.Controls.WebView2 PhotoMapWebView = null!;
 
     private bool _contentLoaded;
@@ -17,7 +16,6 @@ partial class MapView
             return;
         _contentLoaded = true;
         global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/Tabs/MapView.xaml"));
-        Root = (global::Microsoft.UI.Xaml.Controls.UserControl)this.FindName("Root");
         PhotoMapWebView = (global::Microsoft.UI.Xaml.Controls.WebView2)this.FindName("PhotoMapWebView");
     }
 }
