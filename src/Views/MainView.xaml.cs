@@ -569,7 +569,7 @@ namespace PhotoOrganizerAI.Views
                     if (ViewModel is not null) ViewModel.SelectedPhoto = ps;
                 }
             }
-            ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
+            ViewModel?.SyncSelectionFromGrid(ViewModel.DisplayedPhotos.Where(p => p.IsSelected));
         }
 
         private void PhotoThumbnail_PointerPressed(object sender, PointerRoutedEventArgs e)

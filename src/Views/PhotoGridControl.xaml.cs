@@ -303,7 +303,7 @@ public sealed partial class PhotoGridControl : UserControl
         {
             p.IsSelected = true;
         }
-        ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
+        ViewModel?.SyncSelectionFromGrid(ViewModel.DisplayedPhotos.Where(p => p.IsSelected));
     }
 
     private void OnCullerDeselectAllClick(object sender, RoutedEventArgs e)
@@ -313,7 +313,7 @@ public sealed partial class PhotoGridControl : UserControl
         {
             p.IsSelected = false;
         }
-        ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
+        ViewModel?.SyncSelectionFromGrid(ViewModel.DisplayedPhotos.Where(p => p.IsSelected));
     }
 
     /// <summary>
@@ -458,7 +458,7 @@ public sealed partial class PhotoGridControl : UserControl
         if (sender is ToggleButton ck &&
             ck.DataContext is PhotoScore photo)
         {
-            ViewModel?.SyncSelectionFromGrid(ViewModel.GetAllSelectedPhotos());
+            ViewModel?.SyncSelectionFromGrid(ViewModel.DisplayedPhotos.Where(p => p.IsSelected));
         }
     }
 
