@@ -44,12 +44,8 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] private string _scanStage = "";
         [ObservableProperty] private string _scanProgressText = "";
         [ObservableProperty] private string _scanFile = "";
-        [ObservableProperty] private string _scanTimeElapsedText = "Time Elapsed: 00:00:00";
         [ObservableProperty] private double _eTARemaining;
         [ObservableProperty] private int _progressPercent;
-        [ObservableProperty] private string _pauseScanButtonText = "Pause";
-        [ObservableProperty] private string _pauseScanGlyph = "\uE769";
-        [ObservableProperty] private string _pauseScanButtonToolTip = "Pause Scanning";
         private double _smoothedETA;
         private int _lastReportedThumbnail;
         private string? _lastReportedStage;
@@ -85,7 +81,6 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] private bool _isBulkCullingExpanded;
         [ObservableProperty] private bool _isEventAlbumToolsExpanded;
 
-        public ObservableCollection<BackgroundTaskItem> BackgroundTasks { get; } = new();
         [ObservableProperty] private bool _hasBackgroundTasks;
 
         // Licence state: IsTrialExpired is read from the local licence record each time.

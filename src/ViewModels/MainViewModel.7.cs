@@ -92,8 +92,8 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] public partial string TagInputText { get; set; } = string.Empty;
 
         // EventAlbums Tab
-        [ObservableProperty] private ObservableCollection<EventAlbum> albumResults = new();
-        [ObservableProperty] private ObservableCollection<EventAlbum> filteredEventAlbums = new();
+        [ObservableProperty] private ObservableCollection<EventAlbum> eventAlbums = new();
+        [ObservableProperty] private ObservableCollection<EventAlbum> displayedEventAlbums = new();
         private List<EventAlbum> _pendingAlbumsToLoad = new();
         [ObservableProperty] public partial int EventDurationHours { get; set; } = 8;
         /// <summary>
@@ -103,7 +103,7 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] public partial double EventGapHours { get; set; } = 8;
         public List<string> AlbumSortOptions { get; } = ["Date (Newest First)", "Date (Oldest First)", "Name (A-Z)", "Name (Z-A)", "Photo Count (High to Low)", "Photo Count (Low to High)"];
 
-        [ObservableProperty] public partial ObservableCollection<BackgroundTaskItem> ActiveTasks { get; set; } = new();
+        [ObservableProperty] public partial ObservableCollection<BackgroundTaskItem> BackgroundTasks { get; set; } = new();
 
         public ObservableCollection<int> ThresholdOptions { get; } = new(new[] { 0, 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 });
         public List<string> ClusterSizePresets { get; } = ["1", "5", "10", "100", "1000", "10000"];
@@ -172,10 +172,10 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] private string metaLocation = string.Empty;
 
         // Scan controls
-        [ObservableProperty] private string elapsedTimeText = "Time Elapsed: 00:00:00";
-        [ObservableProperty] private string pauseButtonText = "Pause";
-        [ObservableProperty] private string pauseButtonGlyph = "\uE769";
-        [ObservableProperty] private string pauseButtonToolTip = "Pause Scanning";
+        [ObservableProperty] private string scanTimeElapsedText = "Time Elapsed: 00:00:00";
+        [ObservableProperty] private string pauseScanButtonText = "Pause";
+        [ObservableProperty] private string pauseScanGlyph = "\uE769";
+        [ObservableProperty] private string pauseScanButtonToolTip = "Pause Scanning";
 
         // Faces Tab View
         public List<string> FacesSortOptions { get; } = ["Face Count (Descending)", "Face Count (Ascending)", "Age (Youngest to Oldest)", "Age (Oldest to Youngest)"];

@@ -18,10 +18,6 @@ namespace PhotoOrganizerAI.ViewModels;
 
 public partial class MainViewModel
 {
-    // The album tree (top-level albums) and the page of it the albums view shows.
-    public ObservableCollection<EventAlbum> EventAlbums { get; } = new();
-    public ObservableCollection<EventAlbum> DisplayedEventAlbums { get; } = new();
-
     public void UpdateAlbumGridCapacity(double width, double height = 0)
     {
         if (width <= 0) return;
