@@ -335,8 +335,8 @@ public partial class MainViewModel
 
     /// <summary>
     /// Moves the album's photos into destinationFolder and each sub-album's photos into its own
-    /// folder, with the same collision and sidecar rules as MoveAllAlbumsAsync. True when every
-    /// photo was placed.
+    /// folder; a clashing name gets a _1, _2 ... suffix and the sidecars move along. True when
+    /// every photo was placed.
     /// </summary>
     private Task<bool> ApplyAlbumFilesAsync(EventAlbum album, string destinationFolder)
     {
@@ -351,12 +351,7 @@ public partial class MainViewModel
                     // A photo already in its album folder stays where it is.
                     if (string.Equals(Path.GetDirectoryName(photo.FilePath), folder, StringComparison.OrdinalIgnoreCase)) continue;
 
-                    string nameOnly = Path.GetFileNameWithoutExtension(photo.FilePath);
-                    string extOnly = Path.GetExtension(photo.FilePath);
-                    string destPath = Path.Combine(folder, nameOnly + extOnly);
-                    int counter = 1;
-                    while (File.Exists(destPath))
-                        destPath = Path.Combine(folder, $"{nameOnly}_{counter++}{extOnly}");
+                    string destPath = GalleryFileOperations.ResolveNonConflictPath(Path.Combine(folder, Path.GetFileName(photo.FilePath)));
 
                     MediaMetadataExtractor.TryRelocateSidecarExtended(photo.FilePath, folder, destPath, updateReferences: true, moveSidecarFile: true);
                     File.Move(photo.FilePath, destPath);
