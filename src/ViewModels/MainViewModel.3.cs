@@ -21,7 +21,6 @@ using System.Diagnostics;
 
 
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Dispatching;
 using System.Runtime.Versioning;
 
@@ -576,18 +575,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Without a window no dialog can be shown, so the action goes ahead, as elsewhere.
         var xamlRoot = App.MainWindow?.Content?.XamlRoot;
-        if (xamlRoot == null) return true;
-
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = message,
-            PrimaryButtonText = "Yes",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = xamlRoot
-        };
-        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+        return xamlRoot == null || await DialogService.Instance.ConfirmDestructiveAsync(title, message, "Yes", xamlRoot, isDanger: true);
     }
 
     [RelayCommand]
