@@ -196,7 +196,6 @@ public partial class MainViewModel : ObservableObject
             CurrentProfileId = profile.Id;
 
             await ReloadAppStateAsync(profile, token);
-            await LoadProfilesAsync();
         }
         catch (Exception ex)
         {
