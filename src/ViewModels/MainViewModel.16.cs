@@ -823,7 +823,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Runs an operation labelled with its description.
+    /// Runs the work at once; the description is its label and is not otherwise used.
     /// </summary>
     private static class ScanExecutor
     {

@@ -278,11 +278,6 @@ public partial class MainViewModel
     }
 
     /// <summary>
-    /// _isApplyingSettings stays true for the whole restore, and the finally block clears it even
-    /// if a setter throws. Any value that is missing or does not parse keeps the property's current
-    /// value.
-    /// </summary>
-    /// <summary>
     /// Points the settings at the file in the storage folder the user chose, then reloads them.
     /// </summary>
     public void ApplyEnvironment(SettingsStorageMode mode, string folder, string tag)
@@ -292,6 +287,11 @@ public partial class MainViewModel
         LoadSettingsFromService();
     }
 
+    /// <summary>
+    /// _isApplyingSettings stays true for the whole restore, and the finally block clears it even
+    /// if a setter throws. Any value that is missing or does not parse keeps the property's current
+    /// value.
+    /// </summary>
     private void LoadSettingsFromService()
     {
         _isApplyingSettings = true;
