@@ -2,44 +2,21 @@ using System.Collections.ObjectModel;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
-using OpenCvSharp;
 using PhotoOrganizerAI.CloudStandIn;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
-using PhotoOrganizerAI.ViewModels;
 using Xunit;
 
 namespace PhotoOrganizerAI.Tests;
 
 public class AccountTests
 {
-    /// <summary>
-    /// The app's container with the sign-in and cloud settings pointing at the stand-ins, set before
-    /// the services that read them are built. App registers AuthenticationService with the system
-    /// browser, so the view model is built from the container's services with an AuthenticationService
-    /// whose browser is the stand-in's.
-    /// </summary>
-    private static async Task<(IServiceProvider Services, MainViewModel Vm)> StartAsync(SignInStandIn signIn, CloudApiStandIn cloud)
-    {
-        var services = AppHost.Start();
-        var settings = services.GetRequiredService<LocalSettingsService>();
-        settings.Set(AuthenticationService.SignInEndpointKey, signIn.BaseAddress);
-        settings.Set(AuthenticationService.CloudApiEndpointKey, cloud.BaseAddress);
-        settings.Set("GoogleClientId", "test-client");
-        settings.Set("MicrosoftClientId", "test-client");
-        var auth = new AuthenticationService(services.GetRequiredService<ILogger<AuthenticationService>>(), settings, null, SignInStandIn.OpenAsBrowserAsync);
-        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(services, auth);
-        await vm.InitializeGlobalAsync();
-        return (services, vm);
-    }
-
     [Fact]
     public async Task SignInSavesTheProfileWithItsTokenEncrypted()
     {
         using var signIn = new SignInStandIn();
         using var cloud = new CloudApiStandIn();
-        var (services, vm) = await StartAsync(signIn, cloud);
+        var (services, vm) = await AppHost.StartWithStandInsAsync(signIn, cloud);
 
         // A declined sign-in saves nothing.
         signIn.Deny = true;
@@ -65,7 +42,7 @@ public class AccountTests
     {
         using var signIn = new SignInStandIn();
         using var cloud = new CloudApiStandIn();
-        var (services, vm) = await StartAsync(signIn, cloud);
+        var (services, vm) = await AppHost.StartWithStandInsAsync(signIn, cloud);
         var settings = services.GetRequiredService<LocalSettingsService>();
         var cache = services.GetRequiredService<CacheService>();
 
@@ -105,7 +82,7 @@ public class AccountTests
     {
         using var signIn = new SignInStandIn();
         using var cloud = new CloudApiStandIn();
-        var (services, vm) = await StartAsync(signIn, cloud);
+        var (services, vm) = await AppHost.StartWithStandInsAsync(signIn, cloud);
         var settings = services.GetRequiredService<LocalSettingsService>();
         vm.EnableCloudSync = true;
         // Tokens that expire within five minutes are refreshed before each call and saved.
@@ -209,38 +186,5 @@ public class AccountTests
         await vm.ReloadAppStateAsync(local);
         Assert.Equal(5001, vm.TotalPhotos);
         Assert.Equal(101, vm.EventAlbums.Count);
-    }
-
-    [Fact]
-    public async Task ContactsAreFetchedAndMatchedToIdentities()
-    {
-        using var signIn = new SignInStandIn();
-        using var cloud = new CloudApiStandIn();
-        using (var face = new Mat(64, 64, MatType.CV_8UC3, new Scalar(90, 120, 200)))
-            cloud.Contacts.Add(new StandInContact { DisplayName = "Ada Lovelace", GivenName = "Ada", Email = "ada@standin.test", Phone = "+1 555 0100", Photo = face.ImEncode(".jpg") });
-        cloud.Contacts.Add(new StandInContact { DisplayName = "Bob Builder", Email = "bob@standin.test" });
-        var (services, vm) = await StartAsync(signIn, cloud);
-        var cache = services.GetRequiredService<CacheService>();
-        await vm.LoginGoogleCommand.ExecuteAsync(null);
-        await cache.InitializeAsync(AppHost.NewFolder());
-
-        await vm.CheckAndSyncContactsPeriodicallyAsync();
-        Assert.Equal(signIn.LastAccessToken, cloud.LastBearerToken);
-        var contacts = await cache.GetContactsAsync(vm.CurrentProfileId);
-        Assert.Equal(new[] { "Ada Lovelace", "Bob Builder" }, contacts.Select(c => c.Name).OrderBy(n => n));
-        var ada = contacts.Single(c => c.Name == "Ada Lovelace");
-        Assert.Equal(cloud.Contacts[0].Photo, ada.PhotoBytes);
-
-        // The face model is absent here: the contact's face and an unnamed identity get the same
-        // embedding, and the clustering's contact match names the identity after the contact.
-        var embedding = new float[128];
-        embedding[3] = 1f;
-        var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(embedding.AsSpan()).ToArray();
-        await cache.UpdateContactFaceEmbeddingAsync(ada.Id, bytes);
-        int identityId = await cache.CreateIdentityAsync("", bytes);
-        await services.GetRequiredService<FaceRecognitionService>().ClusterFacesAsync(vm.FaceMatchThreshold);
-        var identity = (await cache.GetAllIdentitiesAsync()).Single(i => i.Id == identityId);
-        Assert.Equal("Ada Lovelace", identity.Name);
-        Assert.Equal("ada@standin.test", identity.EmailAddress);
     }
 }

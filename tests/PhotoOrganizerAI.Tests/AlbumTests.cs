@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using OpenCvSharp;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.ViewModels;
@@ -20,11 +19,7 @@ public class AlbumTests
         for (int i = 0; i < count; i++)
         {
             var path = Path.Combine(dir, $"{prefix}{i}.jpg");
-            if (files)
-            {
-                using var img = new Mat(32, 32, MatType.CV_8UC3, new Scalar(40 * i, 90, 160));
-                Cv2.ImWrite(path, img);
-            }
+            if (files) AppHost.WriteImage(dir, $"{prefix}{i}.jpg", i, 32);
             list.Add(new PhotoScore { FilePath = path, DateTaken = start.AddHours(i), Latitude = lat, Longitude = lon });
         }
         return list;
@@ -50,12 +45,6 @@ public class AlbumTests
         await vm.ReloadAppStateAsync((await cache.GetLastActiveProfileAsync())!);
         Assert.Equal(2, vm.EventAlbums.Count);
         return (services, vm, folder);
-    }
-
-    static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
     }
 
     [Fact]
@@ -278,8 +267,7 @@ public class AlbumTests
         // The debounced save puts the new name in the cache.
         var cache = services.GetRequiredService<CacheService>();
         var none = new Dictionary<string, PhotoScore>();
-        for (int i = 0; i < 60 && !(await cache.LoadAlbumsAsync(folder, none)).Any(a => a.Name == "Summer in Paris"); i++) await Task.Delay(50);
-        Assert.Contains(await cache.LoadAlbumsAsync(folder, none), a => a.Name == "Summer in Paris");
+        await AppHost.Until(async () => (await cache.LoadAlbumsAsync(folder, none)).Any(a => a.Name == "Summer in Paris"));
     }
 
     [Fact]
@@ -305,7 +293,7 @@ public class AlbumTests
 
         // Removing an album keeps its photos on disk and in the library.
         await vm.RemoveAlbumCommand.ExecuteAsync(paris);
-        await Until(() => !vm.EventAlbums.Contains(paris));
+        await AppHost.Until(() => !vm.EventAlbums.Contains(paris));
         Assert.All(paris.Photos, p => Assert.True(File.Exists(p.FilePath)));
         Assert.Equal(10, vm.TotalPhotos);
 

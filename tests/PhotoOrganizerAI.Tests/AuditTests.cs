@@ -11,17 +11,9 @@ namespace PhotoOrganizerAI.Tests;
 /// </summary>
 public class AuditTests
 {
-    /// <summary>Coloured rectangles drawn from a seed: one seed is one picture; size and blur make other copies of it.</summary>
     private static string Photo(string dir, string name, int seed, int size = 96, int blur = 0, int hoursAgo = 0)
     {
-        var rng = new Random(seed);
-        using var m = new Mat(size, size, MatType.CV_8UC3, Scalar.All(0));
-        for (int i = 0; i < 6; i++)
-            Cv2.Rectangle(m, new Rect(rng.Next(size / 2), rng.Next(size / 2), size / 4 + rng.Next(size / 2), size / 4 + rng.Next(size / 2)),
-                new Scalar(rng.Next(256), rng.Next(256), rng.Next(256)), -1);
-        if (blur > 0) Cv2.GaussianBlur(m, m, new Size(blur, blur), 0);
-        var path = Path.Combine(dir, name);
-        Cv2.ImWrite(path, m);
+        var path = AppHost.WriteImage(dir, name, seed, size, blur);
         // Hours apart, so no two photos form a time burst.
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-hoursAgo));
         return path;

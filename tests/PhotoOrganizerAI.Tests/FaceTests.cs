@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using OpenCvSharp;
 using PhotoOrganizerAI.CloudStandIn;
 using PhotoOrganizerAI.Helpers;
@@ -45,11 +44,7 @@ public class FaceTests
     private static async Task<int> AddFaceAsync(Library lib, string name, int axis, float wobble = 0f, double quality = 0.5)
     {
         var path = Path.Combine(lib.Folder, name + ".jpg");
-        if (!File.Exists(path))
-        {
-            using var img = new Mat(48, 48, MatType.CV_8UC3, Scalar.All(90));
-            Cv2.ImWrite(path, img);
-        }
+        if (!File.Exists(path)) AppHost.WriteImage(lib.Folder, name + ".jpg", axis, 48);
         return await lib.Cache.SaveDetectedFaceAsync(new DetectedFace
         {
             PhotoPath = path,
@@ -74,7 +69,7 @@ public class FaceTests
         vm.SelectedTabIndex = 0;
         vm.FaceIdentities.Clear();
         vm.SelectedTabIndex = 3;
-        for (int i = 0; i < 200 && vm.FaceIdentities.Count == 0; i++) await Task.Delay(10);
+        await AppHost.Until(() => vm.FaceIdentities.Count > 0);
     }
 
     /// <summary>Ids of the identities, without the reserved "Unknown Person" row 0 every database has.</summary>
@@ -253,8 +248,7 @@ public class FaceTests
         await LoadFacesTabAsync(vm);
 
         vm.SelectAllFaceIdentitiesCommand.Execute(null);
-        for (int i = 0; i < 100 && vm.SelectedFaceIdentitiesCount != 3; i++) await Task.Delay(10);
-        Assert.Equal(3, vm.SelectedFaceIdentitiesCount);
+        await AppHost.Until(() => vm.SelectedFaceIdentitiesCount == 3);
 
         // Merging the selection into one of them.
         Shown(vm, third).IsSelected = false;
@@ -413,24 +407,17 @@ public class FaceTests
     {
         using var signIn = new SignInStandIn();
         using var cloud = new CloudApiStandIn();
-        cloud.Contacts.Add(new StandInContact { DisplayName = "Ann Lee", GivenName = "Ann", FamilyName = "Lee", Email = "ann@standin.test" });
-        var services = AppHost.Start();
-        var settings = services.GetRequiredService<LocalSettingsService>();
-        settings.Set(AuthenticationService.SignInEndpointKey, signIn.BaseAddress);
-        settings.Set(AuthenticationService.CloudApiEndpointKey, cloud.BaseAddress);
-        settings.Set("GoogleClientId", "test-client");
-        settings.Set("EnableCloudSync", "False");
-        // Built before sign-in switches to the profile's settings file, as the endpoint is read once.
-        services.GetRequiredService<ContactSyncService>();
-        // App opens the system browser for sign-in; here the stand-in's browser answers.
-        var auth = new AuthenticationService(services.GetRequiredService<ILogger<AuthenticationService>>(), settings, null, SignInStandIn.OpenAsBrowserAsync);
-        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(services, auth);
-        await vm.InitializeGlobalAsync();
+        cloud.Contacts.Add(new StandInContact { DisplayName = "Ann Lee", GivenName = "Ann", FamilyName = "Lee", Email = "ann@standin.test", Photo = Crop });
+        var (services, vm) = await AppHost.StartWithStandInsAsync(signIn, cloud);
         await vm.LoginGoogleCommand.ExecuteAsync(null);
         var cache = services.GetRequiredService<CacheService>();
 
+        // The account's contacts are fetched with its token, their photos with them.
         await vm.CheckAndSyncContactsPeriodicallyAsync();
-        Assert.Equal(["Ann Lee"], (await cache.GetContactsAsync(vm.CurrentProfileId)).Select(c => c.Name));
+        Assert.Equal(signIn.LastAccessToken, cloud.LastBearerToken);
+        var ann = Assert.Single(await cache.GetContactsAsync(vm.CurrentProfileId));
+        Assert.Equal("Ann Lee", ann.Name);
+        Assert.Equal(Crop, ann.PhotoBytes);
 
         // Contacts synced within the last day are not fetched again.
         cloud.Contacts.Add(new StandInContact { DisplayName = "Bo Day", Email = "bo@standin.test" });
@@ -442,8 +429,7 @@ public class FaceTests
     public async Task WithoutModelFilesDetectionFindsNothingAndDoesNotThrow()
     {
         var lib = await OpenAsync();
-        var photo = Path.Combine(lib.Folder, "portrait.jpg");
-        using (var img = new Mat(96, 96, MatType.CV_8UC3, new Scalar(120, 150, 200))) Cv2.ImWrite(photo, img);
+        var photo = AppHost.WriteImage(lib.Folder, "portrait.jpg", 1);
         using var aligned = new Mat(112, 112, MatType.CV_8UC3, Scalar.All(100));
 
         Assert.False(File.Exists(FaceRecognitionService.ResolveModelPath("face_detection_yunet_2026may.onnx", "face_detection_yunet.onnx")));

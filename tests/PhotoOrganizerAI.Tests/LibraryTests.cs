@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using OpenCvSharp;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.ViewModels;
@@ -13,12 +12,7 @@ public class LibraryTests
     internal static string WritePhotos(int count = 3, bool withCopy = true, string? dir = null)
     {
         dir ??= AppHost.NewFolder();
-        for (int i = 0; i < count; i++)
-        {
-            using var img = new Mat(64, 64, MatType.CV_8UC3, new Scalar(40 * i, 255 - 60 * i, 90));
-            Cv2.Circle(img, new Point(16 + 12 * i, 32), 10 + 3 * i, new Scalar(255, 255, 255), -1);
-            Cv2.ImWrite(Path.Combine(dir, $"p{i}.jpg"), img);
-        }
+        for (int i = 0; i < count; i++) AppHost.WriteImage(dir, $"p{i}.jpg", i, 64);
         if (withCopy) File.Copy(Path.Combine(dir, "p0.jpg"), Path.Combine(dir, "p0 copy.jpg"));
         return dir;
     }

@@ -102,7 +102,7 @@ public class ModelTests
         var cache = services.GetRequiredService<CacheService>();
         await cache.InitializeAsync(folder);
 
-        var path = ServiceTests.WriteImage(folder, "doc.jpg", 5, 32);
+        var path = AppHost.WriteImage(folder, "doc.jpg", 5, 32);
         var fi = new FileInfo(path);
         var score = new PhotoScore
         {

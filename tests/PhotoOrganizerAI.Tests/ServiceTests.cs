@@ -11,7 +11,7 @@ namespace PhotoOrganizerAI.Tests;
 public class ServiceTests
 {
     /// <summary>A small image of random coloured blocks (seeded), so the analysis has edges to score.</summary>
-    internal static string WriteImage(string folder, string name, int seed, int size = 96)
+    private static string WriteImage(string folder, string name, int seed, int size = 96)
     {
         var path = Path.Combine(folder, name);
         using var mat = new Mat(size, size, MatType.CV_8UC3);

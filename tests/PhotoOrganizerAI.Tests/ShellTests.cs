@@ -26,8 +26,7 @@ public class ShellTests
         (string Name, double? Lat, double? Lon, double Score)[] rows = { ("paris.jpg", 48.85, 2.35, 80), ("nogps.jpg", null, null, 60), ("zero.jpg", 0, 0, 40) };
         foreach (var (name, lat, lon, score) in rows)
         {
-            var path = Path.Combine(folder, name);
-            using (var mat = new Mat(64, 64, MatType.CV_8UC3, new Scalar(score, 90, 140))) Cv2.ImWrite(path, mat);
+            var path = AppHost.WriteImage(folder, name, (int)score, 64);
             await cache.SaveScoreAsync(new PhotoScore
             {
                 FilePath = path, OverallScore = score, Latitude = lat, Longitude = lon,
@@ -235,7 +234,7 @@ public class ShellTests
         // The next start shows the history kept on disk.
         await log.SaveTaskForTests!;
         var next = App.ConfigureServices().ViewModel();
-        for (int i = 0; i < 300 && next.ActivityHistory.Count < 2; i++) await Task.Delay(10);
+        await AppHost.Until(() => next.ActivityHistory.Count >= 2);
         Assert.Equal(history.Select(m => m.Message), next.ActivityHistory.Select(m => m.Message));
 
         vm.ClearHistoryCommand.Execute(null);
