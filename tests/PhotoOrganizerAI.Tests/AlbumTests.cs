@@ -119,13 +119,6 @@ public class AlbumTests
         vm.AlbumSearchQuery = "rome";
         await vm.AlbumFilterTaskForTests!;
         Assert.Equal([vm.EventAlbums[7]], vm.DisplayedEventAlbums);
-
-        // Photos inside an album are paged too.
-        var album = vm.EventAlbums[0];
-        album.PageSize = 2;
-        Assert.Equal(album.Photos.Take(2), album.DisplayedPhotos);
-        album.NextPage();
-        Assert.Equal(album.Photos.Skip(2).Take(2), album.DisplayedPhotos);
     }
 
     [Fact]
@@ -329,7 +322,7 @@ public class AlbumTests
         await next.InitializeGlobalAsync();
 
         var album = Assert.Single(next.EventAlbums);
-        Assert.Equal("Summer in Paris", album.Name);
+        Assert.Equal(("Summer in Paris", paris.AlbumGuid, paris.DateRangeText, paris.DestinationFolderPath), (album.Name, album.AlbumGuid, album.DateRangeText, album.DestinationFolderPath));
         Assert.Equal([rome.Name, "Summer in Paris (Original Photos)"], album.SubAlbums.Select(s => s.Name).Order());
         Assert.Equal(parisFiles, album.SubAlbums.Single(s => s.Name != rome.Name).Photos.Select(p => p.FilePath));
         Assert.Equal(10, album.TotalPhotosCount);

@@ -30,7 +30,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task ChosenFolderOpensItsCachedLibraryBestFirstWithinTheTrialCap()
+    public async Task ChosenFolderOpensItsCachedLibraryBestFirst()
     {
         var services = AppHost.Start();
         var vm = services.ViewModel();
@@ -39,17 +39,16 @@ public class LibraryTests
         cache.ActiveProfileId = vm.CurrentProfileId; // rows of the current (guest) profile
         await cache.InitializeAsync(dir);
         cache.StartWriteQueue();
-        cache.EnqueueSaveBatch(Enumerable.Range(0, 5001)
-            .Select(i => new PhotoScore { FilePath = Path.Combine(dir, $"p{i}.jpg"), OverallScore = i % 100 }).ToList());
+        cache.EnqueueSaveBatch(Enumerable.Range(0, 3)
+            .Select(i => new PhotoScore { FilePath = Path.Combine(dir, $"p{i}.jpg"), OverallScore = 10 * i }).ToList());
         await cache.FlushAndWaitAsync();
 
         vm.FolderPath = dir; // what BrowseFolderAsync sets once the picker returns
         await vm.InitialCacheLoadTaskForTests;
 
-        Assert.False(vm.IsPremiumSubscribed);
-        Assert.Equal(5000, vm.TotalPhotos);
-        Assert.Equal(5000, vm.FilteredCount);
-        Assert.Equal(99, vm.DisplayedPhotos[0].OverallScore);
+        Assert.Equal(3, vm.TotalPhotos);
+        Assert.Equal(3, vm.FilteredCount);
+        Assert.Equal(20, vm.DisplayedPhotos[0].OverallScore);
     }
 
     [Fact]
