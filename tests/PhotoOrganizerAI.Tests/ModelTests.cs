@@ -45,7 +45,7 @@ public class ModelTests
     }
 
     [Fact]
-    public void AlbumDateRangeFollowsItsPhotos()
+    public async Task AlbumDateRangeFollowsItsPhotos()
     {
         var services = AppHost.Start();
         var vm = services.ViewModel();
@@ -59,7 +59,7 @@ public class ModelTests
 
         var changed = new List<string?>();
         album.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-        vm.RemovePhotoFromAlbumCommand.Execute(last);
+        await vm.RemovePhotoFromAlbumCommand.ExecuteAsync(last);
         Assert.Equal($"{first.DateTaken:g} - {new DateTime(2024, 6, 4, 10, 0, 0):g}", album.DateRangeText);
         Assert.Contains(nameof(EventAlbum.DateRangeText), changed);
         Assert.Equal("2 Photos", album.PhotoCountText);

@@ -8,7 +8,10 @@ using Xunit;
 
 namespace PhotoOrganizerAI.Tests;
 
-/// <summary>Start and shell jobs (J1–J8) and the map tab (J25), through the view model App builds.</summary>
+/// <summary>
+/// Start and shell jobs (J1–J8) and the map tab (J25), through the view model App builds. Tests that await nothing still
+/// return a Task: xunit waits out the async void work a void test starts, here each settings save's 3-second cloud-sync wait.
+/// </summary>
 public class ShellTests
 {
     private static readonly DateTime Day = new(2024, 5, 17, 10, 0, 0);
@@ -76,7 +79,7 @@ public class ShellTests
 
     /// <summary>J2: the tab index drives the tab flags and the sidebar sections, and the tab is restored on the next start.</summary>
     [Fact]
-    public void TabsSwitchTheSidebarSections()
+    public Task TabsSwitchTheSidebarSections()
     {
         var services = AppHost.Start();
         var vm = services.ViewModel();
@@ -101,6 +104,7 @@ public class ShellTests
 
         vm.SelectedTabIndex = 2;
         Assert.Equal(2, App.ConfigureServices().ViewModel().SelectedTabIndex); // the next start
+        return Task.CompletedTask;
     }
 
     /// <summary>J3: the about dialog's statistics count the library's photos and the geotagged ones.</summary>
@@ -119,7 +123,7 @@ public class ShellTests
 
     /// <summary>J4: the settings land in settings.json and a new start reads them back; relocating moves later settings to the chosen folder.</summary>
     [Fact]
-    public void SettingsPersistAndFollowTheRelocatedFile()
+    public Task SettingsPersistAndFollowTheRelocatedFile()
     {
         var services = AppHost.Start();
         var vm = services.ViewModel();
@@ -168,11 +172,12 @@ public class ShellTests
         {
             store.SetAndPersist(SettingsStorageMode.Default, string.Empty, store.Tag);
         }
+        return Task.CompletedTask;
     }
 
     /// <summary>J5: the theme reaches the window through ThemeChanged; size presets and the grid capacity set the item sizes and page sizes.</summary>
     [Fact]
-    public void ThemeAndSizePresetsSetTheLayout()
+    public Task ThemeAndSizePresetsSetTheLayout()
     {
         var vm = AppHost.Start().ViewModel();
         string? theme = null;
@@ -201,6 +206,7 @@ public class ShellTests
         vm.AlbumThumbnailSizePreset = 1;
         vm.UpdateAlbumGridCapacity(600, 900);
         Assert.Equal((157, 39), (vm.AlbumGridItemSize, vm.AlbumPageSize));
+        return Task.CompletedTask;
     }
 
     /// <summary>J6: progress tokens, clamping and cancelling; status lines go to the activity history, which can be cleared.</summary>
@@ -274,7 +280,7 @@ public class ShellTests
 
     /// <summary>J8: the diagnostics text names the tier, the pipeline bounds and the compute device.</summary>
     [Fact]
-    public void HardwareDiagnosticsDescribeTheMachine()
+    public Task HardwareDiagnosticsDescribeTheMachine()
     {
         var vm = AppHost.Start().ViewModel();
         vm.HardwareTierName = "";
@@ -285,6 +291,7 @@ public class ShellTests
         Assert.Matches(@"^Tier [1-5] \(\d+ ?%\) · " + Environment.ProcessorCount + " Threads · (CPU SIMD|DirectML GPU)$", vm.HardwareStatusShort);
         Assert.Contains($"Disk I/O Workers: {vm.ActiveHardwareProfile!.IoWorkers} concurrent", vm.HardwarePipelineDetails);
         Assert.Contains(vm.HardwareTierName, vm.HardwarePipelineDetails);
+        return Task.CompletedTask;
     }
 
     /// <summary>J25: the map gets the geotagged photos, a date's thumbnails as base64, and a date opens as an album.</summary>
