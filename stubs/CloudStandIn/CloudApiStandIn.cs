@@ -29,13 +29,7 @@ public sealed class CloudApiStandIn : LoopbackStandIn
     /// <summary>settings.json in the Google Drive appDataFolder; null when absent.</summary>
     public byte[]? GoogleDriveSettingsFile { get; set; }
 
-    /// <summary>The signed-in user as the People and Graph "me" calls return it.</summary>
-    public StandInContact? Me { get; set; }
-
     public List<StandInContact> Contacts { get; } = new();
-
-    /// <summary>Decides which bearer tokens are accepted; by default any non-empty one.</summary>
-    public Func<string, bool> AcceptToken { get; set; } = token => token.Length > 0;
 
     public string? LastBearerToken { get; private set; }
 
@@ -55,7 +49,7 @@ public sealed class CloudApiStandIn : LoopbackStandIn
 
         var auth = request.Headers["Authorization"] ?? "";
         var token = auth.StartsWith("Bearer ") ? auth["Bearer ".Length..] : "";
-        if (!AcceptToken(token))
+        if (token.Length == 0)
         {
             await WriteJsonAsync(response, new { error = new { code = "InvalidAuthenticationToken", message = "Access token is empty or not valid." } }, 401);
             return;
@@ -93,10 +87,6 @@ public sealed class CloudApiStandIn : LoopbackStandIn
                 return;
 
             // Google People
-            case ("GET", "/v1/people/me"):
-                if (Me != null) await WriteJsonAsync(response, GooglePerson(Me));
-                else response.StatusCode = 404;
-                return;
             case ("GET", "/v1/people/me/connections"):
                 await WriteJsonAsync(response, new { connections = Contacts.Select(GooglePerson).ToArray(), totalPeople = Contacts.Count });
                 return;
@@ -104,15 +94,7 @@ public sealed class CloudApiStandIn : LoopbackStandIn
                 await WriteJsonAsync(response, new { otherContacts = Array.Empty<object>() });
                 return;
 
-            // Microsoft Graph: profile and contacts
-            case ("GET", "/v1.0/me"):
-                if (Me != null) await WriteJsonAsync(response, MicrosoftContact(Me));
-                else response.StatusCode = 404;
-                return;
-            case ("GET", "/v1.0/me/photo/$value"):
-                if (Me?.Photo != null) await WriteAsync(response, Me.Photo, "image/jpeg");
-                else response.StatusCode = 404;
-                return;
+            // Microsoft Graph: contacts
             case ("GET", "/v1.0/me/contacts"):
                 await WriteJsonAsync(response, new Dictionary<string, object> { ["value"] = Contacts.Select(MicrosoftContact).ToArray() });
                 return;
@@ -140,8 +122,7 @@ public sealed class CloudApiStandIn : LoopbackStandIn
         return responses;
     }
 
-    private StandInContact? FindContact(string id) =>
-        Me?.Id == id ? Me : Contacts.FirstOrDefault(c => c.Id == id);
+    private StandInContact? FindContact(string id) => Contacts.FirstOrDefault(c => c.Id == id);
 
     private object GooglePerson(StandInContact c) => new
     {
