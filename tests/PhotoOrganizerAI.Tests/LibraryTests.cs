@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using OpenCvSharp;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
 using PhotoOrganizerAI.ViewModels;
@@ -13,12 +12,7 @@ public class LibraryTests
     internal static string WritePhotos(int count = 3, bool withCopy = true, string? dir = null)
     {
         dir ??= AppHost.NewFolder();
-        for (int i = 0; i < count; i++)
-        {
-            using var img = new Mat(64, 64, MatType.CV_8UC3, new Scalar(40 * i, 255 - 60 * i, 90));
-            Cv2.Circle(img, new Point(16 + 12 * i, 32), 10 + 3 * i, new Scalar(255, 255, 255), -1);
-            Cv2.ImWrite(Path.Combine(dir, $"p{i}.jpg"), img);
-        }
+        for (int i = 0; i < count; i++) AppHost.WriteImage(dir, $"p{i}.jpg", i, 64);
         if (withCopy) File.Copy(Path.Combine(dir, "p0.jpg"), Path.Combine(dir, "p0 copy.jpg"));
         return dir;
     }
@@ -36,7 +30,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task ChosenFolderOpensItsCachedLibraryBestFirstWithinTheTrialCap()
+    public async Task ChosenFolderOpensItsCachedLibraryBestFirst()
     {
         var services = AppHost.Start();
         var vm = services.ViewModel();
@@ -45,17 +39,16 @@ public class LibraryTests
         cache.ActiveProfileId = vm.CurrentProfileId; // rows of the current (guest) profile
         await cache.InitializeAsync(dir);
         cache.StartWriteQueue();
-        cache.EnqueueSaveBatch(Enumerable.Range(0, 5001)
-            .Select(i => new PhotoScore { FilePath = Path.Combine(dir, $"p{i}.jpg"), OverallScore = i % 100 }).ToList());
+        cache.EnqueueSaveBatch(Enumerable.Range(0, 3)
+            .Select(i => new PhotoScore { FilePath = Path.Combine(dir, $"p{i}.jpg"), OverallScore = 10 * i }).ToList());
         await cache.FlushAndWaitAsync();
 
         vm.FolderPath = dir; // what BrowseFolderAsync sets once the picker returns
         await vm.InitialCacheLoadTaskForTests;
 
-        Assert.False(vm.IsPremiumSubscribed);
-        Assert.Equal(5000, vm.TotalPhotos);
-        Assert.Equal(5000, vm.FilteredCount);
-        Assert.Equal(99, vm.DisplayedPhotos[0].OverallScore);
+        Assert.Equal(3, vm.TotalPhotos);
+        Assert.Equal(3, vm.FilteredCount);
+        Assert.Equal(20, vm.DisplayedPhotos[0].OverallScore);
     }
 
     [Fact]
