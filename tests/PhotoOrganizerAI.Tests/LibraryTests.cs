@@ -73,7 +73,8 @@ public class LibraryTests
     public async Task ScanPausesResumesAndStops()
     {
         var vm = AppHost.Start().ViewModel();
-        vm.FolderPath = WritePhotos(6);
+        // Enough photos that neither scan can end before the test pauses or stops it, however loaded the machine.
+        vm.FolderPath = WritePhotos(40);
         await vm.InitialCacheLoadTaskForTests;
 
         var scan = vm.ScanCommand.ExecuteAsync(null);

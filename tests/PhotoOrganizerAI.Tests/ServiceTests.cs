@@ -135,8 +135,7 @@ public class ServiceTests
 
         // The description names the machine's CPU and memory once the background refresh has read them.
         var ramGb = facts.MemoryStatus.TotalPhysical / (1024UL * 1024 * 1024);
-        for (int i = 0; i < 100 && !hardware.GetHardwareDescription().Contains($"RAM: {ramGb}GB"); i++) await Task.Delay(20);
-        Assert.Contains($"({threads} threads), RAM: {ramGb}GB", hardware.GetHardwareDescription());
+        await AppHost.Until(() => hardware.GetHardwareDescription().Contains($"({threads} threads), RAM: {ramGb}GB"));
 
         var tier = hardware.ClassifySystem();
         Assert.True(Enum.IsDefined(tier));
