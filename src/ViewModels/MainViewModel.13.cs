@@ -363,7 +363,7 @@ public partial class MainViewModel : ObservableObject
             // The source identity is folded into the target, and then the full list is reloaded
             // instead of edited in place, because the cache decides the merged result.
             await _cacheService.MergeIdentitiesAsync(target.Id, new[] { source.Id });
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
             StatusText = $"Successfully merged into {target.Name}.";
         }
         catch (Exception ex)
@@ -436,7 +436,7 @@ public partial class MainViewModel : ObservableObject
             await Task.Run(() => _cacheService.UpdateIdentityCentroidAsync(primary.Id));
             var autoMergedCount = await Task.Run(() => _cacheService.AutoMergeSimilarFacesAsync(primary.Id, 0.4));
 
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
             UpdateFaceSelectionCount();
 
             if (autoMergedCount > 0)
@@ -486,7 +486,7 @@ public partial class MainViewModel : ObservableObject
                     });
                 });
             });
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
             StatusText = "Faces re-clustered successfully.";
             return;
         }
@@ -523,7 +523,7 @@ public partial class MainViewModel : ObservableObject
             // The detail view is closed before reloading because the identity it shows may not
             // exist after re-clustering.
             CloseFaceIdentity();
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
 
             StatusText = "Identity re-clustered successfully.";
             return;
@@ -547,7 +547,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var (mergedCount, peopleCount, mergedNames) = await _cacheService.MergeSameNameIdentitiesAsync();
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
 
             if (mergedCount > 0)
             {

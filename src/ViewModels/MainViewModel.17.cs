@@ -440,7 +440,7 @@ public partial class MainViewModel : ObservableObject
         else if (value == 3)
         {
             // Faces are reloaded every time tab 3 is opened.
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
         }
     }
 

@@ -495,7 +495,7 @@ namespace PhotoOrganizerAI.ViewModels
 
             // This is fire-and-forget after the progress ends. The face list reloads without
             // being awaited, so its errors do not reach this caller.
-            _ = LoadFacesAsync();
+            _ = LoadFaceIdentitiesAsync();
         }
 
         #endregion

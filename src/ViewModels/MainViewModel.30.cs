@@ -375,7 +375,7 @@ public partial class MainViewModel : ObservableObject
             var faceSvc = _faceRecognitionService ?? App.Services?.GetService(typeof(FaceRecognitionService)) as FaceRecognitionService;
             faceSvc?.UpdateMonitoredFaceCounts(identities.Count, identifiedFaces, totalFaces);
 
-            _dispatcher?.TryEnqueue(() => ApplyFaceIdentities(identities, totalFaces, identifiedFaces));
+            await RunOnUiAsync(() => ApplyFaceIdentities(identities, totalFaces, identifiedFaces));
         }
         catch (Exception ex)
         {

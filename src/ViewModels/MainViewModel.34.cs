@@ -312,7 +312,7 @@ public partial class MainViewModel : ObservableObject
             if (EnableFaceDetection)
             {
                 UpdateProgress(0, "Stage 6/6: Loading face identities...");
-                await LoadFacesAsync();
+                await LoadFaceIdentitiesAsync();
                 _faceRecognitionService?.TriggerBackgroundClustering();
             }
 

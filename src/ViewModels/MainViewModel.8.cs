@@ -136,7 +136,7 @@ public partial class MainViewModel
             UpdateProgress(95, "Loading face identities & map data...");
             await UpdateMapPhotosAsync();
             ResetFacesTabState();
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
             UpdateGlobalStats();
 
             UpdateProgress(98, $"Rendering {_allPhotosList.Count:N0} photos...");
@@ -269,7 +269,7 @@ public partial class MainViewModel
         try
         {
             // Simply reload the face groups from the updated DB — don't touch StatusText here.
-            await LoadFacesAsync();
+            await LoadFaceIdentitiesAsync();
         }
         catch (Exception ex)
         {

@@ -191,7 +191,7 @@ namespace PhotoOrganizerAI.ViewModels
             await _cacheService.SaveContactsAsync(result.Contacts, CurrentProfileId).ConfigureAwait(false);
 
             await _faceRecognitionService.ClusterFacesAsync(FaceMatchThreshold).ConfigureAwait(false);
-            await LoadFacesAsync().ConfigureAwait(false);
+            await LoadFaceIdentitiesAsync().ConfigureAwait(false);
         }
 
         private void TryDeleteFile(string path)

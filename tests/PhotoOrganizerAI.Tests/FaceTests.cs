@@ -25,7 +25,8 @@ public class FaceTests
         var cache = services.GetRequiredService<CacheService>();
         await vm.InitializeGlobalAsync();
         var folder = AppHost.NewFolder();
-        await cache.InitializeAsync(folder);
+        vm.FolderPath = folder; // the library folder the faces belong to, as the user picks it
+        await vm.InitialCacheLoadTaskForTests;
         return new Library(vm, cache, services.GetRequiredService<FaceRecognitionService>(), folder);
     }
 
@@ -130,6 +131,7 @@ public class FaceTests
         int three = await AddIdentityAsync(lib, "", 1, await AddFaceAsync(lib, "t1", 1), await AddFaceAsync(lib, "t2", 1), await AddFaceAsync(lib, "t3", 1));
         int two = await AddIdentityAsync(lib, "", 2, await AddFaceAsync(lib, "w1", 2), await AddFaceAsync(lib, "w2", 2));
         int single = await AddIdentityAsync(lib, "", 3, await AddFaceAsync(lib, "s1", 3));
+        await AddFaceAsync(lib, "u1", 4); // not yet in any identity
         var vm = lib.Vm;
 
         await LoadFacesTabAsync(vm);
@@ -137,6 +139,7 @@ public class FaceTests
         // Named first, then by face count; the single unnamed face is hidden by default.
         Assert.Equal([alice, three, two], vm.FaceIdentities.Select(f => f.Id));
         Assert.Equal(3, vm.RecurringIdentitiesCount);
+        Assert.Equal((8, 7), (vm.TotalFacesCount, vm.IdentifiedFacesCount));
 
         vm.SelectedFacesSortOption = "Face Count (Ascending)";
         Assert.Equal([alice, two, three], vm.FaceIdentities.Select(f => f.Id));
