@@ -80,7 +80,8 @@ namespace PhotoOrganizerAI.Services
             string safe = string.IsNullOrWhiteSpace(email) ? "local@local" : string.Join("_", email.Split(Path.GetInvalidFileNameChars()));
             var folder = Path.Combine(local, AppFolder, safe);
             Directory.CreateDirectory(folder);
-            _settingsPath = Path.Combine(folder, SettingsFile);
+            // A settings file the user chose (SettingsStore) stays in use across profiles.
+            _settingsPath = SettingsStore.Instance.CustomSettingsPath ?? Path.Combine(folder, SettingsFile);
             // The next read loads the new profile's file; nothing is saved to the old path first.
             _loaded = false;
             _cache.Clear();

@@ -123,7 +123,7 @@ public class ShellTests
 
     /// <summary>J4: the settings land in settings.json and a new start reads them back; relocating moves later settings to the chosen folder.</summary>
     [Fact]
-    public Task SettingsPersistAndFollowTheRelocatedFile()
+    public async Task SettingsPersistAndFollowTheRelocatedFile()
     {
         var services = AppHost.Start();
         var vm = services.ViewModel();
@@ -163,16 +163,17 @@ public class ShellTests
             vm.OpenSettingsCommand.Execute(null);
             Assert.Equal(target, shown);
 
-            // The next start opens the relocated file.
+            // The next start opens the relocated file and keeps it through the start's profile load.
             var restarted = App.ConfigureServices();
             Assert.Equal(target, restarted.GetRequiredService<LocalSettingsService>().SettingsPath);
             Assert.Equal("Light", restarted.ViewModel().AppTheme);
+            await restarted.ViewModel().InitializeGlobalAsync();
+            Assert.Equal((target, "Light"), (restarted.GetRequiredService<LocalSettingsService>().SettingsPath, restarted.ViewModel().AppTheme));
         }
         finally
         {
             store.SetAndPersist(SettingsStorageMode.Default, string.Empty, store.Tag);
         }
-        return Task.CompletedTask;
     }
 
     /// <summary>J5: the theme reaches the window through ThemeChanged; size presets and the grid capacity set the item sizes and page sizes.</summary>
