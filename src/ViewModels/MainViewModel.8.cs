@@ -538,6 +538,7 @@ public partial class MainViewModel
                 HasBackgroundTasks = false;
                 _geocodeTask = null;
                 IsGeocoding = false;
+                TotalPhotos = 0;
                 FilteredCount = 0;
                 SelectedCount = 0;
                 HasResults = false;

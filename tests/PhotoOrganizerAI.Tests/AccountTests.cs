@@ -53,9 +53,18 @@ public class AccountTests
         var google = vm.GoogleProfiles.Single();
         var microsoft = vm.MicrosoftProfiles.Single();
         Assert.Equal(microsoft.Id, vm.CurrentProfileId);
+        // A library of three photos in the Microsoft profile; the Google profile has none.
+        var folder = AppHost.NewFolder();
+        await cache.InitializeAsync(folder);
+        foreach (var name in new[] { "a.jpg", "b.jpg", "c.jpg" })
+            await cache.SaveScoreAsync(new PhotoScore { FilePath = Path.Combine(folder, name) });
+        await cache.FlushToDiskAsync();
+        vm.FolderPath = folder;
+        await vm.InitialCacheLoadTaskForTests;
+        Assert.Equal(3, vm.TotalPhotos);
 
         await vm.SwitchProfileCommand.ExecuteAsync(google);
-        Assert.Equal(google.Id, vm.CurrentProfileId);
+        Assert.Equal((google.Id, 0), (vm.CurrentProfileId, vm.TotalPhotos));
         Assert.Equal("google@standin.test", vm.ActiveProfileEmail);
         Assert.Contains("google@standin.test", settings.SettingsPath);
         Assert.Equal(google.Id, Assert.Single(vm.ActiveProfiles).Id);
