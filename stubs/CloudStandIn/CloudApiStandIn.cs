@@ -1,8 +1,8 @@
 // Stand-in for the Microsoft Graph, Google Drive and Google People endpoints that CloudSyncService
 // and ContactSyncService call: it keeps the settings file (OneDrive app folder, Drive appDataFolder)
-// and lists the contacts, with photos, that the run gives it. It serves the services' own paths
-// on loopback, so setting AuthenticationService.CloudApiEndpointKey ("CloudApiEndpoint") to BaseAddress
-// sends all of them here.
+// and lists the contacts and other contacts, with photos, that the run gives it. It serves the
+// services' own paths on loopback, so setting AuthenticationService.CloudApiEndpointKey
+// ("CloudApiEndpoint") to BaseAddress sends all of them here.
 using System.Net;
 using System.Text.Json;
 
@@ -30,6 +30,9 @@ public sealed class CloudApiStandIn : LoopbackStandIn
     public byte[]? GoogleDriveSettingsFile { get; set; }
 
     public List<StandInContact> Contacts { get; } = new();
+
+    /// <summary>Google's "other contacts": people the account has mailed without saving them.</summary>
+    public List<StandInContact> OtherContacts { get; } = new();
 
     public string? LastBearerToken { get; private set; }
 
@@ -91,7 +94,7 @@ public sealed class CloudApiStandIn : LoopbackStandIn
                 await WriteJsonAsync(response, new { connections = Contacts.Select(GooglePerson).ToArray(), totalPeople = Contacts.Count });
                 return;
             case ("GET", "/v1/otherContacts"):
-                await WriteJsonAsync(response, new { otherContacts = Array.Empty<object>() });
+                await WriteJsonAsync(response, new { otherContacts = OtherContacts.Select(GooglePerson).ToArray() });
                 return;
 
             // Microsoft Graph: contacts
@@ -122,7 +125,7 @@ public sealed class CloudApiStandIn : LoopbackStandIn
         return responses;
     }
 
-    private StandInContact? FindContact(string id) => Contacts.FirstOrDefault(c => c.Id == id);
+    private StandInContact? FindContact(string id) => Contacts.Concat(OtherContacts).FirstOrDefault(c => c.Id == id);
 
     private object GooglePerson(StandInContact c) => new
     {

@@ -411,21 +411,22 @@ public class FaceTests
         using var signIn = new SignInStandIn();
         using var cloud = new CloudApiStandIn();
         cloud.Contacts.Add(new StandInContact { DisplayName = "Ann Lee", GivenName = "Ann", FamilyName = "Lee", Email = "ann@standin.test", Photo = Crop });
+        cloud.OtherContacts.Add(new StandInContact { DisplayName = "Cy Ray", Email = "cy@standin.test", Photo = Crop });
         var (services, vm) = await AppHost.StartWithStandInsAsync(signIn, cloud);
         await vm.LoginGoogleCommand.ExecuteAsync(null);
         var cache = services.GetRequiredService<CacheService>();
 
-        // The account's contacts are fetched with its token, their photos with them.
+        // The account's contacts and other contacts are fetched with its token, their photos with them.
         await vm.CheckAndSyncContactsPeriodicallyAsync();
         Assert.Equal(signIn.LastAccessToken, cloud.LastBearerToken);
-        var ann = Assert.Single(await cache.GetContactsAsync(vm.CurrentProfileId));
-        Assert.Equal("Ann Lee", ann.Name);
-        Assert.Equal(Crop, ann.PhotoBytes);
+        var contacts = await cache.GetContactsAsync(vm.CurrentProfileId);
+        Assert.Equal(["Ann Lee", "Cy Ray"], contacts.Select(c => c.Name).Order());
+        Assert.All(contacts, c => Assert.Equal(Crop, c.PhotoBytes));
 
         // Contacts synced within the last day are not fetched again.
         cloud.Contacts.Add(new StandInContact { DisplayName = "Bo Day", Email = "bo@standin.test" });
         await vm.CheckAndSyncContactsPeriodicallyAsync();
-        Assert.Single(await cache.GetContactsAsync(vm.CurrentProfileId));
+        Assert.Equal(2, (await cache.GetContactsAsync(vm.CurrentProfileId)).Count);
     }
 
     [Fact]
