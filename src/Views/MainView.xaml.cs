@@ -83,6 +83,8 @@ namespace PhotoOrganizerAI.Views
         {
             if (ViewModel is not null)
             {
+                BindShellElements(OperationProgressBar, SidebarView, BackgroundTasksButton, TotalPeopleText, IdentifiedFacesText, TotalFacesText,
+                    CullerTabView, AlbumsTabView, MapTabView, FacesTabView);
                 ViewModel.PropertyChanged += ViewModel_PropertyChanged;
                 ViewModel.ScrollToAlbumRequested += ViewModel_ScrollToAlbumRequested;
                 ViewModel.ShowSettingsRequested += ViewModel_ShowSettingsRequested;
