@@ -287,8 +287,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             await _cacheService.DeleteIdentityAsync(identity.Id);
-            // Only the visible list is changed here; _allFaceIdentities still holds the identity
-            // until the next load, so counts and later filtering can include it again.
+            _allFaceIdentities.Remove(identity);
             FaceIdentities.Remove(identity);
             UpdateFaceSelectionCount();
             StatusText = "Identity deleted (photos kept).";
@@ -307,25 +306,13 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var photoPaths = await _cacheService.GetPhotosForIdentityAsync(identity.Id);
-            int deletedCount = 0;
+            var existingPaths = photoPaths.Where(File.Exists).ToList();
 
-            // Files that are missing or cannot be deleted are only logged; the identity is still
-            // deleted, and the status reports just the files that were actually removed.
-            foreach (var photoPath in photoPaths)
-            {
-                if (File.Exists(photoPath))
-                {
-                    try
-                    {
-                        File.Delete(photoPath);
-                        deletedCount++;
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.LogWarning(ex, "Could not delete file {Path}", photoPath);
-                    }
-                }
-            }
+            // As RemoveFaceDeletePhoto does: the files, their library rows and their faces go
+            // together. The identity is still deleted, and the status reports just the files that
+            // were actually removed.
+            await _scanService.DeletePhotosAsync(existingPaths);
+            int deletedCount = existingPaths.Count(p => !File.Exists(p));
 
             // The photo list is shared with other code, so this lock keeps the scan and the
             // removals atomic.
@@ -335,10 +322,13 @@ public partial class MainViewModel : ObservableObject
                 foreach (var p in photosToRemove)
                 {
                     _allPhotosList.Remove(p);
+                    DisplayedPhotos.Remove(p);
                 }
+                TotalPhotos = _allPhotosList.Count;
             }
 
             await _cacheService.DeleteIdentityAsync(identity.Id);
+            _allFaceIdentities.Remove(identity);
             FaceIdentities.Remove(identity);
             UpdateFaceSelectionCount();
             StatusText = $"Identity and {deletedCount} photos deleted.";
@@ -385,6 +375,7 @@ public partial class MainViewModel : ObservableObject
             foreach (var identity in selected)
             {
                 await _cacheService.DeleteIdentityAsync(identity.Id);
+                _allFaceIdentities.Remove(identity);
                 FaceIdentities.Remove(identity);
             }
             UpdateFaceSelectionCount();

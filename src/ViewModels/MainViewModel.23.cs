@@ -76,7 +76,9 @@ namespace PhotoOrganizerAI.ViewModels
                                 }
                             }
 
-                            if (_allFaceIdentities != null && _allFaceIdentities.Count > 0)
+                            // An opened person shows that person's photos only; other identities
+                            // are searched when no person is open or the name is another's.
+                            if (targetPaths.Count == 0 && _allFaceIdentities != null && _allFaceIdentities.Count > 0)
                             {
                                 // An empty name matches every identity. Otherwise the name is
                                 // matched case-insensitively against the name, email or phone

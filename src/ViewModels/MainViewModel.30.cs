@@ -367,6 +367,8 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var identities = await Task.Run(() => _cacheService.GetAllIdentitiesAsync());
+            // Row 0 is the reserved "Unknown Person" placeholder, no person: it is neither listed nor counted.
+            identities.RemoveAll(i => i.Id == 0);
             var totalFaces = await Task.Run(() => _cacheService.GetTotalFacesCountAsync());
             var identifiedFaces = await Task.Run(() => _cacheService.GetIdentifiedFacesCountAsync());
 

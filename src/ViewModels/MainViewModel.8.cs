@@ -236,7 +236,6 @@ public partial class MainViewModel
         }
 
         _ = Task.Run(() => CheckForInterruptedScanAsync());
-        _ = Task.Run(() => CheckAndSyncContactsPeriodicallyAsync());
 
         _ = RefreshSubscriptionStateAsync();
     }

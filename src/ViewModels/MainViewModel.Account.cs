@@ -122,9 +122,12 @@ public partial class MainViewModel : ObservableObject
             {
                 // The library load takes over the progress token.
                 await AutoLoadCacheAsync(FolderPath, token);
+                // The periodic contact sync runs for the profile now loaded, after its library.
+                _ = Task.Run(() => CheckAndSyncContactsPeriodicallyAsync());
                 return;
             }
             StatusText = $"Signed in as {profile.FullName}. Select a folder to scan.";
+            _ = Task.Run(() => CheckAndSyncContactsPeriodicallyAsync());
         }
         catch (Exception ex)
         {

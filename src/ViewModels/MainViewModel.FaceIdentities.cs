@@ -44,7 +44,7 @@ public partial class MainViewModel
     }
 
     [RelayCommand]
-    private void LoadMoreIdentityFaces()
+    private async Task LoadMoreIdentityFacesAsync()
     {
         // Ignores the call while a batch is being added or when no identity is open.
         if (_isLoadingMoreIdentityFaces || SelectedFaceIdentity == null) return;
@@ -55,14 +55,21 @@ public partial class MainViewModel
         if (loaded >= allFaces.Count) return;
         _isLoadingMoreIdentityFaces = true;
 
-        // Skip uses the count already shown, so each call adds the next 50 faces in
-        // AssociatedFaces order, for example faces 50 to 99 after the first 50.
-        var nextBatch = allFaces.Skip(loaded).Take(50).ToList();
-        foreach(var f in nextBatch)
+        // Skip uses the count already shown, so each call adds the next 50 faces, with their
+        // crops, in the order the first ones were loaded (best quality first), for example faces
+        // 1500 to 1549 after the preloaded 1500.
+        try
         {
-            SelectedIdentityFaces.Add(f);
+            var nextBatch = (await _cacheService.GetFaceCropsForIdentityAsync(SelectedFaceIdentity.Id, loaded + 50)).Skip(loaded).ToList();
+            foreach(var f in nextBatch)
+            {
+                SelectedIdentityFaces.Add(f);
+            }
         }
-        _isLoadingMoreIdentityFaces = false;
+        finally
+        {
+            _isLoadingMoreIdentityFaces = false;
+        }
     }
 
     private async Task RefreshSuggestedFacesIfNeededAsync()

@@ -87,8 +87,11 @@ public class AccountTests
         vm.EnableCloudSync = true;
         // Tokens that expire within five minutes are refreshed before each call and saved.
         signIn.ExpiresInSeconds = 60;
+        cloud.Contacts.Add(new StandInContact { DisplayName = "Ann Lee", Email = "ann@standin.test" });
         await vm.LoginMicrosoftCommand.ExecuteAsync(null);
         var profile = vm.MicrosoftProfiles.Single();
+        // The contact sync the sign-in starts has used its token once the contacts are stored.
+        await AppHost.Until(async () => (await services.GetRequiredService<CacheService>().GetContactsAsync(profile.Id)).Count > 0);
 
         settings.Set("PreferredLanguage", "de");
         await vm.SyncSettingsToCloudAsync();

@@ -78,6 +78,13 @@ public class FaceTests
 
     private static FaceIdentity Shown(MainViewModel vm, int id) => vm.FaceIdentities.Single(f => f.Id == id);
 
+    /// <summary>Writes the photos and scans them into the library and its grid, before faces are added to them.</summary>
+    private static async Task ScanPhotosAsync(Library lib, params string[] names)
+    {
+        for (int i = 0; i < names.Length; i++) AppHost.WriteImage(lib.Folder, names[i] + ".jpg", 20 + i, 48);
+        await lib.Vm.ScanCommand.ExecuteAsync(null);
+    }
+
     [Fact]
     public async Task BackgroundClusteringGroupsNearEmbeddingsAndSeparatesFarOnes()
     {
@@ -139,6 +146,8 @@ public class FaceTests
         // Named first, then by face count; the single unnamed face is hidden by default.
         Assert.Equal([alice, three, two], vm.FaceIdentities.Select(f => f.Id));
         Assert.Equal(3, vm.RecurringIdentitiesCount);
+        // The reserved "Unknown Person" row 0 is no person: neither listed nor counted.
+        Assert.Equal((4, 1), (vm.TotalPeople, vm.SinglePhotoIdentitiesCount));
         Assert.Equal((8, 7), (vm.TotalFacesCount, vm.IdentifiedFacesCount));
 
         vm.SelectedFacesSortOption = "Face Count (Ascending)";
@@ -149,10 +158,12 @@ public class FaceTests
         vm.FacesSearchQuery = "count:>=2";
         Assert.Equal([two, three], vm.FaceIdentities.Select(f => f.Id));
         vm.FacesSearchQuery = "is:single";
-        Assert.Equal([single], Ids(vm.FaceIdentities));
+        Assert.Equal([single], vm.FaceIdentities.Select(f => f.Id));
+        vm.FacesSearchQuery = "count:<2";
+        Assert.Equal([alice, single], vm.FaceIdentities.Select(f => f.Id));
         vm.FacesSearchQuery = "";
         vm.ShowSinglePhotoFaces = true;
-        Assert.Equal(4, Ids(vm.FaceIdentities).Count());
+        Assert.Equal(4, vm.FaceIdentities.Count);
     }
 
     [Fact]
@@ -182,6 +193,18 @@ public class FaceTests
         await vm.RemoveSuggestedFaceCommand.ExecuteAsync(vm.SuggestedFaces.Single());
         await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, id));
         Assert.Empty(vm.SuggestedFaces);
+
+        // Scrolling past the 1,500 preloaded faces loads the next ones as the first: best first, with id and crop.
+        var many = new List<int>();
+        for (int i = 0; i < 1501; i++)
+            many.Add(await lib.Cache.SaveDetectedFaceAsync(new DetectedFace { PhotoPath = Path.Combine(lib.Folder, "p1.jpg"), BoundingBox = new Rect(i, 4, 32, 32), FaceCropBytes = Crop, QualityScore = 0.1 + i / 2000.0 }));
+        int crowd = await AddIdentityAsync(lib, "Crowd", 9, [.. many]);
+        await LoadFacesTabAsync(vm);
+        await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, crowd));
+        await vm.LoadMoreIdentityFacesCommand.ExecuteAsync(null);
+        var next = vm.SelectedIdentityFaces.Skip(1500).Single();
+        Assert.Equal(many[0], next.Id);
+        Assert.Equal(Crop, next.FaceCropBytes);
     }
 
     [Fact]
@@ -264,12 +287,15 @@ public class FaceTests
         await vm.DeleteSelectedFaceIdentitiesCommand.ExecuteAsync(null);
         Assert.Equal([kim], Ids(vm.FaceIdentities));
         Assert.Equal(2, (await lib.Cache.GetUnassignedHighQualityFacesAsync()).Count);
+        vm.ShowSinglePhotoFaces = true; // a deleted person does not come back on the next toggle
+        Assert.Equal([kim], vm.FaceIdentities.Select(f => f.Id));
     }
 
     [Fact]
     public async Task RemovingFacesAndDeletingIdentitiesKeepsOrDeletesPhotos()
     {
         var lib = await OpenAsync();
+        await ScanPhotosAsync(lib, "r1", "r2", "g1", "g2");
         int r1 = await AddFaceAsync(lib, "r1", 0), r2 = await AddFaceAsync(lib, "r2", 0);
         int keep = await AddIdentityAsync(lib, "Keep", 0, r1, r2);
         int gone = await AddIdentityAsync(lib, "Gone", 1, await AddFaceAsync(lib, "g1", 1), await AddFaceAsync(lib, "g2", 1));
@@ -293,10 +319,13 @@ public class FaceTests
         Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
         vm.CloseFaceIdentityCommand.Execute(null);
 
-        // Delete an identity, keeping its photos.
+        // Delete an identity, keeping its photos; it does not come back on the next search.
         await vm.DeleteFaceIdentityKeepPhotosCommand.ExecuteAsync(Shown(vm, keep));
         Assert.DoesNotContain(vm.FaceIdentities, f => f.Id == keep);
         Assert.True(File.Exists(Path.Combine(lib.Folder, "r2.jpg")));
+        vm.FacesSearchQuery = "Keep";
+        Assert.Empty(vm.FaceIdentities);
+        vm.FacesSearchQuery = "";
 
         // Delete an identity with its photos.
         await vm.DeleteFaceIdentityAndPhotosCommand.ExecuteAsync(Shown(vm, gone));
@@ -305,6 +334,10 @@ public class FaceTests
         Assert.False(File.Exists(Path.Combine(lib.Folder, "g2.jpg")));
         Assert.Empty(Ids(await lib.Cache.GetAllIdentitiesAsync()));
         Assert.Equal(0, await lib.Cache.GetIdentifiedFacesCountAsync());
+        // The deleted photos leave the library, its grid and their faces with them.
+        Assert.Equal(2, vm.TotalPhotos);
+        Assert.Equal(["r1.jpg", "r2.jpg"], vm.DisplayedPhotos.Select(p => p.FileName).Order());
+        Assert.Equal(2, await lib.Cache.GetTotalFacesCountAsync()); // r1 and r2, unassigned
     }
 
     [Fact]
@@ -357,7 +390,11 @@ public class FaceTests
     public async Task OpeningAPersonsPhotosSetsTheGridSearchAndOpensAFacesPhoto()
     {
         var lib = await OpenAsync();
+        await ScanPhotosAsync(lib, "sam", "samantha", "u1", "u2");
         int id = await AddIdentityAsync(lib, "Sam", 0, await AddFaceAsync(lib, "sam", 0));
+        await AddIdentityAsync(lib, "Samantha", 1, await AddFaceAsync(lib, "samantha", 1));
+        int unnamed = await AddIdentityAsync(lib, "", 2, await AddFaceAsync(lib, "u1", 2), await AddFaceAsync(lib, "u1", 2, 0.1f));
+        await AddIdentityAsync(lib, "", 3, await AddFaceAsync(lib, "u2", 3), await AddFaceAsync(lib, "u2", 3, 0.1f));
         var vm = lib.Vm;
         await LoadFacesTabAsync(vm);
 
@@ -366,6 +403,10 @@ public class FaceTests
         Assert.Equal("Person: Sam", vm.CullerSearchQuery);
         Assert.Equal(0, vm.SelectedTabIndex);
         Assert.False(vm.IsOperationActive);
+        // The grid shows this person's photos only: not Samantha's, nor another unnamed person's.
+        await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["sam.jpg"]));
+        vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, unnamed));
+        await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["u1.jpg"]));
 
         // A face's own photo opens in the system viewer.
         string? launched = null;
@@ -415,8 +456,9 @@ public class FaceTests
         await vm.LoginGoogleCommand.ExecuteAsync(null);
         var cache = services.GetRequiredService<CacheService>();
 
-        // The account's contacts are fetched with its token, their photos with them.
-        await vm.CheckAndSyncContactsPeriodicallyAsync();
+        // Once the signed-in profile is loaded, the account's contacts are fetched with its token,
+        // their photos with them.
+        await AppHost.Until(async () => (await cache.GetContactsAsync(vm.CurrentProfileId)).Count > 0);
         Assert.Equal(signIn.LastAccessToken, cloud.LastBearerToken);
         var ann = Assert.Single(await cache.GetContactsAsync(vm.CurrentProfileId));
         Assert.Equal("Ann Lee", ann.Name);

@@ -205,6 +205,14 @@ namespace PhotoOrganizerAI.Views.Tabs
             }
         }
 
+        private void RemoveSuggestedFace_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.DataContext is DetectedFace face && ViewModel != null)
+            {
+                ViewModel.RemoveSuggestedFaceCommand.Execute(face);
+            }
+        }
+
         /// <summary>
         /// Clear search box click handler.
         /// </summary>
@@ -294,6 +302,21 @@ namespace PhotoOrganizerAI.Views.Tabs
             {
                 ViewModel.MergeSelectedFaceIdentitiesCommand.Execute(identity);
             }
+        }
+
+        private void DeleteSelectedIdentities_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.DeleteSelectedFaceIdentitiesCommand.Execute(null);
+        }
+
+        private void SelectAllIdentities_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.SelectAllFaceIdentitiesCommand.Execute(null);
+        }
+
+        private void DeselectAllIdentities_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.DeselectAllFaceIdentitiesCommand.Execute(null);
         }
 
         private void RevertContactLabel_Click(object sender, RoutedEventArgs e)
