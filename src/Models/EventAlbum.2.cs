@@ -729,7 +729,6 @@ public partial class EventAlbum : ObservableObject
     public int Version { get; set; }
 
     public bool IsSelected { get; set; }
-    public bool IsSelectedForMove { get; set; }
     public bool IsInheritedChecked { get; set; }
     public bool HasBeenMoved { get; set; }
     public bool IsAlbumLimited { get; set; }

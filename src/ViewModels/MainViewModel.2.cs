@@ -232,7 +232,7 @@ public partial class MainViewModel
             // Checks every album at every nesting level, not only the visible top level.
             foreach (var album in allAlbumsToSelect)
             {
-                album.IsSelectedForMove = true;
+                album.IsCheckedForMerge = true;
             }
             StatusText = "All movable albums checked for move.";
         }
@@ -255,7 +255,7 @@ public partial class MainViewModel
 
             foreach (var album in allAlbumsToDeselect)
             {
-                album.IsSelectedForMove = false;
+                album.IsCheckedForMerge = false;
             }
             StatusText = "All albums unchecked for move.";
         }
@@ -271,6 +271,7 @@ public partial class MainViewModel
         await _cacheService.SaveAlbumsAsync(FolderPath, snapshot, false);
 
         BeginProgress($"Saving Album: {album.Name}...", $"Saving {album.Name}...", false);
+        var moved = new List<(string OldPath, PhotoScore Photo)>();
         try
         {
             // File work runs off the UI thread; StatusText and HasBeenMoved are assigned from that
@@ -284,7 +285,7 @@ public partial class MainViewModel
                     return;
                 }
 
-                bool applied = await ApplyAlbumFilesAsync(album, destinationSubFolder);
+                bool applied = await ApplyAlbumFilesAsync(album, destinationSubFolder, moved);
                 if (applied)
                 {
                     album.HasBeenMoved = true;
@@ -295,6 +296,7 @@ public partial class MainViewModel
                     StatusText = $"Failed to save album '{album.Name}'.";
                 }
             });
+            await SaveMovedAlbumPhotosAsync(moved);
         }
         catch (Exception ex)
         {
@@ -336,9 +338,9 @@ public partial class MainViewModel
     /// <summary>
     /// Moves the album's photos into destinationFolder and each sub-album's photos into its own
     /// folder; a clashing name gets a _1, _2 ... suffix and the sidecars move along. True when
-    /// every photo was placed.
+    /// every photo was placed. Each moved photo is added to moved with the path it left.
     /// </summary>
-    private Task<bool> ApplyAlbumFilesAsync(EventAlbum album, string destinationFolder)
+    private Task<bool> ApplyAlbumFilesAsync(EventAlbum album, string destinationFolder, List<(string OldPath, PhotoScore Photo)> moved)
     {
         bool allMoved = true;
         void Apply(EventAlbum current, string folder)
@@ -355,6 +357,7 @@ public partial class MainViewModel
 
                     MediaMetadataExtractor.TryRelocateSidecarExtended(photo.FilePath, folder, destPath, updateReferences: true, moveSidecarFile: true);
                     File.Move(photo.FilePath, destPath);
+                    moved.Add((photo.FilePath, photo));
                     photo.FilePath = destPath;
                 }
                 catch (Exception ex)
@@ -374,6 +377,21 @@ public partial class MainViewModel
 
         Apply(album, destinationFolder);
         return Task.FromResult(allMoved);
+    }
+
+    /// <summary>
+    /// After album files were moved, the library's rows and the saved albums take the photos' new
+    /// paths: the rows of the paths they left are dropped, and the albums holding them lose the
+    /// photo list they were loaded with, which still names the old paths.
+    /// </summary>
+    private async Task SaveMovedAlbumPhotosAsync(List<(string OldPath, PhotoScore Photo)> moved)
+    {
+        if (moved.Count == 0) return;
+        await _cacheService.DeleteFromCacheAsync(moved.Select(m => m.OldPath));
+        foreach (var (_, photo) in moved) await _cacheService.SaveScoreAsync(photo);
+        var photos = moved.Select(m => m.Photo).ToHashSet();
+        foreach (var a in GetAllAlbumsFlattened().Where(a => a.Photos.Any(photos.Contains))) a.CachedPhotosJson = null;
+        await _cacheService.SaveAlbumsAsync(FolderPath, CloneAlbumsSnapshot());
     }
 
     [RelayCommand]

@@ -268,11 +268,11 @@ public partial class MainViewModel : ObservableObject
             if (sender is EventAlbum changedAlbum && !string.IsNullOrEmpty(changedAlbum.DestinationFolderPath))
             {
                 // The album keeps its parent directory, and only the last path segment changes to
-                // the new name.
+                // the new name, made a folder name.
                 var parentDir = Path.GetDirectoryName(changedAlbum.DestinationFolderPath);
                 if (!string.IsNullOrEmpty(parentDir))
                 {
-                    changedAlbum.DestinationFolderPath = Path.Combine(parentDir, changedAlbum.Name);
+                    changedAlbum.DestinationFolderPath = Path.Combine(parentDir, SanitizeFolderName(changedAlbum.Name));
                     if (changedAlbum.SubAlbums != null)
                     {
                         // Only direct children are re-pathed here, from the renamed album's new
@@ -937,6 +937,7 @@ public partial class MainViewModel : ObservableObject
                 targetAlbum.SubAlbums = new ObservableCollection<EventAlbum>();
             }
             targetAlbum.SubAlbums.Add(a);
+            UpdateDestinationFolderPathRecursive(a, targetAlbum.DestinationFolderPath);
             // Inserted albums are unchecked so that they do not take part in a later merge
             // selection.
             a.IsCheckedForMerge = false;

@@ -83,6 +83,7 @@ namespace PhotoOrganizerAI.ViewModels
             BeginProgress("Moving All Albums...", "Starting physical photo move...");
             int successCount = 0;
             int movedCount = 0;
+            var moved = new List<(string OldPath, PhotoScore Photo)>();
 
             try
             {
@@ -170,6 +171,7 @@ namespace PhotoOrganizerAI.ViewModels
                                         // The in-memory model is updated only after File.Move
                                         // succeeds, so a failed move leaves the old path in place.
                                         photo.FilePath = destFilePath;
+                                        moved.Add((currentPath, photo));
                                         successCount++;
                                         movedCount++;
                                     }
@@ -189,6 +191,7 @@ namespace PhotoOrganizerAI.ViewModels
                         }
                     }
                 });
+                await SaveMovedAlbumPhotosAsync(moved);
             }
             catch (Exception ex)
             {
@@ -271,6 +274,7 @@ namespace PhotoOrganizerAI.ViewModels
             BeginProgress($"Moving {selectedAlbums.Count} Selected Album(s)...", $"Starting physical photo move...");
             int successCount = 0;
             int movedCount = 0;
+            var moved = new List<(string OldPath, PhotoScore Photo)>();
 
             try
             {
@@ -396,6 +400,7 @@ namespace PhotoOrganizerAI.ViewModels
 
                                         // Update cached PhotoScore FilePath
                                         photo.FilePath = morphedDestFilePath;
+                                        moved.Add((currentPath, photo));
                                         successCount++;
 
 
@@ -420,6 +425,7 @@ namespace PhotoOrganizerAI.ViewModels
                         }
                     }
                 });
+                await SaveMovedAlbumPhotosAsync(moved);
             }
             catch (Exception ex)
             {

@@ -47,6 +47,18 @@ public class AlbumTests
         return (services, vm, folder);
     }
 
+    /// <summary>Closes the window, which saves and flushes the cache as MainWindow does, and opens a new session over the same app data.</summary>
+    static async Task<MainViewModel> NextSessionAsync(MainViewModel vm)
+    {
+        await vm.ForceSaveAlbumsAsync();
+        await vm.FlushCacheAsync();
+        var services = App.ConfigureServices();
+        typeof(App).GetProperty(nameof(App.Services))!.SetValue(null, services);
+        var next = services.ViewModel();
+        await next.InitializeGlobalAsync();
+        return next;
+    }
+
     [Fact]
     public async Task ScanPhotosBecomeAlbumsByTimeAndPlace()
     {
@@ -168,6 +180,7 @@ public class AlbumTests
         await vm.InsertSelectedAlbumsAsync(trip, [rome]);
         Assert.DoesNotContain(rome, vm.EventAlbums);
         Assert.Same(rome, trip.SubAlbums[2]);
+        Assert.Equal(Path.Combine(trip.DestinationFolderPath, rome.Name), rome.DestinationFolderPath);
         Assert.Equal(10, trip.TotalPhotosCount);
 
         // An album never goes into its own descendant.
@@ -261,6 +274,10 @@ public class AlbumTests
         var cache = services.GetRequiredService<CacheService>();
         var none = new Dictionary<string, PhotoScore>();
         await AppHost.Until(async () => (await cache.LoadAlbumsAsync(folder, none)).Any(a => a.Name == "Summer in Paris"));
+
+        // The folder is named after the album, without the characters a folder name cannot hold.
+        album.Name = "Paris / Rome 2023";
+        Assert.Equal(Path.Combine(folder, "Paris _ Rome 2023"), album.DestinationFolderPath);
     }
 
     [Fact]
@@ -311,15 +328,7 @@ public class AlbumTests
 
         await vm.SaveAlbumsStateCommand.ExecuteAsync(null);
         Assert.Contains("Album state successfully saved.", vm.StatusText);
-        // Closing the window saves and flushes the cache, as MainWindow does.
-        await vm.ForceSaveAlbumsAsync();
-        await vm.FlushCacheAsync();
-
-        // A new session over the same app data.
-        var services = App.ConfigureServices();
-        typeof(App).GetProperty(nameof(App.Services))!.SetValue(null, services);
-        var next = services.ViewModel();
-        await next.InitializeGlobalAsync();
+        var next = await NextSessionAsync(vm);
 
         var album = Assert.Single(next.EventAlbums);
         Assert.Equal(("Summer in Paris", paris.AlbumGuid, paris.DateRangeText, paris.DestinationFolderPath), (album.Name, album.AlbumGuid, album.DateRangeText, album.DestinationFolderPath));
@@ -334,10 +343,11 @@ public class AlbumTests
     [Fact]
     public async Task AnAlbumIsWrittenToDiskAsFolders()
     {
-        var (_, vm, folder) = await LibraryAsync(files: true);
-        var (paris, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
-        await vm.InsertSelectedAlbumsAsync(paris, [rome]);
-        var original = paris.SubAlbums[0];
+        var (_, first, folder) = await LibraryAsync(files: true);
+        await first.InsertSelectedAlbumsAsync(first.EventAlbums[0], [first.EventAlbums[1]]);
+        // Albums loaded from the cache, as in any later session.
+        var vm = await NextSessionAsync(first);
+        var paris = Assert.Single(vm.EventAlbums);
 
         await vm.SaveSingleAlbumCommand.ExecuteAsync(paris);
 
@@ -349,5 +359,11 @@ public class AlbumTests
                 Assert.True(File.Exists(p.FilePath));
             });
         Assert.Empty(Directory.GetFiles(Path.Combine(folder, "b")));
+
+        // After a restart the library and the albums hold the photos at their new paths.
+        var moved = paris.SubAlbums.SelectMany(s => s.Photos).Select(p => p.FilePath).Order().ToList();
+        var next = await NextSessionAsync(vm);
+        Assert.Equal(moved, Assert.Single(next.EventAlbums).SubAlbums.SelectMany(s => s.Photos).Select(p => p.FilePath).Order());
+        Assert.Equal(10, next.TotalPhotos);
     }
 }
