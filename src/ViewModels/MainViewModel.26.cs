@@ -141,6 +141,9 @@ public partial class MainViewModel : ObservableObject
         var poolParallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Clamp(Environment.ProcessorCount, 2, 8) };
 
         var state = new PhotoAnalysisState(this) { totalUnscanned = totalUnscanned };
+        // The scan's own analysis, with the scan's face settings.
+        var scoringEngine = App.Services.GetRequiredService<ImageAnalysisService>();
+        var scanSettings = new ScanSettings { EnableFaceDetection = EnableFaceDetection, FaceDetectionMaxImageSize = (int)FaceDetectionMaxImageSize };
 
         if (totalUnscanned > 0)
         {
@@ -168,8 +171,23 @@ public partial class MainViewModel : ObservableObject
                     }
                     else
                     {
-                        // The headless analysis fills the size, a heuristic score and the pHash.
-                        state.AnalyzePhoto(photo);
+                        // The photo gets the scores, hashes, date and place a scan would give it.
+                        var scored = scoringEngine.AnalyzePhotoAsync(photo.FilePath, scanSettings).GetAwaiter().GetResult();
+                        photo.PerceptualHash = scored.PerceptualHash;
+                        photo.DHash = scored.DHash;
+                        photo.AverageHash = scored.AverageHash;
+                        photo.WHash = scored.WHash;
+                        photo.SharpnessScore = scored.SharpnessScore;
+                        photo.ExposureScore = scored.ExposureScore;
+                        photo.ContrastScore = scored.ContrastScore;
+                        photo.FaceCount = scored.FaceCount;
+                        photo.TechnicalQuality = scored.TechnicalQuality;
+                        photo.OverallScore = scored.OverallScore;
+                        photo.DuplicateGroupId = scored.DuplicateGroupId;
+                        photo.IsSmartKeeper = scored.IsSmartKeeper;
+                        photo.DateTaken = scored.DateTaken;
+                        photo.Latitude = scored.Latitude;
+                        photo.Longitude = scored.Longitude;
                     }
                 }
                 catch (Exception ex)
@@ -446,10 +464,11 @@ public partial class MainViewModel : ObservableObject
                 ClusterId = $"Cluster #{clusterCounter}"
             };
 
-            // The keeper is the highest overall score, with the larger file winning ties. On a
-            // full tie the sort is stable, so the first photo in group order is kept.
+            // The keeper is the highest overall score, with the library's copy, then the larger
+            // file, winning ties. On a full tie the sort is stable, so the first photo in group
+            // order is kept.
             var sortedGroup = group.OrderByDescending(p => p.OverallScore)
-                                   .ThenByDescending(p => p.OverallScore)
+                                   .ThenByDescending(p => albumPathMap.ContainsKey(p.FilePath))
                                    .ThenByDescending(p => p.FileSizeBytes)
                                    .First();
 

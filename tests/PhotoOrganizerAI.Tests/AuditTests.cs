@@ -1,4 +1,3 @@
-using OpenCvSharp;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.ViewModels;
 using Xunit;
@@ -83,6 +82,11 @@ public class AuditTests
         Assert.Equal(Path.Combine(ext, "c.jpg"), byKeeper[Path.Combine(lib, "c.jpg")].FilePath);
         // The sharp external d_1 beats the blurred library copy.
         Assert.Equal(Path.Combine(lib, "d_1.jpg"), byKeeper[Path.Combine(ext, "d_1.jpg")].FilePath);
+        // The external photos are analysed as the scan analyses: a byte-identical copy has the library file's fingerprint and
+        // score, and the library's file stays the keeper.
+        var photos = groups.SelectMany(g => g.Items).ToDictionary(i => i.FilePath, i => i.Photo);
+        foreach (var (copy, original) in new[] { ("a.jpg", "a.jpg"), ("b_renamed.jpg", "b.jpg") })
+            Assert.Equal((photos[Path.Combine(lib, original)].PerceptualHash, photos[Path.Combine(lib, original)].OverallScore), (photos[Path.Combine(ext, copy)].PerceptualHash, photos[Path.Combine(ext, copy)].OverallScore));
 
         // Library files are in the albums, external ones missing; the copies that lose are pre-selected duplicates.
         foreach (var item in groups.SelectMany(g => g.Items))
@@ -134,25 +138,22 @@ public class AuditTests
     public async Task BestScoringMissingPhotosMoveIntoTheirAlbum()
     {
         var (vm, lib, ext) = await LibraryAndExternalAsync();
-        // A 2.4 MB photo: its size-based score (about 61) passes the threshold of 60; the small new photos (50) do not.
-        using (var noise = new Mat(900, 900, MatType.CV_8UC3))
-        {
-            Cv2.Randu(noise, Scalar.All(0), Scalar.All(255));
-            Cv2.ImWrite(Path.Combine(ext, "big.png"), noise);
-        }
+        // Taken within the time span of the library's album (10 to 40 hours ago), and a blurred photo.
+        Photo(ext, "inside.jpg", 13, hoursAgo: 25);
+        Photo(ext, "blurred.jpg", 14, blur: 31, hoursAgo: 70);
         await vm.AuditExternalFolderAsync(ext);
 
-        var (moved, skippedDups, skippedLowScore) = await vm.MoveBestGoodScorePhotosToAlbumsAsync(ext, allDiskMissingPhotos: vm.MissingFromAlbumsPhotos.ToList());
+        var (moved, skippedDups, skippedLowScore) = await vm.MoveBestGoodScorePhotosToAlbumsAsync(ext, minScoreThreshold: 30, allDiskMissingPhotos: vm.MissingFromAlbumsPhotos.ToList());
 
-        // Copies of album photos are skipped (renamed b, lower-quality c, sharper d_1: that one is for swapping).
-        Assert.Equal((1, 3, 2), (moved, skippedDups, skippedLowScore));
-        // The undated photo goes to the "Restored Photos" album under the library folder.
-        var album = vm.EventAlbums.Single(a => a.Name == "Restored Photos");
-        var target = Path.Combine(lib, "Restored Photos", "big.png");
-        Assert.Equal(target, album.Photos.Single().FilePath);
+        // Scored as a scan scores them: copies of album photos are skipped (renamed b, lower-quality c, sharper d_1: that one
+        // is for swapping), the blurred photo scores too low, and the rest move.
+        Assert.Equal((3, 3, 1), (moved, skippedDups, skippedLowScore));
+        // The photo goes into the album whose dates hold it, in that album's folder.
+        var target = Path.Combine(lib, "inside.jpg");
+        Assert.Contains(vm.EventAlbums.Single(a => a.Photos.Any(p => p.FileName == "a.jpg")).Photos, p => p.FilePath == target);
         Assert.True(File.Exists(target));
-        Assert.False(File.Exists(Path.Combine(ext, "big.png")));
-        Assert.Equal(new[] { "b_renamed.jpg", "c.jpg", "d.jpg", "d_1.jpg", "new.jpg" }, vm.MissingFromAlbumsPhotos.Select(p => p.FileName).Order(StringComparer.Ordinal));
+        Assert.False(File.Exists(Path.Combine(ext, "inside.jpg")));
+        Assert.Equal(new[] { "b_renamed.jpg", "blurred.jpg", "c.jpg", "d_1.jpg" }, vm.MissingFromAlbumsPhotos.Select(p => p.FileName).Order(StringComparer.Ordinal));
     }
 
     [Fact]
