@@ -696,6 +696,9 @@ public partial class MainViewModel : ObservableObject
                 )
             );
             
+            // No window to ask in: nothing is decided and the checkpoint stays for the check that has one.
+            if (result == null) return;
+
             // Only the Resume choice keeps the checkpoint, so the scan can pick up from it. The
             // other two choices clear it before scanning.
             if (result == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
@@ -832,7 +835,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// The dialogs of the commands above. With no XamlRoot (no window) no dialog is shown: a message
-    /// is skipped, a question answers None and a progress dialog only waits for its close token.
+    /// is skipped, a question answers null (no answer) and a progress dialog only waits for its close token.
     /// </summary>
     private static class UiDialogHelper
     {
@@ -843,12 +846,12 @@ public partial class MainViewModel : ObservableObject
             await dialog.ShowAsync();
         }
 
-        public static Task<ContentDialogResult> ShowCustomDialogAsync(Func<Task<ContentDialogResult>> showDialog) => showDialog();
+        public static Task<ContentDialogResult?> ShowCustomDialogAsync(Func<Task<ContentDialogResult?>> showDialog) => showDialog();
 
-        public static async Task<ContentDialogResult> ShowYesNoCancelDialogAsync(string title, string message, string yesText, string noText, string cancelText, XamlRoot? explicitXamlRoot)
+        public static async Task<ContentDialogResult?> ShowYesNoCancelDialogAsync(string title, string message, string yesText, string noText, string cancelText, XamlRoot? explicitXamlRoot)
         {
             var root = explicitXamlRoot ?? App.MainWindow?.Content?.XamlRoot;
-            if (root == null) return ContentDialogResult.None;
+            if (root == null) return null;
             var dialog = new ContentDialog
             {
                 Title = title,

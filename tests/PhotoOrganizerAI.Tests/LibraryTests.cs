@@ -114,8 +114,10 @@ public class LibraryTests
         settings.SaveActiveScanCheckpoint(new ActiveScanCheckpoint { FolderPath = dir, TotalFiles = 4, ScannedFiles = 2 });
 
         vm.ResumeScanOnAbruptClosure = true;
-        await vm.CheckForInterruptedScanAsync();
-        await (vm.ScanCommand.ExecutionTask ?? Task.CompletedTask);
+        await vm.CheckForInterruptedScanAsync(); // no window to ask in: nothing is decided for the user
+        Assert.NotNull(settings.GetActiveScanCheckpoint());
+        Assert.Equal(2, vm.TotalPhotos);
+        await vm.ScanCommand.ExecuteAsync(null); // what "Resume Session" runs
 
         Assert.Equal(dir, vm.FolderPath);
         Assert.Equal(4, vm.TotalPhotos);
