@@ -53,6 +53,11 @@ public class ScanSettings
     public double SimilarityThreshold { get; set; } = 0.92;
     public double DuplicateThreshold { get; set; } = 0.99;
     
+    /// <summary>
+    /// The trial scan area: when set, a photo it answers false for (by its folder and taken date) is not scanned.
+    /// </summary>
+    public Func<PhotoScore, bool>? ScanArea { get; set; }
+
     public bool CacheResults { get; set; } = true;
     public bool ForceRescan { get; set; } = false;
     public bool UseWatcher { get; set; } = true;

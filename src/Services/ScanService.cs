@@ -403,6 +403,9 @@ public class ScanService : IDisposable
                                 continue;
                             }
 
+                            // Outside the trial scan area (judged on the taken date just read): not scanned.
+                            if (settings.ScanArea?.Invoke(score) == false) continue;
+
                             // Execute Decoding + Metadata + Quality + Thumbnails + Blur into one unified spatial pass
                             var (mat2, score2, decodeSuccess) = await _analysis.DecodeAndPrepareWorkMatAsync(fi, fileBytes, score, ct);
 

@@ -139,7 +139,16 @@ public partial class MainViewModel : ObservableObject
             EnableSimilarityDetection = EnableSimilarityDetection,
             DuplicateThreshold = DuplicateThreshold,
             SimilarityThreshold = SimilarityThreshold,
-            IsCullerPaginationEnabled = IsCullerPaginationEnabled
+            IsCullerPaginationEnabled = IsCullerPaginationEnabled,
+            // The trial scan area BrowseFolderAsync set: while not premium, only photos in the
+            // allowed folders taken inside _premiumFrom…_premiumTo are scanned.
+            ScanArea = IsPremiumSubscribed || _premiumFolders.Count == 0 ? null : p =>
+            {
+                // The taken date as the scan read it (EXIF, else the file's write time in UTC), as a local day.
+                var day = (p.DateTaken.Kind == DateTimeKind.Utc ? p.DateTaken.ToLocalTime() : p.DateTaken).Date;
+                return day >= _premiumFrom && day <= _premiumTo
+                    && _premiumFolders.Any(f => p.FilePath.StartsWith(f + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+            }
         };
 
         // Start ETA timer

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
@@ -67,6 +68,26 @@ public class LibraryTests
         Assert.Equal(pair[0].DuplicateGroupId, pair[1].DuplicateGroupId);
         Assert.Single(pair, p => p.IsBestInGroup);
         Assert.All(vm.Photos.Where(p => !p.FileName.StartsWith("p0")), p => Assert.Null(p.DuplicateGroupId));
+    }
+
+    /// <summary>J9/J50: a trial scan takes only photos in the allowed folders taken inside the window.</summary>
+    [Fact]
+    public async Task TrialScansOnlyItsScanArea()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = WritePhotos(1, withCopy: false);
+        var allowed = WritePhotos(2, withCopy: false, dir: Directory.CreateDirectory(Path.Combine(dir, "a")).FullName);
+        File.SetLastWriteTimeUtc(Path.Combine(allowed, "p1.jpg"), DateTime.UtcNow.AddYears(-3)); // no EXIF: taken when written
+        // The area BrowseFolderAsync sets for a trial user once the picker (which needs a window) returns.
+        FieldInfo Field(string name) => typeof(MainViewModel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
+        ((List<string>)Field("_premiumFolders").GetValue(vm)!).Add(allowed);
+        Field("_premiumFrom").SetValue(vm, DateTime.Today.AddYears(-2));
+        Field("_premiumTo").SetValue(vm, DateTime.Today);
+        vm.FolderPath = dir;
+        await vm.InitialCacheLoadTaskForTests;
+
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Equal(Path.Combine(allowed, "p0.jpg"), Assert.Single(vm.Photos).FilePath);
     }
 
     [Fact]
