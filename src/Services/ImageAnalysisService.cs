@@ -455,6 +455,21 @@ namespace PhotoOrganizerAI.Services
         {
             if (photos == null || photos.Count == 0) return;
 
+            // Groups are worked out afresh on every run: a photo leaves its old group, and a copy
+            // marked by an earlier run gets back its unpenalised score and status before regrouping.
+            foreach (var p in photos)
+            {
+                if (p == null) continue;
+                p.DuplicateGroupId = null;
+                p.IsBestInGroup = false;
+                p.SimilarPhotoPaths.Clear();
+                if (p.Status is PhotoStatus.Duplicate or PhotoStatus.Similar)
+                {
+                    p.OverallScore = ComputeOverallScore(p);
+                    p.Status = DetermineStatus(p);
+                }
+            }
+
             var buckets = new Dictionary<ulong, List<PhotoScore>>();
             var bucketTrack = new Dictionary<ulong, HashSet<PhotoScore>>();
 

@@ -68,6 +68,21 @@ public class LibraryTests
         Assert.Equal(pair[0].DuplicateGroupId, pair[1].DuplicateGroupId);
         Assert.Single(pair, p => p.IsBestInGroup);
         Assert.All(vm.Photos.Where(p => !p.FileName.StartsWith("p0")), p => Assert.Null(p.DuplicateGroupId));
+
+        // Rescans over the cached scores (each finds a new photo) give the same scores and groups;
+        // the copy whose partner is replaced leaves the group.
+        var before = vm.Photos.ToDictionary(p => p.FileName, p => (p.OverallScore, p.DuplicateGroupId, p.Status));
+        for (int i = 0; i < 2; i++)
+        {
+            AppHost.WriteImage(dir, $"n{i}.jpg", 50 + i, 64);
+            await vm.ScanCommand.ExecuteAsync(null);
+        }
+        Assert.Equal(before, vm.Photos.Where(p => before.ContainsKey(p.FileName)).ToDictionary(p => p.FileName, p => (p.OverallScore, p.DuplicateGroupId, p.Status)));
+        var left = pair.Single(p => !p.IsBestInGroup).FileName;
+        AppHost.WriteImage(dir, pair.Single(p => p.IsBestInGroup).FileName, 99, 64);
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Null(vm.Photos.Single(p => p.FileName == left).DuplicateGroupId);
+        Assert.NotEqual(PhotoStatus.Duplicate, vm.Photos.Single(p => p.FileName == left).Status);
     }
 
     /// <summary>J9/J50: a trial scan takes only photos in the allowed folders taken inside the window.</summary>
