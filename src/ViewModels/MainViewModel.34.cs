@@ -453,6 +453,8 @@ public partial class MainViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
+            // The lists were cleared when the scan started: the grid shows the library as it is saved.
+            await AutoLoadCacheAsync(settings.FolderPath);
             StatusText = "Scan cancelled.";
         }
         catch (Exception ex)

@@ -108,10 +108,10 @@ public class LibraryTests
     [Fact]
     public async Task ScanPausesResumesAndStops()
     {
-        var vm = AppHost.Start().ViewModel();
-        // Enough photos that neither scan can end before the test pauses or stops it, however loaded the machine.
-        vm.FolderPath = WritePhotos(40);
-        await vm.InitialCacheLoadTaskForTests;
+        var (vm, dir, services) = await ScannedAsync(); // 4 photos saved
+        var cache = services.GetRequiredService<CacheService>();
+        // Enough new photos that neither scan can end before the test pauses or stops it, however loaded the machine.
+        WritePhotos(40, dir: Directory.CreateDirectory(Path.Combine(dir, "more")).FullName);
 
         var scan = vm.ScanCommand.ExecuteAsync(null);
         Assert.True(vm.IsScanning);
@@ -123,7 +123,10 @@ public class LibraryTests
         await vm.CancelScanCommand.ExecuteAsync(null); // stops a paused scan too
         await scan;
         Assert.False(vm.IsScanning);
-        Assert.Equal(0, vm.TotalPhotos); // nothing of a stopped scan is loaded
+        var saved = cache.GetAllCachedScores().Count;
+        Assert.Equal((saved, saved), (vm.TotalPhotos, vm.FilteredCount)); // the grid shows the library as it is saved
+        Assert.Equal(Math.Min(saved, vm.PageSize), vm.DisplayedPhotos.Count);
+        Assert.InRange(saved, 4, 45);
 
         scan = vm.ScanCommand.ExecuteAsync(null);
         vm.TogglePauseScan();
@@ -133,7 +136,9 @@ public class LibraryTests
         await vm.ToggleScanningCommand.ExecuteAsync(null); // stop while scanning: ConfirmStopScanAsync, no window to ask
         await scan;
         Assert.False(vm.IsScanning);
-        Assert.Equal(0, vm.TotalPhotos);
+        saved = cache.GetAllCachedScores().Count;
+        Assert.Equal((saved, saved), (vm.TotalPhotos, vm.FilteredCount));
+        Assert.Equal(Math.Min(saved, vm.PageSize), vm.DisplayedPhotos.Count);
     }
 
     [Fact]
