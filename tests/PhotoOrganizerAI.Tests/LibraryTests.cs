@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using PhotoOrganizerAI.Models;
 using PhotoOrganizerAI.Services;
@@ -67,15 +68,50 @@ public class LibraryTests
         Assert.Equal(pair[0].DuplicateGroupId, pair[1].DuplicateGroupId);
         Assert.Single(pair, p => p.IsBestInGroup);
         Assert.All(vm.Photos.Where(p => !p.FileName.StartsWith("p0")), p => Assert.Null(p.DuplicateGroupId));
+
+        // Rescans over the cached scores (each finds a new photo) give the same scores and groups;
+        // the copy whose partner is replaced leaves the group.
+        var before = vm.Photos.ToDictionary(p => p.FileName, p => (p.OverallScore, p.DuplicateGroupId, p.Status));
+        for (int i = 0; i < 2; i++)
+        {
+            AppHost.WriteImage(dir, $"n{i}.jpg", 50 + i, 64);
+            await vm.ScanCommand.ExecuteAsync(null);
+        }
+        Assert.Equal(before, vm.Photos.Where(p => before.ContainsKey(p.FileName)).ToDictionary(p => p.FileName, p => (p.OverallScore, p.DuplicateGroupId, p.Status)));
+        var left = pair.Single(p => !p.IsBestInGroup).FileName;
+        AppHost.WriteImage(dir, pair.Single(p => p.IsBestInGroup).FileName, 99, 64);
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Null(vm.Photos.Single(p => p.FileName == left).DuplicateGroupId);
+        Assert.NotEqual(PhotoStatus.Duplicate, vm.Photos.Single(p => p.FileName == left).Status);
+    }
+
+    /// <summary>J9/J50: a trial scan takes only photos in the allowed folders taken inside the window.</summary>
+    [Fact]
+    public async Task TrialScansOnlyItsScanArea()
+    {
+        var vm = AppHost.Start().ViewModel();
+        var dir = WritePhotos(1, withCopy: false);
+        var allowed = WritePhotos(2, withCopy: false, dir: Directory.CreateDirectory(Path.Combine(dir, "a")).FullName);
+        File.SetLastWriteTimeUtc(Path.Combine(allowed, "p1.jpg"), DateTime.UtcNow.AddYears(-3)); // no EXIF: taken when written
+        // The area BrowseFolderAsync sets for a trial user once the picker (which needs a window) returns.
+        FieldInfo Field(string name) => typeof(MainViewModel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
+        ((List<string>)Field("_premiumFolders").GetValue(vm)!).Add(allowed);
+        Field("_premiumFrom").SetValue(vm, DateTime.Today.AddYears(-2));
+        Field("_premiumTo").SetValue(vm, DateTime.Today);
+        vm.FolderPath = dir;
+        await vm.InitialCacheLoadTaskForTests;
+
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Equal(Path.Combine(allowed, "p0.jpg"), Assert.Single(vm.Photos).FilePath);
     }
 
     [Fact]
     public async Task ScanPausesResumesAndStops()
     {
-        var vm = AppHost.Start().ViewModel();
-        // Enough photos that neither scan can end before the test pauses or stops it, however loaded the machine.
-        vm.FolderPath = WritePhotos(40);
-        await vm.InitialCacheLoadTaskForTests;
+        var (vm, dir, services) = await ScannedAsync(); // 4 photos saved
+        var cache = services.GetRequiredService<CacheService>();
+        // Enough new photos that neither scan can end before the test pauses or stops it, however loaded the machine.
+        WritePhotos(40, dir: Directory.CreateDirectory(Path.Combine(dir, "more")).FullName);
 
         var scan = vm.ScanCommand.ExecuteAsync(null);
         Assert.True(vm.IsScanning);
@@ -87,7 +123,10 @@ public class LibraryTests
         await vm.CancelScanCommand.ExecuteAsync(null); // stops a paused scan too
         await scan;
         Assert.False(vm.IsScanning);
-        Assert.Equal(0, vm.TotalPhotos); // nothing of a stopped scan is loaded
+        var saved = cache.GetAllCachedScores().Count;
+        Assert.Equal((saved, saved), (vm.TotalPhotos, vm.FilteredCount)); // the grid shows the library as it is saved
+        Assert.Equal(Math.Min(saved, vm.PageSize), vm.DisplayedPhotos.Count);
+        Assert.InRange(saved, 4, 45);
 
         scan = vm.ScanCommand.ExecuteAsync(null);
         vm.TogglePauseScan();
@@ -97,7 +136,9 @@ public class LibraryTests
         await vm.ToggleScanningCommand.ExecuteAsync(null); // stop while scanning: ConfirmStopScanAsync, no window to ask
         await scan;
         Assert.False(vm.IsScanning);
-        Assert.Equal(0, vm.TotalPhotos);
+        saved = cache.GetAllCachedScores().Count;
+        Assert.Equal((saved, saved), (vm.TotalPhotos, vm.FilteredCount));
+        Assert.Equal(Math.Min(saved, vm.PageSize), vm.DisplayedPhotos.Count);
     }
 
     [Fact]
@@ -114,8 +155,10 @@ public class LibraryTests
         settings.SaveActiveScanCheckpoint(new ActiveScanCheckpoint { FolderPath = dir, TotalFiles = 4, ScannedFiles = 2 });
 
         vm.ResumeScanOnAbruptClosure = true;
-        await vm.CheckForInterruptedScanAsync();
-        await (vm.ScanCommand.ExecutionTask ?? Task.CompletedTask);
+        await vm.CheckForInterruptedScanAsync(); // no window to ask in: nothing is decided for the user
+        Assert.NotNull(settings.GetActiveScanCheckpoint());
+        Assert.Equal(2, vm.TotalPhotos);
+        await vm.ScanCommand.ExecuteAsync(null); // what "Resume Session" runs
 
         Assert.Equal(dir, vm.FolderPath);
         Assert.Equal(4, vm.TotalPhotos);
