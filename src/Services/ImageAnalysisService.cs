@@ -148,6 +148,9 @@ namespace PhotoOrganizerAI.Services
             score.FocusScore = sharp;
             score.SharpnessScore = grad;
             score.ExposureScore = contrast;
+            // Resolution and grain are measured on the full-size image; the work mat is downscaled.
+            using (var full = Cv2.ImRead(score.FilePath, ImreadModes.Color))
+                if (!full.Empty()) ComputeGrainAndResolutionMetrics(full, score);
 
             score.PerceptualHash = _gpu.ComputePerceptualHash(work);
             var (sceneType, subject) = _sceneClassifier.ClassifyAndDetectSubject(work);

@@ -143,7 +143,7 @@ public class AuditTests
         Photo(ext, "blurred.jpg", 14, blur: 31, hoursAgo: 70);
         await vm.AuditExternalFolderAsync(ext);
 
-        var (moved, skippedDups, skippedLowScore) = await vm.MoveBestGoodScorePhotosToAlbumsAsync(ext, minScoreThreshold: 30, allDiskMissingPhotos: vm.MissingFromAlbumsPhotos.ToList());
+        var (moved, skippedDups, skippedLowScore) = await vm.MoveBestGoodScorePhotosToAlbumsAsync(ext, minScoreThreshold: 15, allDiskMissingPhotos: vm.MissingFromAlbumsPhotos.ToList());
 
         // Scored as a scan scores them: copies of album photos are skipped (renamed b, lower-quality c, sharper d_1: that one
         // is for swapping), the blurred photo scores too low, and the rest move.

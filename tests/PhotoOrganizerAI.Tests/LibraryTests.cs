@@ -62,6 +62,7 @@ public class LibraryTests
         Assert.Equal(4, vm.TotalPhotos);
         Assert.Equal(4, vm.FilteredCount);
         Assert.All(vm.Photos, p => Assert.True(p.OverallScore > 0 || p.Status == PhotoStatus.Duplicate));
+        Assert.All(vm.Photos, p => Assert.True(p.IsLowResolution)); // measured on the full-size image
         var pair = vm.Photos.Where(p => p.FileName.StartsWith("p0")).ToList();
         Assert.Equal(2, pair.Count);
         Assert.NotNull(pair[0].DuplicateGroupId);

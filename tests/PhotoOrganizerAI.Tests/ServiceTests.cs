@@ -51,7 +51,7 @@ public class ServiceTests
         Assert.Single(pair, p => !p.IsBestInGroup && p.Status == PhotoStatus.Duplicate);
         var other = photos.Single(p => p.FilePath == b);
         Assert.Null(other.DuplicateGroupId);
-        Assert.Equal(PhotoStatus.Keep, other.Status);
+        Assert.Equal(PhotoStatus.Review, other.Status); // 96 px: low resolution
         // Each photo's thumbnail is stored with it.
         var thumb = await services.GetRequiredService<CacheService>().GetThumbnailAsync(b, 512);
         using (var decoded = Cv2.ImDecode(thumb!, ImreadModes.Color)) Assert.Equal(96, decoded.Width);
