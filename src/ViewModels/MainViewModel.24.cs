@@ -91,9 +91,11 @@ namespace PhotoOrganizerAI.ViewModels
                     await Task.WhenAll(thumbTasks);
                 }
 
-                // Re-bind and update UI synchronously on the Dispatcher thread to prevent flashing
+                // Re-bind and update UI synchronously on the Dispatcher thread to prevent flashing.
+                // A run that a newer one overtook during the thumbnail wait adds nothing.
                 foreach (var p in visible)
                 {
+                    if (myVersion != _filterVersion) break;
                     // Removing the handler before adding it keeps one subscription per photo when
                     // a photo is already hooked up.
                     p.PropertyChanged -= Photo_PropertyChanged;

@@ -852,8 +852,9 @@ public partial class MainViewModel
     [RelayCommand]
     private void NextPage()
     {
-        // Pages are numbered from 1, so this stops at TotalPages.
-        if (CurrentPage < TotalPages)
+        // Pages are numbered from 1, so this stops at TotalPages. With pagination off (infinite
+        // scroll) the grid has no pages, so this and PrevPage do nothing.
+        if (IsCullerPaginationEnabled && CurrentPage < TotalPages)
         {
             CurrentPage++;
             LoadPage(_currentFilteredList, CurrentPage);
@@ -863,7 +864,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void PrevPage()
     {
-        if (CurrentPage > 1)
+        if (IsCullerPaginationEnabled && CurrentPage > 1)
         {
             CurrentPage--;
             LoadPage(_currentFilteredList, CurrentPage);

@@ -83,8 +83,19 @@ public partial class MainViewModel : ObservableObject
                 TotalPhotos = _allPhotosList.Count;
             }
 
-            // Mark removed photos as logically deleted
-            foreach (var p in photoList) p.IsDeleted = true;
+            // Mark removed photos as logically deleted, unselect them and take them out of the
+            // albums and their sub-albums, as DeletePhotoAsync does.
+            foreach (var p in photoList)
+            {
+                p.IsDeleted = true;
+                p.IsSelected = false;
+                foreach (var album in EventAlbums)
+                {
+                    RemovePhotoFromAlbum(album, p);
+                    if (album.SubAlbums != null)
+                        foreach (var subAlbum in album.SubAlbums) RemovePhotoFromAlbum(subAlbum, p);
+                }
+            }
 
             ApplyFilter(-1);
             UpdateSelectionCount();

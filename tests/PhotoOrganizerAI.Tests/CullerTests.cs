@@ -79,6 +79,8 @@ public class CullerTests
 
         vm.IsCullerPaginationEnabled = false; // infinite scroll: one batch, then the next
         Assert.Equal(3, vm.DisplayedPhotos.Count);
+        vm.NextPageCommand.Execute(null); // the Right key: no pages to turn
+        Assert.Equal(3, vm.DisplayedPhotos.Count);
         vm.LoadMoreCullerPhotos();
         Assert.Equal(4, vm.DisplayedPhotos.Count);
     }
@@ -192,6 +194,7 @@ public class CullerTests
         var p1 = Photo(vm, "p1.jpg");
         var p2 = Photo(vm, "p2.jpg");
 
+        Assert.Contains(p1, vm.EventAlbums.SelectMany(a => a.Photos)); // the scan's albums
         p1.IsSelected = true;
         vm.UpdateSelectionCount();
         await vm.DeleteSelectedCommand.ExecuteAsync(null);
@@ -200,6 +203,8 @@ public class CullerTests
         Assert.Equal(2, vm.TotalPhotos);
         Assert.Equal(2, vm.FilteredCount);
         Assert.DoesNotContain(vm.DisplayedPhotos, p => p == p1 || p == p2);
+        Assert.DoesNotContain(vm.EventAlbums.SelectMany(a => a.Photos.Concat(a.SubAlbums.SelectMany(s => s.Photos))), p => p == p1 || p == p2);
+        Assert.False(p1.IsSelected);
         Assert.True(File.Exists(p1.FilePath) && File.Exists(p2.FilePath));
         Assert.Null(await Row(services, p1.FilePath));
         Assert.Null(await Row(services, p2.FilePath));
