@@ -686,6 +686,14 @@ public sealed partial class PhotoGridControl : UserControl
         }
     }
 
+    /// <summary>Deletes the tile's photo file (DeletePhotoCommand), not only its library entry.</summary>
+    private void OnCullerDeleteFileClick(object sender, RoutedEventArgs e)
+    {
+        var targetPhoto = ResolvePhotoFromMenuSender(sender);
+        if (targetPhoto != null && ViewModel != null)
+            UiDispatcher.Post(() => ViewModel.DeletePhotoCommand.ExecuteAsync(targetPhoto), Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, nameof(OnCullerDeleteFileClick));
+    }
+
     private void OnCullerRevealInExplorerClick(object sender, RoutedEventArgs e)
     {
         var targetPhoto = ResolvePhotoFromMenuSender(sender);
