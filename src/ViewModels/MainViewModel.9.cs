@@ -363,6 +363,7 @@ public partial class MainViewModel : ObservableObject
             p.IsUserKeep = (p == photo);
             if (p == photo) p.Status = PhotoStatus.Keep;
             else if (p.Status == PhotoStatus.Pending) p.Status = PhotoStatus.Duplicate;
+            _cacheService.EnqueueSave(p);
         }
         OnPropertyChanged(nameof(SelectedPhotoIsBest));
         OnPropertyChanged(nameof(SelectedPhotoIsBadDuplicate));
@@ -377,6 +378,7 @@ public partial class MainViewModel : ObservableObject
         photo.IsBestInGroup = false;
         photo.IsUserKeep = false;
         photo.Status = PhotoStatus.Duplicate;
+        _cacheService.EnqueueSave(photo);
 
         // Keeps the group from being left with no best: promotes the highest-scoring other photo.
         // If the group has no other photo, none is promoted.
@@ -388,6 +390,7 @@ public partial class MainViewModel : ObservableObject
                 topRemaining.IsBestInGroup = true;
                 topRemaining.IsUserKeep = true;
                 topRemaining.Status = PhotoStatus.Keep;
+                _cacheService.EnqueueSave(topRemaining);
             }
         }
         OnPropertyChanged(nameof(SelectedPhotoIsBest));

@@ -201,6 +201,7 @@ public partial class MainViewModel
                                         alternative.IsBestInGroup = true;
                                         alternative.IsUserKeep = true;
                                         alternative.Status = PhotoStatus.Keep;
+                                        _cacheService.EnqueueSave(alternative);
                                         // Later items in this group are now compared against the
                                         // promoted photo's score.
                                         groupMaxScore = alternative.OverallScore;
@@ -213,6 +214,7 @@ public partial class MainViewModel
                                     item.IsBestInGroup = false;
                                     item.IsUserKeep = false;
                                     item.Status = PhotoStatus.Duplicate;
+                                    _cacheService.EnqueueSave(item);
                                     updatedCount++;
                                 }
                             }
@@ -226,6 +228,7 @@ public partial class MainViewModel
                                 item.IsBestInGroup = false;
                                 item.IsUserKeep = false;
                                 item.Status = PhotoStatus.Duplicate;
+                                _cacheService.EnqueueSave(item);
                                 updatedCount++;
                             }
                         }

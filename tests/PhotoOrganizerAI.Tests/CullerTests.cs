@@ -248,17 +248,21 @@ public class CullerTests
         var copy = vm.Photos.Single(p => p.FilePath == Path.Combine(dupDir, "p0.jpg"));
 
         vm.SelectedPhoto = original;
+        vm.SetDuplicateAsBest(copy);
+        Assert.True(copy.IsBestInGroup && copy.IsUserKeep);
+        Assert.False(original.IsBestInGroup);
+        Assert.True((await Row(services, copy.FilePath))!.IsUserKeep); // each choice is saved
+        vm.MarkDuplicateAsBad(copy);
+        Assert.True(original.IsBestInGroup); // the group is never left without a keeper
+        Assert.Equal(PhotoStatus.Duplicate, copy.Status);
+        Assert.True((await Row(services, original.FilePath))!.IsUserKeep);
+
+        vm.SetDuplicateAsBest(copy);
         await vm.ResolveDuplicatesInFolderSameScoreCommand.ExecuteAsync(null); // the copy in "Duplicates" goes
         Assert.True(original.IsBestInGroup);
         Assert.Equal(PhotoStatus.Duplicate, copy.Status);
         Assert.False(copy.IsBestInGroup);
-
-        vm.SetDuplicateAsBest(copy);
-        Assert.True(copy.IsBestInGroup && copy.IsUserKeep);
-        Assert.False(original.IsBestInGroup);
-        vm.MarkDuplicateAsBad(copy);
-        Assert.True(original.IsBestInGroup); // the group is never left without a keeper
-        Assert.Equal(PhotoStatus.Duplicate, copy.Status);
+        Assert.False((await Row(services, copy.FilePath))!.IsUserKeep);
 
         await vm.DeleteBadDuplicatesInGroupAsync();
         Assert.Equal(2, vm.TotalPhotos);
