@@ -116,9 +116,10 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public async Task DeleteBadDuplicatesInGroupAsync()
     {
-        // Photos already deleted are excluded, so a repeat run finds nothing and stops early.
+        // Photos already deleted are excluded, so a repeat run finds nothing and stops early. A
+        // group with fewer than two photos has no bad copy, as in SelectAllBadDuplicatesInGroup.
         var badPhotos = ActiveClusterGroupPhotos.Where(p => !p.IsBestInGroup && !p.IsDeleted).ToList();
-        if (badPhotos.Count == 0)
+        if (ActiveClusterGroupPhotos.Count < 2 || badPhotos.Count == 0)
         {
             StatusText = "No bad duplicates to delete in this group.";
             return;

@@ -268,6 +268,10 @@ public class CullerTests
         Assert.Equal(2, vm.TotalPhotos);
         Assert.True(copy.IsDeleted);
         Assert.True(File.Exists(copy.FilePath)); // taken out of the library only
+
+        vm.SelectedPhoto = vm.Photos.Single(p => p.FileName == "p1.jpg"); // no copies: nothing to delete
+        await vm.DeleteBadDuplicatesInGroupAsync();
+        Assert.Equal(2, vm.TotalPhotos);
     }
 
     [Fact]
