@@ -69,6 +69,9 @@ public partial class MainViewModel
             // The profile id has to be set before InitializeAsync, so the database that gets
             // opened belongs to the current profile.
             await _cacheService.InitializeAsync(folderPath);
+            // Choices made before any scan (best/bad duplicates) are saved through the write
+            // queue, so it runs from the moment the library is opened.
+            _cacheService.StartWriteQueue();
             // Runs after InitializeAsync, because CurrentDatabasePath is only known once the
             // database has been opened.
             _settingsService.Set("CurrentDatabaseName", Path.GetFileName(_cacheService.CurrentDatabasePath));

@@ -42,6 +42,7 @@ public class LibraryTests
         cache.EnqueueSaveBatch(Enumerable.Range(0, 3)
             .Select(i => new PhotoScore { FilePath = Path.Combine(dir, $"p{i}.jpg"), OverallScore = 10 * i }).ToList());
         await cache.FlushAndWaitAsync();
+        await cache.FlushAndStopWriteQueueAsync(); // as a closed session leaves it
 
         vm.FolderPath = dir; // what BrowseFolderAsync sets once the picker returns
         await vm.InitialCacheLoadTaskForTests;
@@ -49,6 +50,11 @@ public class LibraryTests
         Assert.Equal(3, vm.TotalPhotos);
         Assert.Equal(3, vm.FilteredCount);
         Assert.Equal(20, vm.DisplayedPhotos[0].OverallScore);
+
+        vm.SetDuplicateAsBest(vm.SelectedPhoto); // a choice made before any scan is saved
+        await cache.FlushAndWaitAsync();
+        await cache.LoadAllCachedScoresAsync();
+        Assert.True(cache.GetAllCachedScores().Single(p => p.OverallScore == 20).IsUserKeep);
     }
 
     [Fact]
