@@ -69,6 +69,9 @@ public partial class MainViewModel
             // The profile id has to be set before InitializeAsync, so the database that gets
             // opened belongs to the current profile.
             await _cacheService.InitializeAsync(folderPath);
+            // Choices made before any scan (best/bad duplicates) are saved through the write
+            // queue, so it runs from the moment the library is opened.
+            _cacheService.StartWriteQueue();
             // Runs after InitializeAsync, because CurrentDatabasePath is only known once the
             // database has been opened.
             _settingsService.Set("CurrentDatabaseName", Path.GetFileName(_cacheService.CurrentDatabasePath));
@@ -852,8 +855,9 @@ public partial class MainViewModel
     [RelayCommand]
     private void NextPage()
     {
-        // Pages are numbered from 1, so this stops at TotalPages.
-        if (CurrentPage < TotalPages)
+        // Pages are numbered from 1, so this stops at TotalPages. With pagination off (infinite
+        // scroll) the grid has no pages, so this and PrevPage do nothing.
+        if (IsCullerPaginationEnabled && CurrentPage < TotalPages)
         {
             CurrentPage++;
             LoadPage(_currentFilteredList, CurrentPage);
@@ -863,7 +867,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void PrevPage()
     {
-        if (CurrentPage > 1)
+        if (IsCullerPaginationEnabled && CurrentPage > 1)
         {
             CurrentPage--;
             LoadPage(_currentFilteredList, CurrentPage);

@@ -79,6 +79,8 @@ public class CullerTests
 
         vm.IsCullerPaginationEnabled = false; // infinite scroll: one batch, then the next
         Assert.Equal(3, vm.DisplayedPhotos.Count);
+        vm.NextPageCommand.Execute(null); // the Right key: no pages to turn
+        Assert.Equal(3, vm.DisplayedPhotos.Count);
         vm.LoadMoreCullerPhotos();
         Assert.Equal(4, vm.DisplayedPhotos.Count);
     }
@@ -192,6 +194,7 @@ public class CullerTests
         var p1 = Photo(vm, "p1.jpg");
         var p2 = Photo(vm, "p2.jpg");
 
+        Assert.Contains(p1, vm.EventAlbums.SelectMany(a => a.Photos)); // the scan's albums
         p1.IsSelected = true;
         vm.UpdateSelectionCount();
         await vm.DeleteSelectedCommand.ExecuteAsync(null);
@@ -200,6 +203,8 @@ public class CullerTests
         Assert.Equal(2, vm.TotalPhotos);
         Assert.Equal(2, vm.FilteredCount);
         Assert.DoesNotContain(vm.DisplayedPhotos, p => p == p1 || p == p2);
+        Assert.DoesNotContain(vm.EventAlbums.SelectMany(a => a.Photos.Concat(a.SubAlbums.SelectMany(s => s.Photos))), p => p == p1 || p == p2);
+        Assert.False(p1.IsSelected);
         Assert.True(File.Exists(p1.FilePath) && File.Exists(p2.FilePath));
         Assert.Null(await Row(services, p1.FilePath));
         Assert.Null(await Row(services, p2.FilePath));
@@ -243,22 +248,30 @@ public class CullerTests
         var copy = vm.Photos.Single(p => p.FilePath == Path.Combine(dupDir, "p0.jpg"));
 
         vm.SelectedPhoto = original;
+        vm.SetDuplicateAsBest(copy);
+        Assert.True(copy.IsBestInGroup && copy.IsUserKeep);
+        Assert.False(original.IsBestInGroup);
+        Assert.True((await Row(services, copy.FilePath))!.IsUserKeep); // each choice is saved
+        vm.MarkDuplicateAsBad(copy);
+        Assert.True(original.IsBestInGroup); // the group is never left without a keeper
+        Assert.Equal(PhotoStatus.Duplicate, copy.Status);
+        Assert.True((await Row(services, original.FilePath))!.IsUserKeep);
+
+        vm.SetDuplicateAsBest(copy);
         await vm.ResolveDuplicatesInFolderSameScoreCommand.ExecuteAsync(null); // the copy in "Duplicates" goes
         Assert.True(original.IsBestInGroup);
         Assert.Equal(PhotoStatus.Duplicate, copy.Status);
         Assert.False(copy.IsBestInGroup);
-
-        vm.SetDuplicateAsBest(copy);
-        Assert.True(copy.IsBestInGroup && copy.IsUserKeep);
-        Assert.False(original.IsBestInGroup);
-        vm.MarkDuplicateAsBad(copy);
-        Assert.True(original.IsBestInGroup); // the group is never left without a keeper
-        Assert.Equal(PhotoStatus.Duplicate, copy.Status);
+        Assert.False((await Row(services, copy.FilePath))!.IsUserKeep);
 
         await vm.DeleteBadDuplicatesInGroupAsync();
         Assert.Equal(2, vm.TotalPhotos);
         Assert.True(copy.IsDeleted);
         Assert.True(File.Exists(copy.FilePath)); // taken out of the library only
+
+        vm.SelectedPhoto = vm.Photos.Single(p => p.FileName == "p1.jpg"); // no copies: nothing to delete
+        await vm.DeleteBadDuplicatesInGroupAsync();
+        Assert.Equal(2, vm.TotalPhotos);
     }
 
     [Fact]
