@@ -130,6 +130,15 @@ public partial class MainViewModel : ObservableObject
         DisplayedPhotos.Clear();
         _scannedCount = 0;
 
+        // A library opened without a browse this session (restored at start) gets the trial scan area
+        // that BrowseFolderAsync gives a first folder: that folder, the last two years.
+        if (!IsPremiumSubscribed && _premiumFolders.Count == 0)
+        {
+            _premiumFolders.Add(FolderPath);
+            _premiumFrom = DateTime.Today.AddYears(-2);
+            _premiumTo = DateTime.Today;
+        }
+
         var settings = new ScanSettings
         {
             FolderPath = FolderPath, UseGpu = true, ForceRescan = ForceRescan,
@@ -142,7 +151,7 @@ public partial class MainViewModel : ObservableObject
             IsCullerPaginationEnabled = IsCullerPaginationEnabled,
             // The trial scan area BrowseFolderAsync set: while not premium, only photos in the
             // allowed folders taken inside _premiumFrom…_premiumTo are scanned.
-            ScanArea = IsPremiumSubscribed || _premiumFolders.Count == 0 ? null : p =>
+            ScanArea = IsPremiumSubscribed ? null : p =>
             {
                 // The taken date as the scan read it (EXIF, else the file's write time in UTC), as a local day.
                 var day = (p.DateTaken.Kind == DateTimeKind.Utc ? p.DateTaken.ToLocalTime() : p.DateTaken).Date;

@@ -96,11 +96,19 @@ public class LibraryTests
     [Fact]
     public async Task TrialScansOnlyItsScanArea()
     {
-        var vm = AppHost.Start().ViewModel();
         var dir = WritePhotos(1, withCopy: false);
         var allowed = WritePhotos(2, withCopy: false, dir: Directory.CreateDirectory(Path.Combine(dir, "a")).FullName);
         File.SetLastWriteTimeUtc(Path.Combine(allowed, "p1.jpg"), DateTime.UtcNow.AddYears(-3)); // no EXIF: taken when written
+
+        // A library restored at start, with no browse this session: that folder, the last two years.
+        var restored = AppHost.Start().ViewModel();
+        restored.FolderPath = dir;
+        await restored.InitialCacheLoadTaskForTests;
+        await restored.ScanCommand.ExecuteAsync(null);
+        Assert.Equal(["p0.jpg", "p0.jpg"], restored.Photos.Select(p => p.FileName));
+
         // The area BrowseFolderAsync sets for a trial user once the picker (which needs a window) returns.
+        var vm = AppHost.Start().ViewModel();
         FieldInfo Field(string name) => typeof(MainViewModel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
         ((List<string>)Field("_premiumFolders").GetValue(vm)!).Add(allowed);
         Field("_premiumFrom").SetValue(vm, DateTime.Today.AddYears(-2));
