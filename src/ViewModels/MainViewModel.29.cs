@@ -261,20 +261,7 @@ public partial class MainViewModel : ObservableObject
                 TotalPhotos = _allPhotosList.Count;
             }
 
-            // Only top-level albums and their direct sub-albums are scanned; deeper nesting is not
-            // visited.
-            foreach (var album in EventAlbums)
-            {
-                RemovePhotoFromAlbum(album, photo);
-
-                if (album.SubAlbums != null)
-                {
-                    foreach (var subAlbum in album.SubAlbums)
-                    {
-                        RemovePhotoFromAlbum(subAlbum, photo);
-                    }
-                }
-            }
+            RemovePhotoFromAlbums(photo);
 
             TotalPhotos = _allPhotosList.Count;
             ApplyFilter(-1);
@@ -284,6 +271,27 @@ public partial class MainViewModel : ObservableObject
         catch (Exception ex)
         {
             StatusText = "Delete error: " + ex.Message;
+        }
+    }
+
+    /// <summary>
+    /// Removes a photo from every album it is in.
+    /// </summary>
+    private void RemovePhotoFromAlbums(PhotoScore photo)
+    {
+        // Only top-level albums and their direct sub-albums are scanned; deeper nesting is not
+        // visited.
+        foreach (var album in EventAlbums)
+        {
+            RemovePhotoFromAlbum(album, photo);
+
+            if (album.SubAlbums != null)
+            {
+                foreach (var subAlbum in album.SubAlbums)
+                {
+                    RemovePhotoFromAlbum(subAlbum, photo);
+                }
+            }
         }
     }
 

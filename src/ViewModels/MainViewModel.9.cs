@@ -89,12 +89,7 @@ public partial class MainViewModel : ObservableObject
             {
                 p.IsDeleted = true;
                 p.IsSelected = false;
-                foreach (var album in EventAlbums)
-                {
-                    RemovePhotoFromAlbum(album, p);
-                    if (album.SubAlbums != null)
-                        foreach (var subAlbum in album.SubAlbums) RemovePhotoFromAlbum(subAlbum, p);
-                }
+                RemovePhotoFromAlbums(p);
             }
 
             ApplyFilter(-1);
