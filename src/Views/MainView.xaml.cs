@@ -29,7 +29,14 @@ namespace PhotoOrganizerAI.Views
         public MainViewModel ViewModel
         {
             get => (MainViewModel)DataContext;
-            set => DataContext = value;
+            set
+            {
+                DataContext = value;
+                // MainWindow sets this before the window is shown, so the sidebar and tabs get the
+                // view model before their Loading initialises their x:Bind bindings.
+                BindShellElements(OperationProgressBar, SidebarView, BackgroundTasksButton, TotalPeopleText, IdentifiedFacesText, TotalFacesText,
+                    CullerTabView, AlbumsTabView, MapTabView, FacesTabView);
+            }
         }
 
         /// <summary>
@@ -83,8 +90,6 @@ namespace PhotoOrganizerAI.Views
         {
             if (ViewModel is not null)
             {
-                BindShellElements(OperationProgressBar, SidebarView, BackgroundTasksButton, TotalPeopleText, IdentifiedFacesText, TotalFacesText,
-                    CullerTabView, AlbumsTabView, MapTabView, FacesTabView);
                 ViewModel.PropertyChanged += ViewModel_PropertyChanged;
                 ViewModel.ScrollToAlbumRequested += ViewModel_ScrollToAlbumRequested;
                 ViewModel.ShowSettingsRequested += ViewModel_ShowSettingsRequested;
