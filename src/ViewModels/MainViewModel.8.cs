@@ -545,6 +545,10 @@ public partial class MainViewModel
                 SelectedCount = 0;
                 HasResults = false;
                 HasSelection = false;
+                // About's and the people strip's counts follow the emptied lists.
+                TotalFacesCount = 0;
+                IdentifiedFacesCount = 0;
+                UpdateGlobalStats();
                 // Lets the culler recompute its capacity for the next workspace.
                 _cullerCapacityInitialized = false;
             }

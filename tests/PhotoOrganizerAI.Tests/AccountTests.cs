@@ -61,10 +61,11 @@ public class AccountTests
         await cache.FlushToDiskAsync();
         vm.FolderPath = folder;
         await vm.InitialCacheLoadTaskForTests;
-        Assert.Equal(3, vm.TotalPhotos);
+        Assert.Equal((3, 3), (vm.TotalPhotos, vm.TotalPhotosCount));
 
+        // About's statistics follow the switch too.
         await vm.SwitchProfileCommand.ExecuteAsync(google);
-        Assert.Equal((google.Id, 0), (vm.CurrentProfileId, vm.TotalPhotos));
+        Assert.Equal((google.Id, 0, 0), (vm.CurrentProfileId, vm.TotalPhotos, vm.TotalPhotosCount));
         Assert.Equal("google@standin.test", vm.ActiveProfileEmail);
         Assert.Contains("google@standin.test", settings.SettingsPath);
         Assert.Equal(google.Id, Assert.Single(vm.ActiveProfiles).Id);
