@@ -130,9 +130,12 @@ public partial class MainViewModel : ObservableObject
         DisplayedPhotos.Clear();
         _scannedCount = 0;
 
-        // A library opened without a browse this session (restored at start) gets the trial scan area
-        // that BrowseFolderAsync gives a first folder: that folder, the last two years.
-        if (!IsPremiumSubscribed && _premiumFolders.Count == 0)
+        // A library folder outside every allowed folder (restored at start, or another profile's library)
+        // gets the trial scan area BrowseFolderAsync gives it: that folder added, the last two years.
+        // Folders are compared without a trailing separator, so "E:\" covers "E:\DCIM\a.jpg".
+        bool InArea(string path) => _premiumFolders.Any(f => path.StartsWith(
+            f.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+        if (!IsPremiumSubscribed && !InArea(FolderPath + Path.DirectorySeparatorChar))
         {
             _premiumFolders.Add(FolderPath);
             _premiumFrom = DateTime.Today.AddYears(-2);
@@ -156,7 +159,7 @@ public partial class MainViewModel : ObservableObject
                 // The taken date as the scan read it (EXIF, else the file's write time in UTC), as a local day.
                 var day = (p.DateTaken.Kind == DateTimeKind.Utc ? p.DateTaken.ToLocalTime() : p.DateTaken).Date;
                 return day >= _premiumFrom && day <= _premiumTo
-                    && _premiumFolders.Any(f => p.FilePath.StartsWith(f + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                    && InArea(p.FilePath);
             }
         };
 

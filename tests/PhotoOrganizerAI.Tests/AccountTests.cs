@@ -62,9 +62,15 @@ public class AccountTests
         vm.FolderPath = folder;
         await vm.InitialCacheLoadTaskForTests;
         Assert.Equal(3, vm.TotalPhotos);
+        await vm.ScanCommand.ExecuteAsync(null); // sets the trial scan area to this library
 
         await vm.SwitchProfileCommand.ExecuteAsync(google);
         Assert.Equal((google.Id, 0), (vm.CurrentProfileId, vm.TotalPhotos));
+        // The Google profile's own library lies outside that area and gets the area a browse gives it.
+        vm.FolderPath = LibraryTests.WritePhotos(2, withCopy: false);
+        await vm.InitialCacheLoadTaskForTests;
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Equal(2, vm.TotalPhotos);
         Assert.Equal("google@standin.test", vm.ActiveProfileEmail);
         Assert.Contains("google@standin.test", settings.SettingsPath);
         Assert.Equal(google.Id, Assert.Single(vm.ActiveProfiles).Id);

@@ -100,20 +100,22 @@ public class LibraryTests
         var allowed = WritePhotos(2, withCopy: false, dir: Directory.CreateDirectory(Path.Combine(dir, "a")).FullName);
         File.SetLastWriteTimeUtc(Path.Combine(allowed, "p1.jpg"), DateTime.UtcNow.AddYears(-3)); // no EXIF: taken when written
 
-        // A library restored at start, with no browse this session: that folder, the last two years.
+        // A library restored at start, with no browse this session: that folder, the last two years
+        // (given with a trailing separator, as a drive root such as E:\ is).
         var restored = AppHost.Start().ViewModel();
-        restored.FolderPath = dir;
+        restored.FolderPath = dir + Path.DirectorySeparatorChar;
         await restored.InitialCacheLoadTaskForTests;
         await restored.ScanCommand.ExecuteAsync(null);
         Assert.Equal(["p0.jpg", "p0.jpg"], restored.Photos.Select(p => p.FileName));
 
-        // The area BrowseFolderAsync sets for a trial user once the picker (which needs a window) returns.
+        // The area BrowseFolderAsync sets for a trial user once the picker (which needs a window) returns;
+        // a library inside it is scanned within that area.
         var vm = AppHost.Start().ViewModel();
         FieldInfo Field(string name) => typeof(MainViewModel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
-        ((List<string>)Field("_premiumFolders").GetValue(vm)!).Add(allowed);
+        ((List<string>)Field("_premiumFolders").GetValue(vm)!).Add(dir);
         Field("_premiumFrom").SetValue(vm, DateTime.Today.AddYears(-2));
         Field("_premiumTo").SetValue(vm, DateTime.Today);
-        vm.FolderPath = dir;
+        vm.FolderPath = allowed;
         await vm.InitialCacheLoadTaskForTests;
 
         await vm.ScanCommand.ExecuteAsync(null);
