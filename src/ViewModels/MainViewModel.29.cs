@@ -88,6 +88,8 @@ public partial class MainViewModel : ObservableObject
             // ApplyFilter here and in DeletePhotoAsync.
             RunOnUi(() =>
             {
+                // As RemovePhotosAsync does: the deleted photos leave the albums and the selection.
+                foreach (var p in toDelete) { p.IsSelected = false; RemovePhotoFromAlbums(p); }
                 TotalPhotos = _allPhotosList.Count;
                 ApplyFilter(-1);
                 UpdateSelectionCount();

@@ -223,6 +223,8 @@ public partial class MainViewModel
             // dispatcher.
             RunOnUi(() => 
             {
+                // As RemovePhotosAsync does: the deleted photos leave the albums and the selection.
+                foreach (var p in toDelete) { p.IsSelected = false; RemovePhotoFromAlbums(p); }
                 TotalPhotos = _allPhotosList.Count;
                 ApplyFilter(-1);
             });
@@ -267,6 +269,8 @@ public partial class MainViewModel
             }
             RunOnUi(() => 
             {
+                // As RemovePhotosAsync does: the deleted photos leave the albums and the selection.
+                foreach (var p in toDelete) { p.IsSelected = false; RemovePhotoFromAlbums(p); }
                 TotalPhotos = _allPhotosList.Count;
                 ApplyFilter(-1);
             });

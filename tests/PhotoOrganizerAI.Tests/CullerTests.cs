@@ -220,17 +220,35 @@ public class CullerTests
         Assert.Equal(3, vm.TotalPhotos);
         Assert.Null(await Row(services, p1.FilePath));
 
+        // The bulk deletes take the deleted photos out of the albums and the selection too.
+        IEnumerable<PhotoScore> InAlbums() => vm.EventAlbums.SelectMany(a => a.Photos.Concat(a.SubAlbums.SelectMany(s => s.Photos)));
+        Assert.Equal(3, InAlbums().Distinct().Count());
+        foreach (var p in vm.Photos) p.IsSelected = true;
+        var p2 = Photo(vm, "p2.jpg");
+        vm.CullerSearchQuery = "p2";
+        vm.FilterThreshold = 0;
+        await vm.DeletePhotosInViewCommand.ExecuteAsync(null);
+        Assert.False(File.Exists(p2.FilePath));
+        Assert.DoesNotContain(p2, InAlbums());
+        Assert.DoesNotContain(p2, vm.GetAllSelectedPhotos());
+        Assert.False(p2.IsSelected);
+        vm.CullerSearchQuery = "";
+
         var best = vm.Photos.Single(p => p.IsBestInGroup);
         vm.FilterThreshold = 101; // every score is below it
         await vm.DeleteBelowThresholdCommand.ExecuteAsync(null);
         Assert.Equal(best, Assert.Single(vm.DisplayedPhotos));
         Assert.True(File.Exists(best.FilePath)); // kept photos are never deleted
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(best.FilePath)!, "*.jpg"));
+        Assert.Equal(best, Assert.Single(InAlbums().Distinct()));
+        Assert.Equal(best, Assert.Single(vm.GetAllSelectedPhotos()));
 
         best.IsUserKeep = false;
         await vm.DeleteAllFilteredCommand.ExecuteAsync(null);
         Assert.False(File.Exists(best.FilePath));
         Assert.Equal(0, vm.TotalPhotos);
+        Assert.Empty(InAlbums());
+        Assert.Empty(vm.GetAllSelectedPhotos());
     }
 
     [Fact]
