@@ -54,6 +54,7 @@ namespace PhotoOrganizerAI.ViewModels
                             p.Folder = FolderPath;
                         DisplayedPhotos.Add(p);
                     }
+                    PageImageCountText = $"{DisplayedPhotos.Count} of {_pendingCullerPhotosToLoad.Count} photos (Infinite Scroll)";
 
                     // Thumbnails are generated off the UI thread without being awaited. count and
                     // start are captured locals, so this loop covers the same slice the UI loop
@@ -101,6 +102,8 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 DisplayedPhotos = new ObservableCollection<PhotoScore>(pageItems);
             }
+            // The count text names the photos on this page, e.g. page 2 of 130 by 50: "51–100  of  130 photos".
+            PageImageCountText = pageItems.Count > 0 ? $"{start + 1}–{start + pageItems.Count}  of  {filtered.Count} photos" : "0 photos";
 
             // The list of photos needing thumbnails is built before the background task starts, so
             // already loaded thumbnails are not regenerated.

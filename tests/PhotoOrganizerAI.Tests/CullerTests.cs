@@ -70,10 +70,12 @@ public class CullerTests
         vm.NextPageCommand.Execute(null);
         Assert.Equal(2, vm.CurrentPage);
         Assert.DoesNotContain(Assert.Single(vm.DisplayedPhotos), first);
+        Assert.Equal("4–4  of  4 photos", vm.PageImageCountText); // the count text follows the page
         vm.NextPageCommand.Execute(null);
         Assert.Equal(2, vm.CurrentPage);
         vm.PrevPageCommand.Execute(null);
         Assert.Equal(first, vm.DisplayedPhotos);
+        Assert.Equal("1–3  of  4 photos", vm.PageImageCountText);
         vm.RefreshPageCommand.Execute(null);
         Assert.Equal(first, vm.DisplayedPhotos);
 
@@ -83,6 +85,7 @@ public class CullerTests
         Assert.Equal(3, vm.DisplayedPhotos.Count);
         vm.LoadMoreCullerPhotos();
         Assert.Equal(4, vm.DisplayedPhotos.Count);
+        Assert.Equal("4 of 4 photos (Infinite Scroll)", vm.PageImageCountText);
     }
 
     [Fact]
