@@ -566,9 +566,12 @@ namespace PhotoOrganizerAI.Services
                         // scene category.
                         if (woundDup || (!hasVariedPosture && onlyExactDups))
                         {
+                            // A kept photo (the user's choice, or an earlier run's best) stays the
+                            // best, so a rescan neither undoes the choice nor penalises it again.
                             // Ties are broken by OverallScore and then by file size, so the larger
                             // file wins between otherwise equal copies.
-                            PhotoScore best = group.OrderByDescending(p => p.PhotoValueScore)
+                            PhotoScore best = group.OrderByDescending(p => p.IsUserKeep)
+                                                   .ThenByDescending(p => p.PhotoValueScore)
                                                    .ThenByDescending(p => p.OverallScore)
                                                    .ThenByDescending(p => p.FileSizeBytes)
                                                    .First();

@@ -273,6 +273,17 @@ public class CullerTests
         Assert.True(copy.IsBestInGroup && copy.IsUserKeep);
         Assert.False(original.IsBestInGroup);
         Assert.True((await Row(services, copy.FilePath))!.IsUserKeep); // each choice is saved
+
+        // A rescan that finds a new, unrelated photo keeps the choice; no score is penalised twice.
+        var scores = (original.OverallScore, copy.OverallScore);
+        AppHost.WriteImage(dir, "n.jpg", 50, 64);
+        await vm.ScanCommand.ExecuteAsync(null);
+        original = vm.Photos.Single(p => p.FilePath == original.FilePath);
+        copy = vm.Photos.Single(p => p.FilePath == copy.FilePath);
+        Assert.True(copy.IsBestInGroup && copy.IsUserKeep && copy.Status == PhotoStatus.Keep);
+        Assert.Equal((Math.Max(0, scores.Item1 - 20), scores.Item2), (original.OverallScore, copy.OverallScore));
+        vm.SelectedPhoto = null; // the selection still holds the photo object from before the rescan
+        vm.SelectedPhoto = original;
         vm.MarkDuplicateAsBad(copy);
         Assert.True(original.IsBestInGroup); // the group is never left without a keeper
         Assert.Equal(PhotoStatus.Duplicate, copy.Status);
@@ -286,13 +297,13 @@ public class CullerTests
         Assert.False((await Row(services, copy.FilePath))!.IsUserKeep);
 
         await vm.DeleteBadDuplicatesInGroupAsync();
-        Assert.Equal(2, vm.TotalPhotos);
+        Assert.Equal(3, vm.TotalPhotos);
         Assert.True(copy.IsDeleted);
         Assert.True(File.Exists(copy.FilePath)); // taken out of the library only
 
         vm.SelectedPhoto = vm.Photos.Single(p => p.FileName == "p1.jpg"); // no copies: nothing to delete
         await vm.DeleteBadDuplicatesInGroupAsync();
-        Assert.Equal(2, vm.TotalPhotos);
+        Assert.Equal(3, vm.TotalPhotos);
     }
 
     [Fact]
