@@ -54,18 +54,24 @@ public class AccountTests
         var microsoft = vm.MicrosoftProfiles.Single();
         Assert.Equal(microsoft.Id, vm.CurrentProfileId);
         // A library of three photos in the Microsoft profile; the Google profile has none.
-        var folder = AppHost.NewFolder();
+        var folder = LibraryTests.WritePhotos(3, withCopy: false);
         await cache.InitializeAsync(folder);
-        foreach (var name in new[] { "a.jpg", "b.jpg", "c.jpg" })
+        foreach (var name in new[] { "p0.jpg", "p1.jpg", "p2.jpg" })
             await cache.SaveScoreAsync(new PhotoScore { FilePath = Path.Combine(folder, name) });
         await cache.FlushToDiskAsync();
         vm.FolderPath = folder;
         await vm.InitialCacheLoadTaskForTests;
         Assert.Equal((3, 3), (vm.TotalPhotos, vm.TotalPhotosCount));
+        await vm.ScanCommand.ExecuteAsync(null); // sets the trial scan area to this library
 
         // About's statistics follow the switch too.
         await vm.SwitchProfileCommand.ExecuteAsync(google);
         Assert.Equal((google.Id, 0, 0), (vm.CurrentProfileId, vm.TotalPhotos, vm.TotalPhotosCount));
+        // The Google profile's own library lies outside that area and gets the area a browse gives it.
+        vm.FolderPath = LibraryTests.WritePhotos(2, withCopy: false);
+        await vm.InitialCacheLoadTaskForTests;
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Equal(2, vm.TotalPhotos);
         Assert.Equal("google@standin.test", vm.ActiveProfileEmail);
         Assert.Contains("google@standin.test", settings.SettingsPath);
         Assert.Equal(google.Id, Assert.Single(vm.ActiveProfiles).Id);

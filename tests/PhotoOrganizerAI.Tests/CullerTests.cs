@@ -70,10 +70,12 @@ public class CullerTests
         vm.NextPageCommand.Execute(null);
         Assert.Equal(2, vm.CurrentPage);
         Assert.DoesNotContain(Assert.Single(vm.DisplayedPhotos), first);
+        Assert.Equal("4–4  of  4 photos", vm.PageImageCountText); // the count text follows the page
         vm.NextPageCommand.Execute(null);
         Assert.Equal(2, vm.CurrentPage);
         vm.PrevPageCommand.Execute(null);
         Assert.Equal(first, vm.DisplayedPhotos);
+        Assert.Equal("1–3  of  4 photos", vm.PageImageCountText);
         vm.RefreshPageCommand.Execute(null);
         Assert.Equal(first, vm.DisplayedPhotos);
 
@@ -83,6 +85,7 @@ public class CullerTests
         Assert.Equal(3, vm.DisplayedPhotos.Count);
         vm.LoadMoreCullerPhotos();
         Assert.Equal(4, vm.DisplayedPhotos.Count);
+        Assert.Equal("4 of 4 photos (Infinite Scroll)", vm.PageImageCountText);
     }
 
     [Fact]
@@ -220,17 +223,35 @@ public class CullerTests
         Assert.Equal(3, vm.TotalPhotos);
         Assert.Null(await Row(services, p1.FilePath));
 
+        // The bulk deletes take the deleted photos out of the albums and the selection too.
+        IEnumerable<PhotoScore> InAlbums() => vm.EventAlbums.SelectMany(a => a.Photos.Concat(a.SubAlbums.SelectMany(s => s.Photos)));
+        Assert.Equal(3, InAlbums().Distinct().Count());
+        foreach (var p in vm.Photos) p.IsSelected = true;
+        var p2 = Photo(vm, "p2.jpg");
+        vm.CullerSearchQuery = "p2";
+        vm.FilterThreshold = 0;
+        await vm.DeletePhotosInViewCommand.ExecuteAsync(null);
+        Assert.False(File.Exists(p2.FilePath));
+        Assert.DoesNotContain(p2, InAlbums());
+        Assert.DoesNotContain(p2, vm.GetAllSelectedPhotos());
+        Assert.False(p2.IsSelected);
+        vm.CullerSearchQuery = "";
+
         var best = vm.Photos.Single(p => p.IsBestInGroup);
         vm.FilterThreshold = 101; // every score is below it
         await vm.DeleteBelowThresholdCommand.ExecuteAsync(null);
         Assert.Equal(best, Assert.Single(vm.DisplayedPhotos));
         Assert.True(File.Exists(best.FilePath)); // kept photos are never deleted
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(best.FilePath)!, "*.jpg"));
+        Assert.Equal(best, Assert.Single(InAlbums().Distinct()));
+        Assert.Equal(best, Assert.Single(vm.GetAllSelectedPhotos()));
 
         best.IsUserKeep = false;
         await vm.DeleteAllFilteredCommand.ExecuteAsync(null);
         Assert.False(File.Exists(best.FilePath));
         Assert.Equal(0, vm.TotalPhotos);
+        Assert.Empty(InAlbums());
+        Assert.Empty(vm.GetAllSelectedPhotos());
     }
 
     [Fact]
@@ -252,6 +273,17 @@ public class CullerTests
         Assert.True(copy.IsBestInGroup && copy.IsUserKeep);
         Assert.False(original.IsBestInGroup);
         Assert.True((await Row(services, copy.FilePath))!.IsUserKeep); // each choice is saved
+
+        // A rescan that finds a new, unrelated photo keeps the choice; no score is penalised twice.
+        var scores = (original.OverallScore, copy.OverallScore);
+        AppHost.WriteImage(dir, "n.jpg", 50, 64);
+        await vm.ScanCommand.ExecuteAsync(null);
+        original = vm.Photos.Single(p => p.FilePath == original.FilePath);
+        copy = vm.Photos.Single(p => p.FilePath == copy.FilePath);
+        Assert.True(copy.IsBestInGroup && copy.IsUserKeep && copy.Status == PhotoStatus.Keep);
+        Assert.Equal((Math.Max(0, scores.Item1 - 20), scores.Item2), (original.OverallScore, copy.OverallScore));
+        vm.SelectedPhoto = null; // the selection still holds the photo object from before the rescan
+        vm.SelectedPhoto = original;
         vm.MarkDuplicateAsBad(copy);
         Assert.True(original.IsBestInGroup); // the group is never left without a keeper
         Assert.Equal(PhotoStatus.Duplicate, copy.Status);
@@ -265,13 +297,13 @@ public class CullerTests
         Assert.False((await Row(services, copy.FilePath))!.IsUserKeep);
 
         await vm.DeleteBadDuplicatesInGroupAsync();
-        Assert.Equal(2, vm.TotalPhotos);
+        Assert.Equal(3, vm.TotalPhotos);
         Assert.True(copy.IsDeleted);
         Assert.True(File.Exists(copy.FilePath)); // taken out of the library only
 
         vm.SelectedPhoto = vm.Photos.Single(p => p.FileName == "p1.jpg"); // no copies: nothing to delete
         await vm.DeleteBadDuplicatesInGroupAsync();
-        Assert.Equal(2, vm.TotalPhotos);
+        Assert.Equal(3, vm.TotalPhotos);
     }
 
     [Fact]
