@@ -468,7 +468,7 @@ namespace PhotoOrganizerAI.ViewModels
             // children are still updated relative to it.
             if (!string.IsNullOrEmpty(parentPath) && !string.IsNullOrEmpty(album.Name))
             {
-                album.DestinationFolderPath = Path.Combine(parentPath, album.Name);
+                album.DestinationFolderPath = Path.Combine(parentPath, SanitizeFolderName(album.Name));
             }
 
             foreach (var sub in album.SubAlbums)

@@ -278,7 +278,7 @@ public partial class MainViewModel
             // background thread.
             await Task.Run(async () =>
             {
-                var destinationSubFolder = album.DestinationFolderPath ?? EventAlbumFolderPath;
+                var destinationSubFolder = !string.IsNullOrEmpty(album.DestinationFolderPath) ? album.DestinationFolderPath : EventAlbumFolderPath;
                 if (string.IsNullOrEmpty(destinationSubFolder))
                 {
                     StatusText = "Error: Event albums destination folder path is empty.";
@@ -371,7 +371,7 @@ public partial class MainViewModel
             {
                 Apply(sub, !string.IsNullOrWhiteSpace(sub.DestinationFolderPath)
                     ? sub.DestinationFolderPath
-                    : Path.Combine(folder, sub.Name ?? "SubAlbum"));
+                    : Path.Combine(folder, SanitizeFolderName(sub.Name ?? "SubAlbum")));
             }
         }
 

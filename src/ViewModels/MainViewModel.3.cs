@@ -279,7 +279,7 @@ public partial class MainViewModel : ObservableObject
                         // path.
                         foreach (var child in changedAlbum.SubAlbums)
                         {
-                            child.DestinationFolderPath = Path.Combine(changedAlbum.DestinationFolderPath, child.Name ?? string.Empty);
+                            child.DestinationFolderPath = Path.Combine(changedAlbum.DestinationFolderPath, SanitizeFolderName(child.Name ?? string.Empty));
                         }
                     }
                 }

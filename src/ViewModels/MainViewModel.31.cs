@@ -113,7 +113,7 @@ namespace PhotoOrganizerAI.ViewModels
                                         var segments = GetAlbumSegmentsRelativeToScanTopFolder(album);
                                         string relativePath = segments.Length > 0
                                             ? Path.Combine(segments)
-                                            : album.Name ?? "Unknown Album";
+                                            : SanitizeFolderName(album.Name ?? "Unknown Album");
 
                                         string destFolderPath = Path.Combine(targetBaseFolder, relativePath);
 
@@ -294,7 +294,7 @@ namespace PhotoOrganizerAI.ViewModels
                         var segments = GetAlbumSegmentsRelativeToScanTopFolder(album);
                         string relativePath = segments.Length > 0
                             ? Path.Combine(segments)
-                            : album.Name ?? "Unknown Album";
+                            : SanitizeFolderName(album.Name ?? "Unknown Album");
 
                         string destFolderPath = Path.Combine(targetBaseFolder, relativePath);
 

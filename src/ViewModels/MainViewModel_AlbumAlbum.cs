@@ -345,7 +345,7 @@ public partial class MainViewModel
             {
                 Name = !string.IsNullOrWhiteSpace(defaultName) ? defaultName : "New Sub-Album",
                 DateRangeText = DateTime.Now.ToString("yyyy-MM-dd"),
-                DestinationFolderPath = parentAlbum.DestinationFolderPath ?? EventAlbumFolderPath,
+                DestinationFolderPath = !string.IsNullOrEmpty(parentAlbum.DestinationFolderPath) ? parentAlbum.DestinationFolderPath : EventAlbumFolderPath,
                 IsExpanded = true,
                 IsSpatiotemporalEvent = true
             };

@@ -177,10 +177,12 @@ public class AlbumTests
         Assert.Equal([trip.Name + " (Original Photos)", "New Sub-Album"], trip.SubAlbums.Select(a => a.Name));
         Assert.Equal(paris, trip.SubAlbums[0].Photos);
 
+        // An inserted album's folder is its name made a folder name.
+        rome.Name = "Rome / Lazio";
         await vm.InsertSelectedAlbumsAsync(trip, [rome]);
         Assert.DoesNotContain(rome, vm.EventAlbums);
         Assert.Same(rome, trip.SubAlbums[2]);
-        Assert.Equal(Path.Combine(trip.DestinationFolderPath, rome.Name), rome.DestinationFolderPath);
+        Assert.Equal(Path.Combine(trip.DestinationFolderPath, "Rome _ Lazio"), rome.DestinationFolderPath);
         Assert.Equal(10, trip.TotalPhotosCount);
 
         // An album never goes into its own descendant.
@@ -275,9 +277,11 @@ public class AlbumTests
         var none = new Dictionary<string, PhotoScore>();
         await AppHost.Until(async () => (await cache.LoadAlbumsAsync(folder, none)).Any(a => a.Name == "Summer in Paris"));
 
-        // The folder is named after the album, without the characters a folder name cannot hold.
+        // The folders are named after the albums, without the characters a folder name cannot hold.
+        sub.Name = "Day 1/2 Beach";
         album.Name = "Paris / Rome 2023";
         Assert.Equal(Path.Combine(folder, "Paris _ Rome 2023"), album.DestinationFolderPath);
+        Assert.Equal(Path.Combine(folder, "Paris _ Rome 2023", "Day 1_2 Beach"), sub.DestinationFolderPath);
     }
 
     [Fact]
@@ -365,5 +369,17 @@ public class AlbumTests
         var next = await NextSessionAsync(vm);
         Assert.Equal(moved, Assert.Single(next.EventAlbums).SubAlbums.SelectMany(s => s.Photos).Select(p => p.FilePath).Order());
         Assert.Equal(10, next.TotalPhotos);
+
+        // An album made before the events folder was set is saved into that folder once it is, a
+        // sub-album without a folder of its own into one named after it.
+        var created = next.CreateNewAlbum("Weekend")!;
+        next.CreateNewAlbum(created)!.Name = "Day 1/2";
+        Assert.Equal("", created.DestinationFolderPath);
+        var events = AppHost.NewFolder("events");
+        next.EventAlbumFolderPath = events;
+        Assert.Equal(events, next.CreateNewAlbum(created)!.DestinationFolderPath);
+        await next.SaveSingleAlbumCommand.ExecuteAsync(created);
+        Assert.Equal("Album 'Weekend' saved to disk successfully.", next.StatusText);
+        Assert.True(Directory.Exists(Path.Combine(events, "Day 1_2")));
     }
 }
