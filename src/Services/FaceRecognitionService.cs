@@ -1836,7 +1836,7 @@ namespace PhotoOrganizerAI.Services
                     var initialAllIdentities = await _cacheService.GetAllIdentitiesAsync().ConfigureAwait(false);
                     int initialIdentified = await _cacheService.GetIdentifiedFacesCountAsync().ConfigureAwait(false);
                     int initialTotal = await _cacheService.GetTotalFacesCountAsync().ConfigureAwait(false);
-                    _lastMonitoredPeopleCount = initialAllIdentities.Count;
+                    _lastMonitoredPeopleCount = initialAllIdentities.Count(i => i.Id > 0);
                     _lastMonitoredFacesIdentified = initialIdentified;
                     _lastMonitoredTotalFaces = initialTotal;
                 }
@@ -1882,7 +1882,7 @@ namespace PhotoOrganizerAI.Services
 
                                 int initialTotal = await _cacheService.GetTotalFacesCountAsync().ConfigureAwait(false);
                                 int initialIdentified = await _cacheService.GetIdentifiedFacesCountAsync().ConfigureAwait(false);
-                                int initialPeople = (await _cacheService.GetAllIdentitiesAsync().ConfigureAwait(false)).Count;
+                                int initialPeople = (await _cacheService.GetAllIdentitiesAsync().ConfigureAwait(false)).Count(i => i.Id > 0);
                                 BackgroundStatusChanged?.Invoke(
                                     this,
                                     $"Stage 6/6: Face recognition running in background (Identities: {initialPeople:N0}, Faces: {initialIdentified:N0}/{initialTotal:N0})…");
@@ -1916,7 +1916,7 @@ namespace PhotoOrganizerAI.Services
                                 int finalTotal = await _cacheService.GetTotalFacesCountAsync().ConfigureAwait(false);
                                 int finalIdentified = await _cacheService.GetIdentifiedFacesCountAsync().ConfigureAwait(false);
                                 var finalAllIdentities = await _cacheService.GetAllIdentitiesAsync().ConfigureAwait(false);
-                                int finalIdentities = finalAllIdentities.Count;
+                                int finalIdentities = finalAllIdentities.Count(i => i.Id > 0);
 
                                 _lastMonitoredPeopleCount = finalIdentities;
                                 _lastMonitoredFacesIdentified = finalIdentified;
@@ -1937,7 +1937,7 @@ namespace PhotoOrganizerAI.Services
                                 var allIdentities = await _cacheService.GetAllIdentitiesAsync().ConfigureAwait(false);
                                 int finalIdentified = await _cacheService.GetIdentifiedFacesCountAsync().ConfigureAwait(false);
                                 int finalTotal = await _cacheService.GetTotalFacesCountAsync().ConfigureAwait(false);
-                                int finalIdentities = allIdentities.Count;
+                                int finalIdentities = allIdentities.Count(i => i.Id > 0);
 
                                 // A negative count means the seed step failed. The first tick then
                                 // only records the baseline, so startup is not reported as a

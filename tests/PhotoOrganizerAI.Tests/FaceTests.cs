@@ -94,6 +94,8 @@ public class FaceTests
         await AddFaceAsync(lib, "c1", 2);
         var clustered = new TaskCompletionSource();
         lib.Faces.FacesClustered += (_, _) => clustered.TrySetResult();
+        var statuses = new List<string>();
+        lib.Faces.BackgroundStatusChanged += (_, s) => { lock (statuses) statuses.Add(s); };
         using var stop = new CancellationTokenSource();
 
         // The scan's last stage wakes the background loop, which clusters at once.
@@ -111,6 +113,9 @@ public class FaceTests
         Assert.Equal(["b1", "b2"], groups[1]);
         Assert.Equal(["c1"], groups[2]);
         Assert.Empty(await lib.Cache.GetUnassignedHighQualityFacesAsync());
+        // The people counted are the three, not the reserved "Unknown Person" row 0.
+        Assert.Contains("(Identities: 0, Faces: 0/6)", statuses[0]);
+        Assert.Equal(3, lib.Faces.LastMonitoredPeopleCount);
     }
 
     [Fact]
