@@ -55,16 +55,15 @@ public partial class MainViewModel
         if (loaded >= allFaces.Count) return;
         _isLoadingMoreIdentityFaces = true;
 
-        // Skip uses the count already shown, so each call adds the next 50 faces, with their
+        // Skip uses the count already shown, so each call loads the next 50 faces, with their
         // crops, in the order the first ones were loaded (best quality first), for example faces
-        // 1500 to 1549 after the preloaded 1500.
+        // 1500 to 1549 after the preloaded 1500. They join the loaded faces, so a re-sort keeps
+        // them, and are shown at their places in the chosen sort.
         try
         {
             var nextBatch = (await _cacheService.GetFaceCropsForIdentityAsync(SelectedFaceIdentity.Id, loaded + 50)).Skip(loaded).ToList();
-            foreach(var f in nextBatch)
-            {
-                SelectedIdentityFaces.Add(f);
-            }
+            _loadedDetailFaces.AddRange(nextBatch);
+            await ApplyDetailSortAndRenderAsync(nextBatch);
         }
         finally
         {
@@ -208,12 +207,12 @@ public partial class MainViewModel
     [ObservableProperty]
     public partial string? SelectedDetailSortOption { get; set; } = "Quality (Highest first)";
 
-    private async Task ApplyDetailSortAndRenderAsync()
+    private async Task ApplyDetailSortAndRenderAsync(List<DetectedFace>? added = null)
     {
         if (SelectedFaceIdentity == null || _loadedDetailFaces == null) return;
 
-        // The sort runs on the pre-loaded crops, capped at 1500, not on every face of the
-        // identity.
+        // The sort runs on the loaded crops (the first 1500 and those loaded by scrolling), not on
+        // every face of the identity.
         IEnumerable<DetectedFace> sortedFaces = _loadedDetailFaces;
         var sortOpt = SelectedDetailSortOption;
 
@@ -251,6 +250,15 @@ public partial class MainViewModel
                 // Any unknown or null option falls back to highest quality first.
                 sortedFaces = sortedFaces.OrderByDescending(f => f.QualityScore);
                 break;
+        }
+
+        if (added != null)
+        {
+            // Faces loaded by scrolling go in at their places; the faces already shown stay.
+            var order = sortedFaces.ToList();
+            for (int i = 0; i < order.Count; i++)
+                if (added.Contains(order[i])) SelectedIdentityFaces.Insert(Math.Min(i, SelectedIdentityFaces.Count), order[i]);
+            return;
         }
 
         // SelectedIdentityFaces is cleared before the sorted faces are added back 50 at a time.

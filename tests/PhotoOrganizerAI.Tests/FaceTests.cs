@@ -199,17 +199,22 @@ public class FaceTests
         await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, id));
         Assert.Empty(vm.SuggestedFaces);
 
-        // Scrolling past the 1,500 preloaded faces loads the next ones as the first: best first, with id and crop.
+        // Scrolling past the 1,500 preloaded faces loads the next ones, with id and crop, in the chosen sort;
+        // a re-sort keeps them.
         var many = new List<int>();
         for (int i = 0; i < 1501; i++)
             many.Add(await lib.Cache.SaveDetectedFaceAsync(new DetectedFace { PhotoPath = Path.Combine(lib.Folder, "p1.jpg"), BoundingBox = new Rect(i, 4, 32, 32), FaceCropBytes = Crop, QualityScore = 0.1 + i / 2000.0 }));
         int crowd = await AddIdentityAsync(lib, "Crowd", 9, [.. many]);
         await LoadFacesTabAsync(vm);
         await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, crowd));
+        vm.SelectedDetailSortOption = "Quality (Lowest first)";
         await vm.LoadMoreIdentityFacesCommand.ExecuteAsync(null);
-        var next = vm.SelectedIdentityFaces.Skip(1500).Single();
+        var next = vm.SelectedIdentityFaces[0];
         Assert.Equal(many[0], next.Id);
         Assert.Equal(Crop, next.FaceCropBytes);
+        vm.SelectedDetailSortOption = "Quality (Highest first)";
+        Assert.Equal(1501, vm.SelectedIdentityFaces.Count);
+        Assert.Equal(many[0], vm.SelectedIdentityFaces[^1].Id);
     }
 
     [Fact]
