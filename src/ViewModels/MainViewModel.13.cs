@@ -290,6 +290,8 @@ public partial class MainViewModel : ObservableObject
             _allFaceIdentities.Remove(identity);
             FaceIdentities.Remove(identity);
             UpdateFaceSelectionCount();
+            // The statistics and the cards are counted again as the tab's load counts them.
+            await LoadFaceIdentitiesAsync();
             StatusText = "Identity deleted (photos kept).";
         }
         catch (Exception ex)
@@ -326,11 +328,13 @@ public partial class MainViewModel : ObservableObject
                 }
                 TotalPhotos = _allPhotosList.Count;
             }
+            ApplyFilter(-1);
 
             await _cacheService.DeleteIdentityAsync(identity.Id);
             _allFaceIdentities.Remove(identity);
             FaceIdentities.Remove(identity);
             UpdateFaceSelectionCount();
+            await LoadFaceIdentitiesAsync();
             StatusText = $"Identity and {deletedCount} photos deleted.";
         }
         catch (Exception ex)
@@ -379,6 +383,7 @@ public partial class MainViewModel : ObservableObject
                 FaceIdentities.Remove(identity);
             }
             UpdateFaceSelectionCount();
+            await LoadFaceIdentitiesAsync();
             StatusText = $"Deleted {selected.Count} identities.";
         }
         catch (Exception ex)

@@ -457,6 +457,8 @@ public partial class MainViewModel
             await _cacheService.RemoveFaceFromIdentityAsync(face.Id);
             _loadedDetailFaces.Remove(face);
             SelectedIdentityFaces.Remove(face);
+            // The statistics and the cards are counted again as the tab's load counts them.
+            await LoadFaceIdentitiesAsync();
             StatusText = "Face removed from identity.";
         }
         catch (Exception ex)
@@ -497,7 +499,9 @@ public partial class MainViewModel
                         TotalPhotos = _allPhotosList.Count;
                     }
                 }
+                ApplyFilter(-1);
             });
+            await LoadFaceIdentitiesAsync();
             StatusText = "Face removed and photo deleted from disk.";
         }
         catch (Exception ex)

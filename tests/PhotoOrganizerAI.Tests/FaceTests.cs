@@ -297,6 +297,7 @@ public class FaceTests
         await vm.DeleteSelectedFaceIdentitiesCommand.ExecuteAsync(null);
         Assert.Equal([kim], Ids(vm.FaceIdentities));
         Assert.Equal(2, (await lib.Cache.GetUnassignedHighQualityFacesAsync()).Count);
+        Assert.Equal((1, 5, 3), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount));
         vm.ShowSinglePhotoFaces = true; // a deleted person does not come back on the next toggle
         Assert.Equal([kim], vm.FaceIdentities.Select(f => f.Id));
     }
@@ -305,7 +306,7 @@ public class FaceTests
     public async Task RemovingFacesAndDeletingIdentitiesKeepsOrDeletesPhotos()
     {
         var lib = await OpenAsync();
-        await ScanPhotosAsync(lib, "r1", "r2", "g1", "g2");
+        await ScanPhotosAsync(lib, "r1", "r2", "g1", "g2", "r3");
         int r1 = await AddFaceAsync(lib, "r1", 0), r2 = await AddFaceAsync(lib, "r2", 0);
         int keep = await AddIdentityAsync(lib, "Keep", 0, r1, r2);
         int gone = await AddIdentityAsync(lib, "Gone", 1, await AddFaceAsync(lib, "g1", 1), await AddFaceAsync(lib, "g2", 1));
@@ -318,21 +319,28 @@ public class FaceTests
         Assert.Equal([r2], vm.SelectedIdentityFaces.Select(f => f.Id));
         Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
         Assert.True(File.Exists(Path.Combine(lib.Folder, "r1.jpg")));
+        // The person's card and the statistics follow.
+        Assert.Single(Shown(vm, keep).AssociatedFaces);
+        Assert.Equal((2, 4, 3), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount));
 
         // Remove another face with its photo.
         int r3 = await AddFaceAsync(lib, "r3", 0);
         await lib.Cache.AssignFacesToIdentityAsync([r3], keep);
+        await LoadFacesTabAsync(vm);
         await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, keep));
         await vm.RemoveFaceDeletePhotoCommand.ExecuteAsync(vm.SelectedIdentityFaces.Single(f => f.Id == r3));
         Assert.Equal([r2], vm.SelectedIdentityFaces.Select(f => f.Id));
         Assert.False(File.Exists(Path.Combine(lib.Folder, "r3.jpg")));
         Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
+        Assert.Single(Shown(vm, keep).AssociatedFaces);
+        Assert.Equal((2, 4, 3, 4), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount, vm.FilteredCount));
         vm.CloseFaceIdentityCommand.Execute(null);
 
         // Delete an identity, keeping its photos; it does not come back on the next search.
         await vm.DeleteFaceIdentityKeepPhotosCommand.ExecuteAsync(Shown(vm, keep));
         Assert.DoesNotContain(vm.FaceIdentities, f => f.Id == keep);
         Assert.True(File.Exists(Path.Combine(lib.Folder, "r2.jpg")));
+        Assert.Equal((1, 4, 2), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount));
         vm.FacesSearchQuery = "Keep";
         Assert.Empty(vm.FaceIdentities);
         vm.FacesSearchQuery = "";
@@ -348,6 +356,7 @@ public class FaceTests
         Assert.Equal(2, vm.TotalPhotos);
         Assert.Equal(["r1.jpg", "r2.jpg"], vm.DisplayedPhotos.Select(p => p.FileName).Order());
         Assert.Equal(2, await lib.Cache.GetTotalFacesCountAsync()); // r1 and r2, unassigned
+        Assert.Equal((0, 2, 0, 2), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount, vm.FilteredCount));
     }
 
     [Fact]
