@@ -64,7 +64,7 @@ namespace PhotoOrganizerAI.ViewModels
                             {
                                 // With an empty name after the prefix, for example "person:",
                                 // every face of the currently selected face filter counts.
-                                if (string.IsNullOrWhiteSpace(personName) || _currentFaceFilter.Name.Contains(personName, comp))
+                                if (string.IsNullOrWhiteSpace(personName) || _currentFaceFilter.Name.Equals(personName, comp))
                                 {
                                     foreach (var face in _currentFaceFilter.AssociatedFaces)
                                     {

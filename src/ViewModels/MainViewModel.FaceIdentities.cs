@@ -37,6 +37,8 @@ public partial class MainViewModel
         // already sees this identity.
         _currentFaceFilter = identity;
 
+        // The same text (another person of the same name) is no change, so the filter runs here.
+        if (CullerSearchQuery == "Person: " + identity.Name) ApplyFilter(-1);
         CullerSearchQuery = "Person: " + identity.Name;
 
         // Switching tabs is queued at low priority so it runs after the pending query update work.

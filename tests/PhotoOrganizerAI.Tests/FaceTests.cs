@@ -411,9 +411,9 @@ public class FaceTests
         var lib = await OpenAsync();
         await ScanPhotosAsync(lib, "sam", "samantha", "u1", "u2");
         int id = await AddIdentityAsync(lib, "Sam", 0, await AddFaceAsync(lib, "sam", 0));
-        await AddIdentityAsync(lib, "Samantha", 1, await AddFaceAsync(lib, "samantha", 1));
+        int samantha = await AddIdentityAsync(lib, "Samantha", 1, await AddFaceAsync(lib, "samantha", 1));
         int unnamed = await AddIdentityAsync(lib, "", 2, await AddFaceAsync(lib, "u1", 2), await AddFaceAsync(lib, "u1", 2, 0.1f));
-        await AddIdentityAsync(lib, "", 3, await AddFaceAsync(lib, "u2", 3), await AddFaceAsync(lib, "u2", 3, 0.1f));
+        int unnamed2 = await AddIdentityAsync(lib, "", 3, await AddFaceAsync(lib, "u2", 3), await AddFaceAsync(lib, "u2", 3, 0.1f));
         var vm = lib.Vm;
         await LoadFacesTabAsync(vm);
 
@@ -426,6 +426,14 @@ public class FaceTests
         await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["sam.jpg"]));
         vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, unnamed));
         await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["u1.jpg"]));
+        // The next unnamed person has the same search text and still gets their own photos.
+        vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, unnamed2));
+        await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["u2.jpg"]));
+        Assert.False(vm.IsOperationActive);
+        // With Samantha open, a typed "person: Sam" is not her name: it finds everyone named so.
+        vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, samantha));
+        vm.CullerSearchQuery = "person: Sam";
+        await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).Order().SequenceEqual(["sam.jpg", "samantha.jpg"]));
 
         // A face's own photo opens in the system viewer.
         string? launched = null;
