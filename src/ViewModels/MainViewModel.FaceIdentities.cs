@@ -37,6 +37,8 @@ public partial class MainViewModel
         // already sees this identity.
         _currentFaceFilter = identity;
 
+        // The same text (another person of the same name) is no change, so the filter runs here.
+        if (CullerSearchQuery == "Person: " + identity.Name) ApplyFilter(-1);
         CullerSearchQuery = "Person: " + identity.Name;
 
         // Switching tabs is queued at low priority so it runs after the pending query update work.
@@ -55,16 +57,15 @@ public partial class MainViewModel
         if (loaded >= allFaces.Count) return;
         _isLoadingMoreIdentityFaces = true;
 
-        // Skip uses the count already shown, so each call adds the next 50 faces, with their
+        // Skip uses the count already shown, so each call loads the next 50 faces, with their
         // crops, in the order the first ones were loaded (best quality first), for example faces
-        // 1500 to 1549 after the preloaded 1500.
+        // 1500 to 1549 after the preloaded 1500. They join the loaded faces, so a re-sort keeps
+        // them, and are shown at their places in the chosen sort.
         try
         {
             var nextBatch = (await _cacheService.GetFaceCropsForIdentityAsync(SelectedFaceIdentity.Id, loaded + 50)).Skip(loaded).ToList();
-            foreach(var f in nextBatch)
-            {
-                SelectedIdentityFaces.Add(f);
-            }
+            _loadedDetailFaces.AddRange(nextBatch);
+            await ApplyDetailSortAndRenderAsync(nextBatch);
         }
         finally
         {
@@ -208,12 +209,12 @@ public partial class MainViewModel
     [ObservableProperty]
     public partial string? SelectedDetailSortOption { get; set; } = "Quality (Highest first)";
 
-    private async Task ApplyDetailSortAndRenderAsync()
+    private async Task ApplyDetailSortAndRenderAsync(List<DetectedFace>? added = null)
     {
         if (SelectedFaceIdentity == null || _loadedDetailFaces == null) return;
 
-        // The sort runs on the pre-loaded crops, capped at 1500, not on every face of the
-        // identity.
+        // The sort runs on the loaded crops (the first 1500 and those loaded by scrolling), not on
+        // every face of the identity.
         IEnumerable<DetectedFace> sortedFaces = _loadedDetailFaces;
         var sortOpt = SelectedDetailSortOption;
 
@@ -251,6 +252,15 @@ public partial class MainViewModel
                 // Any unknown or null option falls back to highest quality first.
                 sortedFaces = sortedFaces.OrderByDescending(f => f.QualityScore);
                 break;
+        }
+
+        if (added != null)
+        {
+            // Faces loaded by scrolling go in at their places; the faces already shown stay.
+            var order = sortedFaces.ToList();
+            for (int i = 0; i < order.Count; i++)
+                if (added.Contains(order[i])) SelectedIdentityFaces.Insert(Math.Min(i, SelectedIdentityFaces.Count), order[i]);
+            return;
         }
 
         // SelectedIdentityFaces is cleared before the sorted faces are added back 50 at a time.
@@ -449,6 +459,8 @@ public partial class MainViewModel
             await _cacheService.RemoveFaceFromIdentityAsync(face.Id);
             _loadedDetailFaces.Remove(face);
             SelectedIdentityFaces.Remove(face);
+            // The statistics and the cards are counted again as the tab's load counts them.
+            await LoadFaceIdentitiesAsync();
             StatusText = "Face removed from identity.";
         }
         catch (Exception ex)
@@ -489,7 +501,9 @@ public partial class MainViewModel
                         TotalPhotos = _allPhotosList.Count;
                     }
                 }
+                ApplyFilter(-1);
             });
+            await LoadFaceIdentitiesAsync();
             StatusText = "Face removed and photo deleted from disk.";
         }
         catch (Exception ex)

@@ -94,6 +94,8 @@ public class FaceTests
         await AddFaceAsync(lib, "c1", 2);
         var clustered = new TaskCompletionSource();
         lib.Faces.FacesClustered += (_, _) => clustered.TrySetResult();
+        var statuses = new List<string>();
+        lib.Faces.BackgroundStatusChanged += (_, s) => { lock (statuses) statuses.Add(s); };
         using var stop = new CancellationTokenSource();
 
         // The scan's last stage wakes the background loop, which clusters at once.
@@ -111,6 +113,9 @@ public class FaceTests
         Assert.Equal(["b1", "b2"], groups[1]);
         Assert.Equal(["c1"], groups[2]);
         Assert.Empty(await lib.Cache.GetUnassignedHighQualityFacesAsync());
+        // The people counted are the three, not the reserved "Unknown Person" row 0.
+        Assert.Contains("(Identities: 0, Faces: 0/6)", statuses[0]);
+        Assert.Equal(3, lib.Faces.LastMonitoredPeopleCount);
     }
 
     [Fact]
@@ -194,17 +199,22 @@ public class FaceTests
         await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, id));
         Assert.Empty(vm.SuggestedFaces);
 
-        // Scrolling past the 1,500 preloaded faces loads the next ones as the first: best first, with id and crop.
+        // Scrolling past the 1,500 preloaded faces loads the next ones, with id and crop, in the chosen sort;
+        // a re-sort keeps them.
         var many = new List<int>();
         for (int i = 0; i < 1501; i++)
             many.Add(await lib.Cache.SaveDetectedFaceAsync(new DetectedFace { PhotoPath = Path.Combine(lib.Folder, "p1.jpg"), BoundingBox = new Rect(i, 4, 32, 32), FaceCropBytes = Crop, QualityScore = 0.1 + i / 2000.0 }));
         int crowd = await AddIdentityAsync(lib, "Crowd", 9, [.. many]);
         await LoadFacesTabAsync(vm);
         await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, crowd));
+        vm.SelectedDetailSortOption = "Quality (Lowest first)";
         await vm.LoadMoreIdentityFacesCommand.ExecuteAsync(null);
-        var next = vm.SelectedIdentityFaces.Skip(1500).Single();
+        var next = vm.SelectedIdentityFaces[0];
         Assert.Equal(many[0], next.Id);
         Assert.Equal(Crop, next.FaceCropBytes);
+        vm.SelectedDetailSortOption = "Quality (Highest first)";
+        Assert.Equal(1501, vm.SelectedIdentityFaces.Count);
+        Assert.Equal(many[0], vm.SelectedIdentityFaces[^1].Id);
     }
 
     [Fact]
@@ -287,6 +297,7 @@ public class FaceTests
         await vm.DeleteSelectedFaceIdentitiesCommand.ExecuteAsync(null);
         Assert.Equal([kim], Ids(vm.FaceIdentities));
         Assert.Equal(2, (await lib.Cache.GetUnassignedHighQualityFacesAsync()).Count);
+        Assert.Equal((1, 5, 3), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount));
         vm.ShowSinglePhotoFaces = true; // a deleted person does not come back on the next toggle
         Assert.Equal([kim], vm.FaceIdentities.Select(f => f.Id));
     }
@@ -295,7 +306,7 @@ public class FaceTests
     public async Task RemovingFacesAndDeletingIdentitiesKeepsOrDeletesPhotos()
     {
         var lib = await OpenAsync();
-        await ScanPhotosAsync(lib, "r1", "r2", "g1", "g2");
+        await ScanPhotosAsync(lib, "r1", "r2", "g1", "g2", "r3");
         int r1 = await AddFaceAsync(lib, "r1", 0), r2 = await AddFaceAsync(lib, "r2", 0);
         int keep = await AddIdentityAsync(lib, "Keep", 0, r1, r2);
         int gone = await AddIdentityAsync(lib, "Gone", 1, await AddFaceAsync(lib, "g1", 1), await AddFaceAsync(lib, "g2", 1));
@@ -308,21 +319,28 @@ public class FaceTests
         Assert.Equal([r2], vm.SelectedIdentityFaces.Select(f => f.Id));
         Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
         Assert.True(File.Exists(Path.Combine(lib.Folder, "r1.jpg")));
+        // The person's card and the statistics follow.
+        Assert.Single(Shown(vm, keep).AssociatedFaces);
+        Assert.Equal((2, 4, 3), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount));
 
         // Remove another face with its photo.
         int r3 = await AddFaceAsync(lib, "r3", 0);
         await lib.Cache.AssignFacesToIdentityAsync([r3], keep);
+        await LoadFacesTabAsync(vm);
         await vm.SelectFaceIdentityCommand.ExecuteAsync(Shown(vm, keep));
         await vm.RemoveFaceDeletePhotoCommand.ExecuteAsync(vm.SelectedIdentityFaces.Single(f => f.Id == r3));
         Assert.Equal([r2], vm.SelectedIdentityFaces.Select(f => f.Id));
         Assert.False(File.Exists(Path.Combine(lib.Folder, "r3.jpg")));
         Assert.Single(await lib.Cache.GetPhotosForIdentityAsync(keep));
+        Assert.Single(Shown(vm, keep).AssociatedFaces);
+        Assert.Equal((2, 4, 3, 4), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount, vm.FilteredCount));
         vm.CloseFaceIdentityCommand.Execute(null);
 
         // Delete an identity, keeping its photos; it does not come back on the next search.
         await vm.DeleteFaceIdentityKeepPhotosCommand.ExecuteAsync(Shown(vm, keep));
         Assert.DoesNotContain(vm.FaceIdentities, f => f.Id == keep);
         Assert.True(File.Exists(Path.Combine(lib.Folder, "r2.jpg")));
+        Assert.Equal((1, 4, 2), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount));
         vm.FacesSearchQuery = "Keep";
         Assert.Empty(vm.FaceIdentities);
         vm.FacesSearchQuery = "";
@@ -338,6 +356,7 @@ public class FaceTests
         Assert.Equal(2, vm.TotalPhotos);
         Assert.Equal(["r1.jpg", "r2.jpg"], vm.DisplayedPhotos.Select(p => p.FileName).Order());
         Assert.Equal(2, await lib.Cache.GetTotalFacesCountAsync()); // r1 and r2, unassigned
+        Assert.Equal((0, 2, 0, 2), (vm.TotalPeople, vm.TotalFacesCount, vm.IdentifiedFacesCount, vm.FilteredCount));
     }
 
     [Fact]
@@ -392,9 +411,9 @@ public class FaceTests
         var lib = await OpenAsync();
         await ScanPhotosAsync(lib, "sam", "samantha", "u1", "u2");
         int id = await AddIdentityAsync(lib, "Sam", 0, await AddFaceAsync(lib, "sam", 0));
-        await AddIdentityAsync(lib, "Samantha", 1, await AddFaceAsync(lib, "samantha", 1));
+        int samantha = await AddIdentityAsync(lib, "Samantha", 1, await AddFaceAsync(lib, "samantha", 1));
         int unnamed = await AddIdentityAsync(lib, "", 2, await AddFaceAsync(lib, "u1", 2), await AddFaceAsync(lib, "u1", 2, 0.1f));
-        await AddIdentityAsync(lib, "", 3, await AddFaceAsync(lib, "u2", 3), await AddFaceAsync(lib, "u2", 3, 0.1f));
+        int unnamed2 = await AddIdentityAsync(lib, "", 3, await AddFaceAsync(lib, "u2", 3), await AddFaceAsync(lib, "u2", 3, 0.1f));
         var vm = lib.Vm;
         await LoadFacesTabAsync(vm);
 
@@ -407,6 +426,14 @@ public class FaceTests
         await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["sam.jpg"]));
         vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, unnamed));
         await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["u1.jpg"]));
+        // The next unnamed person has the same search text and still gets their own photos.
+        vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, unnamed2));
+        await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).SequenceEqual(["u2.jpg"]));
+        Assert.False(vm.IsOperationActive);
+        // With Samantha open, a typed "person: Sam" is not her name: it finds everyone named so.
+        vm.OpenFaceInPhotoGridCommand.Execute(Shown(vm, samantha));
+        vm.CullerSearchQuery = "person: Sam";
+        await AppHost.Until(() => vm.DisplayedPhotos.Select(p => p.FileName).Order().SequenceEqual(["sam.jpg", "samantha.jpg"]));
 
         // A face's own photo opens in the system viewer.
         string? launched = null;
