@@ -423,6 +423,8 @@ public partial class EventAlbum : ObservableObject
 
     public void NotifyChanges()
     {
+        OnPropertyChanged(nameof(IsExpandedAndNoSubAlbums));
+        OnPropertyChanged(nameof(IsExpandedAndHasSubAlbums));
         OnPropertyChanged(nameof(PhotoCountText));
         OnPropertyChanged(nameof(DateRangeText));
         OnPropertyChanged(nameof(GeoFenceSummaryText));
