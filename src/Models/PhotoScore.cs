@@ -325,6 +325,8 @@ namespace PhotoOrganizerAI.Models
             }
 
             // If we couldn't load the high-res version, fall back to standard.
+            if (ct.IsCancellationRequested)
+                return;
             await LoadThumbnailAsync(svc, highResSize, forceUpgrade: true);
         }
 
