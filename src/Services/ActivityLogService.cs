@@ -74,20 +74,18 @@ namespace PhotoOrganizerAI.Services
         {
             if (_isLoaded) return;
 
+            // The semaphore keeps saves from writing the file while it is read. The path is taken
+            // once, so an account switch meanwhile is seen below.
+            await _saveSemaphore.WaitAsync();
+            string path;
+            lock (_lock) { path = _logPath; }
+            List<StatusMessage>? loaded = null;
             try
             {
-                if (File.Exists(_logPath))
+                if (File.Exists(path))
                 {
-                    var json = await File.ReadAllTextAsync(_logPath);
-                    var loaded = JsonSerializer.Deserialize<List<StatusMessage>>(json);
-                    if (loaded != null)
-                    {
-                        lock (_lock)
-                        {
-                            _messages.Clear();
-                            _messages.AddRange(loaded);
-                        }
-                    }
+                    var json = await File.ReadAllTextAsync(path);
+                    loaded = JsonSerializer.Deserialize<List<StatusMessage>>(json);
                 }
             }
             catch (Exception ex)
@@ -96,13 +94,30 @@ namespace PhotoOrganizerAI.Services
             }
             finally
             {
-                // Marked loaded even when reading fails, so a corrupt or unreadable file leaves an
-                // empty history and later calls do not retry.
-                _isLoaded = true;
                 List<StatusMessage> historyCopy;
                 // Listeners get a snapshot, so they can hold it without locking while messages
                 // keep being added.
-                lock (_lock) { historyCopy = _messages.ToList(); }
+                lock (_lock)
+                {
+                    // Only the first load of the current account's file fills the history. Messages
+                    // logged while it was read stay, after the loaded ones. It is marked loaded even
+                    // when reading fails, so a corrupt or unreadable file leaves an empty history
+                    // and later calls do not retry.
+                    if (path == _logPath && !_isLoaded)
+                    {
+                        if (loaded != null)
+                        {
+                            _messages.InsertRange(0, loaded);
+                            if (_messages.Count > MaxLogCount)
+                            {
+                                _messages.RemoveRange(0, _messages.Count - MaxLogCount);
+                            }
+                        }
+                        _isLoaded = true;
+                    }
+                    historyCopy = _messages.ToList();
+                }
+                _saveSemaphore.Release();
                 OnHistoryLoaded?.Invoke(this, historyCopy);
             }
         }
@@ -164,9 +179,10 @@ namespace PhotoOrganizerAI.Services
             try
             {
                 List<StatusMessage> copy;
-                lock (_lock) { copy = _messages.ToList(); }
+                string path;
+                lock (_lock) { copy = _messages.ToList(); path = _logPath; }
                 string json = JsonSerializer.Serialize(copy, new JsonSerializerOptions { WriteIndented = true });
-                await File.WriteAllTextAsync(_logPath, json);
+                await File.WriteAllTextAsync(path, json);
             }
             catch (Exception ex)
             {
