@@ -338,6 +338,7 @@ public partial class CacheService : IDisposable
         await _dbWriteLock.WaitAsync();
         try
         {
+            if (_memConnection == null) return -1;
             using var cmd = _memConnection.CreateCommand();
             // Check if photo exists in PhotoCache to satisfy constraints, otherwise we assume
             // the photo has been scanned before, and let's insert directly.
