@@ -141,7 +141,7 @@ public partial class CacheService : IDisposable
         {
             await SetupFolderDbAsync(_diskPath, _thumbDiskPath);
         }
-        catch (Exception ex) when (ex is SqliteException || ex.Message.Contains("corrupt", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("malformed", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("not a database", StringComparison.OrdinalIgnoreCase))
+        catch (Exception ex) when (ex is SqliteException { SqliteErrorCode: SQLitePCL.raw.SQLITE_CORRUPT or SQLitePCL.raw.SQLITE_NOTADB } || ex.Message.Contains("corrupt", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("malformed", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("not a database", StringComparison.OrdinalIgnoreCase))
         {
             _logger.LogError(ex, "Folder database at {Path} is corrupted. Creating backup and resetting...", _diskPath);
             var corruptedDiskPath = _diskPath;
