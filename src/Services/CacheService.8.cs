@@ -72,12 +72,16 @@ namespace PhotoOrganizerAI.Services
                 if (allAlbums.Count == 0)
                 {
                     // This runs only when the folder and profile filter matched nothing. It then
-                    // reads every row regardless of folder or profile, so albums saved without
-                    // those columns filled in still load.
+                    // also reads rows whose folder or profile column is empty, so albums saved
+                    // without those columns filled in still load.
                     using var fallbackCmd = _memConnection.CreateCommand();
                     fallbackCmd.CommandText = @"
                                 SELECT Id, AlbumName, DateRangeText, DestinationFolderPath, ParentAlbumId, AlbumGuid, PhotosJson, IsExpanded, CentroidLatitude, CentroidLongitude, GeoFenceRadiusMeters, DominantLocationName, ClusterEventName, IsSpatiotemporalEvent
-                                FROM EventAlbums";
+                                FROM EventAlbums
+                                WHERE (ScanFolder IS NULL OR ScanFolder = '' OR ScanFolder = @folder)
+                                  AND (ProfileId IS NULL OR ProfileId = '' OR ProfileId = @pid)";
+                    fallbackCmd.Parameters.AddWithValue("@folder", scanFolder);
+                    fallbackCmd.Parameters.AddWithValue("@pid", ActiveProfileId);
                     using var reader = await fallbackCmd.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
