@@ -348,7 +348,7 @@ namespace PhotoOrganizerAI.Services
                 await SaveProfileCoreAsync(profile);
             }
             catch (Exception ex) when (
-                ex is SqliteException ||
+                (ex is SqliteException sqlEx && (sqlEx.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT || sqlEx.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB)) ||
                 ex.Message.Contains("malformed", StringComparison.OrdinalIgnoreCase) ||
                 ex.Message.Contains("corrupt", StringComparison.OrdinalIgnoreCase) ||
                 ex.Message.Contains("not a database", StringComparison.OrdinalIgnoreCase))
