@@ -226,7 +226,10 @@ public partial class CacheService : IDisposable
                 foreach (var c in contactList)
                 {
                     c.ProfileId = pid;
+                    // The memory DB id stays on the object, since later updates by id target it first.
+                    int memId = c.Id;
                     await UpsertContactInternalAsync(_globalConnection, tx, c);
+                    if (_memConnection != null) c.Id = memId;
                 }
                 await tx.CommitAsync();
             }
