@@ -27,6 +27,8 @@ namespace PhotoOrganizerAI.Services
     public class FaceRecognitionService : IDisposable
     {
         private readonly ConcurrentStack<InferenceSession> _recognizerPool = new();
+        private volatile bool _recognizerPoolFilled;
+        private volatile int _recognizerSessionCount;
 
         // Bounded pool of YuNet FaceDetectorYN instances. A single YuNet instance is not
         // thread-safe, so each caller takes its own instance from this pool and returns it
@@ -183,6 +185,7 @@ namespace PhotoOrganizerAI.Services
         {
             if (!File.Exists(_recognizerModelPath))
             {
+                _recognizerPoolFilled = true;
                 return;
             }
 
@@ -198,6 +201,7 @@ namespace PhotoOrganizerAI.Services
                         };
                     var session = new InferenceSession(_recognizerModelPath, options);
                     _recognizerPool.Push(session);
+                    _recognizerSessionCount++;
                     _logger.LogInformation("SFace recognizer pool: session #{Index} loaded across NPU/GPU.", i);
                 }
                 catch (Exception ex)
@@ -208,6 +212,7 @@ namespace PhotoOrganizerAI.Services
                     break;
                 }
             }
+            _recognizerPoolFilled = true;
             _logger.LogInformation("SFace recognizer pool ready with {Count} session(s).", _recognizerPool.Count);
         }
 
@@ -321,9 +326,19 @@ namespace PhotoOrganizerAI.Services
                     new Memory<float>(floatRented, 0, TO_REMOVE),
                     new[] { 1, 3, 112, 112 });
 
-                // When both pooled sessions are busy, this call returns null instead of waiting.
-                // Callers then drop the face.
-                if (_recognizerPool.TryPop(out var session))
+                // When both pooled sessions are busy, this call waits for one to be returned.
+                // It returns null only when no session could be created or the service is disposed.
+                InferenceSession? session;
+                var spinner = new SpinWait();
+                while (!_recognizerPool.TryPop(out session))
+                {
+                    if (_disposed || (_recognizerPoolFilled && _recognizerSessionCount == 0))
+                    {
+                        return null;
+                    }
+                    spinner.SpinOnce();
+                }
+                if (session != null)
                 {
                     try
                     {
@@ -1091,14 +1106,16 @@ namespace PhotoOrganizerAI.Services
                 if (identity.RepresentativeEmbedding != null && identity.RepresentativeEmbedding.Length > 0)
                 {
                     // The first non-empty embedding fixes the dimension, at 4 bytes per float. A
-                    // representative of another length would throw on CopyTo, and any error here
-                    // ends the whole clustering run.
+                    // representative of another length is skipped.
                     if (embeddingDim == 0) embeddingDim = identity.RepresentativeEmbedding.Length / 4;
-                    var arr = new float[embeddingDim];
-                    System.Runtime.InteropServices.MemoryMarshal
-                        .Cast<byte, float>(identity.RepresentativeEmbedding.AsSpan())
-                        .CopyTo(arr.AsSpan());
-                    identEmbeds.Add(arr);
+                    if (identity.RepresentativeEmbedding.Length == embeddingDim * 4)
+                    {
+                        var arr = new float[embeddingDim];
+                        System.Runtime.InteropServices.MemoryMarshal
+                            .Cast<byte, float>(identity.RepresentativeEmbedding.AsSpan())
+                            .CopyTo(arr.AsSpan());
+                        identEmbeds.Add(arr);
+                    }
                 }
 
                 if (identity.KnownEmbeddings != null)
@@ -1649,7 +1666,7 @@ namespace PhotoOrganizerAI.Services
             foreach (var ident in validIdentities)
             {
                 var embeds = new List<float[]>();
-                if (ident.RepresentativeEmbedding != null && ident.RepresentativeEmbedding.Length > 0)
+                if (ident.RepresentativeEmbedding != null && ident.RepresentativeEmbedding.Length == dim * 4)
                 {
                     var arr = new float[dim];
                     System.Runtime.InteropServices.MemoryMarshal
