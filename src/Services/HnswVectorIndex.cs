@@ -113,7 +113,27 @@ namespace PhotoOrganizerAI.Services
                     // When a node with the same id is replaced, the old node's links stay in its
                     // neighbors' lists and now point to the new vector. The new node's own links
                     // are rebuilt below.
+                    var oldNode = _nodes[id];
                     _nodes[id] = newNode;
+                    if (_entryPointId == id)
+                    {
+                        // The replaced node was the entry point, so the entry point moves to one
+                        // of its old neighbors, taken from the highest level that has any.
+                        _entryPointId = -1;
+                        _maxLevel = -1;
+                        for (int l = oldNode.Level; l >= 0 && _entryPointId == -1; l--)
+                        {
+                            foreach (int nId in oldNode.Neighbors[l])
+                            {
+                                if (nId != id && _nodes.TryGetValue(nId, out var nNode))
+                                {
+                                    _entryPointId = nId;
+                                    _maxLevel = nNode.Level;
+                                    break;
+                                }
+                            }
+                        }
+                    }
                 }
 
                 // The first node becomes the entry point and gets no links.
@@ -125,8 +145,8 @@ namespace PhotoOrganizerAI.Services
                 }
 
                 int currObj = _entryPointId;
-                // The distance must be computed against the stored node. Because of the overwrite
-                // above, _entryPointId may equal id.
+                // The distance must be computed against the stored node. The entry point was moved
+                // above if it was the replaced node.
                 float currDist = ComputeCosineDistance(qVec, _nodes[currObj].Vector);
 
                 // 1. Greedy descent from top level down to insertLevel + 1
@@ -139,7 +159,9 @@ namespace PhotoOrganizerAI.Services
                         var neighbors = GetNeighborsSnapshot(currObj, level);
                         foreach (int neighborId in neighbors)
                         {
-                            if (_nodes.TryGetValue(neighborId, out var neighborNode))
+                            // Links left to a replaced id lead to the new, still unlinked node,
+                            // which is no way down.
+                            if (neighborId != id && _nodes.TryGetValue(neighborId, out var neighborNode))
                             {
                                 float d = ComputeCosineDistance(qVec, neighborNode.Vector);
                                 if (d < currDist)
@@ -157,6 +179,9 @@ namespace PhotoOrganizerAI.Services
                 for (int level = Math.Min(insertLevel, _maxLevel); level >= 0; level--)
                 {
                     var candidates = SearchLayer(qVec, currObj, _efConstruction, level);
+                    // A replaced id can be reached through its old links; the node is not its own
+                    // neighbor.
+                    candidates.RemoveAll(c => c.Id == id);
                     int maxM = (level == 0) ? _m0 : _m;
                     var selected = SelectNeighbors(candidates, maxM);
 
