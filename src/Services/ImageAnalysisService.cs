@@ -287,7 +287,8 @@ namespace PhotoOrganizerAI.Services
         {
             // Below 1.5 MP, for example 1200×1000, the image is flagged as low resolution. The
             // long cast avoids int overflow on very large images.
-            if ((long)img.Width * img.Height < 1500000) score.IsLowResolution = true;
+            long pixelCount = score.Width > 0 && score.Height > 0 ? (long)score.Width * score.Height : (long)img.Width * img.Height;
+            if (pixelCount < 1500000) score.IsLowResolution = true;
             // High Laplacian variance together with low focus is taken as noise rather than
             // detail. These flags are only ever set to true here, never cleared.
             if (variance > 800 && score.FocusScore < 45) score.IsGrainy = true;
@@ -656,9 +657,9 @@ namespace PhotoOrganizerAI.Services
                             }
                         }
                     }
-                    // Marks p1 as processed even when it formed no group, so later buckets skip it
-                    // as a starting point.
-                    processed.Add(p1.FilePath!);
+                    // Marks p1 as processed only when it formed a group, so later buckets can
+                    // still pair it otherwise.
+                    if (group.Count > 1) processed.Add(p1.FilePath!);
                 }
             }
         }
