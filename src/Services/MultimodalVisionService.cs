@@ -298,6 +298,10 @@ public class MultimodalVisionService : IDisposable
                 {
                     Cv2.CvtColor(resizedMat, rgbMat, ColorConversionCodes.GRAY2RGB);
                 }
+                else if (resizedMat.Channels() == 4)
+                {
+                    Cv2.CvtColor(resizedMat, rgbMat, ColorConversionCodes.BGRA2RGB);
+                }
                 else
                 {
                     resizedMat.CopyTo(rgbMat);
