@@ -707,7 +707,13 @@ public class ScanService : IDisposable
 
             var dirInfo = new DirectoryInfo(settings.FolderPath);
             return dirInfo
-                .EnumerateFiles("*.*", SearchOption.AllDirectories)
+                .EnumerateFiles("*.*", new EnumerationOptions
+                {
+                    RecurseSubdirectories = true,
+                    IgnoreInaccessible = true,
+                    AttributesToSkip = 0,
+                    MatchType = MatchType.Win32
+                })
                 .Where(fi => extensions.Contains(fi.Extension))
                 .ToList();
         }
@@ -769,6 +775,7 @@ public class ScanService : IDisposable
         // Only paths that exist at this moment are deleted and then removed from the cache. Cache
         // rows for files that were already gone are kept.
         var paths = filePaths.Where(File.Exists).ToList();
+        var failed = new ConcurrentBag<string>();
         if (paths.Count > 0)
         {
             int total = paths.Count;
@@ -780,8 +787,10 @@ public class ScanService : IDisposable
                 {
                     File.Delete(path);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    failed.Add(path);
+                    _logger.LogError(ex, "Delete failed: {File}", path);
                 }
 
                 int c = System.Threading.Interlocked.Increment(ref current);
@@ -796,6 +805,7 @@ public class ScanService : IDisposable
             });
         }
 
+        paths.RemoveAll(p => failed.Contains(p));
         await _cache.DeleteFromCacheAsync(paths);
     }
 
