@@ -270,9 +270,7 @@ public class ThumbnailService : IDisposable
             // it, the load runs directly.
             if (UiDispatcher.HasThreadAccess)
             {
-                var direct = await LoadFullImageInternalAsync(filePath, decodePixelWidth, ct);
-                if (direct != null) StoreBitmapLru(filePath, direct);
-                return direct;
+                return await LoadFullImageInternalAsync(filePath, decodePixelWidth, ct);
             }
 
             // This is assigned inside the dispatched callback and read once that callback has
@@ -283,7 +281,6 @@ public class ThumbnailService : IDisposable
                 dispatched = await LoadFullImageInternalAsync(filePath, decodePixelWidth, ct);
             });
 
-            if (dispatched != null) StoreBitmapLru(filePath, dispatched);
             return dispatched;
         }
         catch (OperationCanceledException)
