@@ -50,10 +50,9 @@ public sealed class PauseTokenSource
         TaskCompletionSource<bool>? tcs = _pausedTcs;
         if (tcs == null) return;
 
-        // Cancelling cancels the shared source, so every worker waiting on that pause throws, not
-        // just this one; after that, Resume's TrySetResult has no effect.
-        using var reg = ct.Register(() => tcs.TrySetCanceled(ct));
-        await tcs.Task.ConfigureAwait(false);
+        // Cancelling ends only this worker's wait; the shared source stays pending for the
+        // other waiters until Resume's TrySetResult completes it.
+        await tcs.Task.WaitAsync(ct).ConfigureAwait(false);
     }
 }
 
