@@ -39,9 +39,11 @@ public static class TimeZoneHelper
     /// <summary>Converts any UTC/Local datetime to exact India Standard Time.</summary>
     public static DateTime ToIst(DateTime dateTime)
     {
-        // Unspecified and Local values are relabelled as UTC without shifting, so a local time is
-        // converted as if it were already UTC.
-        var utc = dateTime.Kind == DateTimeKind.Utc ? dateTime : DateTime.SpecifyKind(dateTime, DateTimeKind.Utc);
+        // Unspecified values are relabelled as UTC without shifting; Local values are shifted
+        // to UTC before conversion.
+        var utc = dateTime.Kind == DateTimeKind.Utc ? dateTime
+            : dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime()
+            : DateTime.SpecifyKind(dateTime, DateTimeKind.Utc);
         return TimeZoneInfo.ConvertTimeFromUtc(utc, IstTimeZone);
     }
 
