@@ -139,7 +139,7 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 foreach (var p in photosToPaste)
                 {
-                    destAlbum!.Photos.Add(p);
+                    if (!destAlbum!.Photos.Contains(p)) destAlbum.Photos.Add(p);
                     p.IsAlbumSelected = false;
                     p.IsSelected = false;
                 }
@@ -151,7 +151,7 @@ namespace PhotoOrganizerAI.ViewModels
 
                 // When photos are cut, remove them from the source album
                 // so that metadata (cover photo, tags, IsChild state) stays consistent.
-                if (clip.IsCut && !string.IsNullOrEmpty(clip.SourceAlbumGuid))
+                if (clip.IsCut && !string.IsNullOrEmpty(clip.SourceAlbumGuid) && clip.SourceAlbumGuid != destAlbum.AlbumGuid)
                 {
                     // The source album is found only through photos still in the flat list whose
                     // parent album resolves. If no photo leads back to that album guid, the cut
@@ -162,9 +162,8 @@ namespace PhotoOrganizerAI.ViewModels
                     
                     if (sourceAlbum is not null)
                     {
-                        // This runs after the photos were added to the destination. If the
-                        // destination is the source album itself, the photos just pasted are
-                        // removed from it again.
+                        // This runs after the photos were added to the destination. The
+                        // destination is never the source album here, so pasted photos stay.
                         sourceAlbum.Photos = [.. sourceAlbum.Photos.Where(p => !clip.Paths.Contains(p.FilePath, StringComparer.OrdinalIgnoreCase))];
                         sourceAlbum.NotifyChanges();
                     }
@@ -441,9 +440,9 @@ namespace PhotoOrganizerAI.ViewModels
                             // runs. If an exception happens later, these records are kept but the
                             // bulk location update is lost.
                             await _cacheService.RecordGeocodeMismatchAsync(photo.FilePath, lat, lon, photo.LocationName, trueLocation).ConfigureAwait(false);
-                            // RunOnUi is not awaited, so LocationName may not have changed yet
-                            // when the grouping below reads it.
-                            RunOnUi(() => photo.LocationName = trueLocation);
+                            // The UI update is awaited, so LocationName has changed before
+                            // the grouping below reads it.
+                            await RunOnUiAsync(() => photo.LocationName = trueLocation);
                             updates.Add(photo);
                             correctedCount++;
                         }
