@@ -61,7 +61,7 @@ namespace PhotoOrganizerAI.ViewModels
                         ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif",
                         ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf"
                     };
-                    var diskFiles = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories)
+                    var diskFiles = Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                         .Where(f => supportedExtensions.Contains(Path.GetExtension(f)))
                         .ToList();
 
@@ -524,6 +524,11 @@ namespace PhotoOrganizerAI.ViewModels
                 // Undated photos all share this one name, so later undated photos can reuse its
                 // folder.
                 albumName = "Restored Photos";
+                var existingUndated = allAlbums.FirstOrDefault(a => string.Equals(a.Name, albumName, StringComparison.Ordinal));
+                if (existingUndated != null)
+                {
+                    return existingUndated;
+                }
             }
 
             var newAlbum = new EventAlbum
