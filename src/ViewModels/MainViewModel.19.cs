@@ -176,9 +176,21 @@ public partial class MainViewModel : ObservableObject
                 }
             }
 
-            // A null or empty DestinationFolderPath makes the Directory calls throw. Nothing
-            // catches that here, so the success status below is never posted.
-            ProcessAlbumRecursive(album, album.DestinationFolderPath);
+            // A null or empty DestinationFolderPath makes the Directory calls throw. That is
+            // caught here and reported in StatusText instead of the success status below.
+            try
+            {
+                ProcessAlbumRecursive(album, album.DestinationFolderPath);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error during physical folder save.");
+                _dispatcher?.TryEnqueue(() =>
+                {
+                    StatusText = $"Error during folder save: {ex.Message}";
+                });
+                return;
+            }
 
             // The success message is queued even when some copies failed or were skipped.
             // successCount is never shown.
@@ -190,8 +202,8 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The recursive copy runs synchronously on the caller's thread, because nothing is awaited
-    /// before it. It returns only after every file has been tried.
+    /// The recursive copy runs on a thread-pool thread and is awaited, so the caller's thread
+    /// stays free. It returns only after every file has been tried.
     /// </summary>
     private async Task CreateAlbumFoldersAsync(EventAlbum album)
     {
@@ -379,7 +391,7 @@ public partial class MainViewModel : ObservableObject
                 }
             }
 
-            ProcessAlbumRecursive(album, album.DestinationFolderPath);
+            await Task.Run(() => ProcessAlbumRecursive(album, album.DestinationFolderPath));
 
             // This lambda runs after the copy loop has finished, so it reads the final
             // successCount. The dialog needs a XamlRoot, which is taken from the main window's
