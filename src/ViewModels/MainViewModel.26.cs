@@ -75,7 +75,7 @@ public partial class MainViewModel : ObservableObject
         {
             try
             {
-                var imageFiles = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories)
+                var imageFiles = Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                                           .Where(f => supportedExtensions.Contains(Path.GetExtension(f)))
                                           .ToList();
 
