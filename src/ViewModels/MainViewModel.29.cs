@@ -35,7 +35,7 @@ public partial class MainViewModel : ObservableObject
             // 100), threshold 100 keeps only scores of exactly 100.
             double upper = FilterThreshold == 100 ? 100 : FilterThreshold + 10;
             candidates = _currentFilteredList.Where(p =>
-                p.OverallScore >= lower && (p.OverallScore < upper || (upper == 100d && p.OverallScore <= 100d)));
+                p.OverallScore >= lower && (p.OverallScore < upper || (lower == 100d && p.OverallScore <= 100d)));
         }
         else
         {
