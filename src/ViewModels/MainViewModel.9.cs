@@ -258,7 +258,7 @@ public partial class MainViewModel : ObservableObject
                 var clone = photo.Clone();
                 await analysisService.RefreshExifAsync(clone);
 
-                RunOnUi(() =>
+                await RunOnUiAsync(() =>
                 {
                     photo.DateTaken = clone.DateTaken;
                     photo.CameraMake = clone.CameraMake;
@@ -276,8 +276,7 @@ public partial class MainViewModel : ObservableObject
                         photo.LocationName = string.Empty;
                 });
 
-                // The enqueue may run before the UI copy-back above has run, because RunOnUi only
-                // schedules it.
+                // The UI copy-back above is awaited, so the save below holds the refreshed values.
                 _cacheService.EnqueueSave(photo);
             }
 
