@@ -88,10 +88,10 @@ public partial class MainViewModel
                 {
                     string fileName = Path.GetFileName(file);
                     // A path match wins over a file-name match; the name index keeps only the
-                    // first photo seen per name, so same-named files in different folders map to
-                    // that one record.
+                    // first photo seen per name, and a name match is used only when that record's
+                    // file is no longer on disk.
                     if (photosByPathDict.TryGetValue(file, out var existing) ||
-                        photosByNameDict.TryGetValue(fileName, out existing))
+                        (photosByNameDict.TryGetValue(fileName, out existing) && !File.Exists(existing.FilePath)))
                     {
                         // The matched record is repointed at the file found on disk, which also
                         // updates the shared snapshot object.
@@ -209,9 +209,10 @@ public partial class MainViewModel
                     // counting as a success, but still advances progress.
                     if (File.Exists(photo.FilePath) && !string.Equals(photo.FilePath, destPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        // Overwrite is true, so two photos with the same file name in one album
-                        // leave only the last one moved.
-                        File.Move(photo.FilePath, destPath, true);
+                        // An existing file at the destination is kept and this photo gets a
+                        // numbered name instead, "a_1.jpg" beside "a.jpg".
+                        destPath = GetAvailableMovePath(destPath);
+                        File.Move(photo.FilePath, destPath, false);
                         photo.FilePath = destPath;
                         // The new path is queued for saving per photo; the album snapshot is saved
                         // separately afterwards.
@@ -324,8 +325,7 @@ public partial class MainViewModel
                 return true;
             }
 
-            var parentRoot = EventAlbums.FirstOrDefault(root => root.SubAlbums != null && root.SubAlbums.Contains(album));
-            return parentRoot == null || !selectedAlbums.Contains(parentRoot);
+            return !selectedAlbums.Any(other => !ReferenceEquals(other, album) && ContainsDescendantAlbum(other, album));
         }).ToList();
 
         // 1. Calculate total physical photos count including nested
@@ -381,7 +381,8 @@ public partial class MainViewModel
                 {
                     if (File.Exists(photo.FilePath) && !string.Equals(photo.FilePath, destPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        File.Move(photo.FilePath, destPath, true);
+                        destPath = GetAvailableMovePath(destPath);
+                        File.Move(photo.FilePath, destPath, false);
                         photo.FilePath = destPath;
                         _cacheService.EnqueueSave(photo);
                         successCount++;
@@ -456,5 +457,33 @@ public partial class MainViewModel
                 }
             });
         });
+    }
+
+    private static bool ContainsDescendantAlbum(EventAlbum parent, EventAlbum target)
+    {
+        if (parent.SubAlbums == null)
+        {
+            return false;
+        }
+        return parent.SubAlbums.Contains(target) || parent.SubAlbums.Any(s => ContainsDescendantAlbum(s, target));
+    }
+
+    private static string GetAvailableMovePath(string path)
+    {
+        if (!File.Exists(path))
+        {
+            return path;
+        }
+        string dir = Path.GetDirectoryName(path) ?? string.Empty;
+        string name = Path.GetFileNameWithoutExtension(path);
+        string ext = Path.GetExtension(path);
+        int n = 1;
+        string candidate;
+        do
+        {
+            candidate = Path.Combine(dir, $"{name}_{n}{ext}");
+            n++;
+        } while (File.Exists(candidate));
+        return candidate;
     }
 }
