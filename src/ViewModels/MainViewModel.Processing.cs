@@ -60,9 +60,10 @@ namespace PhotoOrganizerAI.ViewModels
                 {
                     try
                     {
-                        // Enumeration covers all subfolders. An exception here is logged and stops
-                        // the scan, so only the files collected before it get audited.
-                        foreach (var file in Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories))
+                        // Enumeration covers all subfolders and skips those it may not read. Another
+                        // exception here is logged and stops the scan, so only the files collected
+                        // before it get audited.
+                        foreach (var file in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                         {
                             if (supportedExtensions.Contains(Path.GetExtension(file)))
                             {
@@ -312,7 +313,7 @@ namespace PhotoOrganizerAI.ViewModels
                         Padding = new Thickness(24, 8, 24, 8),
                         CornerRadius = new CornerRadius(12)
                     };
-                    closeBtn.Click += (s, e) => { if (window.Content?.XamlRoot != null) { var dlg = window.Content.XamlRoot.Content.FindDescendants<ContentDialog>().FirstOrDefault(d => d.Tag as string == "FolderAuditResultsDialog"); if (dlg != null) dlg.Hide(); } };
+                    closeBtn.Click += (s, e) => { if (window.Content?.XamlRoot != null) { var dlg = VisualTreeHelper.GetOpenPopupsForXamlRoot(window.Content.XamlRoot).Select(p => p.Child).OfType<ContentDialog>().FirstOrDefault(d => d.Tag as string == "FolderAuditResultsDialog"); if (dlg != null) dlg.Hide(); } };
 
                     var footer = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } }, Children = { closeBtn } };
                     Grid.SetColumn(closeBtn, 2);
@@ -601,16 +602,16 @@ namespace PhotoOrganizerAI.ViewModels
                                                 // subfolders. This keeps the search bounded, at the
                                                 // cost of possibly missing a match.
                                                 var files = Directory.EnumerateFiles(dir).Take(50).ToList();
+                                                var albumImageExts = new[] { ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif", ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf" };
                                                 var candidates = files.Where(f =>
                                                 {
                                                     var fName = Path.GetFileNameWithoutExtension(f);
-                                                    // Matching by prefix in either direction is loose.
-                                                    // "IMG" and "IMG_0042_edit" both match the key
-                                                    // "IMG_0042".
+                                                    // Only image files whose stem equals the key, or
+                                                    // normalizes to it, match the key "IMG_0042".
+                                                    if (!albumImageExts.Contains(Path.GetExtension(f).ToLowerInvariant())) return false;
                                                     return normalizeClusterKey(fName).Equals(baseName, StringComparison.OrdinalIgnoreCase) ||
                                                            fName.Equals(photo.FileName, StringComparison.OrdinalIgnoreCase) ||
-                                                           fName.StartsWith(baseName, StringComparison.OrdinalIgnoreCase) ||
-                                                           baseName.StartsWith(fName, StringComparison.OrdinalIgnoreCase);
+                                                           fName.Equals(baseName, StringComparison.OrdinalIgnoreCase);
                                                 }).ToList();
 
                                                 foreach (var found in candidates)
@@ -685,7 +686,7 @@ namespace PhotoOrganizerAI.ViewModels
                                                             else
                                                                 foundExact = f;
                                                         }
-                                                        else if (foundExact == null && foundWithExt == null && (stem.StartsWith(baseName, StringComparison.OrdinalIgnoreCase) || baseName.StartsWith(stem, StringComparison.OrdinalIgnoreCase)))
+                                                        else if (foundExact == null && foundWithExt == null && stem.Equals(Path.GetFileNameWithoutExtension(photo.FileName), StringComparison.OrdinalIgnoreCase))
                                                         {
                                                             if (exts.Contains(ext.ToLowerInvariant()))
                                                                 foundWithExt = f;
@@ -856,13 +857,11 @@ namespace PhotoOrganizerAI.ViewModels
                                             if (!string.IsNullOrWhiteSpace(parent) && Directory.Exists(parent))
                                             {
                                                 var fileName = Path.GetFileName(item.FilePath);
-                                                // Removes "_<digits>" just before the extension. For
-                                                // example, "IMG_0042_2.jpg" becomes "IMG_0042.jpg",
-                                                // and any file starting with that is deleted.
-                                                var baseName = System.Text.RegularExpressions.Regex.Replace(fileName, @"_\d+(?=\.[a-z]+$)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                                                
+                                                // Only a file with the item's own name is deleted, never
+                                                // its unnumbered original ("IMG_0042.jpg" for
+                                                // "IMG_0042_2.jpg").
                                                 var match = Directory.EnumerateFiles(parent)
-                                                    .FirstOrDefault(f => Path.GetFileName(f).StartsWith(baseName, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f).Equals(fileName, StringComparison.OrdinalIgnoreCase));
+                                                    .FirstOrDefault(f => Path.GetFileName(f).Equals(fileName, StringComparison.OrdinalIgnoreCase));
 
                                                 if (match != null)
                                                 {
@@ -957,9 +956,8 @@ namespace PhotoOrganizerAI.ViewModels
                                     if (!string.IsNullOrWhiteSpace(parent) && Directory.Exists(parent))
                                     {
                                         var fileName = Path.GetFileName(item.FilePath);
-                                        var base_name = System.Text.RegularExpressions.Regex.Replace(fileName, @"_\d+(?=\.[a-z]+$)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                         sourcePath = Directory.EnumerateFiles(parent)
-                                            .FirstOrDefault(f => Path.GetFileName(f).StartsWith(base_name, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f).Equals(fileName, StringComparison.OrdinalIgnoreCase));
+                                            .FirstOrDefault(f => Path.GetFileName(f).Equals(fileName, StringComparison.OrdinalIgnoreCase));
                                     }
                                 }
                             }
