@@ -545,7 +545,12 @@ public partial class MainViewModel
             var (sortedDisplayed, sortedPending) = await Task.Run(() =>
             {
                 var sd = SortAlbumsList(displayedSnapshot, sortOption);
-                var sp = pendingSnapshot != null ? SortAlbumsList(pendingSnapshot, sortOption) : null;
+                // The pending list starts with the sorted displayed albums, so the displayed list
+                // stays its prefix; the albums not yet shown are sorted after them.
+                var shown = new HashSet<EventAlbum>(displayedSnapshot, ReferenceEqualityComparer.Instance);
+                var sp = pendingSnapshot != null
+                    ? sd.Concat(SortAlbumsList(pendingSnapshot.Where(a => !shown.Contains(a)).ToList(), sortOption)).ToList()
+                    : null;
                 return (sd, sp);
             });
 
