@@ -626,10 +626,10 @@ namespace PhotoOrganizerAI.Views
                 if (group == null) return;
 
                 // Selects Missing items with the same file name, compared case-insensitively, that
-                // are not better than the clicked photo. The clicked photo itself can match if it
-                // is a Missing item, so it may be deleted along with the others.
+                // are not better than the clicked photo. The clicked photo itself is excluded, so
+                // only the other copies are deleted.
                 var matchingLowerMissing = group.Items
-                    .Where(i => i.Origin == AuditPhotoOrigin.MissingOnDisk &&
+                    .Where(i => i != item && i.Origin == AuditPhotoOrigin.MissingOnDisk &&
                                 string.Equals(i.FileName, item.FileName, StringComparison.OrdinalIgnoreCase) &&
                                 (i.Photo.OverallScore <= item.Photo.OverallScore || (Math.Abs(i.Photo.OverallScore - item.Photo.OverallScore) < 0.1 && i.Photo.FileSizeBytes <= item.Photo.FileSizeBytes)))
                     .ToList();
