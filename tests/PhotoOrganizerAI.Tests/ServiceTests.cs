@@ -119,6 +119,17 @@ public class ServiceTests
         index.Add(0, vectors[1]);
         Assert.Equal(300, index.Count);
         Assert.Contains(index.SearchKnn(vectors[1], 2), h => h.Id == 0 && h.Distance < 0.001f);
+
+        // Adding again the id of the entry point, whichever of two it is, keeps the other reachable.
+        index.Clear();
+        index.Add(0, vectors[0]);
+        index.Add(1, vectors[1]);
+        foreach (int again in new[] { 0, 1 })
+        {
+            index.Add(again, vectors[again]);
+            Assert.Equal(0, index.SearchKnn(vectors[0], 1)[0].Id);
+            Assert.Equal(1, index.SearchKnn(vectors[1], 1)[0].Id);
+        }
     }
 
     [Fact]
