@@ -237,11 +237,18 @@ public class AlbumTests
         await vm.PastePhotosCommand.ExecuteAsync(paris);
         Assert.Contains(r0, paris.Photos);
         Assert.Contains(r0, rome.Photos);
+        await vm.PastePhotosCommand.ExecuteAsync(paris); // the same copy again adds nothing
+        Assert.Single(paris.Photos, p => p == r0);
         p0.IsAlbumSelected = true;
         vm.CopyPhotosCommand.Execute(rome);
         await vm.PastePhotosCommand.ExecuteAsync(paris);
         Assert.Contains(p0, paris.Photos);
         Assert.Contains(p0, rome.Photos);
+        // Cut and pasted into its own album, a photo stays there.
+        r0.IsAlbumSelected = true;
+        vm.CutPhotosCommand.Execute(rome);
+        await vm.PastePhotosCommand.ExecuteAsync(rome);
+        Assert.Contains(r0, rome.Photos);
 
         // Dragging photos from one album onto another moves them; the albums tab stays in view.
         await vm.MovePhotosToAlbumAsync([p1.FilePath], paris, rome.AlbumGuid);

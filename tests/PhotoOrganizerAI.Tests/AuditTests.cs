@@ -107,10 +107,12 @@ public class AuditTests
         var dupDir = Path.Combine(ext, "Duplicates");
 
         // The dialog's buttons: move the selected missing copy of a; quick clean (delete every other missing
-        // duplicate); delete the selected in-album duplicate.
+        // duplicate); delete the selected in-album duplicate. The move and the delete also get a numbered copy of new.jpg
+        // that is no longer on disk, which leaves new.jpg alone.
+        AuditClusterItem Gone(string name) => new() { Photo = new PhotoScore { FilePath = Path.Combine(ext, name) } };
         var moveA = missingDups.Where(i => i.FileName == "a.jpg").ToList();
-        Assert.Equal(1, await vm.MoveSelectedMissingPhotosAsync(moveA, dupDir));
-        Assert.Equal(2, await vm.DeleteSelectedMissingFromDiskAsync(missingDups.Except(moveA).ToList()));
+        Assert.Equal(1, await vm.MoveSelectedMissingPhotosAsync([.. moveA, Gone("new_2.jpg")], dupDir));
+        Assert.Equal(2, await vm.DeleteSelectedMissingFromDiskAsync([.. missingDups.Except(moveA), Gone("new_3.jpg")]));
         Assert.Equal(1, await vm.DeleteSelectedInAlbumPhotosAsync(albumDups));
 
         Assert.Equal(new[] { "a.jpg" }, Names(dupDir));

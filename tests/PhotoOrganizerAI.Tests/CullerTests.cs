@@ -229,6 +229,13 @@ public class CullerTests
         foreach (var p in vm.Photos) p.IsSelected = true;
         var p2 = Photo(vm, "p2.jpg");
         vm.CullerSearchQuery = "p2";
+        // The 90 bucket holds scores from 90 up to, not including, 100.
+        p2.OverallScore = 100;
+        vm.ShowBucket = true;
+        vm.FilterThreshold = 90;
+        await vm.DeletePhotosInViewCommand.ExecuteAsync(null);
+        Assert.True(File.Exists(p2.FilePath));
+        vm.ShowBucket = false;
         vm.FilterThreshold = 0;
         await vm.DeletePhotosInViewCommand.ExecuteAsync(null);
         Assert.False(File.Exists(p2.FilePath));

@@ -92,6 +92,10 @@ public class ServiceTests
         copy.SubAlbums.Clear();
         await cache.SaveAlbumsAsync(folder, new List<EventAlbum> { copy });
         Assert.Empty(Assert.Single(await cache.LoadAlbumsAsync(folder, dict)).SubAlbums);
+
+        // Another profile with the same account email shares the folder's database; it has no albums and gets none of these.
+        cache.ActiveProfileId++;
+        Assert.Empty(await cache.LoadAlbumsAsync(folder, dict));
     }
 
     [Fact]
