@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace PhotoOrganizerAI.Models;
 
-// State carried by ref through the view model's recursive helpers (MainViewModel.18).
+// State carried by ref through the view model's recursive helpers (MainViewModel.Helpers).
 
 public struct AlbumCountContext
 {

@@ -1,4 +1,4 @@
-// FaceCluster is the older name of FaceIdentity, still used by MainViewModel.21.
+// FaceCluster is the older name of FaceIdentity, still used by MainViewModel.FaceClusters.
 global using FaceCluster = PhotoOrganizerAI.Services.FaceIdentity;
 
 using System.Collections.Generic;
