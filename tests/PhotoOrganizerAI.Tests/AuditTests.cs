@@ -5,7 +5,7 @@ using Xunit;
 namespace PhotoOrganizerAI.Tests;
 
 /// <summary>
-/// Folder audit, clustered duplicates and clean-up (J36–J39) on a scanned library folder and an external folder holding
+/// Folder audit, clustered duplicates and clean-up on a scanned library folder and an external folder holding
 /// an exact copy, a renamed copy, a lower-quality copy, a higher-quality copy and new photos.
 /// </summary>
 public class AuditTests

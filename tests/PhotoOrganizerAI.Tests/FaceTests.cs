@@ -11,7 +11,7 @@ using Xunit;
 namespace PhotoOrganizerAI.Tests;
 
 /// <summary>
-/// Faces and people (J40–J48) on face rows and embeddings written through CacheService; the
+/// Faces and people on face rows and embeddings written through CacheService; the
 /// detection models are absent here.
 /// </summary>
 public class FaceTests

@@ -92,7 +92,7 @@ public class LibraryTests
         Assert.NotEqual(PhotoStatus.Duplicate, vm.Photos.Single(p => p.FileName == left).Status);
     }
 
-    /// <summary>J9/J50: a trial scan takes only photos in the allowed folders taken inside the window.</summary>
+    /// <summary>A trial scan takes only photos in the allowed folders taken inside the window.</summary>
     [Fact]
     public async Task TrialScansOnlyItsScanArea()
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace PhotoOrganizerAI.Tests;
 
 /// <summary>
-/// Start and shell jobs (J1–J8) and the map tab (J25), through the view model App builds. Tests that await nothing still
+/// Start and shell jobs and the map tab, through the view model App builds. Tests that await nothing still
 /// return a Task: xunit waits out the async void work a void test starts, here each settings save's 3-second cloud-sync wait.
 /// </summary>
 public class ShellTests
@@ -41,7 +41,7 @@ public class ShellTests
         return folder;
     }
 
-    /// <summary>J1: the start reopens the last profile and its cached library, and ends the start-up progress.</summary>
+    /// <summary>The start reopens the last profile and its cached library, and ends the start-up progress.</summary>
     [Fact]
     public async Task StartRestoresTheLastProfileAndItsLibrary()
     {
@@ -58,7 +58,7 @@ public class ShellTests
         Assert.False(vm.IsOperationActive);
     }
 
-    /// <summary>J1/J12: at start, a checkpoint with nothing to resume, or with resuming turned off, is discarded without a prompt.</summary>
+    /// <summary>At start, a checkpoint with nothing to resume, or with resuming turned off, is discarded without a prompt.</summary>
     [Fact]
     public async Task StartDiscardsCheckpointsThatCannotBeResumed()
     {
@@ -77,7 +77,7 @@ public class ShellTests
         Assert.Null(settings.GetActiveScanCheckpoint());
     }
 
-    /// <summary>J2: the tab index drives the tab flags and the sidebar sections, and the tab is restored on the next start.</summary>
+    /// <summary>The tab index drives the tab flags and the sidebar sections, and the tab is restored on the next start.</summary>
     [Fact]
     public Task TabsSwitchTheSidebarSections()
     {
@@ -107,7 +107,7 @@ public class ShellTests
         return Task.CompletedTask;
     }
 
-    /// <summary>J3: the about dialog's statistics count the library's photos and the geotagged ones.</summary>
+    /// <summary>The about dialog's statistics count the library's photos and the geotagged ones.</summary>
     [Fact]
     public async Task AboutStatisticsCountTheLibrary()
     {
@@ -121,7 +121,7 @@ public class ShellTests
         Assert.Equal(vm.EventAlbums.Count, vm.TotalAlbumsCount);
     }
 
-    /// <summary>J4: the settings land in settings.json and a new start reads them back; relocating moves later settings to the chosen folder.</summary>
+    /// <summary>The settings land in settings.json and a new start reads them back; relocating moves later settings to the chosen folder.</summary>
     [Fact]
     public async Task SettingsPersistAndFollowTheRelocatedFile()
     {
@@ -176,7 +176,7 @@ public class ShellTests
         }
     }
 
-    /// <summary>J5: the theme reaches the window through ThemeChanged; size presets and the grid capacity set the item sizes and page sizes.</summary>
+    /// <summary>The theme reaches the window through ThemeChanged; size presets and the grid capacity set the item sizes and page sizes.</summary>
     [Fact]
     public Task ThemeAndSizePresetsSetTheLayout()
     {
@@ -210,7 +210,7 @@ public class ShellTests
         return Task.CompletedTask;
     }
 
-    /// <summary>J6: progress tokens, clamping and cancelling; status lines go to the activity history, which can be cleared.</summary>
+    /// <summary>Progress tokens, clamping and cancelling; status lines go to the activity history, which can be cleared.</summary>
     [Fact]
     public async Task ProgressStatusAndActivityHistory()
     {
@@ -252,7 +252,7 @@ public class ShellTests
         Assert.Empty(JsonSerializer.Deserialize<List<StatusMessage>>(File.ReadAllText(logFile))!);
     }
 
-    /// <summary>J7: what the window saves on closing (albums, cache) is on disk for the next start.</summary>
+    /// <summary>What the window saves on closing (albums, cache) is on disk for the next start.</summary>
     [Fact]
     public async Task SaveOnExitKeepsAlbumsForTheNextStart()
     {
@@ -279,7 +279,7 @@ public class ShellTests
         Assert.Equal(99, next.GetAllCachedScores().Single(p => p.FilePath == paris.FilePath).OverallScore);
     }
 
-    /// <summary>J8: the diagnostics text names the tier, the pipeline bounds and the compute device.</summary>
+    /// <summary>The diagnostics text names the tier, the pipeline bounds and the compute device.</summary>
     [Fact]
     public Task HardwareDiagnosticsDescribeTheMachine()
     {
@@ -295,7 +295,7 @@ public class ShellTests
         return Task.CompletedTask;
     }
 
-    /// <summary>J25: the map gets the geotagged photos, a date's thumbnails as base64, and a date opens as an album.</summary>
+    /// <summary>The map gets the geotagged photos, a date's thumbnails as base64, and a date opens as an album.</summary>
     [Fact]
     public async Task MapMarkersThumbnailsAndDateAlbum()
     {
