@@ -49,8 +49,8 @@ namespace PhotoOrganizerAI.Services
         {
             // Characters not allowed in file names are replaced by underscores so the account name
             // can be used as a folder; a blank value falls back to the shared local folder.
-            string safeGmail = string.IsNullOrWhiteSpace(email) ? "local@local" : string.Join("_", email.Split(Path.GetInvalidFileNameChars()));
-            string baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder, safeGmail);
+            string safeEmail = string.IsNullOrWhiteSpace(email) ? "local@local" : string.Join("_", email.Split(Path.GetInvalidFileNameChars()));
+            string baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder, safeEmail);
             Directory.CreateDirectory(baseDir);
             
             Logging.GlobalLogConfig.CurrentLogDirectory = Path.Combine(baseDir, "logs");

@@ -319,10 +319,10 @@ public class ContactSyncService
         // family name.
         if (person.TryGetProperty("names", out var namesElem) && namesElem.GetArrayLength() > 0)
         {
-            var firstName_obj = namesElem[0];
-            name = firstName_obj.TryGetProperty("displayName", out var dnElem) ? dnElem.GetString() ?? "" : "";
-            firstName = firstName_obj.TryGetProperty("givenName", out var gnElem) ? gnElem.GetString() ?? "" : "";
-            lastName = firstName_obj.TryGetProperty("familyName", out var fnElem) ? fnElem.GetString() ?? "" : "";
+            var nameElem = namesElem[0];
+            name = nameElem.TryGetProperty("displayName", out var dnElem) ? dnElem.GetString() ?? "" : "";
+            firstName = nameElem.TryGetProperty("givenName", out var gnElem) ? gnElem.GetString() ?? "" : "";
+            lastName = nameElem.TryGetProperty("familyName", out var fnElem) ? fnElem.GetString() ?? "" : "";
         }
 
         if (string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(firstName))

@@ -279,10 +279,10 @@ namespace PhotoOrganizerAI.Services
 
             // The buffer holds 3 channels × 112 × 112 = 37632 floats. The planes start at 0, 12544
             // and 25088, in the Mat's BGR order, as raw 0–255 values.
-            const int TO_REMOVE = 3 * 112 * 112; // 37632 floats = ~150 KB internal float buffer
+            const int tensorLength = 3 * 112 * 112; // 37632 floats = ~150 KB internal float buffer
             // The rented buffer may be longer than requested, so the tensor below is limited to
             // exactly 37632 elements.
-            float[] floatRented = ArrayPool<float>.Shared.Rent(TO_REMOVE);
+            float[] floatRented = ArrayPool<float>.Shared.Rent(tensorLength);
             try
             {
                 // The Mat row stride (Step) may be larger than 112*3 because of row padding,
@@ -323,7 +323,7 @@ namespace PhotoOrganizerAI.Services
                 // Wrap the filled pooled buffer into an ORT tensor; the pool array outlives
                 // the synchronous Run() call, so no extra copy is needed.
                 var inputTensor = new DenseTensor<float>(
-                    new Memory<float>(floatRented, 0, TO_REMOVE),
+                    new Memory<float>(floatRented, 0, tensorLength),
                     new[] { 1, 3, 112, 112 });
 
                 // When both pooled sessions are busy, this call waits for one to be returned.
@@ -555,13 +555,13 @@ namespace PhotoOrganizerAI.Services
                                     Cv2.CvtColor(finalFace, grayMat, ColorConversionCodes.BGR2GRAY);
                                     using var lap = new Mat();
                                     Cv2.Laplacian(grayMat, lap, MatType.CV_64F);
-                                    Cv2.MeanStdDev(lap, out _, out Scalar sciclop);
-                                    double varClop = sciclop.Val0 * sciclop.Val0;
+                                    Cv2.MeanStdDev(lap, out _, out Scalar stdDev);
+                                    double variance = stdDev.Val0 * stdDev.Val0;
                                     // Portrait crops need a Laplacian variance of at least 80.
                                     // This is looser than the 150 used for library photos.
-                                    if (varClop < 80.0)
+                                    if (variance < 80.0)
                                     {
-                                        _logger?.LogInformation("Contact photo rejected: face crop is blurry/unclear (variance: {Blur:F1} < 80.0)", varClop);
+                                        _logger?.LogInformation("Contact photo rejected: face crop is blurry/unclear (variance: {Blur:F1} < 80.0)", variance);
                                         return null;
                                     }
 
@@ -947,10 +947,10 @@ namespace PhotoOrganizerAI.Services
                         Cv2.CvtColor(cropped, grayMat, ColorConversionCodes.BGR2GRAY);
                         using var lap = new Mat();
                         Cv2.Laplacian(grayMat, lap, MatType.CV_64F);
-                        Cv2.MeanStdDev(lap, out _, out Scalar sci);
-                        double var = sci.Val0 * sci.Val0;
+                        Cv2.MeanStdDev(lap, out _, out Scalar stdDev);
+                        double variance = stdDev.Val0 * stdDev.Val0;
                         // Skip extremely blurry faces.
-                        if (var < 150.0) continue;
+                        if (variance < 150.0) continue;
 
                         // Pad the cropped Mat to a square with black before resizing
                         // so facial feature geometry is not distorted.
@@ -1007,8 +1007,8 @@ namespace PhotoOrganizerAI.Services
                         // pixel or less.
                         double nRatio = eyeDistForYaw > 1.0 ? (noseXRaw - rEyeXRaw) / eyeDistForYaw : 0.5;
                         double mY = (rEyeYRaw + lEyeYRaw) / 2.0;
-                        double agD = Math.Abs((rMouthYRaw + lMouthYRaw) / 2.0 - mY);
-                        double mRatio = agD > 1.0 ? (noseYRaw - mY) / agD : 0.5;
+                        double eyeMouthDist = Math.Abs((rMouthYRaw + lMouthYRaw) / 2.0 - mY);
+                        double mRatio = eyeMouthDist > 1.0 ? (noseYRaw - mY) / eyeMouthDist : 0.5;
 
                         string category;
                         // Roll is checked first, so a strongly tilted face is labelled Tilted

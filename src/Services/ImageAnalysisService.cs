@@ -559,13 +559,13 @@ namespace PhotoOrganizerAI.Services
                                 PopulatePostureAndAngle(p);
                         }
 
-                        bool woundDup = group.Any(p => p.SceneType.HasFlag(SceneType.Document));
+                        bool hasDocument = group.Any(p => p.SceneType.HasFlag(SceneType.Document));
                         bool hasVariedPosture = group.Select(p => p.PostureCategory).Where(c => !string.IsNullOrEmpty(c) && c != "Unknown").Distinct().Count() > 1;
 
                         // Documents, or groups of exact duplicates with one posture only, keep a
                         // single best photo. Every other group keeps one winner per posture and
                         // scene category.
-                        if (woundDup || (!hasVariedPosture && onlyExactDups))
+                        if (hasDocument || (!hasVariedPosture && onlyExactDups))
                         {
                             // A kept photo (the user's choice, or an earlier run's best) stays the
                             // best, so a rescan neither undoes the choice nor penalises it again.

@@ -388,14 +388,14 @@ public class ScanService : IDisposable
                         byte[]? fileBytes = null;
                         try
                         {
-                            var (fileBytes2, rawScore, metIoSuccess, _) = await _analysis.LoadBytesAndExifAsync(fi, ct);
+                            var (fileBytes2, rawScore, successBytes, _) = await _analysis.LoadBytesAndExifAsync(fi, ct);
 
                             fileBytes = fileBytes2;
                             score = rawScore;
 
                             // An unreadable file is saved with Review status rather than skipped,
                             // so it stays visible and is counted toward the progress total.
-                            if (!metIoSuccess)
+                            if (!successBytes)
                             {
                                 damagedFiles.Add(fi.FullName);
                                 score.Status = PhotoStatus.Review;
