@@ -165,7 +165,7 @@ public partial class CacheService : IDisposable
             var existingDbAlbums = new Dictionary<string, (long Id, string Name, string Range, string Dest, long? ParentId, string PhotosJson, bool IsExpanded, double? CLat, double? CLon, double? GeoRadius, string DomLocName, string ClusterName, bool IsSpatial)>();
             using (var getCmd = _memConnection.CreateCommand())
             {
-                getCmd.Transaction = (SqliteTransaction)tx;
+                getCmd.Transaction = tx;
                 getCmd.CommandText = "SELECT Id, AlbumGuid, AlbumName, DateRangeText, DestinationFolderPath, ParentAlbumId, PhotosJson, IsExpanded, CentroidLatitude, CentroidLongitude, GeoFenceRadiusMeters, DominantLocationName, ClusterEventName, IsSpatiotemporalEvent FROM EventAlbums WHERE ScanFolder = @folder AND ProfileId = @pid";
                 getCmd.Parameters.AddWithValue("@folder", scanFolder);
                 getCmd.Parameters.AddWithValue("@pid", ActiveProfileId);
@@ -205,7 +205,7 @@ public partial class CacheService : IDisposable
             // assigns every parameter before executing, so no values carry over from the previous
             // album.
             using var insertAlbumCmd = _memConnection.CreateCommand();
-            insertAlbumCmd.Transaction = (SqliteTransaction)tx;
+            insertAlbumCmd.Transaction = tx;
             insertAlbumCmd.CommandText = @"
                             INSERT INTO EventAlbums (ScanFolder, AlbumName, DateRangeText, DestinationFolderPath, ParentAlbumId, AlbumGuid, PhotosJson, IsExpanded, ProfileId, CentroidLatitude, CentroidLongitude, GeoFenceRadiusMeters, DominantLocationName, ClusterEventName, IsSpatiotemporalEvent)
                             VALUES (@folder, @name, @range, @dest, @parentId, @guid, @photosJson, @isExpanded, @pid, @cLat, @cLon, @geoRadius, @domLoc, @clusterName, @isSpatial);
@@ -227,7 +227,7 @@ public partial class CacheService : IDisposable
             var pInsIsSpatial = insertAlbumCmd.Parameters.Add("@isSpatial", SqliteType.Integer);
 
             using var updateAlbumCmd = _memConnection.CreateCommand();
-            updateAlbumCmd.Transaction = (SqliteTransaction)tx;
+            updateAlbumCmd.Transaction = tx;
             updateAlbumCmd.CommandText = @"
                             UPDATE EventAlbums SET AlbumName = @name, DateRangeText = @range, DestinationFolderPath = @dest, ParentAlbumId = @parentId, PhotosJson = @photosJson, IsExpanded = @isExpanded, CentroidLatitude = @cLat, CentroidLongitude = @cLon, GeoFenceRadiusMeters = @geoRadius, DominantLocationName = @domLoc, ClusterEventName = @clusterName, IsSpatiotemporalEvent = @isSpatial
                             WHERE Id = @id";
@@ -350,7 +350,7 @@ public partial class CacheService : IDisposable
                 // Deletions alone are enough to force a commit.
                 hasChanges = true;
                 using var delCmd = _memConnection.CreateCommand();
-                delCmd.Transaction = (SqliteTransaction)tx;
+                delCmd.Transaction = tx;
                 delCmd.CommandText = "DELETE FROM EventAlbums WHERE AlbumGuid = @guid";
                 var pDelGuid = delCmd.Parameters.Add("@guid", SqliteType.Text);
                 foreach (var g in toDelete)

@@ -287,8 +287,7 @@ namespace PhotoOrganizerAI.Services
             {
                 // The Mat row stride (Step) may be larger than 112*3 because of row padding,
                 // so rows are addressed by Step and pixels by 3 interleaved bytes.
-                int matStep = (int)alignedFace.Step();
-                int rowStride = matStep;  // Bytes in one row of the Mat
+                int rowStride = (int)alignedFace.Step();  // Bytes in one row of the Mat
                 int totalBytes = rowStride * 112;  // Total bytes to copy
 
                 // Pull raw bytes from the Mat through a pooled buffer.

@@ -70,7 +70,7 @@ namespace PhotoOrganizerAI.Services
             // Level 0 allows twice as many links as the upper levels.
             _m0 = 2 * m;
             _efConstruction = Math.Max(efConstruction, m);
-            _mL = 1.0 / Math.Log((double)m);
+            _mL = 1.0 / Math.Log(m);
         }
 
         private int GetRandomLevel()
