@@ -310,7 +310,7 @@ public class ThumbnailService : IDisposable
         return bitmap;
     }
 
-    public virtual async Task<BitmapImage?> LoadThumbnailAsync(string filePath, int targetSize = 512, CancellationToken ct = default)
+    public virtual async Task<BitmapImage?> LoadThumbnailAsync(string filePath, int targetSize = UniversalThumbnailSize, CancellationToken ct = default)
     {
         try
         {
