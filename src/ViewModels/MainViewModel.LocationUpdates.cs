@@ -55,11 +55,11 @@ public partial class MainViewModel : ObservableObject
 
         foreach (var album in albumsToUpdate)
         {
-            update_album(album, nearbyPathSet, loc);
+            UpdateAlbumLocation(album, nearbyPathSet, loc);
         }
     }
 
-    private void update_album(EventAlbum album, HashSet<string> nearbyPathSet, string? loc)
+    private void UpdateAlbumLocation(EventAlbum album, HashSet<string> nearbyPathSet, string? loc)
     {
         // The path set ignores case, so a photo matches even when its path differs only in letter
         // case.
@@ -78,7 +78,7 @@ public partial class MainViewModel : ObservableObject
         {
             foreach (var sub in album.SubAlbums)
             {
-                update_album(sub, nearbyPathSet, loc);
+                UpdateAlbumLocation(sub, nearbyPathSet, loc);
             }
         }
     }
@@ -87,14 +87,13 @@ public partial class MainViewModel : ObservableObject
     {
         var activeProfileAtStart = CurrentProfileId;
 
-        async Task action(PhotoScore p)
+        async Task ResolveAndSpreadLocationAsync(PhotoScore p)
         {
             // A photo without coordinates is looked up as NaN, which resolves to no name.
             var result = await _locationService.GetLocationNameAsync(p.Latitude ?? double.NaN, p.Longitude ?? double.NaN);
             if (!string.IsNullOrEmpty(result))
             {
-                var loc = result;
-                p.LocationName = loc;
+                p.LocationName = result;
 
                 // Identify similar photos
                 var nearbyPhotos = _allPhotosList.Where(p => 
@@ -109,9 +108,9 @@ public partial class MainViewModel : ObservableObject
                     {
                         // Nearby photos are renamed through the dispatcher, while p was set
                         // directly above; the two updates can land at different times.
-                        _dispatcher?.TryEnqueue(() => np.LocationName = loc);
+                        _dispatcher?.TryEnqueue(() => np.LocationName = result);
                     }
-                    UpdateAlbumLocations(nearbyPhotos, loc);
+                    UpdateAlbumLocations(nearbyPhotos, result);
                     _dispatcher?.TryEnqueue(() => ApplyFilter(-1));
 
                     // BEST-EFFORT: Write location back to the source file's EXIF.
@@ -122,7 +121,7 @@ public partial class MainViewModel : ObservableObject
                     photosToWrite.AddRange(nearbyPhotos);
                     // Not awaited: file writes run in the background and finish after the batch
                     // reports done.
-                    _ = WriteLocationMetadataAsync(photosToWrite, loc, activeProfileAtStart);
+                    _ = WriteLocationMetadataAsync(photosToWrite, result, activeProfileAtStart);
                 }
             }
         }
@@ -130,7 +129,7 @@ public partial class MainViewModel : ObservableObject
         var progressToken = BeginProgress("Resolving Location", "Resolving location");
         try
         {
-            await action(target);
+            await ResolveAndSpreadLocationAsync(target);
         }
         finally
         {
