@@ -43,36 +43,36 @@ namespace PhotoOrganizerAI.ViewModels
         };
 
         /// <summary>
-        /// This recursion adds the photos of the whole subtree into a.count; with 3 photos at the
+        /// This recursion adds the photos of the whole subtree into context.count; with 3 photos at the
         /// top and 2 in one subalbum, the total is 5.
         /// </summary>
-        private static void CountPhotosInAlbum(EventAlbum current, ref AlbumCountContext a)
+        private static void CountPhotosInAlbum(EventAlbum current, ref AlbumCountContext context)
         {
             // A null photo list counts as zero so that albums holding only subalbums still add up.
             int count = current.Photos?.Count ?? 0;
-            a.count += count;
+            context.count += count;
 
             if (current.SubAlbums != null)
             {
                 foreach (var sub in current.SubAlbums)
                 {
-                    CountPhotosInAlbum(sub, ref a);
+                    CountPhotosInAlbum(sub, ref context);
                 }
             }
         }
 
-        private static void CountPhotosInAlbumTree(EventAlbum current, ref AlbumTreeCountContext a)
+        private static void CountPhotosInAlbumTree(EventAlbum current, ref AlbumTreeCountContext context)
         {
             if (current.Photos != null)
             {
-                a.count += current.Photos.Count;
+                context.count += current.Photos.Count;
             }
 
             if (current.SubAlbums != null)
             {
                 foreach (var sub in current.SubAlbums)
                 {
-                    CountPhotosInAlbumTree(sub, ref a);
+                    CountPhotosInAlbumTree(sub, ref context);
                 }
             }
         }
@@ -99,7 +99,7 @@ namespace PhotoOrganizerAI.ViewModels
             return _cacheService.GetAllIdentitiesAsync();
         }
 
-        private static void StageSelected(IEnumerable<PhotoScore>? photos, ref SelectedCollectionContext a)
+        private static void StageSelected(IEnumerable<PhotoScore>? photos, ref SelectedCollectionContext context)
         {
             if (photos == null)
             {
@@ -110,9 +110,9 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 // The HashSet check keeps the first photo for each path, so a photo selected in
                 // several source lists is staged once.
-                if (p.IsSelected && a.selectedPaths.Add(p.FilePath))
+                if (p.IsSelected && context.selectedPaths.Add(p.FilePath))
                 {
-                    a.selectedPhotos.Add(p);
+                    context.selectedPhotos.Add(p);
                 }
             }
         }
@@ -222,7 +222,7 @@ namespace PhotoOrganizerAI.ViewModels
                    fileName.StartsWith("._", StringComparison.OrdinalIgnoreCase);
         }
 
-        private void PrepareDirectoryAttributes(string dir, ref DeleteEmptyFoldersContext a)
+        private void PrepareDirectoryAttributes(string dir, ref DeleteEmptyFoldersContext context)
         {
             try
             {
@@ -241,7 +241,7 @@ namespace PhotoOrganizerAI.ViewModels
             }
         }
 
-        private void EmptyFolderPass(string dir, bool isRoot, ref int passDeleted, ref DeleteEmptyFoldersContext a)
+        private void EmptyFolderPass(string dir, bool isRoot, ref int passDeleted, ref DeleteEmptyFoldersContext context)
         {
             // 1. First recurse into child directories bottom-up
             string[] subDirs;
@@ -261,7 +261,7 @@ namespace PhotoOrganizerAI.ViewModels
             {
                 // Children are handled before the parent, so a chain of nested empty folders can
                 // be removed in one pass, because each parent sees its children already gone.
-                EmptyFolderPass(subDir, false, ref passDeleted, ref a);
+                EmptyFolderPass(subDir, false, ref passDeleted, ref context);
             }
 
             // 2. If it's not the root directory, check if it's empty
@@ -308,7 +308,7 @@ namespace PhotoOrganizerAI.ViewModels
                         if (System.IO.Directory.GetFiles(dir).Length == 0)
                         {
                             // Strip Read-Only, Hidden, System attributes before deletion
-                            PrepareDirectoryAttributes(dir, ref a);
+                            PrepareDirectoryAttributes(dir, ref context);
 
                             // It is empty! Delete it
                             try
@@ -318,10 +318,10 @@ namespace PhotoOrganizerAI.ViewModels
                                 // The counter is updated with Interlocked and the list under a
                                 // lock, so passes can share one context; the Contains check keeps
                                 // a path from being recorded twice across passes.
-                                lock (a.deletedList)
+                                lock (context.deletedList)
                                 {
-                                    if (!a.deletedList.Contains(dir))
-                                        a.deletedList.Add(dir);
+                                    if (!context.deletedList.Contains(dir))
+                                        context.deletedList.Add(dir);
                                 }
                             }
                         catch (Exception initialEx)
@@ -335,10 +335,10 @@ namespace PhotoOrganizerAI.ViewModels
                                 System.IO.File.SetAttributes(dir, FileAttributes.Directory);
                                 System.IO.Directory.Delete(dir, recursive: false);
                                 Interlocked.Increment(ref passDeleted);
-                                lock (a.deletedList)
+                                lock (context.deletedList)
                                 {
-                                    if (!a.deletedList.Contains(dir))
-                                        a.deletedList.Add(dir);
+                                    if (!context.deletedList.Contains(dir))
+                                        context.deletedList.Add(dir);
                                 }
                             }
                             catch (Exception ex)
@@ -355,34 +355,34 @@ namespace PhotoOrganizerAI.ViewModels
                 }
             }
         }
-        private static void AddUnique(ulong key, PhotoScore ps, ref LocateDuplicatesContext a)
+        private static void AddUnique(ulong key, PhotoScore ps, ref LocateDuplicatesContext context)
         {
-            if (!a.buckets.TryGetValue(key, out var list))
+            if (!context.buckets.TryGetValue(key, out var list))
             {
                 list = new List<PhotoScore>();
-                a.buckets[key] = list;
+                context.buckets[key] = list;
                 // Each bucket keeps its own case-insensitive set of paths, so the same file added
                 // under a different casing of its path is stored once.
-                a.bucketTrack[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                context.bucketTrack[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             }
 
-            if (a.bucketTrack[key].Add(ps.FilePath))
+            if (context.bucketTrack[key].Add(ps.FilePath))
             {
                 list.Add(ps);
             }
         }
 
-        private static bool HashMatchesFast(ulong hash, ref BucketSearchStateContext a)
+        private static bool HashMatchesFast(ulong hash, ref BucketSearchStateContext context)
         {
             // An exact hash match returns at once without any similarity scoring.
-            if (a.albumHashes.Contains(hash)) return true;
+            if (context.albumHashes.Contains(hash)) return true;
 
             // Hashes sharing the top 16 bits fall in one bucket, so the similarity scan only
             // compares hashes that already agree on those bits. A near match that differs in any
             // of them is not found here.
             const ulong mask = 0xFFFF000000000000uL; // High 16 bits
             ulong bucketKey = hash & mask;
-            if (a.albumBuckets.TryGetValue(bucketKey, out var bucketList))
+            if (context.albumBuckets.TryGetValue(bucketKey, out var bucketList))
             {
                 for (int i = 0; i < bucketList.Count; i++)
                 {
