@@ -29,9 +29,9 @@ public partial class MainViewModel : ObservableObject
         {
             int successCount = 0;
 
-            // Despite its name, this helper does not call itself. Sub-albums are copied one level
-            // deep only, and the SubAlbums of a sub-album are never visited.
-            void ProcessAlbumRecursive(EventAlbum currentAlbum, string currentDestPath)
+            // Sub-albums are copied one level deep only, and the SubAlbums of a sub-album are
+            // never visited.
+            void CopyAlbumPhotos(EventAlbum currentAlbum, string currentDestPath)
             {
                 // If an album has sub-albums, each sub-album gets its own folder and the album's
                 // loose photos go to "non-organized-photos". Without sub-albums, the photos go
@@ -180,7 +180,7 @@ public partial class MainViewModel : ObservableObject
             // caught here and reported in StatusText instead of the success status below.
             try
             {
-                ProcessAlbumRecursive(album, album.DestinationFolderPath);
+                CopyAlbumPhotos(album, album.DestinationFolderPath);
             }
             catch (Exception ex)
             {
@@ -202,7 +202,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The recursive copy runs on a thread-pool thread and is awaited, so the caller's thread
+    /// The copy runs on a thread-pool thread and is awaited, so the caller's thread
     /// stays free. It returns only after every file has been tried.
     /// </summary>
     private async Task CreateAlbumFoldersAsync(EventAlbum album)
@@ -228,7 +228,7 @@ public partial class MainViewModel : ObservableObject
             int totalPhotos = album.TotalPhotosCount;
             int processedPhotos = 0;
 
-            void ProcessAlbumRecursive(EventAlbum currentAlbum, string currentDestPath)
+            void CopyAlbumPhotos(EventAlbum currentAlbum, string currentDestPath)
             {
                 // A blank destination path stops the copy silently. The completion dialog then
                 // reports 0 photos copied.
@@ -391,7 +391,7 @@ public partial class MainViewModel : ObservableObject
                 }
             }
 
-            await Task.Run(() => ProcessAlbumRecursive(album, album.DestinationFolderPath));
+            await Task.Run(() => CopyAlbumPhotos(album, album.DestinationFolderPath));
 
             // This lambda runs after the copy loop has finished, so it reads the final
             // successCount. The dialog needs a XamlRoot, which is taken from the main window's

@@ -505,11 +505,10 @@ namespace PhotoOrganizerAI.ViewModels
         }
 
         /// <summary>
-        /// Despite its name, this only opens the album's destination folder in the shell and moves
-        /// nothing. A missing or empty path does nothing, and an unsaved folder only sets status
+        /// A missing or empty path does nothing, and an unsaved folder only sets status
         /// text.
         /// </summary>
-        public async Task MoveAlbumAsync(EventAlbum album)
+        public async Task OpenAlbumDestinationFolderAsync(EventAlbum album)
         {
             if (album == null || string.IsNullOrEmpty(album.DestinationFolderPath)) return;
             if (!Directory.Exists(album.DestinationFolderPath))
