@@ -91,7 +91,7 @@ public partial class MainViewModel
             // it is awaited, so plain increments are enough.
             await Task.Run(() =>
             {
-                foreach (var phi in selected)
+                foreach (var photo in selected)
                 {
                     try
                     {
@@ -99,15 +99,15 @@ public partial class MainViewModel
                         // path, so File.Copy never overwrites and duplicate file names from
                         // different sources both land.
                         string destPath = GalleryFileOperations.ResolveNonConflictPath(
-                            System.IO.Path.Combine(destDir, phi.FileName));
-                        System.IO.File.Copy(phi.FilePath, destPath);
+                            System.IO.Path.Combine(destDir, photo.FileName));
+                        System.IO.File.Copy(photo.FilePath, destPath);
                         success++;
                     }
                     catch (Exception ex)
                     {
                         // One failed file is logged and counted; the loop keeps going so one bad
                         // file does not stop the rest.
-                        _logger?.LogError(ex, "Error copying {File}", phi.FileName);
+                        _logger?.LogError(ex, "Error copying {File}", photo.FileName);
                         fail++;
                     }
                 }
@@ -139,18 +139,18 @@ public partial class MainViewModel
         {
             await Task.Run(() =>
             {
-                foreach (var phi in selected)
+                foreach (var photo in selected)
                 {
                     try
                     {
                         string destPath = GalleryFileOperations.ResolveNonConflictPath(
-                            System.IO.Path.Combine(destDir, phi.FileName));
-                        System.IO.File.Move(phi.FilePath, destPath);
-                        moved.Add(phi);
+                            System.IO.Path.Combine(destDir, photo.FileName));
+                        System.IO.File.Move(photo.FilePath, destPath);
+                        moved.Add(photo);
                     }
                     catch (Exception ex)
                     {
-                        _logger?.LogError(ex, "Error moving {File}", phi.FileName);
+                        _logger?.LogError(ex, "Error moving {File}", photo.FileName);
                         fail++;
                     }
                 }
