@@ -36,8 +36,8 @@ namespace PhotoOrganizerAI.ViewModels
         [ObservableProperty] public partial string SignInButtonText { get; set; } = "Sign In";
         [ObservableProperty] public partial string GoogleEmail { get; set; } = string.Empty;
         [ObservableProperty] public partial string MicrosoftEmail { get; set; } = string.Empty;
-        [ObservableProperty] public partial string SignInGoogleButtonText { get; set; } = "Sign in with Microsoft";
-        [ObservableProperty] public partial string SignInMicrosoftButtonText { get; set; } = "Sign in with Google";
+        [ObservableProperty] public partial string SignInMicrosoftButtonText { get; set; } = "Sign in with Microsoft";
+        [ObservableProperty] public partial string SignInGoogleButtonText { get; set; } = "Sign in with Google";
         [ObservableProperty] public partial string Tier { get; set; } = string.Empty;
 
         // Usage credit tracking
