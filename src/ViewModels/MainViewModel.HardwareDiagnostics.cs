@@ -148,13 +148,12 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Delegates to the fuller constructor with null vision and face services; the casts choose
-    /// that overload.
+    /// Delegates to the fuller constructor with null vision and face services.
     /// </summary>
     public MainViewModel(ILogger<MainViewModel> logger, ScanService scanService, CacheService cacheService, 
         ThumbnailService thumbnailService, GpuAccelerationService gpu, StoreService storeService,
         AuthenticationService authService, LocalSettingsService settingsService, LocationService locationService, 
         ActivityLogService activityLogService, CloudSyncService cloudSyncService, ExifWriterService exifWriterService, 
-        IHardwareClassificationService? hardwareClassification = null) : this(logger, scanService, cacheService, thumbnailService, gpu, storeService, authService, settingsService, locationService, activityLogService, cloudSyncService, exifWriterService, hardwareClassification, (MultimodalVisionService?)null, (FaceRecognitionService?)null)
+        IHardwareClassificationService? hardwareClassification = null) : this(logger, scanService, cacheService, thumbnailService, gpu, storeService, authService, settingsService, locationService, activityLogService, cloudSyncService, exifWriterService, hardwareClassification, null, null)
     { }
 }

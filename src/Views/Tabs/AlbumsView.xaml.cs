@@ -92,8 +92,8 @@ namespace PhotoOrganizerAI.Views.Tabs
         {
             if (sender is ItemsWrapGrid wrapGrid)
             {
-                wrapGrid.ItemWidth = (double)AppLayoutConfig.Instance.AlbumGridItemSize;
-                wrapGrid.ItemHeight = (double)AppLayoutConfig.Instance.AlbumGridItemSize;
+                wrapGrid.ItemWidth = AppLayoutConfig.Instance.AlbumGridItemSize;
+                wrapGrid.ItemHeight = AppLayoutConfig.Instance.AlbumGridItemSize;
                 
                 lock (_activeWrapGrids)
                 {
