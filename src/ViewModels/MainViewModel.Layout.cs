@@ -99,10 +99,8 @@ namespace PhotoOrganizerAI.ViewModels
         {
             if (width <= 0 || height <= 0) return;
 
-            // Preset 0 takes its size from ProgressThrottleMs; presets 1-5 map to fixed sizes, and
-            // any other value falls back to 250.
-            double baseRawItemSize = CullerThumbnailSizePreset == 0 ? ProgressThrottleMs : (CullerThumbnailSizePreset == 1 ? 195 : (CullerThumbnailSizePreset == 2 ? 250 : (CullerThumbnailSizePreset == 3 ? 400 : (CullerThumbnailSizePreset == 4 ? 500 : (CullerThumbnailSizePreset == 5 ? 700 : 250)))));
-            double baseItemSize = baseRawItemSize;
+            // Presets 0-5 map to fixed sizes, and any other value falls back to 250.
+            double baseItemSize = CullerThumbnailSizePreset == 0 ? 150 : (CullerThumbnailSizePreset == 1 ? 195 : (CullerThumbnailSizePreset == 2 ? 250 : (CullerThumbnailSizePreset == 3 ? 400 : (CullerThumbnailSizePreset == 4 ? 500 : (CullerThumbnailSizePreset == 5 ? 700 : 250)))));
 
             // FIXED VIEWPORT MATH: Create a stable layout mathematically immune to scrollbars or text wrapping.
             double safeWidth = Math.Max(baseItemSize, width - 54);
@@ -131,12 +129,10 @@ namespace PhotoOrganizerAI.ViewModels
             }
 
             {
-                int localPageSize = currentCapacity;
-
                 // Update page size and total pages IMMEDIATELY if capacity changed
-                if (PageSize != localPageSize)
+                if (PageSize != currentCapacity)
                 {
-                    PageSize = localPageSize;
+                    PageSize = currentCapacity;
                     capacityChanged = true;
 
                     if (_currentFilteredList != null && PageSize > 0)
@@ -150,7 +146,7 @@ namespace PhotoOrganizerAI.ViewModels
                 }
                 
                 // Always save current capacity
-                if (localPageSize > 0) _lastKnownCullerPageSize = localPageSize;
+                if (currentCapacity > 0) _lastKnownCullerPageSize = currentCapacity;
             }
 
             AppLayoutConfig.Instance.CullerGridItemSize = CullerGridItemSize;
