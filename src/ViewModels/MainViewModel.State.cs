@@ -51,7 +51,7 @@ namespace PhotoOrganizerAI.ViewModels
         private string? _lastReportedStage;
 
         // Scan settings (persisted)
-        [ObservableProperty] private double _faceMatchThreshold = 0.36;
+        [ObservableProperty] private double _faceMatchThreshold = FaceRecognitionService.DefaultMatchThreshold;
         [ObservableProperty] private double _faceDetectionMaxImageSize = 512;
         [ObservableProperty] private bool _enableDecodeSemaphore = true;
         [ObservableProperty] private double _decodeSemaphoreBound = Environment.ProcessorCount;
