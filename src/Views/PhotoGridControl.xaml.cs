@@ -199,12 +199,12 @@ public sealed partial class PhotoGridControl : UserControl
 
     private void TileWrapGrid_Loaded(object sender, RoutedEventArgs e)
     {
-        if (sender is Microsoft.UI.Xaml.Controls.ItemsWrapGrid wfp)
+        if (sender is Microsoft.UI.Xaml.Controls.ItemsWrapGrid wrapGrid)
         {
             // Also applied when the panel loads, because ItemsPanelRoot is null until the wrap
             // grid exists.
-            wfp.ItemWidth = PhotoOrganizerAI.ViewModels.AppLayoutConfig.Instance.CullerGridItemSize;
-            wfp.ItemHeight = PhotoOrganizerAI.ViewModels.AppLayoutConfig.Instance.CullerGridItemSize;
+            wrapGrid.ItemWidth = PhotoOrganizerAI.ViewModels.AppLayoutConfig.Instance.CullerGridItemSize;
+            wrapGrid.ItemHeight = PhotoOrganizerAI.ViewModels.AppLayoutConfig.Instance.CullerGridItemSize;
         }
     }
 
@@ -212,10 +212,10 @@ public sealed partial class PhotoGridControl : UserControl
     {
         // Ignores non-positive sizes; the panel keeps its last item size.
         if (size <= 0) return;
-        if (PhotoListView?.ItemsPanelRoot is Microsoft.UI.Xaml.Controls.ItemsWrapGrid wfp)
+        if (PhotoListView?.ItemsPanelRoot is Microsoft.UI.Xaml.Controls.ItemsWrapGrid wrapGrid)
         {
-            wfp.ItemWidth = size;
-            wfp.ItemHeight = size;
+            wrapGrid.ItemWidth = size;
+            wrapGrid.ItemHeight = size;
         }
     }
 
