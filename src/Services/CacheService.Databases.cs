@@ -387,12 +387,12 @@ public partial class CacheService : IDisposable
 
         // Collapse double backslashes (must preserve UNC prefix if present)
         var isUncShare = path.StartsWith(@"\\");
-        string eraseCollapse;
+        string collapsed;
         while (path.Contains(@"\\"))
         {
-            eraseCollapse = path.Replace(@"\\", @"\");
-            if (eraseCollapse == path) break;
-            path = eraseCollapse;
+            collapsed = path.Replace(@"\\", @"\");
+            if (collapsed == path) break;
+            path = collapsed;
         }
         // Restores the UNC prefix that the collapse loop reduced to one backslash, so
         // "\\server\share" keeps pointing at the share rather than a rooted local path.

@@ -324,7 +324,7 @@ public class MultimodalVisionService : IDisposable
                     // Maps bytes 0..255 to -1..1, e.g. 0 gives -1, 255 gives 1, 128 gives about
                     // 0.004.
                     const float scale = 2f / 255f;
-                    int stride2pixs = pixelCount * 2;
+                    int bluePlaneOffset = pixelCount * 2;
                     
                     // Converts interleaved HWC pixels into planar CHW order: all R values, then
                     // all G, then all B.
@@ -333,7 +333,7 @@ public class MultimodalVisionService : IDisposable
                         int offset = j * 3;
                         srcFloats[j] = srcBytes[offset] * scale - 1f;
                         srcFloats[pixelCount + j] = srcBytes[offset + 1] * scale - 1f;
-                        srcFloats[stride2pixs + j] = srcBytes[offset + 2] * scale - 1f;
+                        srcFloats[bluePlaneOffset + j] = srcBytes[offset + 2] * scale - 1f;
                     }
 
                     var input = new DenseTensor<float>(
