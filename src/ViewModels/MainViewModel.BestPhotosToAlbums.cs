@@ -56,13 +56,8 @@ namespace PhotoOrganizerAI.ViewModels
                 // score yet.
                 if (diskMissingScores.Count == 0)
                 {
-                    var supportedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-                    {
-                        ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif",
-                        ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf"
-                    };
-                    var diskFiles = Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
-                        .Where(f => supportedExtensions.Contains(Path.GetExtension(f)))
+                    var diskFiles = Directory.EnumerateFiles(folderPath, "*.*", ReadableSubfolders)
+                        .Where(f => AuditImageExtensions.Contains(Path.GetExtension(f)))
                         .ToList();
 
                     List<PhotoScore> existingPhotos;

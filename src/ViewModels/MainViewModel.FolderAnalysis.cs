@@ -22,12 +22,6 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void RunFolderAnalysis(string folderPath, List<PhotoScore>? diskMissingPhotos, ref List<AuditClusterGroup> results)
     {
-        var supportedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif",
-            ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf"
-        };
-
         UpdateProgress(5, "Gathering photos from library & disk...", $"Analyzing {Path.GetFileName(folderPath)}");
 
         // 1. Gather photos from the current library session FIRST (to cross-match)
@@ -75,8 +69,8 @@ public partial class MainViewModel : ObservableObject
         {
             try
             {
-                var imageFiles = Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
-                                          .Where(f => supportedExtensions.Contains(Path.GetExtension(f)))
+                var imageFiles = Directory.EnumerateFiles(folderPath, "*.*", ReadableSubfolders)
+                                          .Where(f => AuditImageExtensions.Contains(Path.GetExtension(f)))
                                           .ToList();
 
                 foreach (var file in imageFiles)

@@ -35,12 +35,6 @@ namespace PhotoOrganizerAI.ViewModels
 
             try
             {
-                var supportedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-                {
-                    ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif",
-                    ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf"
-                };
-
                 List<PhotoScore> allPhotos;
                 // Copying under the lock gives a stable list to index while other code may change
                 // _allPhotosList.
@@ -63,9 +57,9 @@ namespace PhotoOrganizerAI.ViewModels
                         // Enumeration covers all subfolders and skips those it may not read. Another
                         // exception here is logged and stops the scan, so only the files collected
                         // before it get audited.
-                        foreach (var file in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
+                        foreach (var file in Directory.EnumerateFiles(folderPath, "*.*", ReadableSubfolders))
                         {
-                            if (supportedExtensions.Contains(Path.GetExtension(file)))
+                            if (AuditImageExtensions.Contains(Path.GetExtension(file)))
                             {
                                 diskFiles.Add(file);
                             }
@@ -602,13 +596,12 @@ namespace PhotoOrganizerAI.ViewModels
                                                 // subfolders. This keeps the search bounded, at the
                                                 // cost of possibly missing a match.
                                                 var files = Directory.EnumerateFiles(dir).Take(50).ToList();
-                                                var albumImageExts = new[] { ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif", ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf" };
                                                 var candidates = files.Where(f =>
                                                 {
                                                     var fName = Path.GetFileNameWithoutExtension(f);
                                                     // Only image files whose stem equals the key, or
                                                     // normalizes to it, match the key "IMG_0042".
-                                                    if (!albumImageExts.Contains(Path.GetExtension(f).ToLowerInvariant())) return false;
+                                                    if (!AuditImageExtensions.Contains(Path.GetExtension(f))) return false;
                                                     return normalizeClusterKey(fName).Equals(baseName, StringComparison.OrdinalIgnoreCase) ||
                                                            fName.Equals(photo.FileName, StringComparison.OrdinalIgnoreCase) ||
                                                            fName.Equals(baseName, StringComparison.OrdinalIgnoreCase);
@@ -966,16 +959,7 @@ namespace PhotoOrganizerAI.ViewModels
                             {
                                 // Name clashes get "_1", "_2", and so on. For example, with
                                 // "a.jpg" already present, the file becomes "a_1.jpg".
-                                var destPath = Path.Combine(destinationFolder, Path.GetFileName(sourcePath));
-                                
-                                int count = 1;
-                                while (File.Exists(destPath))
-                                {
-                                    var name = Path.GetFileNameWithoutExtension(sourcePath);
-                                    var ext = Path.GetExtension(sourcePath);
-                                    destPath = Path.Combine(destinationFolder, $"{name}_{count}{ext}");
-                                    count++;
-                                }
+                                var destPath = GetAvailableMovePath(Path.Combine(destinationFolder, Path.GetFileName(sourcePath)));
 
                                 // The no-overwrite move can still fail if another file appears at
                                 // the target after the existence check. The catch below skips that

@@ -30,6 +30,21 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private const int ProgressThrottleMs = 150;
 
+    /// <summary>
+    /// The photo and camera-raw extensions that the folder audits and the best-photo move look for,
+    /// compared without regard to case.
+    /// </summary>
+    private static readonly HashSet<string> AuditImageExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".jpg", ".jpeg", ".png", ".webp", ".heic", ".heif", ".bmp", ".tiff", ".tif",
+        ".dng", ".cr2", ".cr3", ".nef", ".arw", ".rw2", ".orf", ".pef", ".raf"
+    };
+
+    /// <summary>
+    /// Lists files through all subfolders, skipping the folders that cannot be read.
+    /// </summary>
+    private static readonly EnumerationOptions ReadableSubfolders = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+
     private readonly ILogger<MainViewModel> _logger;
     private readonly ScanService _scanService;
     private readonly CacheService _cacheService;
