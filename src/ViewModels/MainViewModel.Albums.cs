@@ -165,8 +165,6 @@ public partial class MainViewModel : ObservableObject
     {
         if (target == null || sourceList == null || sourceList.Count == 0) return;
 
-        // Sources are looked up only at root level or one level down. A deeper source is not
-        // detached before it is added to the target.
         foreach (var source in sourceList)
         {
             // Remove from root collection or any parent tree
@@ -178,9 +176,9 @@ public partial class MainViewModel : ObservableObject
             {
                 foreach (var root in EventAlbums)
                 {
-                    if (root.SubAlbums.Contains(source))
+                    if (IsDescendantAlbum(root, source))
                     {
-                        root.SubAlbums.Remove(source);
+                        RemoveAlbumFromTree(source);
                         break;
                     }
                 }
@@ -555,9 +553,7 @@ public partial class MainViewModel : ObservableObject
             {
                 RemoveAlbumFromTree(album);
                 EventAlbums.Remove(album);
-                // The displayed list is cleared on every delete, not only when the last album
-                // goes.
-                DisplayedEventAlbums.Clear();
+                DisplayedEventAlbums.Remove(album);
                 if (EventAlbums.Count == 0)
                 {
                     DisplayedEventAlbums.Clear();
@@ -607,9 +603,9 @@ public partial class MainViewModel : ObservableObject
                 {
                     foreach (var root in EventAlbums)
                     {
-                        if (root.SubAlbums != null && root.SubAlbums.Contains(album))
+                        if (IsDescendantAlbum(root, album))
                         {
-                            root.SubAlbums.Remove(album);
+                            RemoveAlbumFromTree(album);
                             // Photos of a removed sub-album are also removed from its root, and
                             // the root's date range is then rebuilt.
                             if (root.Photos != null && album.Photos != null)

@@ -189,6 +189,11 @@ public class AlbumTests
         await vm.InsertSelectedAlbumsAsync(sub, [trip]);
         Assert.Contains(trip, vm.EventAlbums);
         Assert.Empty(sub.SubAlbums);
+
+        // An album two levels down is deleted from its own parent.
+        var deep = vm.CreateNewAlbum(sub)!;
+        await vm.DeleteSpecificAlbumCommand.ExecuteAsync(deep);
+        Assert.Empty(sub.SubAlbums);
     }
 
     [Fact]
@@ -216,6 +221,15 @@ public class AlbumTests
         Assert.Equal(before.Select(b => (b.Name, b.DestinationFolderPath)), after.Select(b => (b.Name, b.DestinationFolderPath)));
         Assert.Equal(before.Select(b => b.Photos), after.Select(b => b.Photos));
         Assert.All(vm.EventAlbums, a => Assert.Empty(a.SubAlbums));
+
+        // A source two levels down leaves its parent for the target.
+        var inner = vm.CreateNewAlbum(vm.CreateNewAlbum("Outer"))!;
+        var deep = vm.CreateNewAlbum(inner)!;
+        foreach (var album in vm.EventAlbums) album.IsCheckedForMerge = false;
+        deep.IsCheckedForMerge = march.IsCheckedForMerge = true;
+        await vm.MergeSelectedAlbumsCommand.ExecuteAsync(null);
+        Assert.Empty(inner.SubAlbums);
+        Assert.Same(deep, Assert.Single(march.SubAlbums));
     }
 
     [Fact]
@@ -311,6 +325,16 @@ public class AlbumTests
     {
         var (_, vm, folder) = await LibraryAsync(files: true);
         var (paris, rome) = (vm.EventAlbums[0], vm.EventAlbums[1]);
+
+        // Removing a sub-album, then its parent, leaves the other albums shown.
+        var outer = vm.CreateNewAlbum("Outer")!;
+        var sub = vm.CreateNewAlbum(outer)!;
+        await vm.AlbumFilterTaskForTests!;
+        await vm.RemoveAlbumCommand.ExecuteAsync(sub);
+        await AppHost.Until(() => outer.SubAlbums.Count == 0);
+        Assert.Equal(3, vm.DisplayedEventAlbums.Count);
+        await vm.RemoveAlbumCommand.ExecuteAsync(outer);
+        await AppHost.Until(() => !vm.EventAlbums.Contains(outer));
 
         // Removing an album keeps its photos on disk and in the library.
         await vm.RemoveAlbumCommand.ExecuteAsync(paris);
