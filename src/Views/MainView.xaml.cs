@@ -631,10 +631,9 @@ namespace PhotoOrganizerAI.Views
             if (centerAlbum is null || ViewModel is null) return;
 
             int idx = ViewModel.DisplayedEventAlbums.IndexOf(centerAlbum);
-            // When the album is not in DisplayedEventAlbums, idx is -1 and only the first album is
-            // boosted; if the list is empty, indexing item 0 throws.
+            // When the album is not in DisplayedEventAlbums, idx is -1 and no album row is boosted.
             int start = idx >= 0 ? Math.Max(0, idx - 1) : 0;
-            int end = idx >= 0 ? Math.Min(ViewModel.DisplayedEventAlbums.Count - 1, idx + 1) : 0;
+            int end = idx >= 0 ? Math.Min(ViewModel.DisplayedEventAlbums.Count - 1, idx + 1) : -1;
 
             for (int i = start; i <= end; i++)
             {

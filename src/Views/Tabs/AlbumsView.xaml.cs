@@ -430,7 +430,7 @@ namespace PhotoOrganizerAI.Views.Tabs
             // IndexOf works on the top-level displayed list only.
             int index = ViewModel.DisplayedEventAlbums.IndexOf(centerAlbum);
             int startIdx = index >= 0 ? Math.Max(0, index - 1) : 0;
-            int endIdx = index >= 0 ? Math.Min(ViewModel.DisplayedEventAlbums.Count - 1, index + 1) : 0;
+            int endIdx = index >= 0 ? Math.Min(ViewModel.DisplayedEventAlbums.Count - 1, index + 1) : -1;
 
             for (int i = startIdx; i <= endIdx; i++)
             {
