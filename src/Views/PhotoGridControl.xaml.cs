@@ -281,6 +281,13 @@ public sealed partial class PhotoGridControl : UserControl
         }
     }
 
+    private void OnGridMenuOpening(object sender, object e)
+    {
+        // The grid's own menu opens away from any tile, so its items act on the selection and not
+        // on a photo right-clicked earlier.
+        _contextTarget = null;
+    }
+
     private void OnCullerPasteClick(object sender, RoutedEventArgs e)
     {
         ViewModel?.PastePhotosCommand.Execute(null);
@@ -415,7 +422,7 @@ public sealed partial class PhotoGridControl : UserControl
     private async Task OnKeyboardDeleteAsync(object sender, KeyRoutedEventArgs e)
     {
         if (e.Key != VirtualKey.Delete) return;
-        var targetPhoto = ResolvePhotoFromMenuSender(sender) ?? ViewModel?.SelectedPhoto;
+        var targetPhoto = ResolvePhotoFromElement(sender as DependencyObject) ?? ViewModel?.SelectedPhoto;
         if (targetPhoto != null && ViewModel != null)
         {
             await ViewModel.RemovePhotosAsync(new System.Collections.Generic.List<PhotoScore> { targetPhoto });
