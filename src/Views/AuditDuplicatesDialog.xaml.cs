@@ -898,16 +898,16 @@ namespace PhotoOrganizerAI.Views
                 // 2. Display detailed confirmation dialog
                 if (this.XamlRoot != null)
                 {
-                    var confirmDialog = new ContentDialog
-                    {
-                        Title = "📦 Move Best Photos to Albums",
-                        PrimaryButtonText = $"Move {qualifyingCount} Photo(s)",
-                        CloseButtonText = "Cancel",
-                        DefaultButton = ContentDialogButton.Primary,
-                        XamlRoot = this.XamlRoot
-                    };
+                    // This audit dialog is itself the one ContentDialog that may be open, so the
+                    // confirmation opens as a flyout on the move button; dismissing it cancels.
+                    var confirmDialog = new Flyout();
+                    var confirmed = new TaskCompletionSource<bool>();
+                    var moveButton = new Button { Content = $"Move {qualifyingCount} Photo(s)", Style = Application.Current.Resources["AccentButtonStyle"] as Style, HorizontalAlignment = HorizontalAlignment.Right };
+                    moveButton.Click += (s, args) => { confirmed.TrySetResult(true); confirmDialog.Hide(); };
+                    confirmDialog.Closed += (s, args) => confirmed.TrySetResult(false);
 
                     var mainPanel = new StackPanel { Spacing = 10, MaxWidth = 440 };
+                    mainPanel.Children.Add(new TextBlock { Text = "📦 Move Best Photos to Albums", FontSize = 16, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
 
                     var subText = new TextBlock
                     {
@@ -966,10 +966,11 @@ namespace PhotoOrganizerAI.Views
 
                     mainPanel.Children.Add(subText);
                     mainPanel.Children.Add(statsGrid);
+                    mainPanel.Children.Add(moveButton);
                     confirmDialog.Content = mainPanel;
 
-                    var confirmResult = await confirmDialog.ShowAsync();
-                    if (confirmResult != ContentDialogResult.Primary) return;
+                    confirmDialog.ShowAt((FrameworkElement)sender);
+                    if (!await confirmed.Task) return;
                 }
 
                 // 3. User confirmed: proceed with the move operation
