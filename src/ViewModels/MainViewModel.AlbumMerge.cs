@@ -246,14 +246,14 @@ public partial class MainViewModel : ObservableObject
                 }
                 else
                 {
-                    // A checked album that is not at the top level is looked for only one level
-                    // down. Its photos leave the parent's photo list, and the parent's date range
+                    // A checked album that is not at the top level leaves its own parent. Its
+                    // photos leave the top-level album's photo list, and that album's date range
                     // is rebuilt from what remains.
                     foreach (var parent in EventAlbums)
                     {
-                        if (parent.SubAlbums != null && parent.SubAlbums.Contains(album))
+                        if (IsDescendantAlbum(parent, album))
                         {
-                            parent.SubAlbums.Remove(album);
+                            RemoveAlbumFromTree(album);
                             if (parent.Photos != null && album.Photos != null)
                             {
                                 foreach (var p in album.Photos)
