@@ -225,7 +225,6 @@ public class AlbumTests
         // A source two levels down leaves its parent for the target.
         var inner = vm.CreateNewAlbum(vm.CreateNewAlbum("Outer"))!;
         var deep = vm.CreateNewAlbum(inner)!;
-        foreach (var album in vm.EventAlbums) album.IsCheckedForMerge = false;
         deep.IsCheckedForMerge = march.IsCheckedForMerge = true;
         await vm.MergeSelectedAlbumsCommand.ExecuteAsync(null);
         Assert.Empty(inner.SubAlbums);
