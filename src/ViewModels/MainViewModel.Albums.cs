@@ -174,14 +174,7 @@ public partial class MainViewModel : ObservableObject
             }
             else
             {
-                foreach (var root in EventAlbums)
-                {
-                    if (IsDescendantAlbum(root, source))
-                    {
-                        RemoveAlbumFromTree(source);
-                        break;
-                    }
-                }
+                RemoveAlbumFromTree(source);
             }
 
             target.SubAlbums.Add(source);
@@ -553,7 +546,6 @@ public partial class MainViewModel : ObservableObject
             {
                 RemoveAlbumFromTree(album);
                 EventAlbums.Remove(album);
-                DisplayedEventAlbums.Remove(album);
                 if (EventAlbums.Count == 0)
                 {
                     DisplayedEventAlbums.Clear();

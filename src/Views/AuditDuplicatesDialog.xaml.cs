@@ -900,11 +900,11 @@ namespace PhotoOrganizerAI.Views
                 {
                     // This audit dialog is itself the one ContentDialog that may be open, so the
                     // confirmation opens as a flyout on the move button; dismissing it cancels.
-                    var confirmDialog = new Flyout();
+                    var confirmFlyout = new Flyout();
                     var confirmed = new TaskCompletionSource<bool>();
                     var moveButton = new Button { Content = $"Move {qualifyingCount} Photo(s)", Style = Application.Current.Resources["AccentButtonStyle"] as Style, HorizontalAlignment = HorizontalAlignment.Right };
-                    moveButton.Click += (s, args) => { confirmed.TrySetResult(true); confirmDialog.Hide(); };
-                    confirmDialog.Closed += (s, args) => confirmed.TrySetResult(false);
+                    moveButton.Click += (s, args) => { confirmed.TrySetResult(true); confirmFlyout.Hide(); };
+                    confirmFlyout.Closed += (s, args) => confirmed.TrySetResult(false);
 
                     var mainPanel = new StackPanel { Spacing = 10, MaxWidth = 440 };
                     mainPanel.Children.Add(new TextBlock { Text = "📦 Move Best Photos to Albums", FontSize = 16, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
@@ -967,9 +967,9 @@ namespace PhotoOrganizerAI.Views
                     mainPanel.Children.Add(subText);
                     mainPanel.Children.Add(statsGrid);
                     mainPanel.Children.Add(moveButton);
-                    confirmDialog.Content = mainPanel;
+                    confirmFlyout.Content = mainPanel;
 
-                    confirmDialog.ShowAt((FrameworkElement)sender);
+                    confirmFlyout.ShowAt((FrameworkElement)sender);
                     if (!await confirmed.Task) return;
                 }
 
